@@ -1,0 +1,949 @@
+internal partial class Module1
+{
+    /// <summary>
+    /// Moves forward one node. Moving from the head, the end position, is rejected before the step
+    /// is taken.
+    /// </summary>
+    internal static unsafe std.StatAdditionList.StatAdditionIteratorBase* IncrementIterator(std.StatAdditionList.StatAdditionIteratorBase* c)
+    { 
+        if (!dte((std._Iterator_base_aux*) c))
+        {
+            _invalid_parameter_noinfo();
+        }
+        if (c->mNode == dtc((std._Iterator_base_aux*) c)->mHead)
+        {
+            _invalid_parameter_noinfo();
+        }
+        c->mNode = *GetStatAdditionListHead(c->mNode);
+        return (c);
+    }
+    internal static unsafe std.ej._Node* GetIteratorNode(std.StatAdditionList.StatAdditionIteratorBase* c)
+    { 
+        return (c->mNode);
+    }
+    internal static unsafe void DeallocateNode(std.ep* c, std.ei._Node* _Ptr)
+    { 
+        DestroyEiNode(_Ptr);
+    }
+    internal static unsafe uint GetElementListMaxSize(std.StatAdditionList* c)
+    { 
+        return (GetDefaultMaxSizeEa(&c->mValueAllocator));
+    }
+    internal static unsafe void CopyStatAddPointers(std.ea* c, D20RulesEngine.D20StatAdd** _Ptr, D20RulesEngine.D20StatAdd** _Val)
+    { 
+        AllocateStatAddPointers(_Ptr, _Val);
+    }
+    internal static unsafe void ReleaseListNode(std.er* c, std.ej._Node* _Ptr)
+    { 
+        DestroyEjNode(_Ptr);
+    }
+    /// <summary>
+    /// Moves back one node. Landing on the head means the iterator stepped back past the first
+    /// element, and that is rejected.
+    /// </summary>
+    internal static unsafe std.ListContainer.ListIteratorBase* DecrementIterator(std.ListContainer.ListIteratorBase* c)
+    { 
+        if (!dte((std._Iterator_base_aux*) c))
+        {
+            _invalid_parameter_noinfo();
+        }
+        c->mNode = *dzs(c->mNode);
+        if (c->mNode == dtc((std._Iterator_base_aux*) c)->mHead)
+        {
+            _invalid_parameter_noinfo();
+        }
+        return (c);
+    }
+    internal static unsafe uint GetCharElemLinkMaxSize(std.ElementLinkList* c)
+    { 
+        return (GetDefaultMaxSizeHz(&c->mValueAllocator));
+    }
+    internal static unsafe void CopyCharElemLinkPointers(std.KeyOffset* c, D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
+    { 
+        AllocateCharElemLinkPointers(_Ptr, _Val);
+    }
+    internal static unsafe void DeallocateLinkBuffer(std.MapBase* c, std.MapNodeHost._Node* _Ptr, uint count)
+    { 
+        delete(_Ptr);
+    }
+    internal static unsafe std.MapNodeHost._Node* AllocateLinkBuffer(std.MapBase* c, uint _Count)
+    { 
+        return (edm(_Count, (0)));
+    }
+    internal static unsafe void ConstructLinkNodes(std.TreeHandle* c, std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
+    { 
+        ConstructHqNodePointers(_Ptr, _Val);
+    }
+    internal static unsafe void DestroyLinkNodes(std.TreeHandle* c, std.MapNodeHost._Node** _Ptr)
+    { 
+        DestroyHqNodes(_Ptr);
+    }
+    internal static unsafe uint GetCharStatLinkMaxSize(std.MapTree* c)
+    { 
+        return (GetDefaultMaxSizeIi(&c->mValueAllocator));
+    }
+    internal static unsafe void CopyCharStatLinkPointers(std.TreeIterator* c, D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
+    { 
+        AllocateCharStatLinkPointers(_Ptr, _Val);
+    }
+    internal static unsafe void DeallocateStatLinkBuffer(std.CompactTreeBase* c, std.CompactNodeHost._Node* _Ptr, uint count)
+    { 
+        delete(_Ptr);
+    }
+    internal static unsafe std.CompactNodeHost._Node* AllocateStatLinkBuffer(std.CompactTreeBase* c, uint _Count)
+    { 
+        return (edq(_Count, (0)));
+    }
+    internal static unsafe void ConstructStatLinkNodes(std.TreeCursor* c, std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
+    { 
+        ConstructHrNodePointers(_Ptr, _Val);
+    }
+    internal static unsafe void DestroyStatLinkNodes(std.TreeCursor* c, std.CompactNodeHost._Node** _Ptr)
+    { 
+        DestroyHrNodes(_Ptr);
+    }
+    internal static unsafe uint GetD20StatMaxSize(std.CharacterStatList* c)
+    { 
+        return (GetDefaultMaxSizeIr(&c->mValueAllocator));
+    }
+    internal static unsafe void CopyD20StatPointers(std.NodeOffset* c, D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
+    { 
+        AllocateD20StatPointers(_Ptr, _Val);
+    }
+    internal static unsafe void DeallocateD20StatBuffer(std.SetBase* c, std.SetNodeHost._Node* _Ptr, uint count)
+    { 
+        delete(_Ptr);
+    }
+    internal static unsafe std.SetNodeHost._Node* AllocateD20StatBuffer(std.SetBase* c, uint _Count)
+    { 
+        return (edu(_Count, (0)));
+    }
+    internal static unsafe void ConstructD20StatNodes(std.IteratorBase* c, std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
+    { 
+        ConstructHsNodePointers(_Ptr, _Val);
+    }
+    internal static unsafe void DestroyD20StatNodes(std.IteratorBase* c, std.SetNodeHost._Node** _Ptr)
+    { 
+        DestroyHsNodes(_Ptr);
+    }
+    /// <summary>
+    /// Steps first and then checks. Unlike IncrementIterator, reaching the head after the step is
+    /// treated as invalid.
+    /// </summary>
+    internal static unsafe std.StatAdditionList.StatAdditionIteratorBase* AdvanceIteratorChecked(std.StatAdditionList.StatAdditionIteratorBase* c)
+    { 
+        if (!dte((std._Iterator_base_aux*) c))
+        {
+            _invalid_parameter_noinfo();
+        }
+        c->mNode = *GetStatAdditionNodeHead(c->mNode);
+        if (c->mNode == dtc((std._Iterator_base_aux*) c)->mHead)
+        {
+            _invalid_parameter_noinfo();
+        }
+        return (c);
+    }
+    /// <summary>
+    /// The branch always picks 1073741823, which is 2^30 - 1, because the constant test is always
+    /// true. The fallback of 1 never runs.
+    /// </summary>
+    internal static unsafe uint GetDefaultMaxSizeEa(std.ea* c)
+    { 
+        uint result;
+        if ((1073741823u) > ((0u)))
+        {
+            result = (1073741823u);
+        }
+        else
+        {
+            result = (1u);
+        }
+        return (result);
+    }
+    internal static unsafe std.ei._Node* GetDlNode(std.ListContainer.ListIteratorBase* c)
+    { 
+        return (c->mNode);
+    }
+    internal static unsafe uint GetDefaultMaxSizeHz(std.KeyOffset* c)
+    { 
+        uint result;
+        if ((1073741823u) > ((0u)))
+        {
+            result = (1073741823u);
+        }
+        else
+        {
+            result = (1u);
+        }
+        return (result);
+    }
+    internal static unsafe uint GetDefaultMaxSizeIi(std.TreeIterator* c)
+    { 
+        uint result;
+        if ((1073741823u) > ((0u)))
+        {
+            result = (1073741823u);
+        }
+        else
+        {
+            result = (1u);
+        }
+        return (result);
+    }
+    internal static unsafe uint GetDefaultMaxSizeIr(std.NodeOffset* c)
+    { 
+        uint result;
+        if ((1073741823u) > ((0u)))
+        {
+            result = (1073741823u);
+        }
+        else
+        {
+            result = (1u);
+        }
+        return (result);
+    }
+    internal static unsafe uint GetStringTableMaxSize(std.ListContainer* c)
+    { 
+        return (GetDefaultMaxSizeDu(&c->mValueAllocator));
+    }
+    internal static unsafe void CopyStringTableStrPointers(std.du* c, D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
+    { 
+        edz(_Ptr, _Val);
+    }
+    internal static unsafe std._Aux_cont* AllocateContainerAux(std.ElementBase* c, uint _Count)
+    { 
+        return (eea(_Count, (0)));
+    }
+    internal static unsafe uint GetDefaultMaxSizeDu(std.du* c)
+    { 
+        uint result;
+        if ((1073741823u) > ((0u)))
+        {
+            result = (1073741823u);
+        }
+        else
+        {
+            result = (1u);
+        }
+        return (result);
+    }
+    internal static unsafe std.eq* ProjectToSelf(std.eq* c, std.du* d)
+    { 
+        return (c);
+    }
+    /// <summary>
+    /// Placement construction. It writes *_Val into the storage at _Ptr, and only if the placement
+    /// returned a non-null slot.
+    /// </summary>
+    internal static unsafe void AllocateEiNodePointer(std.ei._Node** _Ptr, std.ei._Node** _Val)
+    { 
+        std.ei._Node** slot = (std.ei._Node**) @new((uint) sizeof(std.ei._Node*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void DeallocateEiNodePointer(std.ei._Node** _Ptr)
+    { 
+    }
+    internal static unsafe std.es* ReturnEsContainer(std.es* c, std.ea* d)
+    { 
+        return (c);
+    }
+    internal static unsafe void AllocateEjNodePointer(std.ej._Node** _Ptr, std.ej._Node** _Val)
+    { 
+        std.ej._Node** slot = (std.ej._Node**) @new((uint) sizeof(std.ej._Node*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void DeallocateEjNodePointer(std.ej._Node** _Ptr)
+    { 
+    }
+    internal static unsafe std.ep* ReturnEpContainer(std.ep* c, std.du* d)
+    { 
+        return (c);
+    }
+    internal static unsafe void DestroyEiNode(std.ei._Node* _Ptr)
+    { 
+    }
+    internal static unsafe std.er* ReturnErContainer(std.er* c, std.ea* d)
+    { 
+        return (c);
+    }
+    internal static unsafe void AllocateStatAddPointers(D20RulesEngine.D20StatAdd** _Ptr, D20RulesEngine.D20StatAdd** _Val)
+    { 
+        D20RulesEngine.D20StatAdd** slot = (D20RulesEngine.D20StatAdd**) @new((uint) sizeof(D20RulesEngine.D20StatAdd*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void DestroyEjNode(std.ej._Node* _Ptr)
+    { 
+    }
+    internal static unsafe void AllocateCharElemLinkPointers(D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
+    { 
+        D20RulesEngine.CharElemLink** slot = (D20RulesEngine.CharElemLink**) @new((uint) sizeof(D20RulesEngine.CharElemLink*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void ConstructHqNodePointers(std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
+    { 
+        std.MapNodeHost._Node** slot = (std.MapNodeHost._Node**) @new((uint) sizeof(std.MapNodeHost._Node*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void DestroyHqNodes(std.MapNodeHost._Node** _Ptr)
+    { 
+    }
+    internal static unsafe void AllocateCharStatLinkPointers(D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
+    { 
+        D20RulesEngine.CharStatLink** slot = (D20RulesEngine.CharStatLink**) @new((uint) sizeof(D20RulesEngine.CharStatLink*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void ConstructHrNodePointers(std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
+    { 
+        std.CompactNodeHost._Node** slot = (std.CompactNodeHost._Node**) @new((uint) sizeof(std.CompactNodeHost._Node*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void DestroyHrNodes(std.CompactNodeHost._Node** _Ptr)
+    { 
+    }
+    internal static unsafe void AllocateD20StatPointers(D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
+    { 
+        D20RulesEngine.D20Stat** slot = (D20RulesEngine.D20Stat**) @new((uint) sizeof(D20RulesEngine.D20Stat*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void ConstructHsNodePointers(std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
+    { 
+        std.SetNodeHost._Node** slot = (std.SetNodeHost._Node**) @new((uint) sizeof(std.SetNodeHost._Node*), _Ptr);
+        if (slot != null)
+        {
+            *slot = *_Val;
+        }
+    }
+    internal static unsafe void DestroyHsNodes(std.SetNodeHost._Node** _Ptr)
+    { 
+    }
+    internal static unsafe std.ElementBase* ReturnEoContainer(std.ElementBase* c, std.du* d)
+    { 
+        return (c);
+    }
+    internal static unsafe std.ElementBase* ReturnEoContainerFromEa(std.ElementBase* c, std.ea* d)
+    { 
+        return (c);
+    }
+    internal static unsafe void ResetCategory(D20RulesEngine.Category* c)
+    { 
+        c->mCatLen = (0);
+        c->mMoreValue = 0;
+        c->mValueOp = (sbyte) (0);
+        c->mValueComparison = (sbyte) (0);
+    }
+    /// <summary>
+    /// Copies the category entries in order, using mCatLen itself as the loop counter, and the
+    /// count ends equal to src-&gt;mCatLen. mCat and mValue must have room for that many entries.
+    /// </summary>
+    internal static unsafe void CopyCategory(D20RulesEngine.Category* c, D20RulesEngine.Category* src)
+    { 
+        for (c->mCatLen = (0); (uint) c->mCatLen < (uint) src->mCatLen; c->mCatLen++)
+        {
+            c->mCat[c->mCatLen] = src->mCat[c->mCatLen];
+            c->mValue[c->mCatLen] = src->mValue[c->mCatLen];
+        }
+        c->mMoreValue = src->mMoreValue;
+        c->mValueOp = src->mValueOp;
+        c->mValueComparison = src->mValueComparison;
+    }
+    internal static unsafe void FormatCategoryMatch(D20RulesEngine.CategoryMatch* c, GrowingString* result)
+    { 
+        eed(c, result, (false));
+    }
+    internal static unsafe void ResetCategoryMatch(D20RulesEngine.CategoryMatch* c)
+    { 
+        c->mHardMatch = (sbyte) (0);
+        c->mInputMatch = (sbyte) (0);
+        c->mHasInput = (sbyte) (0);
+        c->mDefaultDispType = (sbyte) (0);
+        c->mRealMatch = (sbyte) (0);
+        ResetCategory(&c->mValidCat);
+    }
+    internal static unsafe void ApplyCategoryMatch(D20RulesEngine.CategoryMatch* c, D20RulesEngine.RulesDB* db, D20RulesEngine.RulesElement* elem)
+    { 
+        AddElementToCategory(&c->mValidCat, db, elem, (0));
+    }
+    internal static unsafe void CopyCategoryMatch(D20RulesEngine.CategoryMatch* c, D20RulesEngine.CategoryMatch* src)
+    { 
+        c->mHardMatch = src->mHardMatch;
+        c->mInputMatch = src->mInputMatch;
+        c->mHasInput = src->mHasInput;
+        c->mDefaultDispType = src->mDefaultDispType;
+        c->mRealMatch = src->mRealMatch;
+        CopyCategory(&c->mValidCat, &src->mValidCat);
+    }
+    /// <summary>
+    /// Copies only the flags. mValidCat is left as it was, unlike CopyCategoryMatch.
+    /// </summary>
+    internal static unsafe void CopyCategoryMatchFlags(D20RulesEngine.CategoryMatch* c, D20RulesEngine.CategoryMatch* src)
+    { 
+        c->mHardMatch = src->mHardMatch;
+        c->mInputMatch = src->mInputMatch;
+        c->mHasInput = src->mHasInput;
+        c->mDefaultDispType = src->mDefaultDispType;
+        c->mRealMatch = src->mRealMatch;
+    }
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool HasPrimaryName(D20RulesEngine.InternalRule* c)
+    { 
+        return (dqg(&c->mPrimaryName) != null);
+    }
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool HasSecondaryName(D20RulesEngine.InternalRule* c)
+    { 
+        return (dqg(&c->mSecondaryName) != null);
+    }
+    /// <summary>
+    /// Sets bit number level in the element's level mask. The shift is on a 32-bit int, so level
+    /// must stay in 0..31; C# masks the count to five bits, so level 33 would touch bit 1. Example:
+    /// level 3 ORs in 8.
+    /// </summary>
+    internal static unsafe void SetRulesElementLevelFlag(D20RulesEngine.RulesElement* elem, uint level)
+    { 
+        elem->mLevelRequirements |= (1 << (int) level);
+    }
+    /// <summary>
+    /// Clears only the bit for this level and leaves the others set. It has the same 0..31 range
+    /// rule as the setter, because the shift count wraps the same way.
+    /// </summary>
+    internal static unsafe void ClearRulesElementLevelFlag(D20RulesEngine.RulesElement* elem, uint level)
+    { 
+        elem->mLevelRequirements &= (~((1 << (int) level)));
+    }
+    /// <summary>
+    /// True when the bit for level is set in the mask. Example: with a mask of 0b1010, level 1 and
+    /// level 3 give true and level 2 gives false.
+    /// </summary>
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool IsRulesElementLevelFlagSet(D20RulesEngine.RulesElement* elem, uint level)
+    { 
+        bool result;
+        result = ((elem->mLevelRequirements & (1 << (int) level)) != (0));
+        return (result);
+    }
+    /// <summary>
+    /// Setting this flag marks the character's cached values as stale so they are rebuilt.
+    /// </summary>
+    internal static unsafe void MarkCharacterDirty(D20RulesEngine.D20Character* character)
+    { 
+        character->mCacheCleared = (sbyte) (1);
+    }
+    /// <summary>
+    /// Frees the coin and value elements only when they are present, then frees the loot block. The
+    /// loot pointer is invalid after this call.
+    /// </summary>
+    internal static unsafe void ReleaseCharLoot(D20RulesEngine.CharLoot* loot)
+    { 
+        if ((loot->mCoins) != null)
+        {
+            DestroyCharElement((loot->mCoins), (1u));
+        }
+        if ((loot->mValue) != null)
+        {
+            DestroyCharElement((loot->mValue), (1u));
+        }
+        free(loot);
+    }
+    /// <summary>
+    /// Returns the first level with that number, or null when no level has it.
+    /// </summary>
+    internal static unsafe D20RulesEngine.CharLevel* FindCharLevelByNumber(D20RulesEngine.D20Character* character, int levelNum)
+    { 
+        D20RulesEngine.CharLevel* level;
+        for (level = character->mCharLevels; level != null; level = level->mNextLevel)
+        {
+            if ((level->mLevelNum) == (levelNum))
+            {
+                return (level);
+            }
+        }
+        return (null);
+    }
+    /// <summary>
+    /// Every link and cached field starts empty or zero and mHasData starts at 1. The element is
+    /// attached last, after the fields are in a known state.
+    /// </summary>
+    internal static unsafe D20RulesEngine.CharElement* InitCharElement(D20RulesEngine.CharElement* c, D20RulesEngine.D20Character* ch, D20RulesEngine.RulesElement* elem, D20RulesEngine.CharLevel* parent)
+    { 
+        c->mNextElem = null;
+        c->mCharElemNext = null;
+        c->mCheckSum = (0);
+        c->mHasInputValue = false;
+        c->mStatValue = (0);
+        c->mStatType = (sbyte) (0);
+        c->mCharacter = ch;
+        c->mParent = parent;
+        c->mNextSelElem = null;
+        c->mLevelAffect = null;
+        c->mHasData = (sbyte) (1);
+        c->mFirstChild = null;
+        c->mRules = null;
+        c->mInputString = null;
+        c->mFirstSelection = null;
+        dqo(c, elem);
+        return (c);
+    }
+    /// <summary>
+    /// Resources are always released. Bit 0 of d decides whether the object's memory is deleted as
+    /// well, so 0 destroys it in place and 1 also frees it.
+    /// </summary>
+    internal static unsafe void* DisposeD20Choice(D20RulesEngine.D20Choice* c, uint d)
+    { 
+        ReleaseChoiceResources(c);
+        if ((d & 1u) != (0u))
+        {
+            delete(c);
+        }
+        return (c);
+    }
+    internal static unsafe void ClearLostElements(D20RulesEngine.D20Character* character, D20RulesEngine.CharElement* lose)
+    { 
+        D20RulesEngine.CharLevel* level;
+        // Stops before mCharLastLevel, so the last level's lists are not cleared here. A null
+        // mCharLastLevel walks the whole chain.
+        for (level = character->mCharLevels; level != (character->mCharLastLevel); level = level->mNextLevel)
+        {
+            // The knowledge list belongs to the character, not to a level, so it is cleared only
+            // once, on the first level.
+            if (level == character->mCharLevels)
+            {
+                efc((character->mKnowledgeLevel), lose);
+            }
+            efc((level->mChargenOrigClass), lose);
+            efc((level->mNewElements), lose);
+        }
+    }
+    internal static unsafe void DisposeCharString(D20RulesEngine.CharString* str)
+    { 
+        ((int*) dtg(&str->mString))[6] = (0);
+        free((str->mStrBp));
+        free(str);
+    }
+    /// <summary>
+    /// Bit 0 of d chooses delete after teardown, in the same pattern as DisposeD20Choice.
+    /// </summary>
+    internal static unsafe void* DisposeD20Stat(D20RulesEngine.D20Stat* c, uint d)
+    { 
+        ffk(c);
+        if ((d & 1u) != (0u))
+        {
+            delete(c);
+        }
+        return (c);
+    }
+    internal static unsafe void* DisposeHnObject(std.CharacterStatList* c, uint d)
+    { 
+        ehy(c);
+        if ((d & 1u) != (0u))
+        {
+            delete(c);
+        }
+        return (c);
+    }
+    internal static unsafe void* DisposeHkObject(std.MapTree* c, uint d)
+    { 
+        eic(c);
+        if ((d & 1u) != (0u))
+        {
+            delete(c);
+        }
+        return (c);
+    }
+    internal static unsafe void* DisposeHhObject(std.ElementLinkList* c, uint d)
+    { 
+        eia(c);
+        if ((d & 1u) != (0u))
+        {
+            delete(c);
+        }
+        return (c);
+    }
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool FindCharElementByName(D20RulesEngine.D20Character* character, D20RulesEngine.StringTableStr* name, D20RulesEngine.D20Type* type, D20RulesEngine.CharLevel* level, D20RulesEngine.CharElement* ignore)
+    { 
+        D20RulesEngine.CharElement* walk;
+        for (walk = character->mCharElemList; walk != null; walk = walk->mCharElemNext)
+        {
+            // The match is on mRules against ignore, not on the CharElement itself.
+            if ((walk->mRules) == (ignore))
+            {
+                continue;
+            }
+            D20RulesEngine.RulesElement* re = dqn(walk);
+            if ((re) == null)
+            {
+                continue;
+            }
+            // Elements that do not apply at the given level are skipped before any name test.
+            if (!HasCharLevelFlag(character, re, level))
+            {
+                continue;
+            }
+            // When a type is given, the element must have that type and match on name or
+            // classname. A null type accepts any type.
+            if ((((type) == null) || ((re->type) == (type))) && (dtf((&re->name), name) || dtf((&re->classname), name)))
+            {
+                return (true);
+            }
+            // res8 is tested only when no type filter is given.
+            if ((((type) == null) && dtf((&re->res8), name)))
+            {
+                return (true);
+            }
+        }
+        return (false);
+    }
+    internal static unsafe void ResetChoiceState(D20RulesEngine.D20Choice* c, D20RulesEngine.D20Workspace ws)
+    { 
+    }
+    /// <summary>
+    /// Clears the element of any choice whose chosen element the workspace no longer owns, and
+    /// marks the character for recalculation. Choices with no element are left alone.
+    /// </summary>
+    internal static unsafe void RemoveUnownedChoices(D20RulesEngine.D20Workspace ws)
+    { 
+        D20RulesEngine.D20Choice* choice;
+        for (choice = ws.character->mChoices; choice != null; choice = choice->next)
+        {
+            D20RulesEngine.RulesElement* elem = dqq(choice);
+            if ((elem) != null)
+            {
+                if (!ws.RulesElementIsOwned(elem))
+                {
+                    // The value -1 cast to a pointer is handed over as a marker, separate from
+                    // null.
+                    UpdateChoiceElement(choice, ws, (D20RulesEngine.RulesElement*) (-1));
+                    MarkCharacterDirty(ws.character);
+                }
+            }
+        }
+    }
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool ContainsCharElement(D20RulesEngine.D20Character* character, D20RulesEngine.CharElement* elem)
+    { 
+        D20RulesEngine.CharElement** walk;
+        for (walk = (&character->mCharElemList); *walk != null; walk = &(*walk)->mCharElemNext)
+        {
+            // Two entries count as the same when they resolve to the same rules element, not when
+            // they are the same entry. Two entries that both resolve to null also count as the
+            // same.
+            if ((dqn(*walk)) == (dqn(elem)))
+            {
+                return (true);
+            }
+        }
+        return (false);
+    }
+    /// <summary>
+    /// Pushes chelem onto the front of the level-affect list unless it is already there. The check
+    /// stops the same node from being linked twice, which would create a cycle through
+    /// mCharElemNext.
+    /// </summary>
+    internal static unsafe void PrependCharElement(D20RulesEngine.D20Workspace ws, D20RulesEngine.CharElement* chelem)
+    { 
+        D20RulesEngine.CharElement* elemwalk;
+        for (elemwalk = ws.character->mLevelAffectList; elemwalk != null; elemwalk = elemwalk->mCharElemNext)
+        {
+            if ((elemwalk) == (chelem))
+            {
+                return;
+            }
+        }
+        // This reuses mCharElemNext, so chelem must not be threaded on another list through that
+        // field at the same time.
+        chelem->mCharElemNext = ws.character->mLevelAffectList;
+        ws.character->mLevelAffectList = chelem;
+    }
+    internal static unsafe void ResetRulesDB(D20RulesEngine.RulesDB* db)
+    { 
+    }
+    /// <summary>
+    /// Brings every owned element's bit for this level in line with mHasInputValue, setting it when
+    /// true and clearing it when false. The level number must lie in 0..31 for the bit to be the
+    /// right one.
+    /// </summary>
+    internal static unsafe void ApplyLevelToElements(D20RulesEngine.D20Character* character, D20RulesEngine.CharLevel* level)
+    { 
+        D20RulesEngine.CharElement* elem;
+        for (elem = character->mCharElemList; elem != null; elem = elem->mCharElemNext)
+        {
+            D20RulesEngine.RulesElement* theone = dqn(elem);
+            if ((theone) != null)
+            {
+                if (elem->mHasInputValue)
+                {
+                    SetRulesElementLevelFlag(theone, (uint) level->mLevelNum);
+                }
+                else
+                {
+                    ClearRulesElementLevelFlag(theone, (uint) level->mLevelNum);
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// Each buffer is freed only when it is set. The fields are not reset to null, so calling this
+    /// twice would free the same buffers again.
+    /// </summary>
+    internal static unsafe void ReleaseChoiceResources(D20RulesEngine.D20Choice* c)
+    { 
+        if ((c->mSelectRules) != null)
+        {
+            free((c->mSelectRules));
+        }
+        if ((c->mSelectType) != null)
+        {
+            free((c->mSelectType));
+        }
+        if ((c->mSelectMisc) != null)
+        {
+            free((c->mSelectMisc));
+        }
+    }
+    /// <summary>
+    /// Appends the new choice at the tail of the character's doubly linked choice list, so choices
+    /// keep the order in which they were created. Finding the tail takes time that grows with the
+    /// length of the list.
+    /// </summary>
+    internal static unsafe D20RulesEngine.D20Choice* InitD20Choice(D20RulesEngine.D20Choice* c, D20RulesEngine.D20Character* character, D20RulesEngine.CharElement* _ch_elem, D20RulesEngine.CharElement* _parent, D20RulesEngine.InternalRule* _rule, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]bool _optional)
+    {
+        dqj((&c->mDescString));
+        dqj((&c->mResolveString));
+        c->next = null;
+        c->prev = null;
+        if ((character->mChoices) != null)
+        {
+            D20RulesEngine.D20Choice* walk;
+            for (walk = character->mChoices; (walk->next) != null; walk = walk->next)
+            {
+            }
+            c->prev = walk;
+            walk->next = c;
+        }
+        else
+        {
+            character->mChoices = c;
+        }
+        c->mOwner = _parent;
+        c->mOptional = _optional;
+        c->mDefault = (sbyte) (_rule->mDefaultIt);
+        dqi((&c->mDescString), (&_rule->mTypeString));
+        c->mSearchAll = 0;
+        c->mSelectRules = null;
+        c->mSelectType = null;
+        c->mSelectMisc = null;
+        // The minimum starts at -1 while the maximum and the counts start at zero.
+        c->mMinValue = (-1);
+        c->mMaxValue = (0);
+        c->mNumAllowed = (0);
+        c->mNumSelected = (0);
+        c->mNumRemaining = (0);
+        ResetCategoryMatch(&c->mMatch);
+        c->mCharElem = _ch_elem;
+        c->mInternalRule = _rule;
+        return (c);
+    }
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool IsChoiceForCharacter(D20RulesEngine.D20Choice* c, D20RulesEngine.D20Character* character)
+    { 
+        bool result;
+        result = ((egz(c, character)) == (c));
+        return (result);
+    }
+    /// <summary>
+    /// A rule with a primary name copies its own category match, adds the latest level's original
+    /// class to it and forces a hard match. Otherwise only the text after the first ':' of the
+    /// match string is used. Without a colon, match is left untouched.
+    /// </summary>
+    internal static unsafe void ApplyChoiceMatch(D20RulesEngine.D20Workspace ws, D20RulesEngine.D20Choice* ch, D20RulesEngine.CategoryMatch* match)
+    { 
+        if (HasPrimaryName(ch->mInternalRule))
+        {
+            CopyCategoryMatch(match, &ch->mInternalRule->mCategoryMatch);
+            // LatestLevel must exist and have a class element here, because no null test comes
+            // before this call.
+            ApplyCategoryMatch(match, ws.db, dqn((ws.LatestLevel()->mChargenOrigClass)));
+            match->mHardMatch = (sbyte) (1);
+        }
+        else if (dqg(&ch->mInternalRule->mMatchString) != null)
+        {
+            char* colon = wcschr(dqg(&ch->mInternalRule->mMatchString), ':');
+            if (colon != null)
+            {
+                faj(match, ws.table, ws.db, colon + 1);
+            }
+        }
+    }
+    /// <summary>
+    /// Saves the element's level mask and the masks of up to six children into info, then zeroes
+    /// them so a later pass can rebuild them from scratch. RestorePreserveInfo must be given the
+    /// same element with the same children in the same order, because slots are matched by
+    /// position.
+    /// </summary>
+    internal static unsafe void SavePreserveInfo(D20RulesEngine.D20Workspace ws, D20RulesEngine.CharElement* ch_elem, D20RulesEngine.PreserveInfo* info)
+    { 
+        D20RulesEngine.RulesElement* re = dqn(ch_elem);
+        if ((re) == null)
+        {
+            return;
+        }
+        D20RulesEngine.CharElement* walk;
+        int i;
+        // The mask is copied before it is zeroed. Reversing these two steps would save 0 and lose
+        // the requirements.
+        info->mLevelInformation = re->mLevelRequirements;
+        re->mLevelRequirements = (0);
+        for (i = 0, walk = ch_elem->mFirstChild; walk != null; walk = walk->mNextElem)
+        {
+            // mPrereqProcess holds six slots. Children after the sixth are neither saved nor
+            // cleared.
+            if (i == (6))
+            {
+                break;
+            }
+            D20RulesEngine.RulesElement* child_re = dqn(walk);
+            // Children with no rules element take no slot, so i counts only children that resolve.
+            // Restore skips the same children so the slots stay lined up.
+            if ((child_re) != null)
+            {
+                info->mPrereqProcess[(i++)] = child_re->mLevelRequirements;
+                // A child whose type equals catalog entry 6 keeps its mask. Its value is still
+                // saved, so restore writes back the same value.
+                if ((child_re->type) != (ws.db->mRulesCatalog[6]))
+                {
+                    child_re->mLevelRequirements = (0);
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// Writes the saved masks back. It walks the children with the same skip rule and the same
+    /// six-slot limit as SavePreserveInfo, so each slot goes back to the child it came from.
+    /// </summary>
+    internal static unsafe void RestorePreserveInfo(D20RulesEngine.CharElement* ch_elem, D20RulesEngine.PreserveInfo* info)
+    { 
+        D20RulesEngine.RulesElement* re = dqn(ch_elem);
+        if ((re) == null)
+        {
+            return;
+        }
+        D20RulesEngine.CharElement* walk;
+        int i;
+        re->mLevelRequirements = info->mLevelInformation;
+        for (walk = ch_elem->mFirstChild, i = 0; walk != null; walk = walk->mNextElem)
+        {
+            if (i == (6))
+            {
+                break;
+            }
+            D20RulesEngine.RulesElement* child_re = dqn(walk);
+            if ((child_re) != null)
+            {
+                child_re->mLevelRequirements = info->mPrereqProcess[(i++)];
+            }
+        }
+    }
+    internal static unsafe void DestroyJfBase(std.jf* c)
+    {
+        DestroyJiBase((std.ji*) c);
+    }
+    internal static unsafe void DestroyJgBase(std.jg* c)
+    {
+        DestroyJjBase((std.jj*) c);
+    }
+    internal static unsafe void DestroyJhBase(std.jh* c)
+    {
+        DestroyJkBase((std.jk*) c);
+    }
+    internal static unsafe void DestroyJiBase(std.ji* c)
+    {
+        DestroyHsObject((std.SetNodeHost*) c);
+    }
+    internal static unsafe void DestroyJjBase(std.jj* c)
+    {
+        DestroyHqObject((std.MapNodeHost*) c);
+    }
+    internal static unsafe void DestroyJkBase(std.jk* c)
+    {
+        DestroyHrObject((std.CompactNodeHost*) c);
+    }
+    internal static unsafe void DestroyHsObject(std.SetNodeHost* c)
+    {
+        eio((std.jl*) c);
+    }
+    internal static unsafe void DestroyHqObject(std.MapNodeHost* c)
+    {
+        eis((std.jm*) c);
+    }
+    internal static unsafe void DestroyHrObject(std.CompactNodeHost* c)
+    {
+        eiw((std.jn*) c);
+    }
+    /// <summary>
+    /// Empties the tree first, then destroys the head's two link slots, then frees the head node
+    /// itself. The head must be released last because the link accessors read from it. mHead is
+    /// null afterward.
+    /// </summary>
+    internal static unsafe void ResetHnContainer(std.CharacterStatList* c)
+    {
+        ClearFirstTree(c);
+        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeLink(c->mHead));
+        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeHead(c->mHead));
+        DeallocateD20StatBuffer(&c->mNodeAllocator, c->mHead, (1u));
+        c->mHead = null;
+    }
+    internal static unsafe std.NodeOffset* ReturnIrContainer(std.NodeOffset* c)
+    {
+        return (c);
+    }
+    [System.Runtime.CompilerServices.SpecialName]
+    internal static unsafe std.NodeOffset* ReturnIrContainerPair(std.NodeOffset* c, std.NodeOffset* d)
+    {
+        return (c);
+    }
+    /// <summary>
+    /// Uses the same teardown order as ResetHnContainer, applied to the element link tree.
+    /// </summary>
+    internal static unsafe void ResetHhContainer(std.ElementLinkList* c)
+    {
+        ClearSecondTree(c);
+        DestroyLinkNodes(&c->mPointerAllocator, GetListNodeLink(c->mHead));
+        DestroyLinkNodes(&c->mPointerAllocator, GetElementLinkNodeHead(c->mHead));
+        DeallocateLinkBuffer(&c->mNodeAllocator, c->mHead, (1u));
+        c->mHead = null;
+    }
+    internal static unsafe std.KeyOffset* ReturnHzContainer(std.KeyOffset* c)
+    {
+        return (c);
+    }
+    [System.Runtime.CompilerServices.SpecialName]
+    internal static unsafe std.KeyOffset* ReturnHzContainerPair(std.KeyOffset* c, std.KeyOffset* d)
+    {
+        return (c);
+    }
+}

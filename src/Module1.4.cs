@@ -1,0 +1,906 @@
+using System;
+using System.Runtime.InteropServices;
+using D20RulesEngine;
+
+unsafe partial class Module1
+{
+	static void ClearNodeTree(std.MapTree* tree)
+	{
+		// The nodes are freed before the head sentinel; both helpers read the head's links first.
+		FreeTreeNodes(tree);
+		std.CompactNodeHost._Node* head = *(std.CompactNodeHost._Node**)((byte*)tree + 20);
+		DestroyStatLinkNodes((std.TreeCursor*)((byte*)tree + 12), GetStatLinkNodeLink(head));
+		DestroyStatLinkNodes((std.TreeCursor*)((byte*)tree + 12), GetStatLinkNodeHead(head));
+		DeallocateStatLinkBuffer((std.CompactTreeBase*)((byte*)tree + 8), head, 1);
+		*(std.CompactNodeHost._Node**)((byte*)tree + 20) = null;
+	}
+
+	static std.TreeIterator* Identity(std.TreeIterator* iterator)
+	{
+		return iterator;
+	}
+
+	static std.TreeIterator* PickFirst(std.TreeIterator* first, std.TreeIterator* second)
+	{
+		return first;
+	}
+
+	static void ClearFirstTree(std.CharacterStatList* list)
+	{
+		std.SetNodeHost._Node* head = *(std.SetNodeHost._Node**)((byte*)list + 20);
+		std.SetNodeHost._Node* node = *GetCharacterStatNodeLink(head);
+		*GetCharacterStatNodeLink(head) = head;
+		*GetCharacterStatNodeHead(head) = head;
+		*(uint*)((byte*)list + 24) = 0;
+
+		// Each next pointer is read before the node is freed. The head's links and the count are
+		// reset first, so the list reads as empty during the walk.
+		while (node != head)
+		{
+			std.SetNodeHost._Node* next = *GetCharacterStatNodeLink(node);
+			FreeSetNode((std.SetBase*)((byte*)list + 8), node);
+			DeallocateD20StatBuffer((std.SetBase*)((byte*)list + 8), node, 1);
+			node = next;
+		}
+	}
+
+	static void ClearSecondTree(std.ElementLinkList* list)
+	{
+		std.MapNodeHost._Node* head = *(std.MapNodeHost._Node**)((byte*)list + 20);
+		std.MapNodeHost._Node* node = *GetListNodeLink(head);
+		*GetListNodeLink(head) = head;
+		*GetElementLinkNodeHead(head) = head;
+		*(uint*)((byte*)list + 24) = 0;
+
+		while (node != head)
+		{
+			std.MapNodeHost._Node* next = *GetListNodeLink(node);
+			FreeMapNode((std.MapBase*)((byte*)list + 8), node);
+			DeallocateLinkBuffer((std.MapBase*)((byte*)list + 8), node, 1);
+			node = next;
+		}
+	}
+
+	static void FreeTreeNodes(std.MapTree* tree)
+	{
+		std.CompactNodeHost._Node* head = *(std.CompactNodeHost._Node**)((byte*)tree + 20);
+		std.CompactNodeHost._Node* node = *GetStatLinkNodeLink(head);
+		*GetStatLinkNodeLink(head) = head;
+		*GetStatLinkNodeHead(head) = head;
+		*(uint*)((byte*)tree + 24) = 0;
+
+		while (node != head)
+		{
+			std.CompactNodeHost._Node* next = *GetStatLinkNodeLink(node);
+			FreeCompactNode((std.CompactTreeBase*)((byte*)tree + 8), node);
+			DeallocateStatLinkBuffer((std.CompactTreeBase*)((byte*)tree + 8), node, 1);
+			node = next;
+		}
+	}
+
+	static void FreeSetNode(std.SetBase* set, std.SetNodeHost._Node* node)
+	{
+		ReleaseSetNode(node);
+	}
+
+	static void FreeMapNode(std.MapBase* map, std.MapNodeHost._Node* node)
+	{
+		ReleaseMapNode(node);
+	}
+
+	static void FreeCompactNode(std.CompactTreeBase* tree, std.CompactNodeHost._Node* node)
+	{
+		ReleaseCompactNode(node);
+	}
+
+	static std.IteratorBase* SelfIterator(std.IteratorBase* self, std.NodeOffset* other)
+	{
+		return self;
+	}
+
+	static std.TreeHandle* SelfHandle(std.TreeHandle* self, std.KeyOffset* other)
+	{
+		return self;
+	}
+
+	static std.TreeCursor* SelfCursor(std.TreeCursor* self, std.TreeIterator* other)
+	{
+		return self;
+	}
+
+	static std.SetBase* SelfIndexer(std.SetBase* self, std.NodeOffset* other)
+	{
+		return self;
+	}
+
+	static void ReleaseSetNode(std.SetNodeHost._Node* node)
+	{
+	}
+
+	static std.MapBase* SelfPointer(std.MapBase* self, std.KeyOffset* other)
+	{
+		return self;
+	}
+
+	static void ReleaseMapNode(std.MapNodeHost._Node* node)
+	{
+	}
+
+	static std.CompactTreeBase* SelfLink(std.CompactTreeBase* self, std.TreeIterator* other)
+	{
+		return self;
+	}
+
+	static void ReleaseCompactNode(std.CompactNodeHost._Node* node)
+	{
+	}
+
+	static std.ElementBase* SelfElement(std.ElementBase* self, std.NodeOffset* other)
+	{
+		return self;
+	}
+
+	static std.ElementBase* SelfReference(std.ElementBase* self, std.KeyOffset* other)
+	{
+		return self;
+	}
+
+	static std.ElementBase* SelfBase(std.ElementBase* self, std.TreeIterator* other)
+	{
+		return self;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool HasCharElements(D20Workspace ws)
+	{
+		return (ws.IterateCharElements(0, ws.db->type_Message)!=null);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool InitializeRulesDb(StringTableStruct* table, RulesDB* db, char* dbdir, PROGRESS cb)
+	{
+		
+		return true;
+	}
+
+	static long GetTime64(long * time)
+	{
+		long ret = _time64(time);
+		return ret;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool EndsWith(char* str, char* suffix)
+	{
+		uint slen = wcslen(str);
+		uint elen = wcslen(suffix);
+		// This guard keeps the pointer arithmetic below from going before the start of str.
+		if (slen < elen)
+		{
+			return false;
+		}
+		if (_wcsicmp(str + slen - elen, suffix) == 0)
+		{
+			return true;
+		}
+
+		return false;
+	}
+
+	static char* stristr(char* str, char* find)
+	{
+		    uint flen = wcslen(find);
+			uint slen=wcslen(str);
+			uint a = 0;
+
+			// The loop stops once fewer than flen characters remain. An empty find matches at the
+			// start.
+			while (slen - a >= flen)
+			{
+		      uint b;
+		      bool found = true;
+		      for (b = 0; b < flen; b++)
+		      {
+			     if (tolower(str[a + b]) != tolower(find[b]))
+			     {
+				    found = false;
+				    break;
+			     }
+		      }
+		      if (found)
+			     return str + a;
+
+		      a++;
+			}
+			return null;
+	}
+
+	static char* strndup(char* str, uint len)
+	{
+		// The size is (len+1)*2 bytes, room for len two-byte chars plus a terminator. A failed
+		// allocation returns null.
+		char * ret = (char*) malloc((len+1)*2);
+		
+		if (ret == null)
+		{
+			return null;
+		}
+		wcsncpy_s(ret,len + 1,str,len);
+		ret[len] = (char)0;
+		
+		return ret;
+
+	}
+
+	static char* TerminateAndGetBuffer(GrowingString* str)
+	{
+		// The terminator is appended into the buffer, so calling this twice adds a second one.
+		GrowingStringAddChar(str, (char)0);
+
+		char* ret = (char*)str->buf;
+		return ret;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool AppendChars(GrowingString* str, char* string_, uint len)
+	{
+		// Stops at the first failed append, leaving the characters already added in place.
+		while (len-->0)
+		{
+			if (!GrowingStringAddChar(str, *string_))
+			{
+				return false;
+			}
+			string_++;
+		}
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool LootEquals(LootCustomization* a, LootCustomization* b)
+	{
+		// When b is null, a matches only if its name string is unset.
+		if (b != null)
+		{
+			return StringTableSetIsEqual((StringTableStr*)a, (StringTableStr*)b);
+		}
+		else if (StringTableSetGet((StringTableStr*)a) == null)
+		{
+			return true;
+		}
+		else
+		{
+			return false;
+		}
+	}
+
+	static LootCustomization* ResetLootCustomization(LootCustomization* a)
+	{
+		StringTableSetClean((StringTableStr*)a);
+		StringTableSetClean((StringTableStr*)((byte*)a + 20));
+		StringTableSetClean((StringTableStr*)((byte*)a + 28));
+		FreeLootCustomizationCustomSentientPowers(a);
+		return a;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool SetCarriedMoney(D20Workspace ws, char* money)
+	{
+		bool adj = ws.SetPerLevelString("Carried Money", 0, new string(money));
+		return adj;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool SetStoredMoney(D20Workspace ws, char* money)
+	{
+		bool adjustment = ws.SetPerLevelString("Stored Money", 0,new string(money));
+		return adjustment;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool HasPairedLoot(D20Workspace ws)
+	{
+		int count = 0;
+
+		for (var ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		{
+			// Quantity 0 entries are placeholders and must not count toward a pair.
+			if (ins->quantity < 1)
+			{
+				continue; // quantity 0 is used for claiming placeholder
+			}
+
+			if (!IsPairableLoot(ws, GetRulesElement(ins->base_elem)))
+			{
+				continue;
+			}
+			count += ins->quantity;
+		}
+
+
+		// Two or more pairable units in total, whether from one stack or several, count as paired.
+		if (count >= 2)
+		{
+			return true;
+		}
+
+		return false;
+	}
+
+	static CharLoot* InitializeCharLoot(CharLoot* i, uint useID)
+	{
+		
+		// The customization strings are cleaned before the fields are zeroed, so no string-table
+		// entry is left held.
+		ResetLootCustomization(&i->customization);
+		i->next = null;
+		i->base_elem = 0;
+		i->enchant_elem = 0;
+		i->stanceEnchant_elem = 0;
+		i->quantity = 0;
+		i->claimable_id = 0;
+		i->isEquipped = false;
+		i->isStored = false;
+		i->flags = 0;
+
+		FreeLootCustomizationCustomSentientPowers(&i->customization);
+		// A nonzero useID keeps the caller's id. Otherwise the shared counter supplies a new id
+		// and advances.
+		if(useID != 0) {
+			i->id = (int)useID;
+		} else {
+            i->id = (int)nextLootID;
+			nextLootID++;
+		}
+		return i;
+	}
+
+	static LootCustomization* CopyLootCustomization(LootCustomization* a, LootCustomization* b)
+	{
+		StringTableSetAssign((StringTableStr*)a, (StringTableStr*)b);
+		a->rate = b->rate;
+		a->reqAlign = b->reqAlign;
+		StringTableSetAssign((StringTableStr*)((byte*)a + 20), (StringTableStr*)((byte*)b + 20));
+		a->expReward = b->expReward;
+		StringTableSetAssign((StringTableStr*)((byte*)a + 28), (StringTableStr*)((byte*)b + 28));
+		return a;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool IsStringSetActive(D20Workspace ws, StringTableStr* set)
+	{
+		RulesElement* type = FindRulesElement(ws, StringTableSetGet(set), null);
+		return IsStringSetActive(ws, type);
+	}
+
+	static StringTableStr* AppendElementText(StringTableStr* ret, D20Workspace ws , RulesElement* elem)
+	{
+		AppendElementText(ret,ws,StringTableSetGet(&elem->general.name));
+		return ret;
+	}
+
+	static StringTableStr* AppendElementLabel(StringTableStr* ret, D20Workspace ws, RulesElement* elem)
+	{
+		AppendElementLabel(ret, ws, StringTableSetGet(&elem->general.name));
+
+		return ret;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool IsCharElementValid(D20Workspace ws , CharElement * chelem)
+	{
+		CharLevel* last_level = ws.LatestLevel();
+		// Both the true and false variants of the slot check must pass for the element to be
+		// valid.
+		if (!ExceptionEquipmentSlot(ws, chelem, last_level, true) || !ExceptionEquipmentSlot(ws, chelem, last_level, false))
+		{
+			return false;
+		}
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool IsEquippedInOtherSlot(D20Workspace ws, CharLoot* current, CharElement* chelem, [MarshalAs(UnmanagedType.U1)] bool arms_slot_used)
+	{
+		RulesElement* adding = GetRulesElement(chelem);
+		// Only entries ahead of current are compared, so the item under test never matches itself.
+		for (var ins = ws.character->loot.setForUse; ins != current; ins = ins->next)
+		{
+			if (!IsLootClaimed(ws, ins))
+			{
+				continue;
+			}
+			if(adding == GetRulesElement(ins->base_elem))
+			{
+				return true;
+			}
+				
+			// The enchant element is compared only when the claim passes again with the arms-slot
+			// flag.
+			if (!IsLootClaimed(ws, ins, arms_slot_used))
+			{
+				continue;
+			}
+			if (adding == GetRulesElement(ins->enchant_elem))
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool CanApplyEnchantmentAlt(D20Workspace ws, RulesElement* loot, RulesElement* enchant, [MarshalAs(UnmanagedType.U1)] bool alt_slot)
+	{
+		// Bit 1 is always set, and bit 4 is added for the alternate slot. Plain
+		// CanApplyEnchantment passes 2 instead.
+		uint mask = 1;
+		if (alt_slot)
+		{
+			mask |= 4;
+		}
+		return IsSetAvailableForHierarchy(ws, loot, enchant, mask);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool CanApplyEnchantment(D20Workspace ws, RulesElement* loot, RulesElement* enchant)
+	{
+		
+		return IsSetAvailableForHierarchy(ws, loot, enchant, 2);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool IsWeaponType(D20Workspace ws, RulesElement* rule)
+	{
+		D20Type * type = rule->type;
+		if (type == ws.db->type_Summon || type == ws.db->type_Companion || type == ws.db->type_MagicItem
+			|| type == ws.db->type_WeaponFormPower || type == ws.db->type_AttunedShield || type == ws.db->type_GraftedWeaponPower || type == ws.db->type_GraftedShieldPower)
+		{
+			return true;
+		}
+
+		return false;
+	}
+
+	static string GetLootDisplayName(D20Workspace ws, CharLoot* loot)
+	{
+		if (loot != null && StringTableSetGet((StringTableStr*)&loot->customization) != null)
+		{
+			return StringTableSetToString((StringTableStr*)&loot->customization);
+		}
+		return GetEnchantedName(ws, ResolveLoot(loot), ResolveLootEnchant(loot));
+	}
+
+	static string GetEnchantedName(D20Workspace ws, RulesElement* @base , RulesElement* ench_elem, StringTableStr* name)
+	{
+		if (StringTableSetGet(name) != null)
+		{
+			return new string(StringTableSetGet(name));
+		}
+		return GetEnchantedName(ws, @base, ench_elem);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool TryInsertBaseName(string base_name , string enchant_name ,  ref string ret_str , string look_for)
+	{
+		int i = enchant_name.ToLower().IndexOf(look_for);
+		if(i == -1 )
+		{
+			return false;
+		}
+
+		if (i == 0)
+		{
+			ret_str = base_name + enchant_name.Substring(i + look_for.Length);
+		}
+		else
+		{
+			ret_str = enchant_name.Substring(0, i) + base_name + enchant_name.Substring(i + look_for.Length);
+		}
+		return true;
+	}
+
+	static void CarryOverUnits(ref double smaller, ref double larger, double rate)
+	{
+		// A positive smaller unit carries whole multiples into the larger one. Example: smaller
+		// 250 at rate 100 adds 2 to larger and leaves 50.
+		if (smaller > 0.0)
+		{
+			larger += Math.Floor(smaller / rate);
+			smaller = smaller % rate;
+		}
+		else if (smaller < 0.0)
+		{
+			// A negative smaller unit borrows whole larger units until it is no longer negative.
+			// Example: smaller -150 at rate 100 borrows 2, leaving smaller 50 and larger reduced
+			// by 2.
+			double amount_synch_up = Math.Ceiling(smaller / -rate);
+			double temp_to_add = amount_synch_up * rate;
+			smaller += temp_to_add;
+			larger -= amount_synch_up;
+		}
+	}
+
+	static void MemoryReport()
+	{
+
+	}
+
+	static char * GetStringChars(StringTableStr* s)
+	{
+		char * t = StringTableSetGet(s);
+		return t;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool IsLessThanString(keywordSetCompare* x_this, StringTableStr * lhs, StringTableStr * rhs)
+	{
+		return GetStringChars(lhs) < GetStringChars(rhs);
+	}
+
+	static StringTableStr* TrimLeadingWhitespace(StringTableStr* ret, D20Workspace ws, StringTableStr* name, uint* indent)
+	{
+		*indent = 0;
+
+		// A name with no leading whitespace is copied as is and indent stays 0. Otherwise indent
+		// counts each skipped whitespace character.
+		if(iswspace(StringTableSetGet(name)[0]) == 0)
+		{ 
+		  StringTableSetCopy(ret, name);
+		  return ret;
+		}
+		char * out_ = StringTableSetGet(name) + 1;
+		*indent = 1;
+		while (iswspace(out_[0]) != 0)
+		{
+			out_++;
+			(*indent)++;
+		}
+
+		StringTableSetCopy(ret, out_,ws.table);
+		return ret;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool HasDiceDamage(D20PowerStats stats)
+	{
+		if (stats.damage == null)
+		{
+			return false;
+		}
+		// Only the first 'd' is examined, and it must be followed by a digit. "1d6" counts; "d" at
+		// the end of the text does not.
+		int d = stats.damage.IndexOf("d");
+		if (d != -1 && stats.damage.Length > d + 1 &&  iswdigit(stats.damage[d + 1]) != 0)
+		{
+			return true;
+		}
+
+		return false;
+	}
+
+	
+
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool IsStaffWeapon(D20Workspace ws, CharLoot* mainhand)
+	{
+		if (!ws.IsStaff(mainhand))
+		{
+			return false;
+		}
+		return true;
+	}
+
+	
+
+	static RulesElement* GetMainhandRulesElement(D20Workspace ws, D20PowerStats stats)
+	{
+		return UseBaseWeapon(ws, stats.mainhandWeapon, stats.power);
+	}
+
+	static RulesElement* GetOffhandRulesElement(D20Workspace ws, D20PowerStats stats)
+	{
+		return UseOffhandBaseWeapon(ws, stats.offhandWeapon, stats.power);
+	}
+
+	static RulesElement* GetMainhandEnchantElement(D20Workspace ws, D20PowerStats stats)
+	{
+		return UseEnchWeapon(ws, stats.mainhandWeapon, stats.power);
+	}
+	static RulesElement* GetOffhandEnchantElement(D20Workspace ws, D20PowerStats stats)
+	{
+		return UseEnchWeapon(ws, stats.offhandWeapon, stats.power);
+	}
+
+	static StringTableStr* CopyTrimmedString(StringTableStr* ret, char* start, uint len, StringTableStruct* table)
+	{
+		while (len > 0 && iswspace(start[0]) != 0)
+		{
+			start++;
+			len--;
+		}
+		StringTableSetCopy(ret, start,len,table);
+		return ret;
+	}
+
+	static StringTableStr* CopyString(StringTableStr* ret, char* start, StringTableStruct* table)
+	{
+		CopyTrimmedString(ret,start,wcslen(start),table);
+		return ret;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool PrereqMatches(Prereq* pre, RulesElement * elem)
+	{
+		if (pre == null)
+		{
+			return false;
+		}
+		// A node with a left branch is an either-or: a match on either side is enough.
+		if (pre->left != null)
+		{
+			if (!PrereqMatches(pre->left, elem) && !PrereqMatches(pre->right, elem))
+			{
+				return false;
+			}
+			return true;
+		}
+		return pre->pre_complex == elem;
+	}
+
+	static StringTableStr* ResolveClassName(StringTableStr* ret, D20Workspace ws, StringTableStr* class_id, RulesElement* char_class)
+	{
+		RulesElement* fe = ws.FindRulesElement(StringTableSetToString(class_id), null);
+
+		if (fe == null)
+		{
+			StringTableSetCopy(ret, class_id);
+			return ret;
+		}
+
+		// A missing element or a non-class element falls back to the raw id.
+		if (fe->type != ws.db->type_Class)
+		{
+			StringTableSetCopy(ret, class_id);
+			return ret;
+		}
+
+		// With no subclass child, a given char_class name wins. With a subclass, char_class is
+		// used only when its prerequisites match; failing that, the subclass name is returned.
+		RulesElement* spTarget = FindChildOfType(fe, ws.db->type_Subclass);
+		if (spTarget == null)
+		{
+			if (char_class != null)
+			{
+				StringTableSetCopy(ret, &char_class->general.name);
+				return ret;
+			}
+		}
+		else
+		{
+			if (char_class != null)
+			{
+				if (PrereqMatches(ws, fe, char_class))
+				{
+					StringTableSetCopy(ret, &char_class->general.name);
+					return ret;
+				}
+			}
+		}
+		if (spTarget == null)
+		{
+			StringTableSetCopy(ret, class_id);
+			return ret;
+		}
+		StringTableSetCopy(ret, &spTarget->general.name);
+		return ret;
+	}
+
+	static void AppendString (ref string @base , string @add)
+	{
+		@base += @add;
+	}
+
+	static char * GetLootDescription(D20Workspace ws , CharLoot * loot)
+	{
+		char* name = GetLootDescription(ws, ResolveLoot(loot), ResolveLootEnchant(loot));
+		
+		return name;
+	}
+
+	static RulesElement* ResolveWeaponBaseElement(D20Workspace ws , RulesElement * @base , RulesElement * enchant)
+	{
+		if(ws.IsStaff(@base))
+		{
+			return ws.FindRulesElement("ID_FMP_WEAPON_10", ws.db->type_MagicItem);
+		}
+		RulesElement* ench_elem = FindMagicalEnchantment(ws, @base);
+		if (ench_elem != null)
+		{
+			return ench_elem;
+		}
+		return @base;
+	}
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool HasWeaponPower(D20Workspace ws, CharLoot* weapon, RulesElement * power)
+	{
+		RulesElement* base_rule = UseBaseWeapon(ws, weapon, power);
+		RulesElement* ench_rule = UseEnchWeapon(ws, weapon, power);
+		return HasWeaponPower(ws, base_rule, ench_rule, power);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool IsBaseElementEquipped(D20Workspace ws, CharLoot* stopPoint, RulesElement * base_elem)
+	{
+		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		{
+			// Only entries before stopPoint are considered, so the result is false when the match
+			// is at stopPoint itself or later.
+			if (ins == stopPoint)
+			{
+				return false;
+			}
+			// Unclaimed entries (claimable_id below 1) cannot count as equipped.
+			if (ins->claimable_id < 1)
+			{
+				continue;
+			}
+			RulesElement* bv = UseBaseWeapon(ws, ins, null);
+			if (bv == base_elem)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	static void ApplyLootEnchantments(D20Workspace ws)
+	{
+		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		{
+			if (ins->claimable_id < 1)
+			{
+				continue;
+			}
+			RulesElement* base_elem = UseBaseWeapon(ws, ins, null);
+			if (base_elem != null)
+			{
+				D20Type* base_type = base_elem->type;
+
+				// Only magic items, or bases whose enchant combination has a description, are
+				// rebuilt. Everything else is left in place.
+				if (base_type != ws.db->type_MagicItem && GetLootDescription(ws, base_elem, UseEnchWeapon(ws, ins, null)) == null)
+				{
+					continue;
+				}
+			}
+			else
+			{
+				continue;
+			}
+			
+			// The entry is deleted before any replacement is created. Only melee, ranged or bow
+			// bases with a positive quantity are recreated, from the base element alone.
+			DeleteLootElement(ws.character, ins);
+			if (IsMeleeOrRangedOrBow(ws, base_elem) && ins->quantity > 0)
+			{
+				CreateLoot(ws, base_elem);
+			}
+		}
+		// Claims are reassigned once, after every pass over the loot list has finished.
+		ForcedClaimLoot(ws);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool CannotUsePower(D20Workspace ws, RulesElement* power)
+	{
+		if (CanUsePowerWithWeapons(ws, null, null, power))
+		{
+			return false;
+		}
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool HasAbilityScore(D20Workspace ws, char* score)
+	{
+		uint i = 0;
+
+		for (; i < ws.character->levelsS; i++)
+		{
+			// Only as many characters as the stored entry has are compared, so a score that merely
+			// starts with an entry also matches.
+			if (_wcsnicmp(ws.character->feats[i], score, wcslen(ws.character->feats[i])) == 0)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	static void TrimDefenseString(D20Workspace ws, D20PowerStats stats)
+	{
+		if (stats.defense == null)
+		{
+			return;
+		}
+		int i = 0;
+		// Cuts the text at the first space, comma, carriage return or period. Example: "AC,
+		// Reflex" becomes "AC".
+		for(; i < stats.defense.Length; i++ )
+		{
+			char k = stats.defense[i];
+			if (k == ' ' || k == ',' || k == '\r' || k == '.')
+			{
+				break;
+			}
+		}
+		stats.defense = stats.defense.Substring(0,i);
+	}
+
+	static void AppendDamageBonus(D20Workspace ws, D20PowerStats stats, StringTableStr* dmg_str)
+	{
+		string add_str = null;
+		// The bonus goes in front of the last '+' (or, failing that, the last '-'), so it sits
+		// before the existing modifier. Example: damage "1d8+3" with "2" gives "1d8+2+3".
+		int db_p = stats.damage.LastIndexOf("+");
+		if(db_p == -1)
+		{
+			db_p = stats.damage.LastIndexOf("-");
+		}
+		add_str = "";
+		// Char codes 43 and 45 are '+' and '-'; a sign is added only when the bonus text lacks
+		// one. Reading index 0 requires the bonus text to be non-null.
+		if (StringTableSetGet(dmg_str)[0] != 43 && StringTableSetGet(dmg_str)[0] != 45)
+		{
+			add_str = add_str + "+";
+		}
+		add_str = add_str + new string((char *)StringTableSetGet(dmg_str));
+		if (db_p == -1)
+		{
+			stats.damage = stats.damage + add_str;
+		}
+		else
+		{
+			stats.damage = stats.damage.Substring(0, db_p) + add_str + stats.damage.Substring(db_p);
+		}
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	static bool ParseWeaponDamageTag(D20Workspace ws, D20PowerStats stats, int* start, uint* len, bool * beast, bool * offhand)
+	{
+		* beast = false;
+		* offhand = false;
+		* start = stats.damage.IndexOf("[W]");
+		if(* start == -1)
+		{
+			*start = stats.damage.IndexOf("[B]");
+			if(* start != -1)
+			{
+				*beast = true;
+			}
+		}
+		if(* start == -1)
+		{
+			return false;
+		}
+		* len = 3;
+		// Walks back over any digit prefix so the match covers the multiplier as well. Example: in
+		// "12[W]+4", start moves from 2 to 0 and len grows from 3 to 5.
+		while(* start >0 && iswdigit(stats.damage[* start -1]) != 0)
+		{
+			(* start)--;
+			(*len)++;
+		}
+		// After the tag, a literal " (off-hand weapon)" suffix is folded into the match and sets
+		// the offhand flag; its 18 characters are added to len. Example: "2[W] (off-hand weapon) +
+		// Str" gives start 0 and len 22.
+		if(stats.damage.Substring(*start +  (int)*len).StartsWith(" (off-hand weapon)"))
+		{
+			*offhand = true;
+			*len += 18;
+		}
+		return true;
+	}
+}

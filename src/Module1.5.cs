@@ -1,0 +1,981 @@
+using D20RulesEngine;
+
+internal partial class Module1 {
+
+    /// <summary>
+    /// Two weapons count as the same only when both the int at offset 12 and the int at offset 16
+    /// match. Any other field may differ and the result is still false.
+    /// </summary>
+    internal static unsafe bool WeaponsDiffer(D20Workspace ws, D20PowerStats stats) {
+        if (*(int*)((nint)stats.offhandWeapon + 12) == *(int*)((nint)stats.mainhandWeapon + 12)
+            && *(int*)((nint)stats.offhandWeapon + 16) == *(int*)((nint)stats.mainhandWeapon + 16))
+        {
+            return false;
+        }
+        return true;
+    }
+
+    internal static string FormatDiceLimit(string diceName, string limit) {
+        return diceName + "(" + limit + ")";
+    }
+
+    /// <summary>
+    /// Always empties the table. The memory itself is freed only when bit 0 of d is set, and the
+    /// pointer is returned either way, so a caller that passes an even d still owns the block.
+    /// </summary>
+    internal static unsafe void* ReleaseHashTable(std.StdList* c, uint d) {
+        eta(c);
+        if ((d & 1) != 0)
+        {
+            delete((void*)c);
+        }
+        return (void*)c;
+    }
+
+    /// <summary>
+    /// Reads lines like "+2 power bonus.": bonus gets 2 and "power" is returned, lower-cased. The
+    /// line must start with '+' or '-', be at least 10 chars long, and end in " bonus" or "
+    /// penalty". Any other shape gives null.
+    /// </summary>
+    internal static unsafe string ParseBonusLine(string line, int* bonus) {
+        if (line.Length < 10) {
+            return null;
+        }
+        char line0 = line[0];
+        if (line0 != '+' && line0 != '-') {
+            return null;
+        }
+        // Anything from the first " - " on is cut off. A trailing '.' is stripped only when no " -
+        // " is present.
+        int idx = line.IndexOf(" - ");
+        if (idx != -1) {
+            line = line.Substring(0, idx);
+        } else if (line[line.Length - 1] == '.') {
+            line = line.Substring(0, line.Length - 1);
+        }
+        *bonus = 0;
+        // Digits are read from index 1, so the sign char is never applied. "-3 ..." stores 3, not
+        // -3. Many digits wrap silently in an unchecked context.
+        idx = 1;
+        while (idx < line.Length) {
+            char lc = line[idx];
+            if (lc >= '0' && lc <= '9') {
+                *bonus = (*bonus) * 10;
+                *bonus += (lc - '0');
+                idx++;
+            } else {
+                break;
+            }
+        }
+        // At least one whitespace char must follow the digits. "+2x bonus" gives null, and so does
+        // a line with no digits at all.
+        if (idx >= line.Length || !char.IsWhiteSpace(line[idx])) {
+            return null;
+        }
+        while (idx < line.Length) {
+            if (!char.IsWhiteSpace(line[idx])) {
+                break;
+            }
+            idx = idx + 1;
+        }
+        int endIdx = line.Length;
+        if (endIdx > 6 && line.Substring(endIdx - 6) == " bonus") {
+            endIdx -= 6;
+        } else if (endIdx > 8 && line.Substring(endIdx - 8) == " penalty") {
+            endIdx -= 8;
+        } else {
+            return null;
+        }
+        string res;
+        // Null when nothing is left between the number and the suffix word.
+        if (endIdx > idx) {
+            res = line.Substring(idx, endIdx - idx).ToLower();
+        } else {
+            res = null;
+        }
+        return res;
+    }
+
+    /// <summary>
+    /// The compared suffix keeps the leading " - ". Two lines with no dash never match, even when
+    /// they are identical.
+    /// </summary>
+    internal static bool SameSuffixAfterDash(string line1, string line2) {
+        int idx1 = line1.IndexOf(" - ");
+        if (idx1 == -1) {
+            return false;
+        }
+        line1 = line1.Substring(idx1);
+        int idx2 = line2.IndexOf(" - ");
+        if (idx2 == -1) {
+            return false;
+        }
+        line2 = line2.Substring(idx2);
+        return line1 == line2;
+    }
+
+    internal static void NormalizeComponents(D20PowerStats stats) {
+        stats.hit_components = esm(stats.hit_components);
+        stats.dmg_components = esm(stats.dmg_components);
+    }
+
+    /// <summary>
+    /// Only '+' is accepted as the sign. "+3abc" sets value to 3 and returns "abc". A line with no
+    /// digits after the '+' sets value to 0 and returns the rest.
+    /// </summary>
+    internal static unsafe string ParseSignedValue(string line, int* value) {
+        if (line.Length == 0) {
+            return null;
+        }
+        if (line[0] != '+') {
+            return null;
+        }
+        *value = 0;
+        int idx = 1;
+        while (idx < line.Length) {
+            char lc = line[idx];
+            if (lc >= '0' && lc <= '9') {
+                *value = *value * 10;
+                *value = *value + lc - '0';
+                idx++;
+            } else {
+                break;
+            }
+        }
+        // The text after the digits is returned as is, with no whitespace trimmed.
+        string res = line.Substring(idx);
+        return res;
+    }
+
+    /// <summary>
+    /// Like ReleaseHashTable, bit 0 of d decides whether the block is deleted.
+    /// </summary>
+    internal static unsafe void* ReleaseVector(std.fu* c, uint d) {
+        ClearVectorNodes(c);
+        if ((d & 1) != 0)
+        {
+            delete((void*)c);
+        }
+        return (void*)c;
+    }
+
+    internal static unsafe void ClearVectorNodes(std.fu* c) {
+        esu((std.NodeList*)c);
+    }
+
+    internal static unsafe std.NodeList.iterator* GetBeginIterator(std.NodeList* c, std.NodeList.iterator* d) {
+        // Offset 24 holds the head (sentinel) node. Begin is taken from the head's left link as
+        // laid out in this tree.
+        InitIteratorAt(d, *(std.mf._Node**)((nint)c + 24), c);
+        return d;
+    }
+
+    internal static unsafe bool IteratorsEqual(std.NodeList.const_iterator* c, std.NodeList.const_iterator* _Right) {
+        if (!dte((std._Iterator_base_aux*)c) || !dtd((std._Iterator_base_aux*)c, (std._Iterator_base_aux*)_Right)) {
+            global::Module1._invalid_parameter_noinfo();
+        }
+        // Both iterators must be valid and belong to the same container before their node pointers
+        // are compared.
+        return *(int*)((nint)c + 4) == *(int*)((nint)_Right + 4);
+    }
+
+    internal static unsafe uint GetHashTableSize(std.StdList* c) {
+        // The element count is kept at offset 24 of the table.
+        uint d = (uint)(*(int*)((nint)c + 24));
+        return d;
+    }
+
+    internal static unsafe void DisposeSetHead(std.lv* c) {
+        DisposeSetBase((std.mc*)c);
+    }
+
+    internal static unsafe void DisposeMapHead(std.mb* c) {
+        DisposeMapBase((std.md*)c);
+    }
+
+    internal static unsafe void DisposeSetBase(std.mc* c) {
+        DisposeSetRoot((std.mf*)c);
+    }
+
+    internal static unsafe void DisposeMapBase(std.md* c) {
+        DisposeMapRoot((std.mg*)c);
+    }
+
+    internal static unsafe void DisposeSetRoot(std.mf* c) {
+        DisposeSetStorage((std.mh*)c);
+    }
+
+    internal static unsafe void DisposeMapRoot(std.mg* c) {
+        eua((std.mi*)c);
+    }
+
+    internal static unsafe void DisposeSetStorage(std.mh* c) {
+        dyf((std.ek*)c);
+    }
+
+    /// <summary>
+    /// The byte at 17 marks the sentinel. Every walk below stops on it instead of on null.
+    /// </summary>
+    internal static unsafe sbyte* GetNodeIsNilFlag(std.mf._Node* _Pnode) {
+        sbyte* c = (sbyte*)((nint)_Pnode + 17);
+        return c;
+    }
+
+    internal static unsafe StringTableStr* GetNodeKeyValue(std.mf._Node* _Pnode) {
+        StringTableStr* c = PassThroughKey(GetNodeKeyPointer(_Pnode));
+        return c;
+    }
+
+    internal static unsafe std.mf._Node** GetNodeLeftLink(std.mf._Node* _Pnode) {
+        std.mf._Node** c = (std.mf._Node**)_Pnode;
+        return c;
+    }
+
+    internal static unsafe std.mf._Node** GetNodeRightLink(std.mf._Node* _Pnode) {
+        std.mf._Node** c = (std.mf._Node**)((nint)_Pnode + 8);
+        return c;
+    }
+
+    internal static unsafe std.NodeList.iterator* GetLowerBoundIterator(std.NodeList* c, std.NodeList.iterator* d) {
+        InitIteratorAt(d, *GetHeadLeftLink(c), c);
+        return d;
+    }
+
+    internal static unsafe std.NodeList.iterator* FindIteratorByKey(std.NodeList* c, std.NodeList.iterator* d, StringTableStr* _Keyval) {
+        InitIteratorAt(d, FindLowerBoundNode(c, _Keyval), c);
+        return d;
+    }
+
+    internal static unsafe std.mf._Node** GetRootLink(std.NodeList* c) {
+        // The head node's parent link holds the root, so an empty tree's root is the head itself.
+        std.mf._Node** d = GetNodeParentLink(*(std.mf._Node**)((nint)c + 24));
+        return d;
+    }
+
+    internal static unsafe StringTableStr* PassThroughKey(StringTableStr* _Val) {
+        StringTableStr* c = _Val;
+        return c;
+    }
+
+    internal static unsafe std.NodeList.iterator* InitIteratorAt(std.NodeList.iterator* c, std.mf._Node* _Pnode, std.NodeList* _Plist) {
+        InitConstIterator((std.NodeList.const_iterator*)c, _Pnode, _Plist);
+        return c;
+    }
+
+    internal static unsafe std.NodeList.iterator* IncrementIterator(std.NodeList.iterator* c) {
+        IncrementConstIterator((std.NodeList.const_iterator*)c);
+        std.NodeList.iterator* d = c;
+        return d;
+    }
+
+    internal static unsafe std.mf._Node* GetIteratorNode(std.NodeList.const_iterator* c) {
+        std.mf._Node* d = *(std.mf._Node**)((nint)c + 4);
+        return d;
+    }
+
+    internal static unsafe void ClearHashTable(std.StdList* c) {
+        ClearTreeNodes(c);
+        DestroyNodePointerSlot((std.mm*)((nint)c + 12), GetNodeLeftPointer(*(std.mg._Node**)((nint)c + 20)));
+        DestroyNodePointerSlot((std.mm*)((nint)c + 12), GetNodeRightPointer(*(std.mg._Node**)((nint)c + 20)));
+        DeallocateTreeNode((std.ml*)((nint)c + 8), *(std.mg._Node**)((nint)c + 20), 1u);
+        *(int*)((nint)c + 20) = 0;
+    }
+
+    internal static unsafe std.lw* AllocatorSelf(std.lw* c)
+    {
+      std.lw* d;
+      d = c;
+      return d;
+    }
+
+    internal static unsafe std.lw* AssignAllocator(std.lw* c, std.lw* d)
+    {
+      std.lw* h;
+      h = c;
+      return h;
+    }
+
+    internal static unsafe sbyte* GetNodeColorFlag(std.mf._Node* _Pnode) {
+        sbyte* c = (sbyte*)((nint)_Pnode + 16);
+        return c;
+    }
+
+    internal static unsafe std.mf._Node** GetNodeParentLink(std.mf._Node* _Pnode) {
+        std.mf._Node** c = (std.mf._Node**)((nint)_Pnode + 4);
+        return c;
+    }
+
+    internal static unsafe StringTableStr* GetNodeKeyPointer(std.mf._Node* _Pnode) {
+        StringTableStr* c = (StringTableStr*)((nint)_Pnode + 12);
+        return c;
+    }
+
+    internal static unsafe uint GetSizeFromAllocator(std.NodeList* c) {
+        uint d = GetDefaultMaxSizeDu((std.du*)((nint)c + 20));
+        return d;
+    }
+
+    internal static unsafe void InitializeListHead(std.NodeList* c) {
+        *(std.mf._Node**)((nint)c + 24) = euo(c);
+        *GetNodeIsNilFlag(*(std.mf._Node**)((nint)c + 24)) = 1;
+        *GetRootLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *GetHeadLeftLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *GetHeadRightLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *(int*)((nint)c + 28) = 0;
+    }
+
+    /// <summary>
+    /// Lower bound: this is the first node whose key is not less than _Keyval. If every key is
+    /// less, the head is returned, so callers compare against the head to detect "not found".
+    /// </summary>
+    internal static unsafe std.mf._Node* FindLowerBoundNode(std.NodeList* c, StringTableStr* _Keyval) {
+        std.mf._Node* node = *GetRootLink(c);
+        std.mf._Node* found = *(std.mf._Node**)((nint)c + 24);
+        while (*GetNodeIsNilFlag(node) == 0)
+        {
+            if (IsLessThanString((keywordSetCompare*)((nint)c + 8), GetNodeKeyValue(node), _Keyval))
+            {
+                node = *GetNodeRightLink(node);
+            }
+            else
+            {
+                found = node;
+                node = *GetNodeLeftLink(node);
+            }
+        }
+        return found;
+    }
+
+    internal static unsafe std.mf._Node** GetHeadLeftLink(std.NodeList* c) {
+        std.mf._Node** d = GetNodeLeftLink(*(std.mf._Node**)((nint)c + 24));
+        return d;
+    }
+
+    /// <summary>
+    /// The pivot's left subtree must be re-parented before the pivot takes _Wherenode's place.
+    /// Reordering these writes loses a subtree.
+    /// </summary>
+    internal static unsafe void RotateLeft(std.NodeList* c, std.mf._Node* _Wherenode)
+    {
+        std.mf._Node* pivot = *GetNodeRightLink(_Wherenode);
+        *GetNodeRightLink(_Wherenode) = *GetNodeLeftLink(pivot);
+        // The nil sentinel is shared, so its parent link is never overwritten here.
+        if (*GetNodeIsNilFlag(*GetNodeLeftLink(pivot)) == 0)
+        {
+            *GetNodeParentLink(*GetNodeLeftLink(pivot)) = _Wherenode;
+        }
+        *GetNodeParentLink(pivot) = *GetNodeParentLink(_Wherenode);
+        if (_Wherenode == *GetRootLink(c))
+        {
+            *GetRootLink(c) = pivot;
+        }
+        else if (_Wherenode == *GetNodeLeftLink(*GetNodeParentLink(_Wherenode)))
+        {
+            *GetNodeLeftLink(*GetNodeParentLink(_Wherenode)) = pivot;
+        }
+        else
+        {
+            *GetNodeRightLink(*GetNodeParentLink(_Wherenode)) = pivot;
+        }
+        *GetNodeLeftLink(pivot) = _Wherenode;
+        *GetNodeParentLink(_Wherenode) = pivot;
+    }
+
+    internal static unsafe std.mf._Node** GetHeadRightLink(std.NodeList* c) {
+        std.mf._Node** d = GetNodeRightLink(*(std.mf._Node**)((nint)c + 24));
+        return d;
+    }
+
+    /// <summary>
+    /// Mirror of RotateLeft with left and right swapped. The same order of writes is required.
+    /// </summary>
+    internal static unsafe void RotateRight(std.NodeList* c, std.mf._Node* _Wherenode) {
+        std.mf._Node* pivot = *GetNodeLeftLink(_Wherenode);
+        *GetNodeLeftLink(_Wherenode) = *GetNodeRightLink(pivot);
+        if (*GetNodeIsNilFlag(*GetNodeRightLink(pivot)) == 0)
+        {
+            *GetNodeParentLink(*GetNodeRightLink(pivot)) = _Wherenode;
+        }
+        *GetNodeParentLink(pivot) = *GetNodeParentLink(_Wherenode);
+        if (_Wherenode == *GetRootLink(c))
+        {
+            *GetRootLink(c) = pivot;
+        }
+        else
+        {
+            if (_Wherenode == *GetNodeRightLink(*GetNodeParentLink(_Wherenode)))
+            {
+                *GetNodeRightLink(*GetNodeParentLink(_Wherenode)) = pivot;
+            }
+            else
+            {
+                *GetNodeLeftLink(*GetNodeParentLink(_Wherenode)) = pivot;
+            }
+        }
+        *GetNodeRightLink(pivot) = _Wherenode;
+        *GetNodeParentLink(_Wherenode) = pivot;
+    }
+
+    internal static unsafe void DeallocateNode(std.mj* c, std.mf._Node* _Ptr, uint __unnamed001)
+    {
+      delete((void*) _Ptr);
+    }
+
+    internal static unsafe void DestroyNodePointer(std.mk* c, std.mf._Node** _Ptr)
+    {
+      NodeSlotNoOp(_Ptr);
+    }
+
+    internal static unsafe std.NodeList.const_iterator* InitConstIterator(std.NodeList.const_iterator* c, std.mf._Node* _Pnode, std.NodeList* _Plist)
+    {
+        dzi((std.em*)c);
+        *(std.mf._Node**)((nint)c + 4) = _Pnode;
+        if (_Plist == null)
+        {
+            global::Module1._invalid_parameter_noinfo();
+        }
+        dtb((std._Iterator_base_aux*)c, (std._Container_base_aux*)_Plist);
+        return c;
+    }
+
+    internal static unsafe std.NodeList.const_iterator* IncrementConstIterator(std.NodeList.const_iterator* c) {
+        MoveIteratorForward(c);
+        std.NodeList.const_iterator* d = c;
+        return d;
+    }
+
+    internal static unsafe std.mg._Node** GetNodeLeftPointer(std.mg._Node* _Pnode) {
+        std.mg._Node** c = (std.mg._Node**)_Pnode;
+        return c;
+    }
+
+    internal static unsafe std.mg._Node** GetNodeRightPointer(std.mg._Node* _Pnode) {
+        std.mg._Node** c = (std.mg._Node**)((nint)_Pnode + 4);
+        return c;
+    }
+
+    /// <summary>
+    /// Nodes form a chain through their left pointers from the sentinel at offset 20 back to
+    /// itself. The sentinel and count are reset first, then the old chain is freed.
+    /// </summary>
+    internal static unsafe void ClearTreeNodes(std.StdList* c) {
+        std.mg._Node* node = *GetNodeLeftPointer(*(std.mg._Node**)((nint)c + 20));
+        *GetNodeLeftPointer(*(std.mg._Node**)((nint)c + 20)) = *(std.mg._Node**)((nint)c + 20);
+        *GetNodeRightPointer(*(std.mg._Node**)((nint)c + 20)) = *(std.mg._Node**)((nint)c + 20);
+        *(int*)((nint)c + 24) = 0;
+        while (node != *(std.mg._Node**)((nint)c + 20))
+        {
+            // The next link is read before the node is freed, because it cannot be read
+            // afterwards.
+            std.mg._Node* next = *GetNodeLeftPointer(node);
+            DestroyTreeNodeStorage((std.ml*)((nint)c + 8), node);
+            DeallocateTreeNode((std.ml*)((nint)c + 8), node, 1u);
+            node = next;
+        }
+    }
+
+    internal static unsafe void DeallocateTreeNode(std.ml* c, std.mg._Node* _Ptr, uint __unnamed001)
+    {
+      delete((void*)_Ptr);
+    }
+
+    internal static unsafe std.mg._Node* AllocateTreeNodes(std.ml* c, uint _Count) {
+        std.mg._Node* d = evx(_Count, 0);
+        return d;
+    }
+
+    internal static unsafe void ConstructNodePointer(std.mm* c, std.mg._Node** _Ptr, std.mg._Node** _Val)
+    {
+      AllocateNodePointer(_Ptr, _Val);
+    }
+
+    internal static unsafe void DestroyNodePointerSlot(std.mm* c, std.mg._Node** _Ptr)
+    {
+      FreeNodePointer(_Ptr);
+    }
+
+    internal static unsafe void ClearListNodes(std.NodeList* c)
+    {
+        // After the subtree is freed, the head is restored to the empty-tree shape set up by
+        // InitializeListHead.
+        ClearSubtree(c, *GetRootLink(c));
+        *GetRootLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *(int*)((nint)c + 28) = 0;
+        *GetHeadLeftLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *GetHeadRightLink(c) = *(std.mf._Node**)((nint)c + 24);
+    }
+
+    internal static unsafe std.mf._Node* AllocateListNode(std.mj* c, uint _Count) {
+        std.mf._Node* d = ewc(_Count, 0);
+        return d;
+    }
+
+    internal static unsafe bool IteratorsNotEqual(std.NodeList.const_iterator* c, std.NodeList.const_iterator* _Right) {
+        if (IteratorsEqual(c, _Right))
+        {
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// From the head, the iterator moves to the head's right link. If that link is also the head,
+    /// the tree is empty and an invalid-parameter report is raised.
+    /// </summary>
+    internal static unsafe void MoveIteratorForward(std.NodeList.const_iterator* c) {
+        if (!dte((std._Iterator_base_aux*)c))
+        {
+            global::Module1._invalid_parameter_noinfo();
+        }
+        std.mf._Node** current = (std.mf._Node**)((nint)c + 4);
+        if (*GetNodeIsNilFlag(*current) != 0)
+        {
+            *current = *GetNodeRightLink(*current);
+            if (*GetNodeIsNilFlag(*current) != 0)
+            {
+                global::Module1._invalid_parameter_noinfo();
+            }
+        }
+        else if (*GetNodeIsNilFlag(*GetNodeLeftLink(*current)) == 0)
+        {
+            *current = GetMinimumNode(*GetNodeLeftLink(*current));
+        }
+        else
+        {
+            std.mf._Node* parent;
+            while (true)
+            {
+                parent = *GetNodeParentLink(*current);
+                if (*GetNodeIsNilFlag(parent) != 0 || *current != *GetNodeLeftLink(parent))
+                {
+                    break;
+                }
+                *current = parent;
+            }
+            // Reaching the head means there is no next node.
+            if (*GetNodeIsNilFlag(*current) != 0)
+            {
+                global::Module1._invalid_parameter_noinfo();
+            }
+            else
+            {
+                *current = parent;
+            }
+        }
+    }
+
+    internal static unsafe void DestroyTreeNodeStorage(std.ml* c, std.mg._Node* _Ptr) {
+        TreeNodeNoOp(_Ptr);
+    }
+
+    /// <summary>
+    /// Layout: left at 0, parent at 4, right at 8, key at 12, color byte at 16, nil flag at 17. New
+    /// nodes are never the sentinel.
+    /// </summary>
+    internal static unsafe std.mf._Node* InitializeNode(std.mf._Node* c, std.mf._Node* _Larg, std.mf._Node* _Parg, std.mf._Node* _Rarg, StringTableStr* _Val, sbyte _Carg)
+    {
+        *(std.mf._Node**)c = _Larg;
+        *(std.mf._Node**)((nint)c + 4) = _Parg;
+        *(std.mf._Node**)((nint)c + 8) = _Rarg;
+        dqj((StringTableStr*)((nint)c + 12), _Val);
+        *(sbyte*)((nint)c + 16) = _Carg;
+        *(sbyte*)((nint)c + 17) = 0;
+        return c;
+    }
+
+    /// <summary>
+    /// Recursion goes down the right side only and a loop walks the left, so stack depth is bounded
+    /// by the right-spine depth rather than by the node count.
+    /// </summary>
+    internal static unsafe void ClearSubtree(std.NodeList* c, std.mf._Node* _Rootnode) {
+        std.mf._Node* node = _Rootnode;
+        while (*GetNodeIsNilFlag(node) == 0)
+        {
+            ClearSubtree(c, *GetNodeRightLink(node));
+            node = *GetNodeLeftLink(node);
+            DestroyListNode((std.mj*)((nint)c + 12), _Rootnode);
+            DeallocateNode((std.mj*)((nint)c + 12), _Rootnode, 1u);
+            _Rootnode = node;
+        }
+    }
+
+    internal static unsafe std.mf._Node* GetMinimumNode(std.mf._Node* _Pnode) {
+        while (*GetNodeIsNilFlag(*GetNodeRightLink(_Pnode)) == 0)
+        {
+            _Pnode = *GetNodeRightLink(_Pnode);
+        }
+        return _Pnode;
+    }
+
+    internal static unsafe std.mf._Node* GetMaximumNode(std.mf._Node* _Pnode) {
+        while (*GetNodeIsNilFlag(*GetNodeLeftLink(_Pnode)) == 0)
+        {
+            _Pnode = *GetNodeLeftLink(_Pnode);
+        }
+        return _Pnode;
+    }
+
+    internal static unsafe void DestroyListNode(std.mj* c, std.mf._Node* _Ptr) {
+        ListNodeNoOp(_Ptr);
+    }
+
+    internal static unsafe void ConstructNodeSlot(std.mk* c, std.mf._Node** _Ptr, std.mf._Node** _Val)
+    {
+      CopyNodePointer(_Ptr, _Val);
+    }
+
+    internal static unsafe std.NodeList.const_iterator* AdvanceConstIterator(std.NodeList.const_iterator* c)
+    {
+        DecrementConstIterator(c);
+        return c;
+    }
+
+    /// <summary>
+    /// Stepping back from the head is reported as an invalid parameter instead of wrapping.
+    /// </summary>
+    internal static unsafe void DecrementConstIterator(std.NodeList.const_iterator* c) {
+        if (!dte((std._Iterator_base_aux*)c))
+        {
+            global::Module1._invalid_parameter_noinfo();
+        }
+        std.mf._Node** current = (std.mf._Node**)((nint)c + 4);
+        if (*GetNodeIsNilFlag(*current) != 0)
+        {
+            global::Module1._invalid_parameter_noinfo();
+        }
+        else if (*GetNodeIsNilFlag(*GetNodeRightLink(*current)) == 0)
+        {
+            *current = GetMaximumNode(*GetNodeRightLink(*current));
+        }
+        else
+        {
+            std.mf._Node* parent;
+            while (true)
+            {
+                parent = *GetNodeParentLink(*current);
+                if (*GetNodeIsNilFlag(parent) != 0 || *current != *GetNodeRightLink(parent))
+                {
+                    break;
+                }
+                *current = parent;
+            }
+            *current = parent;
+        }
+    }
+
+    internal static unsafe void NodeSlotNoOp(std.mf._Node** _Ptr) { }
+
+    internal static unsafe std.mm* ReturnMapAllocator(std.mm* c, std.lw* d)
+    {
+      return c;
+    }
+
+    internal static unsafe void AllocateNodePointer(std.mg._Node** _Ptr, std.mg._Node** _Val)
+    {
+      // Placement new: the pointer is built in the caller's slot, and no new memory is taken.
+      std.mg._Node** slot = (std.mg._Node**)@new(4u, (void*)_Ptr);
+      if (slot != null)
+      {
+        *slot = *_Val;
+      }
+    }
+
+    internal static unsafe void FreeNodePointer(std.mg._Node** _Ptr)
+    {
+    }
+
+    internal static unsafe void SwapBytes(sbyte* _Left, sbyte* _Right) {
+        if (_Left != _Right) {
+            sbyte _Tmp = *_Left;
+            *_Left = *_Right;
+            *_Right = _Tmp;
+        }
+    }
+
+    internal static unsafe std.mk* ReturnNodeAllocator(std.mk* c, std.du* arena) {
+        return c;
+    }
+
+    internal static unsafe std.ml* ReturnTreeAllocator(std.ml* c, std.lw* arena) {
+        return c;
+    }
+
+    internal static unsafe void TreeNodeNoOp(std.mg._Node* _Ptr)
+    {
+    }
+
+    internal static unsafe std.mj* ReturnListAllocator(std.mj* c, std.du* d)
+    {
+      return c;
+    }
+
+    internal static unsafe void ListNodeNoOp(std.mf._Node* _Ptr)
+    {
+    }
+
+    internal static unsafe void CopyNodePointer(std.mf._Node** _Ptr, std.mf._Node** _Val)
+    {
+      std.mf._Node** slot = (std.mf._Node**)@new(4u, (void*)_Ptr);
+      if (slot != null)
+      {
+        *slot = *_Val;
+      }
+    }
+
+    internal static unsafe std.ElementBase* ReturnEoAllocator(std.ElementBase* c, std.lw* d) {
+        return c;
+    }
+
+    internal static unsafe Prereq* ResetPrereq(Prereq* c) {
+        dqj((StringTableStr*)c);
+        return c;
+    }
+
+    /// <summary>
+    /// Binary node layout: left child at 4, right child at 8, and the and/or flag at 12, where true
+    /// means AND.
+    /// </summary>
+    internal static unsafe Prereq *CreatePrereqBinary(RulesDB* db, Prereq* left, Prereq* right, bool @and) {
+        Prereq *c = ewm(db);
+        *(Prereq**)((nint)c + 4) = left;
+        *(Prereq**)((nint)c + 8) = right;
+        *(bool*)((nint)c + 12) = @and;
+        Prereq *d = c;
+        return d;
+    }
+
+    internal static unsafe LineParse* ParseLine(LineParse* c, char* input, char sep) {
+        ewo(c, input, wcslen(input), sep);
+        return c;
+    }
+
+    internal static unsafe LineParse* ParseLine(LineParse* c, char *input, uint len, char sep) {
+        ewo(c, input, len, sep);
+        return c;
+    }
+
+    /// <summary>
+    /// The new leaf is ORed with the existing tree. If the allocation fails, thisItem is returned
+    /// unchanged and elem is not added.
+    /// </summary>
+    internal static unsafe Prereq *AppendPrereqElement(RulesDB* db, Prereq *thisItem, RulesElement* elem) {
+        Prereq *prereq = ewm(db);
+        Prereq *c;
+        if (prereq == null) {
+            c = thisItem;
+        } else {
+            *(RulesElement**)((nint)prereq + 16) = elem;
+            *(sbyte*)((nint)prereq + 20) = 0;
+            thisItem = CreatePrereqBinary(db, thisItem, prereq, false);
+            c = thisItem;
+        }
+        return c;
+    }
+
+    /// <summary>
+    /// The index is stored at offset 28 and the minimum at offset 32.
+    /// </summary>
+    internal static unsafe Prereq *CreatePrereqIndexed(RulesDB* db, RulesElement* elem, uint index, uint min) {
+        Prereq *c = ewm(db);
+        *(int*)((nint)c + 28) = (int)index;
+        *(int*)((nint)c + 32) = (int)min;
+        Prereq *d = c;
+        return d;
+    }
+
+    internal static unsafe Prereq *ParsePrereqText(D20Workspace ws, RulesElement* elem, char *text) {
+        Prereq *d = eys(ws, elem, text, wcslen(text), 0);
+        return d;
+    }
+
+    /// <summary>
+    /// Splits the text at the first space. Both halves must pass their checks, and they are then
+    /// joined with AND. Null comes back when there is no space or when either check fails.
+    /// </summary>
+    internal static unsafe Prereq *ParsePrereqPair(D20Workspace ws, RulesElement *elem, char *text) {
+        char *c = wcschr(text, ' ');
+        Prereq *p_0;
+        if (c == null)
+        {
+            p_0 = null;
+        }
+        else
+        {
+            uint firstLength = (uint)(c - text);
+            if (exf(ws, text, firstLength) && exg(ws, c + 1, wcslen(c + 1)))
+            {
+                p_0 = CreatePrereqBinary(ws.db, eys(ws, elem, text, firstLength, 0), eys(ws, elem, c + 1, wcslen(c + 1), 0), true);
+            } else {
+                p_0 = null;
+            }
+        }
+        return p_0;
+    }
+
+    internal static unsafe Prereq* FindElementsByName(D20Workspace ws, char* str) {
+        RulesElement* iter = null;
+        Prereq* result = null;
+        // This is a case-insensitive prefix match over the length of str, so an empty str matches
+        // every element.
+        uint count = wcslen(str);
+        while (true)
+        {
+            iter = ws.IterateRulesElements(iter, *(int*)((nint)ws.db + 36));
+            if (iter == null)
+            {
+                break;
+            }
+            if (_wcsnicmp(dqg((StringTableStr*)((nint)iter + 52)), str, count) != 0)
+            {
+                continue;
+            }
+            result = ews(ws, iter, false, result, 0);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// A null list always passes. A node with a left child is binary and is short-circuited on the
+    /// flag at 12: AND stops at the first false and OR stops at the first true. Leaves go to eyz.
+    /// </summary>
+    internal static unsafe bool CheckPrereqList(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* list) {
+        if (list == null)
+        {
+            return true;
+        }
+        if (*(Prereq**)((nint)list + 4) != null)
+        {
+            bool leftResult = CheckPrereqList(ws, level, elem, *(Prereq**)((nint)list + 4));
+            if (*(byte*)((nint)list + 12) != 0)
+            {
+                if (!leftResult)
+                    return false;
+            }
+            else if (leftResult)
+                return true;
+            return CheckPrereqList(ws, level, elem, *(Prereq**)((nint)list + 8));
+        }
+        return eyz(ws, level, elem, list);
+    }
+
+    /// <summary>
+    /// The return value is always true. The real answer is written to legal.
+    /// </summary>
+    internal static unsafe bool CheckElementLegal(D20Workspace ws, CharLevel* level, RulesElement* elem, bool* legal) {
+        *legal = CheckPrereqList(ws, level, elem, *(Prereq**)((nint)elem + 80));
+        return true;
+    }
+
+    /// <summary>
+    /// Same evaluation as CheckPrereqList, except that the text of a failing node is also recorded
+    /// in reason. The first failing node with text fills an empty reason.
+    /// </summary>
+    internal static unsafe bool CheckPrereqListWithReason(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* list, StringTableStr* reason) {
+        if (list == null)
+            return true;
+        bool result;
+        if (*(Prereq**)((nint)list + 4) != null) {
+            result = CheckPrereqListWithReason(ws, level, elem, *(Prereq**)((nint)list + 4), reason);
+            if (*(byte*)((nint)list + 12) != 0) {
+                if (result)
+                    result = CheckPrereqListWithReason(ws, level, elem, *(Prereq**)((nint)list + 8), reason);
+            } else {
+                if (result)
+                    return true;
+                result = CheckPrereqListWithReason(ws, level, elem, *(Prereq**)((nint)list + 8), reason);
+            }
+        } else {
+            result = eyz(ws, level, elem, list);
+        }
+        if (!result && dqg(reason) == null && dqg((StringTableStr*)list) != null)
+        {
+            dqi(reason, (StringTableStr*)list);
+        }
+        else if (dqg(reason) != null && *(byte*)((nint)list + 12) == 0)
+        {
+            dqi(reason, (StringTableStr*)list);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Depth-first search over the child list at offset 52, whose siblings are linked through their
+    /// first field. The node itself counts as a match.
+    /// </summary>
+    internal static unsafe bool HasChildElement(CharElement* parent, RulesElement* child) {
+        if (dqn(parent) == child)
+            return true;
+        for (CharElement* current = *(CharElement**)((nint)parent + 52); current != null; current = *(CharElement**)current)
+        {
+            if (HasChildElement(current, child))
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Searches both branches of the prerequisite tree for a leaf whose element pointer at offset
+    /// 16 is prereq. A null tree never matches.
+    /// </summary>
+    internal static unsafe bool ContainsPrereqElement(Prereq* p, RulesElement* prereq) {
+        if (p == null)
+            return false;
+        if (*(RulesElement**)((nint)p + 16) == prereq)
+            return true;
+        if (*(Prereq**)((nint)p + 4) != null && ContainsPrereqElement(*(Prereq**)((nint)p + 4), prereq))
+            return true;
+        return *(Prereq**)((nint)p + 8) != null && ContainsPrereqElement(*(Prereq**)((nint)p + 8), prereq);
+    }
+
+    internal static unsafe bool ElementRequiresPrereq(D20Workspace ws, RulesElement* elem, RulesElement* prereq) {
+        return ContainsPrereqElement(*(Prereq**)((nint)elem + 80), prereq);
+    }
+
+    internal static unsafe RulesElement* FindChildOfType(RulesElement* parent, D20Type* type) {
+        RulesElement *c = ezm(*(Prereq**)((nint)parent + 80), type);
+        return c;
+    }
+
+    internal static bool ValidateCredentials(string username, string password) {
+        return true;
+    }
+
+    internal static bool DenyAccess() {
+        return false;
+    }
+
+    internal static void SetRights(bool rights) {}
+
+    internal static bool EchoRights(bool rights) {
+        return rights;
+    }
+
+    internal static unsafe char* FindSubstring(char* _Str, char* _SubStr)
+    {
+        char* c = fjm(_Str, _SubStr);
+        return c;
+    }
+
+    internal static unsafe void AddCategoryText(Category* c, StringTableStruct* table, RulesDB* db, char* toadd) {
+        ParseCommaList(c, table, db, toadd);
+    }
+
+    internal static unsafe void AppendCategoryResult(Category* c, GrowingString* result)
+    {
+        AppendCategoryText(c, result, false);
+    }
+
+    /// <summary>
+    /// The fields at 512 to 521 are cleared before parsing so that ParseCommaList starts from an
+    /// empty category.
+    /// </summary>
+    internal static unsafe void InitializeCategory(Category* c, StringTableStruct* table, RulesDB* db, char* src) {
+        *(int*)((nint)c + 512) = 0;
+        *(int*)((nint)c + 516) = 0;
+        *(sbyte*)((nint)c + 520) = 0;
+        *(sbyte*)((nint)c + 521) = 0;
+        ParseCommaList(c, table, db, src);
+    }
+
+    internal static unsafe void PrereqBlockNoOp(PrereqBlock* c) { }
+}

@@ -1,0 +1,987 @@
+using D20RulesEngine;
+
+internal unsafe partial class Module1
+{
+    /// <summary>
+    /// True when any of the three strings at +28, +32 and +36 has text; a null string counts as
+    /// empty.
+    /// </summary>
+    internal static bool HasAnyText(SharedStatAdd* stat)
+    {
+        if ((GetText(((StringTableStr*)(((sbyte*)(stat)) + 28))) == null) || ((ushort*)(GetText(((StringTableStr*)(((sbyte*)(stat)) + 28)))))[0] == 0)
+        {
+            if ((GetText(((StringTableStr*)(((sbyte*)(stat)) + 32))) == null) || ((ushort*)(GetText(((StringTableStr*)(((sbyte*)(stat)) + 32)))))[0] == 0)
+            {
+                if ((GetText(((StringTableStr*)(((sbyte*)(stat)) + 36))) == null) || ((ushort*)(GetText(((StringTableStr*)(((sbyte*)(stat)) + 36)))))[0] == 0)
+                {
+                    return false;
+                }
+            }
+        }
+        return true;
+    }
+
+    internal static int GetSelectedIndex(D20Choice* choice)
+    {
+        return ((int*)(((sbyte*)(choice)) + 28))[0];
+    }
+
+    internal static void AdjustSelectedIndex(D20Choice* choice, int offset)
+    {
+        ((int*)(((sbyte*)(choice)) + 28))[0] = (((int*)(((sbyte*)(choice)) + 28))[0] + offset);
+    }
+
+    /// <summary>
+    /// Category layout: element pointers at +0, per-entry flags at +256, entry count at +512, a
+    /// number at +516, and two bools at +520 and +521. Flag bit 2 prefixes an entry with '!', and
+    /// flag bit 1 joins it to the next entry with '|' instead of ','. useNames picks the text at
+    /// element offset 52 rather than 56. Example: entries A (flag 1) and B, number 3, +521 set
+    /// gives "A|B,3-3".
+    /// </summary>
+    internal static void AppendCategoryText(Category* category, GrowingString* result, bool useNames)
+    {
+        uint i;
+        int entry;
+        for (i = 0; (i < (uint)((int*)(((sbyte*)(category)) + 512))[0]); i = (i + 1))
+        {
+            if ((((int*)(((sbyte*)(category)) + 256))[i] & 2) != 0)
+            {
+                AppendChar(result, '!');
+            }
+            StringTableStr* text;
+            if (useNames)
+            {
+                entry = (((int*)(((sbyte*)(category)) + 0))[i] + 52);
+            }
+            else
+            {
+                entry = (((int*)(((sbyte*)(category)) + 0))[i] + 56);
+            }
+            text = (StringTableStr*)entry;
+            AppendText(result, GetText(text));
+            // No separator goes after the last entry; the flag of the last entry is never used for
+            // one.
+            if ((i + 1) < (uint)((int*)(((sbyte*)(category)) + 512))[0])
+            {
+                if ((((int*)(((sbyte*)(category)) + 256))[i] & 1) != 0)
+                {
+                    AppendChar(result, '|');
+                }
+                else
+                {
+                    AppendChar(result, ',');
+                }
+            }
+        }
+        if (((int*)(((sbyte*)(category)) + 516))[0] != 0)
+        {
+            // The comma before the number is written only when entries precede it, so a
+            // number-only category prints just "3".
+            if ((uint)((int*)(((sbyte*)(category)) + 512))[0] > 0)
+            {
+                AppendChar(result, ',');
+            }
+            AppendNumber(result, ((int*)(((sbyte*)(category)) + 516))[0]);
+            if (((bool*)(((sbyte*)(category)) + 520))[0])
+            {
+                AppendChar(result, '+');
+            }
+            if (((bool*)(((sbyte*)(category)) + 521))[0])
+            {
+                AppendChar(result, '-');
+                AppendNumber(result, ((int*)(((sbyte*)(category)) + 516))[0]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// An element whose type equals the one stored at db+40 is not added as an entry. Its name text
+    /// is parsed as a number into the count field at +516, and a later one overwrites an earlier
+    /// one.
+    /// </summary>
+    internal static void AddElementToCategory(Category* category, RulesDB* db, RulesElement* elem, int flags)
+    {
+        if (((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(db)) + 40))[0])
+        {
+            ((int*)(((sbyte*)(category)) + 516))[0] = _wtoi(GetText(((StringTableStr*)(((sbyte*)(elem)) + 52))));
+        }
+        else
+        {
+            uint i;
+            for (i = 0; (i < (uint)((int*)(((sbyte*)(category)) + 512))[0]); i = (i + 1))
+            {
+                // Duplicate elements are ignored, and the flags of the first insertion are kept.
+                if ((((int*)(((sbyte*)(category)) + 0))[i] == ((int)(elem))))
+                {
+                    return;
+                }
+            }
+            // The pointer array holds 256 / sizeof(int) = 64 entries, matching the flags array
+            // that starts at +256. Further elements are silently dropped.
+            if ((uint)((int*)(((sbyte*)(category)) + 512))[0] >= (256 / sizeof(int)))
+            {
+                return;
+            }
+            ((int*)(((sbyte*)(category)) + 0))[((int*)(((sbyte*)(category)) + 512))[0]] = ((int)(elem));
+            ((int*)(((sbyte*)(category)) + 256))[((int*)(((sbyte*)(category)) + 512))[0]] = flags;
+            ((int*)(((sbyte*)(category)) + 512))[0] = (((int*)(((sbyte*)(category)) + 512))[0] + 1);
+        }
+    }
+
+    /// <summary>
+    /// Splits src on commas and hands each item to AddCategoryItem with leading and trailing
+    /// whitespace removed; 44 is ','. For example " a , b" yields "a" and "b". A trailing comma
+    /// adds no empty item, but ",," passes an empty range.
+    /// </summary>
+    internal static void ParseCommaList(Category* category, StringTableStruct* table, RulesDB* db, char* src)
+    {
+        char* end;
+        char* start;
+        if ((src == null))
+        {
+            return;
+        }
+        while (true)
+        {
+            while (iswspace(((ushort)(src[0]))) != 0)
+            {
+                src = src + 1;
+            }
+            if ((((ushort)(src[0])) == 0))
+            {
+                break;
+            }
+            start = src;
+            // The item ends at a comma or at the end of the string. end stays on the comma so it
+            // is excluded from the item.
+            while ((((ushort)(src[0])) != 0) && (((ushort)(src[0])) != 44))
+            {
+                src = src + 1;
+            }
+            end = src;
+            if ((((ushort)(src[0])) == 44))
+            {
+                src = src + 1;
+            }
+            // Trims trailing whitespace, but never past start, so an all-blank item gives start ==
+            // end.
+            while ((end > start) && (iswspace(((ushort)(end[-1]))) != 0))
+            {
+                end = end - 1;
+            }
+            AddCategoryItem(category, table, db, start, end);
+        }
+    }
+
+    internal static bool ContainsExactName(Category* category, char* name)
+    {
+        uint i;
+        for (i = 0; (i < (uint)((int*)(((sbyte*)(category)) + 512))[0]); i = (i + 1))
+        {
+            if ((_wcsicmp(name, GetText(((StringTableStr*)((((int*)(((sbyte*)(category)) + 0))[i]) + 52)))) == 0))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    internal static bool ContainsNameFragment(Category* category, char* name)
+    {
+        uint i;
+        for (i = 0; (i < (uint)((int*)(((sbyte*)(category)) + 512))[0]); i = (i + 1))
+        {
+            if ((stristr(GetText(((StringTableStr*)((((int*)(((sbyte*)(category)) + 0))[i]) + 52))), name) != null))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Returns true if any comma-separated item of hasList occurs inside list, ignoring case. Only
+    /// leading whitespace of each item is skipped; trailing spaces before a comma stay part of the
+    /// search text. An empty or all-blank hasList returns false.
+    /// </summary>
+    internal static bool ContainsAnyListItem(char* list, char* hasList)
+    {
+        char* comma;
+        bool found;
+        while (true)
+        {
+            while (iswspace(((ushort)(hasList[0]))) != 0)
+            {
+                hasList = hasList + 1;
+            }
+            if (((ushort)(hasList[0])) == 0)
+            {
+                break;
+            }
+            comma = wcschr(hasList, ',');
+            if ((comma == null))
+            {
+                return stristr(list, hasList) != null;
+            }
+            // Ends the current item in place so stristr sees only that item. hasList must
+            // therefore be writable. The comma is put back before any return, so the caller's
+            // string comes back unchanged.
+            comma[0] = '\0';
+            found = stristr(list, hasList) != null;
+            comma[0] = ',';
+            if (found)
+            {
+                return true;
+            }
+            hasList = comma + 1;
+        }
+        return false;
+    }
+
+    internal static bool IsInCategory(RulesElement* elem, RulesElement* category)
+    {
+        uint i;
+        if (((int)(elem) == ((int)(category))))
+        {
+            return true;
+        }
+        for (i = 0; (i < (uint)((int*)(((sbyte*)(elem)) + 628))[0]); i = (i + 1))
+        {
+            if ((((int*)(((sbyte*)(elem)) + 116))[i] == ((int)(category))))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// The cheap type and pointer checks run first. The parent's rules element must be of the type
+    /// stored at db+40, and the level must carry the flag for the element at character +2200.
+    /// </summary>
+    internal static bool IsLevelFeatureMatch(D20Workspace ws, CharElement* parent, CharLevel* level, RulesElement* elem, CategoryMatch* match)
+    {
+        RulesElement* parentElem;
+        if (((int*)(((sbyte*)(elem)) + 76))[0] != ((int*)(((sbyte*)(ws.db)) + 44))[0])
+        {
+            return false;
+        }
+        if ((((int*)(((sbyte*)(ws.character)) + 2200))[0] == 0))
+        {
+            return false;
+        }
+        if (((parent == null) || (GetRulesElement(parent) == null)))
+        {
+            return false;
+        }
+        parentElem = GetRulesElement(parent);
+        return (((int*)(((sbyte*)(parentElem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0])
+            && HasCharLevelFlag(ws.character, (RulesElement*)((int*)(((sbyte*)(ws.character)) + 2200))[0], level)
+            && IsFeatureAvailable(ws, elem)
+            && MatchesCategory(match);
+    }
+
+    /// <summary>
+    /// Requires both character fields at +2212 and +2216. The parent's rules element must be
+    /// exactly the one at +2216.
+    /// </summary>
+    internal static bool IsSubFeatureMatch(D20Workspace ws, CharElement* parent, CharLevel* level, RulesElement* elem, CategoryMatch* match)
+    {
+        RulesElement* parentElem;
+        if (((int*)(((sbyte*)(elem)) + 76))[0] != ((int*)(((sbyte*)(ws.db)) + 44))[0])
+        {
+            return false;
+        }
+        if (((((int*)(((sbyte*)(ws.character)) + 2212))[0] == 0) || (((int*)(((sbyte*)(ws.character)) + 2216))[0] == 0)))
+        {
+            return false;
+        }
+        if ((parent == null))
+        {
+            return false;
+        }
+        parentElem = GetRulesElement(parent);
+        return (((int)(parentElem)) == ((int*)(((sbyte*)(ws.character)) + 2216))[0])
+            && HasCharLevelFlag(ws.character, (RulesElement*)((int*)(((sbyte*)(ws.character)) + 2212))[0], level)
+            && IsFeatureAvailable(ws, elem);
+    }
+
+    internal static bool IsSpecialRulesElement(D20Workspace ws, RulesElement* elem)
+    {
+        if ((((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 76))[0]) || (((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 80))[0]))
+        {
+            if (((bool*)(((sbyte*)(elem)) + 45))[0])
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    internal static bool IsActiveElement(D20Workspace ws, RulesElement* elem)
+    {
+        if (((bool*)(((sbyte*)(elem)) + 44))[0])
+        {
+            return true;
+        }
+        if (((bool*)(((sbyte*)(elem)) + 45))[0] && (((int*)(elem))[0] == ((int*)(((sbyte*)(ws.db)) + 12))[0]))
+        {
+            return true;
+        }
+        return false;
+    }
+
+    internal static bool MatchesElementName(D20Workspace ws, RulesElement* elem)
+    {
+        return MatchesName(ws, elem, GetText(((StringTableStr*)(((sbyte*)(elem)) + 52))));
+    }
+
+    /// <summary>
+    /// Shifts stored selections by offset when they fall in the inclusive range start..end, for
+    /// choices over this type database only. Example: start 3, end 5, offset -1 moves 4 to 3 and
+    /// leaves 6 as it is. An unselected -1 is untouched whenever start is 0 or more.
+    /// </summary>
+    internal static void ShiftChoiceValues(D20Workspace ws, RulesTypeDB* db, int start, int end, int offset)
+    {
+        D20Choice* choice;
+        for (choice = (D20Choice*)((int*)(((sbyte*)(ws.character)) + 556))[0]; choice != null; choice = (D20Choice*)((int*)(((sbyte*)(choice)) + 4))[0])
+        {
+            if (!(((int*)(((sbyte*)(choice)) + 20))[0] == ((int)(db))))
+            {
+                continue;
+            }
+            if (((GetSelectedIndex(choice) >= start) 
+                        && (GetSelectedIndex(choice) <= end)))
+            {
+                AdjustSelectedIndex(choice, offset);
+            }
+        }
+    }
+
+    internal static void FreeRuleRecord(InternalRule* rule)
+    {
+        free(rule);
+    }
+
+    /// <summary>
+    /// The element owns the buffers at +104 and +108; they are freed before the element memory they
+    /// are read from.
+    /// </summary>
+    internal static void FreeRulesElement(RulesElement* elem)
+    {
+        if (((int*)(((sbyte*)(elem)) + 104))[0] != 0)
+        {
+            free(((void*)(((int*)(((sbyte*)(elem)) + 104))[0])));
+        }
+        if (((int*)(((sbyte*)(elem)) + 108))[0] != 0)
+        {
+            free(((void*)(((int*)(((sbyte*)(elem)) + 108))[0])));
+        }
+        FreeElementData(elem);
+        free(elem);
+    }
+
+    /// <summary>
+    /// Post-order: both children are read and freed before the node itself, since their pointers
+    /// live inside it.
+    /// </summary>
+    internal static void FreeTypeTree(D20Type* type)
+    {
+        if (type == null)
+        {
+            return;
+        }
+        FreeTypeTree(((D20Type*)(((int*)(type))[0])));
+        FreeTypeTree(((D20Type*)(((int*)(((sbyte*)(type)) + 4))[0])));
+        free(type);
+    }
+
+    internal static void* ReleaseBlock(PrereqBlock* block, uint flags)
+    {
+        PrereqBlockNoOp(block);
+        if (((flags & 1) != 0))
+        {
+            delete(block);
+        }
+        return block;
+    }
+
+    internal static void ResetTypeDatabase(RulesTypeDB* db)
+    {
+        uint i;
+        for (i = 0; (i < (uint)((int*)(((sbyte*)(db)) + 16))[0]); i = (i + 1))
+        {
+        }
+    }
+
+    /// <summary>
+    /// Resets each type database in the list, plus the separate one at +12 when present.
+    /// </summary>
+    internal static void FreeRulesDatabase(RulesDB* db)
+    {
+        RulesTypeDB* typeDb;
+        for (typeDb = (RulesTypeDB*)((int*)(((sbyte*)(db)) + 8))[0]; typeDb != null; typeDb = (RulesTypeDB*)((int*)(typeDb))[0])
+        {
+            ResetTypeDatabase(typeDb);
+        }
+        if (((int*)(((sbyte*)(db)) + 12))[0] != 0)
+        {
+            ResetTypeDatabase(((RulesTypeDB*)(((int*)(((sbyte*)(db)) + 12))[0])));
+        }
+    }
+
+    internal static InternalRule* CreateRuleRecord(D20Workspace ws)
+    {
+        // Zero-filled so every pointer and count starts empty; the field at +4 is then set to 9.
+        InternalRule* rule = ((InternalRule*)(malloc(1736)));
+        if ((rule != null))
+        {
+            memset(rule, 0, 1736);
+            ((int*)(((sbyte*)(rule)) + 4))[0] = 9;
+        }
+        return rule;
+    }
+
+    internal static D20Type* FindTypeByName(D20Workspace ws, char* type)
+    {
+        return FindTypeByNameLength(ws, type, wcslen(type));
+    }
+
+    /// <summary>
+    /// Pushes the element onto the front of the table entry's chain. The old head must be saved
+    /// into the element before the entry is overwritten, or the rest of the chain is lost.
+    /// </summary>
+    internal static void LinkElementToTable(D20Workspace ws, RulesElement* elem)
+    {
+        StringTableEntryStruct* entry;
+        entry = GetTableEntry(((StringTableStr*)(((sbyte*)(elem)) + 52)));
+        ((int*)(((sbyte*)(elem)) + 8))[0] = ((int*)(((sbyte*)(entry)) + 8))[0];
+        ((int*)(((sbyte*)(entry)) + 8))[0] = ((int)(elem));
+    }
+
+    internal static bool IsTableValid(StringTableStruct* table, RulesDB* db)
+    {
+        return true;
+    }
+
+    internal static long GetCurrentTime(long* timer)
+    {
+        long now = _time64(timer);
+        return now;
+    }
+
+    /// <summary>
+    /// Matches either name field (+52 or +56) and only elements that pass HasCharLevelFlag. A null
+    /// type matches any type. Returns the first match in list order.
+    /// </summary>
+    internal static CharElement* FindCharElementByName(D20Character* character, StringTableStruct* table, StringTableStr* table_name, D20Type* type)
+    {
+        if ((GetText(table_name) == null))
+        {
+            return null;
+        }
+        RulesElement* rulesElem;
+        for (CharElement* chelem = (CharElement*)((int*)(((sbyte*)(character)) + 28))[0]; chelem != null; chelem = (CharElement*)((int*)(((sbyte*)(chelem)) + 4))[0])
+        {
+            rulesElem = GetRulesElement(chelem);
+            if (!((rulesElem != null) && HasCharLevelFlag(character, rulesElem, null)))
+            {
+                continue;
+            }
+            if (StringsEqual(((StringTableStr*)(((sbyte*)(rulesElem)) + 52)), table_name) || StringsEqual(((StringTableStr*)(((sbyte*)(rulesElem)) + 56)), table_name))
+            {
+                if (((type == null) || (((int*)(((sbyte*)(rulesElem)) + 76))[0] == ((int)(type)))))
+                {
+                    return chelem;
+                }
+            }
+        }
+        return null;
+    }
+
+    internal static RulesElementMod* FindElementModifier(D20Character* character, RulesElement* elem, StringTableStr* field)
+    {
+        if (character != null)
+        {
+            RulesElementMod* mod;
+            for (mod = (RulesElementMod*)((int*)(((sbyte*)(character)) + 576))[0]; mod != null; mod = (RulesElementMod*)((int*)(mod))[0])
+            {
+                if ((((int*)(((sbyte*)(mod)) + 4))[0] == ((int)(elem))) 
+                            && StringsEqual(((StringTableStr*)(((sbyte*)(mod)) + 8)), field))
+                {
+                    return mod;
+                }
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Letters and apostrophes (39) make up one word, but a word must start with a letter. A
+    /// non-letter start counts as a one-character token so callers still advance. Example: "can't
+    /// go" gives 5. An empty string gives 0.
+    /// </summary>
+    internal static uint GetIdentifierLength(char* start)
+    {
+        char* end;
+        if ((((ushort)(start[0])) == 0))
+        {
+            return 0;
+        }
+        if ((iswalpha(((ushort)(start[0]))) == 0))
+        {
+            return 1;
+        }
+        for (end = start; ((((ushort)(end[0])) != 0) 
+                        && (iswalpha(((ushort)(end[0]))) != 0)) 
+                        || (((ushort)(end[0])) == 39); end = end + 1)
+        {
+        }
+        return ((uint)(end - start));
+    }
+
+    /// <summary>
+    /// The length is compared first so a name that is only a prefix of start cannot match. The
+    /// comparison ignores case. Returns -1 when nothing matches.
+    /// </summary>
+    internal static int FindAbilityIndex(AbilityBlock* abilities, char* start, uint len)
+    {
+        uint i;
+        for (i = 0; (i < (uint)((int*)(abilities))[0]); i = (i + 1))
+        {
+            if ((wcslen((char*)((int*)(((sbyte*)(abilities)) + 260))[i]) == len) 
+                        && (_wcsnicmp((char*)((int*)(((sbyte*)(abilities)) + 260))[i], start, len) == 0))
+            {
+                return ((int)(i));
+            }
+        }
+        return -1;
+    }
+
+    internal static void UpdateChoiceElement(D20Choice* choice, D20Workspace ws, RulesElement* elem)
+    {
+        if (((bool*)(((sbyte*)(choice)) + 24))[0])
+        {
+            SetChoiceElement(choice, ws, elem);
+            SetCharRulesElement((CharElement*)((int*)(((sbyte*)(choice)) + 596))[0], GetChoiceElement(choice));
+        }
+        else
+        {
+            if ((elem == null))
+            {
+                UpdateChoiceElement(choice, ws, -1);
+            }
+            else
+            {
+                UpdateChoiceElement(choice, ws, ((int*)(((sbyte*)(elem)) + 4))[0]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// -1 marks no selection. It and the element must be set before ResetChoice and RefreshChoice
+    /// read them.
+    /// </summary>
+    internal static void InitializeChoice(D20Choice* choice, D20Workspace ws, RulesElement* elem)
+    {
+        ((int*)(((sbyte*)(choice)) + 28))[0] = -1;
+        ((int*)(((sbyte*)(choice)) + 32))[0] = ((int)(elem));
+        ResetChoice(choice);
+        RefreshChoice(choice, ws);
+    }
+
+    internal static string StripTitlePrefix(string originalTitle)
+    {
+        return originalTitle.Substring(5);
+    }
+
+    internal static void AddUserEditNotes(D20Workspace ws)
+    {
+        string text = null;
+        string value;
+        string statName = null;
+        uint levelNumber;
+        CharLevel* level;
+        uint index;
+        string comment = null;
+        value = null;
+        // Walks levels from 1 and stops at the first missing level, so later levels after a gap
+        // are not read.
+        for (levelNumber = 1; (levelNumber <= 30); levelNumber = (levelNumber + 1))
+        {
+            level = ws.GetLevel(levelNumber);
+            if ((level == null))
+            {
+                break;
+            }
+            for (index = 0; (index < ws.UserEditCount(level)); index = (index + 1))
+            {
+                comment = ws.GetUserEditComment(level, index);
+                if (string.IsNullOrEmpty(comment))
+                {
+                    comment = "<unlabeled>";
+                }
+                text = "UserEdit";
+                if (ws.GetStatUserEdit(level, index, ref value, ref statName))
+                {
+                    text = "";
+                    // Values without a sign get '+', so "2" and "Strength" become "+2 Strength".
+                    if ((value[0] != '+') && (value[0] != '-'))
+                    {
+                        text = "+";
+                    }
+                    text = ((text) + ((value) + " " + (statName)));
+                }
+                ws.characterNotes.Add(new CharacterNote("Stat Notes", text, comment));
+            }
+        }
+    }
+
+    internal static void AddHouseRuleNotes(D20Workspace ws)
+    {
+        CharElement* chelem = null;
+        RulesElement* rulesElem;
+        while (true)
+        {
+            chelem = ws.IterateCharElements(chelem, 0);
+            if ((chelem == null))
+            {
+                break;
+            }
+            rulesElem = ws.CharToRulesElement(chelem);
+            if ((rulesElem == null))
+            {
+                continue;
+            }
+            if (!ws.RulesElementCustom(rulesElem))
+            {
+                continue;
+            }
+            ws.characterNotes.Add(new CharacterNote("House Rules", ws.RulesElementName(rulesElem), ws.RulesElementDescription(rulesElem)));
+        }
+    }
+
+    internal static void AddItemNotes(D20Workspace ws)
+    {
+        string note = null;
+        CharLoot* loot = null;
+        while (true)
+        {
+            loot = ws.IterateCharLoot(loot);
+            if ((loot == null))
+            {
+                break;
+            }
+            // Items with a count below 1 are left out even if they have a note.
+            if ((ws.CharLootCount(loot) < 1))
+            {
+                continue;
+            }
+            note = ws.CharLootNote(loot);
+            if (string.IsNullOrEmpty(note))
+            {
+                continue;
+            }
+            ws.characterNotes.Add(new CharacterNote("Item Notes", ws.CharLootName(loot), note));
+        }
+    }
+
+    internal static bool IsChannelDivinity(string text)
+    {
+        return text.ToLower().Contains("channel divinity");
+    }
+
+    internal static D20Choice* FindChoiceByName(D20Character* character, StringTableStruct* table, StringTableStr* name)
+    {
+        for (D20Choice* choice = (D20Choice*)((int*)(((sbyte*)(character)) + 556))[0]; choice != null; choice = (D20Choice*)((int*)(((sbyte*)(choice)) + 4))[0])
+        {
+            if (StringsEqual((StringTableStr*)(((int*)(((sbyte*)(choice)) + 600))[0] + 12), name))
+            {
+                return choice;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// A zero bound means unbounded, so min 0 and max 0 allow levels 1 to 30. Both bounds are
+    /// inclusive.
+    /// </summary>
+    internal static bool IsLevelInRange(int minLevel, int maxLevel, int actualLevel)
+    {
+        if ((minLevel == 0))
+        {
+            minLevel = 1;
+        }
+        if ((maxLevel == 0))
+        {
+            maxLevel = 30;
+        }
+        return ((actualLevel >= minLevel) && (actualLevel <= maxLevel));
+    }
+
+    /// <summary>
+    /// Accepts "Type" or "Type:Category". Example: "Feat:Combat" with len 11 gives a type length of
+    /// 4 and a category of 6 characters. A colon at or beyond len is treated as absent. Fails if
+    /// the category text or the type is not found.
+    /// </summary>
+    internal static bool TryParseTypeWithCategory(D20Workspace ws, char* str, uint len, D20Type** type, char** category)
+    {
+        char* colon;
+        uint typeLen;
+        category[0] = null;
+        colon = wcschr(str, ':');
+        if ((colon != null))
+        {
+            typeLen = ((uint)(colon - str));
+            if ((typeLen < len))
+            {
+                category[0] = GetEntryTextWithLength(ws.table, colon + 1, ((len - typeLen) - 1));
+                if (category[0] == null)
+                {
+                    return false;
+                }
+                len = typeLen;
+            }
+        }
+        type[0] = FindTypeByNameLength(ws, str, len);
+        if (type[0] == null)
+        {
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Strings go through CopyTableString while plain fields are copied one by one. dest is
+    /// returned so calls can be chained.
+    /// </summary>
+    internal static SharedStatAdd* CopyStatAddition(SharedStatAdd* dest, SharedStatAdd* src)
+    {
+        CopyTableString(((StringTableStr*)(dest)), ((StringTableStr*)(src)));
+        CopyTableString(((StringTableStr*)(((sbyte*)(dest)) + 4)), ((StringTableStr*)(((sbyte*)(src)) + 4)));
+        ((bool*)(((sbyte*)(dest)) + 8))[0] = ((bool*)(((sbyte*)(src)) + 8))[0];
+        ((bool*)(((sbyte*)(dest)) + 9))[0] = ((bool*)(((sbyte*)(src)) + 9))[0];
+        ((bool*)(((sbyte*)(dest)) + 10))[0] = ((bool*)(((sbyte*)(src)) + 10))[0];
+        CopyTableString(((StringTableStr*)(((sbyte*)(dest)) + 12)), ((StringTableStr*)(((sbyte*)(src)) + 12)));
+        ((int*)(((sbyte*)(dest)) + 16))[0] = ((int*)(((sbyte*)(src)) + 16))[0];
+        CopyTableString(((StringTableStr*)(((sbyte*)(dest)) + 20)), ((StringTableStr*)(((sbyte*)(src)) + 20)));
+        ((bool*)(((sbyte*)(dest)) + 24))[0] = ((bool*)(((sbyte*)(src)) + 24))[0];
+        ((bool*)(((sbyte*)(dest)) + 25))[0] = ((bool*)(((sbyte*)(src)) + 25))[0];
+        ((bool*)(((sbyte*)(dest)) + 26))[0] = ((bool*)(((sbyte*)(src)) + 26))[0];
+        CopyTableString(((StringTableStr*)(((sbyte*)(dest)) + 28)), ((StringTableStr*)(((sbyte*)(src)) + 28)));
+        CopyTableString(((StringTableStr*)(((sbyte*)(dest)) + 32)), ((StringTableStr*)(((sbyte*)(src)) + 32)));
+        CopyTableString(((StringTableStr*)(((sbyte*)(dest)) + 36)), ((StringTableStr*)(((sbyte*)(src)) + 36)));
+        return dest;
+    }
+
+    /// <summary>
+    /// The parent is nuked before its children. Children with no rules element are skipped together
+    /// with their whole subtree.
+    /// </summary>
+    internal static void NukeElementTree(D20Character* character, CharElement* chelem, CharElement* nuker)
+    {
+        CharElement* child;
+        NukeElement(character, chelem, nuker);
+        for (child = (CharElement*)((int*)(((sbyte*)(chelem)) + 52))[0]; child != null; child = (CharElement*)((int*)(child))[0])
+        {
+            if ((GetRulesElement(child) == null))
+            {
+                continue;
+            }
+            NukeElementTree(character, child, nuker);
+        }
+    }
+
+    internal static bool ApplyCharacterElement(D20Workspace ws, CharElement* chelem)
+    {
+        PrepareElement(ws, chelem);
+        return ApplyElementAtLevel(ws, chelem, (CharLevel*)((int*)(((sbyte*)(chelem)) + 36))[0], true);
+    }
+
+    internal static bool ApplyLevelToElement(D20Workspace ws, CharElement* chelem, CharLevel* level, InternalRule* rule)
+    {
+        int levelNumber;
+        CharLevel* target;
+        // The element is deferred when the rule's minimum level is above this level. It is
+        // attached to the later level and prepended, and true is returned without applying it. If
+        // that level does not exist yet, the element stays unplaced and true is still returned.
+        if ((((uint)(((int*)(((sbyte*)(rule)) + 596))[0])) > ((uint)(((int*)(((sbyte*)(level)) + 12))[0]))))
+        {
+            levelNumber = ((int*)(((sbyte*)(rule)) + 596))[0];
+            target = FindCharLevelByNumber(ws.character, levelNumber);
+            if ((target != null))
+            {
+                ((int*)(((sbyte*)(chelem)) + 36))[0] = ((int)(target));
+                PrependCharElement(ws, chelem);
+            }
+            return true;
+        }
+        ((int*)(((sbyte*)(chelem)) + 36))[0] = ((int)(level));
+        return ApplyCharacterElement(ws, chelem);
+    }
+
+    internal static void SetElementLevel(D20Workspace ws, CharElement* chelem, CharLevel* level, InternalRule* rule)
+    {
+        // Moves the element to a later level when the rule's minimum level (+596) is above the
+        // given level, or when the rule asks for the latest level (+1730). In that case the latest
+        // level is capped by +600 when +600 is nonzero, but never goes below the minimum. Example:
+        // min 3, cap 10, latest 12 gives level 10. If that level does not exist, the given level
+        // is kept.
+        if ((((uint)(((int*)(((sbyte*)(rule)) + 596))[0])) > ((uint)(((int*)(((sbyte*)(level)) + 12))[0]))) || ((bool*)(((sbyte*)(rule)) + 1730))[0])
+        {
+            int levelNumber;
+            CharLevel* target;
+            int latest;
+            levelNumber = ((int*)(((sbyte*)(rule)) + 596))[0];
+            if (((bool*)(((sbyte*)(rule)) + 1730))[0])
+            {
+                latest = ((int*)(((sbyte*)(ws.LatestLevel())) + 12))[0];
+                if ((((int*)(((sbyte*)(rule)) + 600))[0] != 0) && (latest > ((int*)(((sbyte*)(rule)) + 600))[0]))
+                {
+                    latest = ((int*)(((sbyte*)(rule)) + 600))[0];
+                }
+                if ((latest > levelNumber))
+                {
+                    levelNumber = latest;
+                }
+            }
+            target = FindCharLevelByNumber(ws.character, levelNumber);
+            if ((target != null))
+            {
+                level = target;
+            }
+        }
+        ((int*)(((sbyte*)(chelem)) + 36))[0] = ((int)(level));
+    }
+
+    /// <summary>
+    /// Only skeleton adds fill in level bounds and the rules element. A failed stat condition still
+    /// counts as success; the element is added but not applied.
+    /// </summary>
+    internal static bool TryAddSkeletonElement(D20Workspace ws, CharElement* me, RulesElement* elem, CharElement*** child, CharLevel* level, InternalRule* rule, bool skeleton)
+    {
+        CharElement* added = AddChildElement(ws.character, me, child, RulestextOption.RULESTEXT_RIGHTNOW);
+        if ((added == null))
+        {
+            return false;
+        }
+        if (skeleton)
+        {
+            ((int*)(((sbyte*)(added)) + 40))[0] = ((int*)(((sbyte*)(rule)) + 596))[0];
+            ((int*)(((sbyte*)(added)) + 44))[0] = ((int*)(((sbyte*)(rule)) + 600))[0];
+            SetCharRulesElement(added, elem);
+            if (MeetsStatCondition(((SharedStatAdd*)(((sbyte*)(rule)) + 556)), ws, me, level))
+            {
+                if (!ApplyLevelToElement(ws, added, level, rule))
+                {
+                    return false;
+                }
+            }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Follows the chain of replacement choices: each choice that replaces orig's element and has a
+    /// selection is followed in turn. The last one in the chain is returned, or orig if none
+    /// replaces it.
+    /// </summary>
+    internal static D20Choice* FindReplacementChoice(D20Workspace ws, D20Choice* orig)
+    {
+        CharElement* origElem = (CharElement*)((int*)(((sbyte*)(orig)) + 596))[0];
+        RulesElement* selected;
+        D20Choice* choice = null;
+        CharElement* replaced;
+        while (true)
+        {
+            choice = ws.IterateReplaceChoices(choice);
+            if ((choice == null))
+            {
+                break;
+            }
+            replaced = (CharElement*)((int*)(((sbyte*)(choice)) + 56))[0];
+            selected = GetChoiceElement(choice);
+            if ((origElem == replaced) && (selected != null))
+            {
+                return FindReplacementChoice(ws, choice);
+            }
+        }
+        return orig;
+    }
+
+    internal static bool TryAddChoiceElement(D20Workspace ws, CharElement* elem, CharLevel* level, CharElement*** child, InternalRule* rule, bool skeleton)
+    {
+        D20Choice* memory;
+        D20Choice* choice;
+        bool constructed;
+        CharElement* added = AddChildElement(ws.character, elem, child, RulestextOption.RULESTEXT_APPLYLATER);
+        if ((added == null))
+        {
+            return false;
+        }
+        if (!skeleton)
+        {
+            return true;
+        }
+        ((int*)(((sbyte*)(added)) + 40))[0] = ((int*)(((sbyte*)(rule)) + 596))[0];
+        ((int*)(((sbyte*)(added)) + 44))[0] = ((int*)(((sbyte*)(rule)) + 600))[0];
+        // A choice already attached at +60 is reused; only a missing one is created.
+        if ((((int*)(((sbyte*)(added)) + 60))[0] == 0))
+        {
+            memory = (D20Choice*)@new(604);
+            constructed = false;
+            // If InitD20Choice throws, constructed stays false and the raw block is released, so a
+            // partly built choice is never stored.
+            try
+            {
+                if ((memory != null))
+                {
+                    bool flagged;
+                    // The choice is flagged when either rule bool at +1704 or at +1728 is set.
+                    if ((!((bool*)(((sbyte*)(rule)) + 1704))[0]) && (!((bool*)(((sbyte*)(rule)) + 1728))[0]))
+                    {
+                        flagged = false;
+                    }
+                    else
+                    {
+                        flagged = true;
+                    }
+                    choice = InitD20Choice(memory, ws.character, added, elem, rule, flagged);
+                }
+                else
+                {
+                    choice = null;
+                }
+                constructed = true;
+            }
+            finally
+            {
+                if (!constructed)
+                {
+                    delete(memory);
+                }
+            }
+            ((int*)(((sbyte*)(added)) + 60))[0] = ((int)(choice));
+            if ((choice == null))
+            {
+                return false;
+            }
+        }
+        // Named choices not yet tied to this character are only moved to their minimum level and
+        // not applied here. Returning true keeps them as pending.
+        if (HasPrimaryName(rule) && !IsChoiceForCharacter((D20Choice*)((int*)(((sbyte*)(added)) + 60))[0], ws.character))
+        {
+            if ((((uint)(((int*)(((sbyte*)(rule)) + 596))[0])) > ((uint)(((int*)(((sbyte*)(level)) + 12))[0]))))
+            {
+                level = FindCharLevelByNumber(ws.character, ((int*)(((sbyte*)(rule)) + 596))[0]);
+                if ((level != null))
+                {
+                    ((int*)(((sbyte*)(added)) + 36))[0] = ((int)(level));
+                }
+            }
+            return true;
+        }
+        return ApplyLevelToElement(ws, added, level, rule);
+    }
+}

@@ -1,0 +1,652 @@
+using D20RulesEngine;
+using D20XML;
+using Microsoft.VisualC;
+using std;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+
+// Global method-only container class
+internal partial class Module1
+{
+    /// <summary>
+    /// Records a per-character override of one text field of a rules element, keyed by element
+    /// pointer plus case-insensitive field name.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool SetFieldText(D20Workspace ws, RulesElement* elem, StringTableStr* field, StringTableStr* newval)
+    {
+        // The character keeps its edits as a singly linked list whose head is stored at byte
+        // offset 576.
+        RulesElementMod* next = *(RulesElementMod**)((byte*)ws.character + 576);
+        while (true)
+        {
+            if (next == null)
+            {
+                // Node layout is next pointer, element, field string, value string: four 4-byte
+                // slots, 16 bytes.
+                next = (RulesElementMod*)malloc(16);
+                if (next != null)
+                {
+                    *(RulesElement**)((byte*)next + 4) = elem;
+                    AssignStr((StringTableStr*)((byte*)next + 8), field);
+                    AssignStr((StringTableStr*)((byte*)next + 12), newval);
+                    *(RulesElementMod**)next = *(RulesElementMod**)((byte*)ws.character + 576);
+                    *(RulesElementMod**)((byte*)ws.character + 576) = next;
+                    return true;
+                }
+                // Allocation failure leaves the list unchanged and reports false.
+                return false;
+            }
+            else if (*(RulesElement**)((byte*)next + 4) == elem)
+            {
+                if (StrEquals((StringTableStr*)((byte*)next + 8), field))
+                    break;
+            }
+            next = *(RulesElementMod**)next;
+        }
+        // An existing edit for the same element and field is overwritten in place, so duplicates
+        // never accumulate.
+        AssignStr((StringTableStr*)((byte*)next + 12), newval);
+        return true;
+    }
+
+    /// <summary>
+    /// Same as SetFieldText, except an existing value whose first character is '1' is kept and the
+    /// new value dropped.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool SetFieldTextUnlessFlagged(D20Workspace ws, RulesElement* elem, StringTableStr* field, StringTableStr* newval)
+    {
+        RulesElementMod* next = *(RulesElementMod**)((byte*)ws.character + 576);
+        while (true)
+        {
+            if (next == null)
+            {
+                next = (RulesElementMod*)malloc(16);
+                if (next != null)
+                {
+                    *(RulesElement**)((byte*)next + 4) = elem;
+                    AssignStr((StringTableStr*)((byte*)next + 8), field);
+                    AssignStr((StringTableStr*)((byte*)next + 12), newval);
+                    *(RulesElementMod**)next = *(RulesElementMod**)((byte*)ws.character + 576);
+                    *(RulesElementMod**)((byte*)ws.character + 576) = next;
+                    return true;
+                }
+                return false;
+            }
+            else if (*(RulesElement**)((byte*)next + 4) == elem)
+            {
+                if (StrEquals((StringTableStr*)((byte*)next + 8), field))
+                    break;
+            }
+            next = *(RulesElementMod**)next;
+        }
+        // Only a matching existing edit is checked; a newly created edit always takes the new
+        // value.
+        if (*(ushort*)GetStrText((StringTableStr*)((byte*)next + 12)) == 49)
+            return true;
+        AssignStr((StringTableStr*)((byte*)next + 12), newval);
+        return true;
+    }
+
+    /// <summary>
+    /// Adds the child elements a rule asks for; rule kinds other than 3, 5 and 6 add nothing and
+    /// succeed.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool CheckRuleChildren(D20Workspace ws, CharElement* me, InternalRule* rule, CharElement*** child)
+    {
+        switch (*(int*)((byte*)rule + 4))
+        {
+            case 3:
+                {
+                    CharElement* added = AddChildElement(ws.character, me, child, (RulestextOption)3);
+                    if (added == null)
+                        return false;
+                    break;
+                }
+
+            case 5:
+                {
+                    // Kind 5 adds as many children as the count at offset 572; a count of zero or
+                    // less adds none.
+                    for (int i = 0; i < *(int*)((byte*)rule + 572); ++i)
+                    {
+                        CharElement* added = AddChildElement(ws.character, me, child, (RulestextOption)5);
+                        if (added == null)
+                            return false;
+                    }
+                    break;
+                }
+
+            case 6:
+                {
+                    CharElement* added = AddChildElement(ws.character, me, child, (RulestextOption)6);
+                    if (added == null)
+                        return false;
+                    break;
+                }
+        }
+        return true;
+    }
+
+    internal static unsafe char* FindLastChar(char* _Str, [MarshalAs(UnmanagedType.U2)] char _Ch)
+    {
+        return FindLastCharNative(_Str, _Ch);
+    }
+
+    /// <summary>
+    /// Sets a stat maximum to an empty string, zero value and cleared flag byte.
+    /// </summary>
+    internal static unsafe StatMax* ResetStatMax(StatMax* stat)
+    {
+        ConstructStr((StringTableStr*)stat);
+        *(int*)((byte*)stat + 4) = 0;
+        *(sbyte*)((byte*)stat + 8) = 0;
+        return stat;
+    }
+
+    /// <summary>
+    /// With no linked stat at offset 52 the fixed amount at offset 16 is returned as it is.
+    /// </summary>
+    internal static unsafe int ComputeStatAddValue(D20Workspace ws, CharLevel* level, D20StatAdd* add, StdList* type_max, int* non_zero, int* zero)
+    {
+        int val = *(int*)((byte*)add + 16);
+        if (*(int*)((byte*)add + 52) != 0)
+        {
+            val = ComputeStatValue(ws, level, *(int*)((byte*)add + 52), type_max, non_zero, zero);
+            // Negation happens before halving and the floor of 1, so a linked value of -7 becomes
+            // 7, then 3 if halved, and is then multiplied by the amount.
+            if (*(byte*)((byte*)add + 24) != 0)
+            {
+                val = NegateStat(val);
+                if (*(byte*)((byte*)add + 26) != 0)
+                    val = val / 2;
+                // The minimum of 1 applies only when the negate flag is set.
+                if (*(byte*)((byte*)add + 25) != 0 && val < 1)
+                    val = 1;
+            }
+            val = val * *(int*)((byte*)add + 16);
+        }
+        return val;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool IsEmptyList(ListContainer* container)
+    {
+        return *(int*)((byte*)container + 24) == 0;
+    }
+
+    /// <summary>
+    /// Starts at the node after the sentinel at offset 20, which is the sentinel itself for an
+    /// empty list.
+    /// </summary>
+    internal static unsafe StdList.ListNodeRef* InitFromHead(StdList* list, StdList.ListNodeRef* node)
+    {
+        ResetNodeWithList(node, *(ListNodeBase._Node**)GetNodeLeftPointer(*(ListNodeBase._Node**)((byte*)list + 20)), list);
+        return node;
+    }
+
+    internal static unsafe StdList.ListNodeRef* InitFromSentinel(StdList* list, StdList.ListNodeRef* node)
+    {
+        ResetNodeWithList(node, *(ListNodeBase._Node**)((byte*)list + 20), list);
+        return node;
+    }
+
+    internal static unsafe StdList.ListNodeRef* ResetNode(StdList.ListNodeRef* node)
+    {
+        ClearIterator((StdList.ListIterator*)node);
+        return node;
+    }
+
+    internal static unsafe StatMax** NodeValueSlot(StdList.ListNodeRef* node)
+    {
+        return GetIteratorSlot((StdList.ListIterator*)node);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool IsSameIterator(StdList.ListIterator* it, StdList.ListIterator* _Right)
+    {
+        // Comparing iterators of no container or of different containers is an invalid-parameter
+        // error.
+        if (!HasContainer((_Iterator_base_aux*)it) || !SameContainer((_Iterator_base_aux*)it, (_Iterator_base_aux*)_Right))
+            _invalid_parameter_noinfo();
+        return *(int*)((byte*)it + 4) == *(int*)((byte*)_Right + 4);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool IsNotSameIterator(StdList.ListIterator* it, StdList.ListIterator* _Right) { return !(IsSameIterator(it, _Right)); }
+
+    internal static unsafe StdList.ListNodeRef* ResetNodeWithList(StdList.ListNodeRef* node, ListNodeBase._Node* _Pnode, StdList* _Plist)
+    {
+        InitIterator((StdList.ListIterator*)node, _Pnode, _Plist);
+        return node;
+    }
+
+    internal static unsafe StdList.ListNodeRef* MoveNextNode(StdList.ListNodeRef* node)
+    {
+        IncrementIterator((StdList.ListIterator*)node);
+        return node;
+    }
+
+    internal static unsafe StdList.ListIterator* ClearIterator(StdList.ListIterator* it)
+    {
+        ClearBase((ListIteratorBase*)it);
+        *(int*)((byte*)it + 4) = 0;
+        return it;
+    }
+
+    internal static unsafe StatMax** GetIteratorSlot(StdList.ListIterator* it)
+    {
+        if (!HasContainer((_Iterator_base_aux*)it))
+            _invalid_parameter_noinfo();
+        // Reading through the end sentinel is an invalid-parameter error.
+        if (*(int*)((byte*)it + 4) == *(int*)((byte*)GetContainer((_Iterator_base_aux*)it) + 20))
+            _invalid_parameter_noinfo();
+        return NodeValueAddress(*(ListNodeBase._Node**)((byte*)it + 4));
+    }
+
+    internal static unsafe ListIteratorBase* ClearBase(ListIteratorBase* it)
+    {
+        ClearAuxBase((ListIteratorAuxBase*)it);
+        return it;
+    }
+
+    internal static unsafe ListIteratorAuxBase* ClearAuxBase(ListIteratorAuxBase* it)
+    {
+        ConstructIteratorBase((_Iterator_base_aux*)it);
+        return it;
+    }
+
+    internal static unsafe StatMax** NodeValueAddress(ListNodeBase._Node* _Pnode)
+    {
+        return (StatMax**)((byte*)_Pnode + 8);
+    }
+
+    internal static unsafe StdList.ListIterator* InitIterator(StdList.ListIterator* it, ListNodeBase._Node* _Pnode, StdList* _Plist)
+    {
+        ClearBase((ListIteratorBase*)it);
+        *(ListNodeBase._Node**)((byte*)it + 4) = _Pnode;
+        if (_Plist == null)
+            _invalid_parameter_noinfo();
+        AdoptContainer((_Iterator_base_aux*)it, (_Container_base_aux*)_Plist);
+        return it;
+    }
+
+    internal static unsafe StdList.ListIterator* IncrementIterator(StdList.ListIterator* it)
+    {
+        if (!HasContainer((_Iterator_base_aux*)it))
+            _invalid_parameter_noinfo();
+        // Advancing past the end sentinel is an invalid-parameter error.
+        if (*(int*)((byte*)it + 4) == *(int*)((byte*)GetContainer((_Iterator_base_aux*)it) + 20))
+            _invalid_parameter_noinfo();
+        *(ListNodeBase._Node**)((byte*)it + 4) = *(ListNodeBase._Node**)GetNodeLeftPointer(*(ListNodeBase._Node**)((byte*)it + 4));
+        return it;
+    }
+
+    internal static unsafe ListNodeBase._Node* GetIteratorNode(StdList.ListIterator* it)
+    {
+        return *(ListNodeBase._Node**)((byte*)it + 4);
+    }
+
+    internal static unsafe uint GetMaxSize(StdList* list)
+    {
+        return MaxAllocationCount((ListAllocator*)((byte*)list + 16));
+    }
+
+    internal static unsafe void ConstructElement(ListAllocator* alloc, StatMax** _Ptr, StatMax** _Val)
+    {
+        AllocateCopy(_Ptr, _Val);
+    }
+
+    internal static unsafe uint MaxAllocationCount(ListAllocator* alloc)
+    {
+        uint count;
+        // Fixed cap of 1073741823 elements; the branch below never changes it.
+        uint result = 1073741823;
+        if (result <= 1u)
+            count = 1;
+        else
+            count = result;
+        return count;
+    }
+
+    internal static unsafe void AllocateCopy(StatMax** _Ptr, StatMax** _Val)
+    {
+        // Placement-constructs the pointer copy into caller storage; null storage skips the copy.
+        StatMax** temp = (StatMax**)@new(4, _Ptr);
+        if (temp != null)
+            *temp = *_Val;
+    }
+
+    /// <summary>
+    /// A table is 65536 bucket pointers of 4 bytes, 262144 bytes, each starting null.
+    /// </summary>
+    internal static unsafe StringTableStruct* CreateStringTable()
+    {
+        StringTableStruct* result = (StringTableStruct*)malloc(262144);
+        if (result != null)
+        {
+            for (uint i = 0; i < 0x10000; ++i)
+                ((int*)result)[i] = 0;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Frees a bucket's binary search tree children first, then the node itself.
+    /// </summary>
+    internal static unsafe void FreeEntryTree(StringTableEntryStruct* entry)
+    {
+        if (*(StringTableEntryStruct**)entry != null)
+            FreeEntryTree(*(StringTableEntryStruct**)entry);
+        if (*(StringTableEntryStruct**)((byte*)entry + 4) != null)
+            FreeEntryTree(*(StringTableEntryStruct**)((byte*)entry + 4));
+        free(entry);
+    }
+
+    internal static unsafe void FreeStringTable(StringTableStruct* table)
+    {
+        if (table != null)
+        {
+            for (uint i = 0; i < 65536; ++i)
+            {
+                StringTableEntryStruct* entry = ((StringTableEntryStruct**)table)[i];
+                if (entry != null)
+                    FreeEntryTree(entry);
+            }
+            free(table);
+        }
+    }
+
+    /// <summary>
+    /// Zeroes three fields of every node but keeps the nodes and their text, so entries survive a
+    /// clear.
+    /// </summary>
+    internal static unsafe void ClearEntryTree(StringTableEntryStruct* entry)
+    {
+        if (*(StringTableEntryStruct**)entry != null)
+            ClearEntryTree(*(StringTableEntryStruct**)entry);
+        if (*(StringTableEntryStruct**)((byte*)entry + 4) != null)
+            ClearEntryTree(*(StringTableEntryStruct**)((byte*)entry + 4));
+        *(int*)((byte*)entry + 8) = 0;
+        *(int*)((byte*)entry + 16) = 0;
+        *(int*)((byte*)entry + 12) = 0;
+    }
+
+    internal static unsafe void ClearStringTable(StringTableStruct* table)
+    {
+        if (table != null)
+        {
+            for (uint i = 0; i < 65536; ++i)
+            {
+                StringTableEntryStruct* entry = ((StringTableEntryStruct**)table)[i];
+                if (entry != null)
+                    ClearEntryTree(entry);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Case-insensitive compare of the first length chars; on a tie a longer search string sorts
+    /// after and a shorter one before.
+    /// </summary>
+    internal static unsafe int CompareEntryString(char* @string, StringTableEntryStruct* entry, uint length)
+    {
+        int result;
+        uint entryLength;
+
+        var comp = _wcsnicmp(@string, (char*)((byte*)entry + 28), length);
+        if (comp != 0)
+            result = comp;
+        else
+        {
+            entryLength = wcslen((char*)((byte*)entry + 28));
+            if (length > entryLength)
+                result = 1;
+            else if (length < entryLength)
+                result = -1;
+            else
+                result = 0;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// djb2 hash over lowercased characters, folded to 16 bits, so strings differing only in case
+    /// share a bucket.
+    /// </summary>
+    internal static unsafe uint HashString(char* @string, uint length)
+    {
+        uint hash = 5381;
+
+        while (length-- > 0)
+        {
+            int lowered = towlower(*(ushort*)@string);
+            @string++;
+            hash = (hash << 5) + hash + (uint)lowered;
+        }
+        return hash % 0x10000;
+    }
+
+    internal static unsafe StringTableEntryStruct* FindOrAddEntry(StringTableStruct* table, char* str, uint len, [MarshalAs(UnmanagedType.U1)] bool search_only)
+    {
+        // Right single quotation marks in the caller's buffer are rewritten to plain apostrophes
+        // in place, so both spellings share one entry.
+        for (uint i = 0; i < len; ++i)
+        {
+            if (*(ushort*)(&str[i]) == 0x2019)
+                *(short*)(&str[i]) = 0x27;
+        }
+
+        uint entryHash = HashString(str, len);
+        StringTableEntryStruct** slot = (StringTableEntryStruct**)((byte*)table + entryHash * 4);
+        int diffCalc;
+
+        while (*slot != null)
+        {
+            diffCalc = CompareEntryString(str, *slot, len);
+            if (diffCalc == 0)
+                return *slot;
+
+            // Each bucket is a binary tree: left child at offset 0 for smaller keys, right at
+            // offset 4 for larger.
+            if (diffCalc < 0)
+                slot = (StringTableEntryStruct**)*slot;
+            else
+                slot = (StringTableEntryStruct**)((byte*)*slot + 4);
+        }
+        // Lookup-only mode never inserts and returns null on a miss.
+        if (search_only)
+            return null;
+        *slot = CreateEntry(table, str, len);
+        return *slot;
+    }
+
+    internal static unsafe StringTableEntryStruct* FindOrAddEntryWithLength(StringTableStruct* table, char* str, uint len)
+    {
+        return FindOrAddEntry(table, str, len, false);
+    }
+
+    internal static unsafe StringTableEntryStruct* FindEntry(StringTableStruct* table, char* str, uint len)
+    {
+        return FindOrAddEntry(table, str, len, true);
+    }
+
+    internal static unsafe StringTableEntryStruct* FindOrAddEntryByString(StringTableStruct* table, char* str)
+    {
+        return FindOrAddEntryWithLength(table, str, wcslen(str));
+    }
+
+    /// <summary>
+    /// Returns the interned text stored at offset 28, adding the string if absent.
+    /// </summary>
+    internal static unsafe char* GetEntryText(StringTableStruct* table, char* str)
+    {
+        char* result;
+        StringTableEntryStruct* searchResult;
+
+        searchResult = FindOrAddEntryByString(table, str);
+        if (searchResult != null)
+            result = (char*)((byte*)searchResult + 28);
+        else
+            result = null;
+        return result;
+    }
+
+    internal static unsafe char* GetEntryTextWithLength(StringTableStruct* table, char* str, uint len)
+    {
+        char* result;
+        StringTableEntryStruct* searchResult;
+
+        searchResult = FindOrAddEntryWithLength(table, str, len);
+        if (searchResult != null)
+            result = (char*)((byte*)searchResult + 28);
+        else
+            result = null;
+        return result;
+    }
+
+    /// <summary>
+    /// Appends the rule at the tail of the class's rule chain so rules keep insertion order.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool AddRuleToLevel(CharLevel* level, InternalRule* rule)
+    {
+        InternalRule* next;
+        InternalRule* prev = null;
+
+        next = *(InternalRule**)((byte*)GetClassData(*(RulesElement**)((byte*)level + 20)) + 96);
+        while (next != null)
+        {
+            prev = next;
+            next = *(InternalRule**)next;
+        }
+        *(InternalRule**)rule = null;
+        if (prev == null)
+            *(InternalRule**)((byte*)GetClassData(*(RulesElement**)((byte*)level + 20)) + 96) = rule;
+        else
+            *(InternalRule**)prev = rule;
+        return true;
+    }
+
+    /// <summary>
+    /// The depth never drops below zero.
+    /// </summary>
+    internal static unsafe void DecrementDepth(XMLParse* parse)
+    {
+        if (*(uint*)((byte*)parse + 528) > 0)
+            --*(int*)((byte*)parse + 528);
+    }
+
+    internal static unsafe Tag* ResetTag(Tag* tag)
+    {
+        *(int*)tag = 0;
+        *(int*)((byte*)tag + 4) = 0;
+        *(int*)((byte*)tag + 8) = 0;
+        *(int*)((byte*)tag + 12) = 0;
+        *(int*)((byte*)tag + 16) = 0;
+        return tag;
+    }
+
+    /// <summary>
+    /// Bit 1 of flags also frees the tag's memory after destroying it.
+    /// </summary>
+    internal static unsafe void* ReleaseTag(Tag* tag, uint flags)
+    {
+        DestroyTag(tag);
+        if ((flags & 1) > 0)
+            delete(tag);
+        return tag;
+    }
+
+    [return: MarshalAs(UnmanagedType.U2)]
+    internal static unsafe char SkipWhitespace(XMLParse* parse)
+    {
+        char result = ReadChar(parse);
+        while (iswspace(result) != 0)
+            result = ReadChar(parse);
+        return result;
+    }
+
+    internal static unsafe void FreeAttributeList(TagAttribute* list)
+    {
+        while (list != null)
+        {
+            TagAttribute* next = *(TagAttribute**)list;
+            if (*(void**)((byte*)list + 4) != null)
+                free(*(void**)((byte*)list + 4));
+            if (*(void**)((byte*)list + 8) != null)
+                free(*(void**)((byte*)list + 8));
+            free((void*)list);
+            list = next;
+        }
+    }
+
+    /// <summary>
+    /// Frees the tag name and all attributes, and leaves both pointers null for reuse.
+    /// </summary>
+    internal static unsafe void ResetTagState(char** tag, TagAttribute** attr_list)
+    {
+        if (*tag != null)
+            free(*tag);
+        *tag = null;
+        FreeAttributeList(*attr_list);
+        *attr_list = null;
+    }
+
+    internal static unsafe XMLParse* InitXmlParser(XMLParse* parse, char* fname)
+    {
+        *(char**)parse = fname;
+        *(int*)((byte*)parse + 4) = 1;
+        *(int*)((byte*)parse + 8) = 0;
+        *(int*)((byte*)parse + 524) = 0;
+        *(int*)((byte*)parse + 528) = 0;
+        return parse;
+    }
+
+    internal static unsafe Tag* ReadTag(XMLParse* parse)
+    {
+        Tag* result;
+
+        result = null;
+        if (FindNextTag(parse))
+            result = ParseTag(parse);
+        return result;
+    }
+
+    /// <summary>
+    /// Case-sensitive djb2 without folding, so unlike HashString the full 32-bit value is kept.
+    /// </summary>
+    internal static unsafe uint GenerateHash(char* str, uint len)
+    {
+        uint hash_val = 5381;
+        while (len-- > 0)
+        {
+            int str_val = *(ushort*)str;
+            str++;
+            hash_val = (hash_val << 5) + hash_val + (uint)str_val;
+        }
+        return hash_val;
+    }
+
+    /// <summary>
+    /// Hashes the loaded buffer between the offsets at 528 and 532; a file that cannot be opened
+    /// hashes to 0.
+    /// </summary>
+    internal static unsafe uint FileHash(char* filename)
+    {
+        XMLParse* parse = OpenXmlParse(filename);
+        uint result;
+        if (parse == null)
+            result = 0;
+        else
+        {
+            uint hash = GenerateHash(*(char**)((byte*)parse + 524) + *(int*)((byte*)parse + 528), (uint)(*(int*)((byte*)parse + 532) - *(int*)((byte*)parse + 528)));
+            DeleteXmlParse(parse, 1u);
+            result = hash;
+        }
+        return result;
+    }
+}
