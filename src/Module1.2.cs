@@ -1,3 +1,4 @@
+using std;
 using System;
 using D20RulesEngine;
 

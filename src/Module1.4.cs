@@ -157,7 +157,7 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	static bool InitializeRulesDb(StringTableStruct* table, RulesDB* db, char* dbdir, PROGRESS cb)
+	static bool InitializeRulesDb(StringTableStruct* table, RulesDB* db, char* dbdir, D20Workspace.PROGRESS cb)
 	{
 		
 		return true;

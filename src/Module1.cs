@@ -1,3 +1,4 @@
+using std;
 using Core;
 using D20RulesEngine;
 using D20XML;

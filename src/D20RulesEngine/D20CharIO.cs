@@ -16,6 +16,7 @@ namespace D20RulesEngine
 		/// </summary>
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool Write(char* text) { bool tmp0 = Output(text); return tmp0; }
+		public virtual bool Save(D20Workspace ws, char* filename) { throw new NotImplementedException(); }
         /// <summary>
         /// DestroyGrowingString is only called for a non-null buffer; its result is ignored.
         /// </summary>

@@ -25,9 +25,9 @@ namespace D20RulesEngine
         public CharLoot* offhandWeapon;
 
         public RulesElement* power;
-        public StdRuntime.StdList* dmg_type_max;
-        public StdRuntime.StdList* att_type_max;
-        public StdRuntime.KeywordList* keywords;
+        public std.StdList* dmg_type_max;
+        public std.StdList* att_type_max;
+        public std.fu* keywords;
 
         // Accessor functions
         public uint DmgBonusCount() { return (uint)(dmg_type_max == null ? 0 : Module1.GetHashTableSize(dmg_type_max)); }
