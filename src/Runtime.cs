@@ -11,9 +11,3 @@ namespace Core
     public class Progress { public enum State { NotStarted } }
 }
 namespace StdRuntime { }
-namespace D20XML
-{
-    public struct XMLParse { }
-    public struct Tag { }
-    public struct TagAttribute { }
-}
