@@ -820,7 +820,7 @@ internal partial class Module1 {
         uint count = wcslen(str);
         while (true)
         {
-            iter = ws.IterateRulesElements(iter, *(int*)((nint)ws.db + 36));
+            iter = ws.IterateRulesElements(iter, (D20Type*)*(int*)((nint)ws.db + 36));
             if (iter == null)
             {
                 break;
@@ -978,4 +978,42 @@ internal partial class Module1 {
     }
 
     internal static unsafe void PrereqBlockNoOp(PrereqBlock* c) { }
+
+    // Prerequisites
+
+    internal static unsafe Prereq* ewm(RulesDB* db) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe void ewo(LineParse* c, char* input, uint len, char sep) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe Prereq* eys(D20Workspace ws, RulesElement* elem, char* text, uint len, int flags) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe bool exf(D20Workspace ws, char* text, uint len) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe bool exg(D20Workspace ws, char* text, uint len) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe Prereq* ews(D20Workspace ws, RulesElement* elem, bool flag, Prereq* thisItem, int index) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe bool eyz(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* leaf) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe RulesElement* ezm(Prereq* p, D20Type* type) {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe char* fjm(char* _Str, char* _SubStr) {
+        throw new System.NotImplementedException();
+    }
 }

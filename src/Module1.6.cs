@@ -643,7 +643,7 @@ internal unsafe partial class Module1
         RulesElement* rulesElem;
         while (true)
         {
-            chelem = ws.IterateCharElements(chelem, 0);
+            chelem = ws.IterateCharElements(chelem, (D20Type*)0);
             if ((chelem == null))
             {
                 break;
@@ -983,5 +983,468 @@ internal unsafe partial class Module1
             return true;
         }
         return ApplyLevelToElement(ws, added, level, rule);
+    }
+
+    // Rules database: element lookup, categories
+
+    internal static RulesElement* FindRulesElement(D20Workspace ws, char* name, D20Type* type)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static D20Type* FindTypeByNameLength(D20Workspace ws, char* type, uint len)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* FindRulesElementCustom(D20Workspace ws, char* name, D20Type* type, char* desc, char* url)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void DatabaseDelete(D20Workspace ws, RulesDB* db)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static string DescriptionText(D20Workspace ws, char* text)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsInternalRulesElement(RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool RulesElementIsAParagonPath(RulesDB* db, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool RulesElementIsAEpicDestiny(RulesDB* db, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsElementUsable(D20Workspace ws, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static StringTableStr* GetElementName(StringTableStr* c, D20Workspace ws, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool MatchesName(D20Workspace ws, RulesElement* elem, char* name)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void FreeElementData(RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void UnlinkRuleElement(D20Workspace ws, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void NukeElement(D20Character* character, CharElement* chelem, CharElement* nuker)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void AddCategoryItem(Category* category, StringTableStruct* table, RulesDB* db, char* start, char* end)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool MatchesCategory(CategoryMatch* match)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void eed(CategoryMatch* c, GrowingString* result, bool useNames)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void faj(CategoryMatch* match, StringTableStruct* table, RulesDB* db, char* text)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    // Character, ability scores, levels and history
+
+    internal static D20Character* CharacterCreate(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void CharacterDelete(D20Workspace ws, D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void DestructCharElement(CharElement* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void DestructCharLevel(CharLevel* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static int AbilityModifier(int value)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool AbilityScoreLegal(AbilityBlock* abilities)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static int AbilityScorePointValue(AbilityBlock* abilities)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool AbilityScoresBlank(AbilityBlock* abilities)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static int GetAbilityPointCost(int score)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool SetCharScore(D20Character* character, StringTableStruct* table, char* name, int value)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void InitAbilityScores(D20Character* character, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* rules_element(CharElement* chelem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* GetRulesElement(CharElement* chelem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* dqn(CharElement* chelem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* GetClassData(RulesElement* classElem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static CharElement* AddChildElement(D20Character* character, CharElement* parent, CharElement*** child, RulestextOption option)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void SetCharRulesElement(CharElement* chelem, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static CharElement* FindElement(int elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void PreserveCharName(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void RestoreCharName(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void efc(CharElement* list, CharElement* lose)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void ffk(D20Stat* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void ehy(std.CharacterStatList* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void eia(std.ElementLinkList* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void eic(std.MapTree* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    // Rules application, choices and Update
+
+    internal static bool AddCharRulesElement(D20Workspace ws, CharElement* chelem, CharLevel* level, bool strict)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void PrepareElement(D20Workspace ws, CharElement* chelem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool ApplyElementAtLevel(D20Workspace ws, CharElement* chelem, CharLevel* level, bool apply)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool AddLevelSpecials(D20Workspace ws, CharLevel* level)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void CharacterClearLimits(D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void CharacterClearOptions(D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void InitCharProf(D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void InitCharResistances(D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void InitCharImmune(D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void InitCategoryOpt(CategoryOpt* opt, D20Workspace ws, CharLevel* level)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool RetrainChoices(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsFeatureAvailable(D20Workspace ws, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool DoesClassAssignDeity(D20Workspace ws, RulesElement* classElem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool ChoiceVisible(D20Choice* choice, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void UpdateChoiceElement(D20Choice* choice, D20Workspace ws, int index)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void UpdateChoiceElement(D20Choice* choice, D20Workspace ws, string name)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void SetChoiceElement(D20Choice* choice, D20Workspace ws, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* GetChoiceElement(D20Choice* choice)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* GetChosenElement(D20Choice* choice)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* dqq(D20Choice* choice)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void dqo(CharElement* c, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static D20Choice* egz(D20Choice* c, D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static CharLevel* GetChoiceLevel(D20Choice* choice)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void ResetChoice(D20Choice* choice)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void RefreshChoice(D20Choice* choice, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool ValidateChoice(D20Choice* choice, D20Workspace ws, bool strict)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool AutoCompleteChoice(D20Choice* choice, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool PerPageAutoCompleteChoice(D20Choice* choice, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsChoiceSelected(D20Choice* choice, uint index)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsChoiceLegal(D20Choice* choice, uint index)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static char* GetIllegalExplanation(D20Choice* choice, D20Workspace ws, uint index)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsChoiceValid(D20Choice* choice, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsChoiceMade(D20Choice* choice, D20Character* character)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool IsChoiceUserEdit(D20Choice* choice, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool RemoveUserEdit(D20Choice* choice, D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static RulesElement* ChooseCustomElement(D20Choice* choice, D20Workspace ws, string name, string url)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void LoseChoiceElement(D20Choice* choice, D20Workspace ws, RulesElement* elem)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    // Character statistics
+
+    internal static StringTableEntryStruct* FindStatEntry(StringTableStr* name)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static int GetCharStatValue(D20Workspace ws, CharLevel* level, D20Stat* stat, std.StdList* type_max, int* non_zero, int* zero)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static int ComputeStatValue(D20Workspace ws, CharLevel* level, D20Stat* stat, std.StdList* type_max, int* non_zero, int* zero)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static int NegateStat(int value)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool CharStatAddApplies(D20Workspace ws, CharLevel* level, D20StatAdd* add)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static bool MeetsStatCondition(SharedStatAdd* condition, D20Workspace ws, CharElement* me, CharLevel* level)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static void CalcCombatStats(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static uint ComputeBeastAbilityScore(D20Workspace ws, uint index)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static uint CharacterBeastAttackBonus(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static uint CharacterBeastHitPoints(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static uint CharacterBeastHealingSurges(D20Workspace ws)
+    {
+        throw new System.NotImplementedException();
     }
 }

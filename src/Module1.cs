@@ -14,6 +14,42 @@ using System.Threading;
 
 internal partial class Module1
 {
+	// 4294967295 marks a reason as unset.
+	internal static uint __native_dllmain_reason = 4294967295u;
+
+	internal static uint __native_vcclrit_reason = 4294967295u;
+
+	internal static __enative_startup_state __native_startup_state;
+
+	// Set once the per-process start-up has run; cleared again by RunNativeExit.
+	internal static bool ShutdownPending;
+
+	internal static bool ExitPending;
+
+	// Set when the process-wide exit functions still have to run (_cexit in RunNativeExit).
+	internal static bool ExitStarted;
+
+	internal static bool IsExiting;
+
+	// Nonzero once the unload events are hooked.
+	internal static int workerCount;
+
+	// Set to 1 by the first OnProcessExit, so the exit work runs only once.
+	internal static int pendingCount;
+
+	internal static bool isRunning;
+
+	internal static Core.Progress.State targetState;
+
+	internal static Core.Progress.State previousState;
+
+	internal static Core.Progress.State savedState;
+
+	internal static Core.Progress.State currentState;
+
+	// Loads of the module not yet matched by an exit.
+	internal static int ActiveRefCount;
+
 	internal static bool IsDllMainReasonSet()
 	{
 		uint num;
@@ -82,6 +118,16 @@ internal partial class Module1
 		return (Module1.IsDefaultDomainPhase() && !Module1.ShutdownPending) || (Module1.IsAppDomainPhase() && !Module1.ExitPending && Module1.__native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
+	internal static bool IsDefaultDomainPhase()
+	{
+		return AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
+	internal static bool IsAppDomainPhase()
+	{
+		return !AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
 	internal static bool IsStartupComplete()
 	{
 		return Module1.IsExiting;
@@ -128,11 +174,26 @@ internal partial class Module1
 		Module1.RaiseLoadFailure();
 	}
 
+	internal static void RaiseLoadFailure()
+	{
+		throw new InvalidOperationException("The C++ module failed to load while attempting to initialize the default appdomain.");
+	}
+
 	[DebuggerStepThrough]
 	internal unsafe static void RegisterUnloadEvents(LanguageSupport* c)
 	{
 		Module1.SetHandleTarget((GcHandleSlot*)c, "The C++ module failed to load during registration for the unload events.\n");
 		Module1.RegisterDomainUnloadHandler(new EventHandler(Module1.OnProcessExit));
+	}
+
+	/// <summary>
+	/// The handler is hooked to both the domain unload and the process exit; OnProcessExit runs its
+	/// work only the first time.
+	/// </summary>
+	internal static void RegisterDomainUnloadHandler(EventHandler handler)
+	{
+		AppDomain.CurrentDomain.DomainUnload += handler;
+		AppDomain.CurrentDomain.ProcessExit += handler;
 	}
 
 	internal static void RunAppExitCallback()
@@ -156,6 +217,67 @@ internal partial class Module1
 		}
 		Module1.ExitPending = false;
 		return 0;
+	}
+
+	/// <summary>
+	/// Runs the functions registered with _atexit_m_appdomain, last registered first, then frees
+	/// the table. _encode_pointer is the identity, so the stored table pointers are used as they
+	/// are.
+	/// </summary>
+	internal unsafe static void _app_exit_callback()
+	{
+		if (Module1.__onexitbegin_app_domain == null)
+		{
+			return;
+		}
+		while (Module1.__onexitend_app_domain > Module1.__onexitbegin_app_domain)
+		{
+			Module1.__onexitend_app_domain = (void**)Module1.__onexitend_app_domain - 1;
+			void* pf = *(void**)Module1.__onexitend_app_domain;
+			if (pf != null)
+			{
+				((delegate*<void>)pf)();
+			}
+		}
+		Marshal.FreeHGlobal(new IntPtr(Module1.__onexitbegin_app_domain));
+		Module1.__onexitbegin_app_domain = null;
+		Module1.__onexitend_app_domain = null;
+		Module1.__exit_list_size_app_domain = 0u;
+		Module1.ReleaseStateRef();
+	}
+
+	/// <summary>
+	/// The same for the process-wide table that _initatexit_m sets up.
+	/// </summary>
+	internal unsafe static void _exit_callback()
+	{
+		if (Module1.AtexitHead == null)
+		{
+			return;
+		}
+		while (Module1.AtexitTail > Module1.AtexitHead)
+		{
+			Module1.AtexitTail = (void**)Module1.AtexitTail - 1;
+			void* pf = *(void**)Module1.AtexitTail;
+			if (pf != null)
+			{
+				((delegate*<void>)pf)();
+			}
+		}
+		Marshal.FreeHGlobal(new IntPtr(Module1.AtexitHead));
+		Module1.AtexitHead = null;
+		Module1.AtexitTail = null;
+		Module1.AtexitCapacity = 0u;
+		Module1.ReleaseStateRef();
+	}
+
+	/// <summary>
+	/// Runs whatever exit functions are still registered; nothing here opens streams to flush.
+	/// </summary>
+	internal static void _cexit()
+	{
+		Module1._app_exit_callback();
+		Module1._exit_callback();
 	}
 
 	[PrePrepareMethod]
@@ -194,6 +316,27 @@ internal partial class Module1
 		{
 			Module1.ThrowNestedFailure(innerException, null);
 		}
+	}
+
+	/// <summary>
+	/// The last exit of the module runs the process-wide exit work.
+	/// </summary>
+	internal unsafe static void FinalizeModuleExit()
+	{
+		Module1.IsExiting = true;
+		Module1.RunNativeExit(null);
+	}
+
+	/// <summary>
+	/// Raised when cleaning up after a failed load fails too; both failures are kept.
+	/// </summary>
+	internal static void ThrowNestedFailure(Exception innerException, Exception nestedException)
+	{
+		if (innerException == null || nestedException == null)
+		{
+			throw new InvalidOperationException("The C++ module failed to clean up after a load failure.", nestedException ?? innerException);
+		}
+		throw new AggregateException("The C++ module failed to clean up after a load failure.", innerException, nestedException);
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -235,6 +378,38 @@ internal partial class Module1
 			}
 			Module1.ThrowModuleLoadFailure(Module1.GetHandleTarget((GcHandleSlot*)c), null);
 		}
+	}
+
+	/// <summary>
+	/// Sets up the exit tables once per process, then hooks the unload events so that
+	/// OnProcessExit runs the registered exit functions.
+	/// </summary>
+	internal unsafe static void InitializeNativeModule(LanguageSupport* c)
+	{
+		if (Module1.IsNativeInitializing())
+		{
+			Module1.__native_startup_state = __enative_startup_state.__initializing;
+			if (Module1.AtexitHead == null && Module1._initatexit_m() == 0)
+			{
+				Module1.ReportDefaultDomainLoadFailure(c);
+			}
+			if (Module1.__onexitbegin_app_domain == null)
+			{
+				Module1._initatexit_app_domain();
+			}
+			Module1.ShutdownPending = true;
+			Module1.ExitPending = true;
+			Module1.ExitStarted = true;
+			Module1.__native_startup_state = __enative_startup_state.__initialized;
+		}
+		Module1.RegisterUnloadEvents(c);
+		Module1.workerCount = 1;
+		Module1.isRunning = true;
+	}
+
+	internal static void ThrowModuleLoadFailure(string message, Exception innerException)
+	{
+		throw new InvalidOperationException(message, innerException);
 	}
 
 	internal unsafe static LanguageSupport* CreateHandleSlot(LanguageSupport* c)
@@ -300,6 +475,14 @@ internal partial class Module1
 		return Module1.GetExceptionMessage((ai*)((byte*)c + 12));
 	}
 
+	/// <summary>
+	/// The message string object starts with the pointer to its text.
+	/// </summary>
+	internal unsafe static sbyte* GetExceptionMessage(ai* c)
+	{
+		return *(sbyte**)c;
+	}
+
 	internal unsafe static void _AtModuleExit_m(delegate*<void> pf)
 	{
 		// Failing to register a module-exit function ends the process.
@@ -307,6 +490,61 @@ internal partial class Module1
 		{
 			Module1.abort();
 		}
+	}
+
+	/// <summary>
+	/// Appends pf to the domain's exit table, setting the table up on first use and growing it by
+	/// 32 entries when full. Returns 0, or -1 when memory runs out.
+	/// </summary>
+	internal unsafe static int _atexit_m_appdomain(delegate*<void> pf)
+	{
+		if (Module1.__onexitbegin_app_domain == null)
+		{
+			Module1._initatexit_app_domain();
+		}
+		uint num = (uint)((void**)Module1.__onexitend_app_domain - (void**)Module1.__onexitbegin_app_domain);
+		if (num >= Module1.__exit_list_size_app_domain)
+		{
+			uint num2 = Module1.__exit_list_size_app_domain + 32u;
+			IntPtr intPtr;
+			try
+			{
+				intPtr = Marshal.ReAllocHGlobal(new IntPtr(Module1.__onexitbegin_app_domain), new IntPtr((long)num2 * sizeof(void*)));
+			}
+			catch (OutOfMemoryException)
+			{
+				return -1;
+			}
+			Module1.__onexitbegin_app_domain = Module1._encode_pointer(intPtr.ToPointer());
+			Module1.__onexitend_app_domain = (void**)Module1.__onexitbegin_app_domain + num;
+			Module1.__exit_list_size_app_domain = num2;
+		}
+		*(void**)Module1.__onexitend_app_domain = (void*)pf;
+		Module1.__onexitend_app_domain = (void**)Module1.__onexitend_app_domain + 1;
+		return 0;
+	}
+
+	internal static void abort()
+	{
+		Environment.FailFast("abort() was called.");
+	}
+
+	// Head of the registered facets, linked through each node's first field.
+	internal unsafe static _Fac_node* FacetList;
+
+	private static readonly object FacetRegistryLock = new object();
+
+	/// <summary>
+	/// One lock guards the registry whatever the lock number.
+	/// </summary>
+	internal static void LockFacetRegistry(int num)
+	{
+		Monitor.Enter(Module1.FacetRegistryLock);
+	}
+
+	internal static void UnlockFacetRegistry(int num)
+	{
+		Monitor.Exit(Module1.FacetRegistryLock);
 	}
 
 	internal unsafe static _Fac_node* InitFacetNode(_Fac_node* c, _Fac_node* _Nextarg, locale.facet* _Facptrarg)
@@ -366,6 +604,14 @@ internal partial class Module1
 	}
 
 	/// <summary>
+	/// The node does not own its facet, so releasing it only drops the facet pointer at offset 4.
+	/// </summary>
+	internal unsafe static void ReleaseFacetNode(_Fac_node* c)
+	{
+		*(locale.facet**)((byte*)c + 4) = null;
+	}
+
+	/// <summary>
 	/// The tidy routine is registered only when the list is empty, that is, for the first facet.
 	/// Each 8-byte node has next at offset 0 and the facet at offset 4, and is pushed at the head.
 	/// </summary>
@@ -407,6 +653,44 @@ internal partial class Module1
 	internal unsafe static CopyableBlock* AssignBd(CopyableBlock* c, CopyableBlock* d)
 	{
 		return c;
+	}
+
+	internal unsafe static void CopyBlock(CopyableBlock* target, CopyableBlock* source)
+	{
+		Module1.AssignBd(target, source);
+	}
+
+	// A GCHandle (as its IntPtr) to the state object, which also serves as the state lock; null
+	// when there is none.
+	internal unsafe static void* fiberContext;
+
+	// References to the state object taken by AcquireStateLock.
+	internal static int initCount;
+
+	[DebuggerStepThrough]
+	internal unsafe static void StoreStateObject(object value)
+	{
+		Module1.fiberContext = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static object GetStateLockObject()
+	{
+		if (Module1.fiberContext != null)
+		{
+			return GCHandle.FromIntPtr(new IntPtr(Module1.fiberContext)).Target;
+		}
+		return null;
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static void DestroyStateObject()
+	{
+		if (Module1.fiberContext != null)
+		{
+			GCHandle.FromIntPtr(new IntPtr(Module1.fiberContext)).Free();
+			Module1.fiberContext = null;
+		}
 	}
 
 	[DebuggerStepThrough]
@@ -547,6 +831,30 @@ internal partial class Module1
 		return 1;
 	}
 
+	// The process-wide exit table of delegate*<void> entries: head is its start, tail the next
+	// free entry, capacity its size in entries. The fields are void*, because Mono 6.8 fails on a
+	// field or local typed delegate*<void>*.
+	internal unsafe static void* AtexitHead;
+
+	internal unsafe static void* AtexitTail;
+
+	internal static uint AtexitCapacity;
+
+	// The exit table of this application domain, kept the same way.
+	internal unsafe static void* __onexitbegin_app_domain;
+
+	internal unsafe static void* __onexitend_app_domain;
+
+	internal static uint __exit_list_size_app_domain;
+
+	/// <summary>
+	/// Pointers are stored as they are, so nothing needs decoding.
+	/// </summary>
+	internal unsafe static void* _encode_pointer(void* ptr)
+	{
+		return ptr;
+	}
+
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
@@ -568,6 +876,168 @@ internal partial class Module1
 	{
 		char* result = Module1.FindWideChar(_Str, _Ch);
 		return result;
+	}
+
+	/// <summary>
+	/// Searching for the terminator finds it; a char that is absent gives null.
+	/// </summary>
+	internal unsafe static char* FindWideChar(char* _Str, [MarshalAs(UnmanagedType.U2)] char _Ch)
+	{
+		while (*_Str != _Ch)
+		{
+			if (*_Str == '\0')
+			{
+				return null;
+			}
+			_Str++;
+		}
+		return _Str;
+	}
+
+	internal unsafe static char* FindLastCharNative(char* _Str, [MarshalAs(UnmanagedType.U2)] char _Ch)
+	{
+		char* result = null;
+		do
+		{
+			if (*_Str == _Ch)
+			{
+				result = _Str;
+			}
+		}
+		while (*(_Str++) != '\0');
+		return result;
+	}
+
+	internal unsafe static uint wcslen(char* str)
+	{
+		uint num = 0u;
+		while (str[num] != '\0')
+		{
+			num += 1u;
+		}
+		return num;
+	}
+
+	/// <summary>
+	/// Copies at most count chars and always terminates dest. Returns 0, 22 (EINVAL) for a missing
+	/// buffer, or 34 (ERANGE) when the copy and its terminator do not fit in size chars; dest is
+	/// then left empty.
+	/// </summary>
+	internal unsafe static int wcsncpy_s(char* dest, uint size, char* src, uint count)
+	{
+		if (dest == null || size == 0u)
+		{
+			return 22;
+		}
+		if (src == null)
+		{
+			*dest = '\0';
+			return 22;
+		}
+		uint num = 0u;
+		while (num < count && src[num] != '\0')
+		{
+			if (num + 1u >= size)
+			{
+				*dest = '\0';
+				return 34;
+			}
+			dest[num] = src[num];
+			num += 1u;
+		}
+		dest[num] = '\0';
+		return 0;
+	}
+
+	internal unsafe static int _wcsicmp(char* str1, char* str2)
+	{
+		int num;
+		int num2;
+		do
+		{
+			num = Module1.towlower(*(str1++));
+			num2 = Module1.towlower(*(str2++));
+		}
+		while (num == num2 && num != 0);
+		return num - num2;
+	}
+
+	internal unsafe static int _wcsnicmp(char* str1, char* str2, uint count)
+	{
+		for (uint num = 0u; num < count; num += 1u)
+		{
+			int num2 = Module1.towlower(str1[num]);
+			int num3 = Module1.towlower(str2[num]);
+			if (num2 != num3)
+			{
+				return num2 - num3;
+			}
+			if (num2 == 0)
+			{
+				break;
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Leading white space and one sign are skipped; the digits that follow are read, and text
+	/// without digits gives 0.
+	/// </summary>
+	internal unsafe static int _wtoi(char* str)
+	{
+		if (str == null)
+		{
+			return 0;
+		}
+		while (Module1.iswspace(*str) != 0)
+		{
+			str++;
+		}
+		bool flag = *str == '-';
+		if (*str == '-' || *str == '+')
+		{
+			str++;
+		}
+		int num = 0;
+		while (*str >= '0' && *str <= '9')
+		{
+			num = num * 10 + (*str - '0');
+			str++;
+		}
+		return flag ? (-num) : num;
+	}
+
+	/// <summary>
+	/// As in the "C" locale, only 'A' to 'Z' change.
+	/// </summary>
+	internal static int tolower(int c)
+	{
+		if (c >= 'A' && c <= 'Z')
+		{
+			return c + 32;
+		}
+		return c;
+	}
+
+	internal static ushort towlower(ushort c)
+	{
+		return (ushort)char.ToLowerInvariant((char)c);
+	}
+
+	internal static int iswalpha(ushort c)
+	{
+		return char.IsLetter((char)c) ? 1 : 0;
+	}
+
+	internal static int iswdigit(ushort c)
+	{
+		return (c >= '0' && c <= '9') ? 1 : 0;
+	}
+
+	internal static int iswspace(ushort c)
+	{
+		return char.IsWhiteSpace((char)c) ? 1 : 0;
 	}
 
 	internal unsafe static GrowingString* InitGrowingString(GrowingString* c)
@@ -623,6 +1093,29 @@ internal partial class Module1
 			result = ptr2;
 		}
 		return result;
+	}
+
+	/// <summary>
+	/// A null-terminated copy in memory from malloc, which the caller frees with free; null for a
+	/// null string or when memory runs out.
+	/// </summary>
+	internal unsafe static char* StrdupManaged(string str)
+	{
+		if (str == null)
+		{
+			return null;
+		}
+		char* ptr = (char*)Module1.malloc((uint)(str.Length + 1) * 2u);
+		if (ptr == null)
+		{
+			return null;
+		}
+		for (int i = 0; i < str.Length; i++)
+		{
+			ptr[i] = str[i];
+		}
+		ptr[str.Length] = '\0';
+		return ptr;
 	}
 
 	internal unsafe static char* GetStringPointer(StringTableStr* c)
@@ -1021,7 +1514,7 @@ internal partial class Module1
 	internal unsafe static StringTableStr* GetFirstCharElementName(StringTableStr* c, D20Workspace ws)
 	{
 		CharElement* ptr = null;
-		ptr = ws.IterateCharElements(ptr, *(int*)((byte*)ws.db + 84));
+		ptr = ws.IterateCharElements(ptr, (D20Type*)*(int*)((byte*)ws.db + 84));
 		StringTableStr* result;
 		if (ptr != null)
 		{
@@ -1030,7 +1523,7 @@ internal partial class Module1
 		}
 		else
 		{
-			ptr = ws.IterateCharElements(ptr, *(int*)((byte*)ws.db + 76));
+			ptr = ws.IterateCharElements(ptr, (D20Type*)*(int*)((byte*)ws.db + 76));
 			if (ptr != null)
 			{
 				Module1.GetElementName(c, ws, Module1.GetCharElementRules(ptr));
@@ -1038,7 +1531,7 @@ internal partial class Module1
 			}
 			else
 			{
-				ptr = ws.IterateCharElements(ptr, *(int*)((byte*)ws.db + 68));
+				ptr = ws.IterateCharElements(ptr, (D20Type*)*(int*)((byte*)ws.db + 68));
 				if (ptr != null)
 				{
 					Module1.GetElementName(c, ws, Module1.GetCharElementRules(ptr));
@@ -1127,6 +1620,155 @@ internal partial class Module1
 
 	internal unsafe static void delete(void* c, void* d)
 	{
+	}
+
+	internal unsafe static void delete(void* c)
+	{
+		Module1.free(c);
+	}
+
+	/// <summary>
+	/// Unlike malloc, running out of memory throws.
+	/// </summary>
+	internal unsafe static void* @new(uint size)
+	{
+		return Marshal.AllocHGlobal(new IntPtr((long)(size == 0u ? 1u : size))).ToPointer();
+	}
+
+	internal unsafe static void* @new(uint size, void* _Where)
+	{
+		return _Where;
+	}
+
+	/// <summary>
+	/// Returns null when memory runs out; a size of 0 still gives a distinct block.
+	/// </summary>
+	internal unsafe static void* malloc(uint size)
+	{
+		try
+		{
+			return Marshal.AllocHGlobal(new IntPtr((long)(size == 0u ? 1u : size))).ToPointer();
+		}
+		catch (OutOfMemoryException)
+		{
+			return null;
+		}
+	}
+
+	internal unsafe static void* calloc(uint num, uint size)
+	{
+		ulong num2 = (ulong)num * (ulong)size;
+		if (num2 > 4294967295uL)
+		{
+			return null;
+		}
+		void* ptr = Module1.malloc((uint)num2);
+		if (ptr != null)
+		{
+			Module1.memset(ptr, 0, (uint)num2);
+		}
+		return ptr;
+	}
+
+	/// <summary>
+	/// A null block is allocated anew and a size of 0 frees it. When memory runs out the result is
+	/// null and the old block stays valid.
+	/// </summary>
+	internal unsafe static void* realloc(void* ptr, uint size)
+	{
+		if (ptr == null)
+		{
+			return Module1.malloc(size);
+		}
+		if (size == 0u)
+		{
+			Module1.free(ptr);
+			return null;
+		}
+		try
+		{
+			return Marshal.ReAllocHGlobal(new IntPtr(ptr), new IntPtr((long)size)).ToPointer();
+		}
+		catch (OutOfMemoryException)
+		{
+			return null;
+		}
+	}
+
+	internal unsafe static void free(void* ptr)
+	{
+		if (ptr != null)
+		{
+			Marshal.FreeHGlobal(new IntPtr(ptr));
+		}
+	}
+
+	/// <summary>
+	/// Copies forwards or backwards as the blocks lie, so overlapping blocks copy correctly.
+	/// </summary>
+	internal unsafe static void* memmove(void* dest, void* src, uint count)
+	{
+		byte* ptr = (byte*)dest;
+		byte* ptr2 = (byte*)src;
+		if (ptr < ptr2)
+		{
+			for (uint num = 0u; num < count; num += 1u)
+			{
+				ptr[num] = ptr2[num];
+			}
+		}
+		else
+		{
+			for (uint num = count; num > 0u; num -= 1u)
+			{
+				ptr[num - 1u] = ptr2[num - 1u];
+			}
+		}
+		return dest;
+	}
+
+	internal unsafe static void* memset(void* dest, int c, uint count)
+	{
+		byte* ptr = (byte*)dest;
+		for (uint num = 0u; num < count; num += 1u)
+		{
+			ptr[num] = (byte)c;
+		}
+		return dest;
+	}
+
+	/// <summary>
+	/// Called when a checked iterator is misused.
+	/// </summary>
+	internal static void _invalid_parameter_noinfo()
+	{
+		throw new InvalidOperationException("Invalid parameter passed to a C runtime function.");
+	}
+
+	/// <summary>
+	/// Seconds since 1970-01-01 UTC, also stored through timer when it is not null.
+	/// </summary>
+	internal unsafe static long _time64(long* timer)
+	{
+		long num = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+		if (timer != null)
+		{
+			*timer = num;
+		}
+		return num;
+	}
+
+	/// <summary>
+	/// Nothing opens a stream, so there is nothing to flush or close: a null stream gives -1 (EOF),
+	/// any other 0.
+	/// </summary>
+	internal unsafe static int fclose(_iobuf* stream)
+	{
+		if (stream == null)
+		{
+			return -1;
+		}
+		return 0;
 	}
 
 	internal unsafe static _Aux_cont* InitAuxContainer(_Aux_cont* c, _Container_base_aux* _Pcont)

@@ -99,6 +99,11 @@ namespace D20RulesEngine
             }
         }
 
+        public unsafe D20Type* type
+        {
+            get { throw new NotImplementedException(); }
+        }
+
         /// <summary>
         /// A choice with no type reports an empty name.
         /// </summary>
