@@ -151,9 +151,9 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	static bool HasCharElements(D20Workspace ws)
+	internal static bool HasCharElements(D20Workspace ws)
 	{
-		return (ws.IterateCharElements(0, ws.db->type_Message)!=null);
+		return (ws.IterateCharElements(null, ws.db->type_Message)!=null);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -450,7 +450,7 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	static bool IsWeaponType(D20Workspace ws, RulesElement* rule)
+	internal static bool IsWeaponType(D20Workspace ws, RulesElement* rule)
 	{
 		D20Type * type = rule->type;
 		if (type == ws.db->type_Summon || type == ws.db->type_Companion || type == ws.db->type_MagicItem
@@ -462,7 +462,7 @@ unsafe partial class Module1
 		return false;
 	}
 
-	static string GetLootDisplayName(D20Workspace ws, CharLoot* loot)
+	internal static string GetLootDisplayName(D20Workspace ws, CharLoot* loot)
 	{
 		if (loot != null && StringTableSetGet((StringTableStr*)&loot->customization) != null)
 		{
@@ -521,7 +521,7 @@ unsafe partial class Module1
 		}
 	}
 
-	static void MemoryReport()
+	internal static void MemoryReport()
 	{
 
 	}
@@ -902,5 +902,225 @@ unsafe partial class Module1
 			*len += 18;
 		}
 		return true;
+	}
+
+	internal static uint nextLootID = 1;
+
+	internal static void FreeLootCustomizationCustomSentientPowers(LootCustomization* a)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsPairableLoot(D20Workspace ws, RulesElement* elem)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsStringSetActive(D20Workspace ws, RulesElement* set)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static StringTableStr* AppendElementText(StringTableStr* ret, D20Workspace ws, char* name)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static StringTableStr* AppendElementLabel(StringTableStr* ret, D20Workspace ws, char* name)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool ExceptionEquipmentSlot(D20Workspace ws, CharElement* chelem, CharLevel* level, [MarshalAs(UnmanagedType.U1)] bool arms_slot)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsLootClaimed(D20Workspace ws, CharLoot* loot)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsLootClaimed(D20Workspace ws, CharLoot* loot, [MarshalAs(UnmanagedType.U1)] bool arms_slot_used)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsSetAvailableForHierarchy(D20Workspace ws, RulesElement* loot, RulesElement* enchant, uint mask)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* ResolveLoot(CharLoot* loot)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* ResolveLootEnchant(CharLoot* loot)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static string GetEnchantedName(D20Workspace ws, RulesElement* @base, RulesElement* ench_elem)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static char* GetLootDescription(D20Workspace ws, RulesElement* @base, RulesElement* enchant)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* UseBaseWeapon(D20Workspace ws, CharLoot* weapon, RulesElement* power)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* UseOffhandBaseWeapon(D20Workspace ws, CharLoot* weapon, RulesElement* power)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* UseEnchWeapon(D20Workspace ws, CharLoot* weapon, RulesElement* power)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool PrereqMatches(D20Workspace ws, RulesElement* elem, RulesElement* match)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* FindMagicalEnchantment(D20Workspace ws, RulesElement* @base)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool HasWeaponPower(D20Workspace ws, RulesElement* base_rule, RulesElement* ench_rule, RulesElement* power)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static void DeleteLootElement(D20Character* character, CharLoot* loot)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsMeleeOrRangedOrBow(D20Workspace ws, RulesElement* @base)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static void CreateLoot(D20Workspace ws, RulesElement* @base)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static void ForcedClaimLoot(D20Workspace ws)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool CanUsePowerWithWeapons(D20Workspace ws, CharLoot* mainhand, CharLoot* offhand, RulesElement* power)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static char* GetImplementKitType(D20Workspace ws, RulesElement* item)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static CharLoot* FindLootByID(D20Workspace ws, CharLootID lootID, CharLoot* first)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static void CharLootSetModified(D20Workspace ws, CharLoot* loot)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static string GetLootItemSlot(D20Workspace ws, CharLoot* loot)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static string CharLootNoteKey(D20Workspace ws, CharLoot* loot)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static void CharClearAllLoot(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static void CharAddTypedLoot(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay, RulesElement* base_elem, RulesElement* enchant_elem, int num)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static void AddSimpleWeapons(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* GetDefaultLootElement(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static CharLoot* FindDefaultWeapon(D20Workspace ws, RulesElement* power)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static RulesElement* FindDefaultPower(D20Workspace ws, CharLoot* weapon, uint flags)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsSpellbook(D20Workspace ws, CharElement* chelem)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsBasicAttack(D20Workspace ws, RulesElement* power)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static string esm(string components)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static char* FindWorkspaceString(D20Workspace ws, int flags)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal static char* ResolveWorkspaceString(D20Workspace ws, char* str)
+	{
+		throw new NotImplementedException();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool WriteElement(D20Workspace ws, int element, int level, D20CharIO io, int indent, int flags)
+	{
+		throw new NotImplementedException();
 	}
 }

@@ -145,6 +145,21 @@ namespace D20RulesEngine
             return ToXML(channel, character, table, 0);
         }
 
+        public bool ToXML(D20CharIO channel, D20Character* character, StringTableStruct* table, int indent)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Relink(D20Workspace ws)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Unlink(D20Workspace ws)
+        {
+            throw new NotImplementedException();
+        }
+
         // Loads the campaign configuration from a character file without destroying the current selection
         public bool LoadFromCharacter(D20Workspace ws, string filename)
         {

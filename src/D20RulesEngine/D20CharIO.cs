@@ -16,6 +16,8 @@ namespace D20RulesEngine
 		/// </summary>
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool Write(char* text) { bool tmp0 = Output(text); return tmp0; }
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool WriteChar([MarshalAs(UnmanagedType.U2)] char single_char) { throw new NotImplementedException(); }
 		public virtual bool Save(D20Workspace ws, char* filename) { throw new NotImplementedException(); }
         /// <summary>
         /// DestroyGrowingString is only called for a non-null buffer; its result is ignored.
