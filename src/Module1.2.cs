@@ -47,7 +47,7 @@ internal partial class Module1
 		}
 		if (level == null)
 		{
-			level = character->m_levelHead;
+			level = character->mCharLevels;
 			if (level == null)
 			{
 				return false;
@@ -55,7 +55,7 @@ internal partial class Module1
 		}
 		// The class id is a bit index into the element's requirement mask. For example, class id 3
 		// tests mask bit 0x8. In C# only the low five bits of the shift count are used.
-		return (elem->m_classreqflags & (1 << level->m_classid)) != 0;
+		return (elem->mLevelRequirements & (1 << level->mLevelNum)) != 0;
 	}
 
 	/// <summary>
@@ -65,18 +65,18 @@ internal partial class Module1
 	internal unsafe static CharLevel* FindCharLevelByValue(D20Workspace ws, char* text)
 	{
 		int classid = _wtoi(text);
-		CharLevel* nextLevel = ws.character->m_levelHead;
+		CharLevel* nextLevel = ws.character->mCharLevels;
 		CharLevel* ret;
 		while (true)
 		{
 			if (nextLevel != null)
 			{
-				if (nextLevel->m_classid == classid)
+				if (nextLevel->mLevelNum == classid)
 				{
 					ret = nextLevel;
 					break;
 				}
-				nextLevel = nextLevel->m_nextLevel;
+				nextLevel = nextLevel->mNextLevel;
 				continue;
 			}
 			ret = null;
@@ -170,16 +170,16 @@ internal partial class Module1
 		{
 			flags |= 1;
 		}
-		if (!WriteElement(ws, loot->m_lootType, 0, io, indent, flags))
+		if (!WriteElement(ws, loot->base_elem, 0, io, indent, flags))
 		{
 			return false;
 		}
 		// A zero second loot type means there is none. A nonzero type that FindElement cannot
 		// resolve is skipped silently, not reported as a failure.
-		if (loot->m_lootType2 != 0)
+		if (loot->enchant_elem != null)
 		{
-			CharElement* lootEntity = FindElement(loot->m_lootType2);
-			if (lootEntity != null && !WriteElement(ws, loot->m_lootType2, 0, io, indent, flags))
+			CharElement* lootEntity = FindElement(loot->enchant_elem);
+			if (lootEntity != null && !WriteElement(ws, loot->enchant_elem, 0, io, indent, flags))
 			{
 				return false;
 			}
@@ -379,6 +379,16 @@ internal partial class Module1
 	internal unsafe static void DestroyStatAdditionNodeHost(std.StatAdditionNodeHost* c)
 	{
 		DestroyStatAdditionAllocatorHolder((std.StatAdditionAllocatorHolder*)c);
+	}
+
+	internal unsafe static void DestroyListAllocatorHolder(std.ListAllocatorHolder* c)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal unsafe static void DestroyStatAdditionAllocatorHolder(std.StatAdditionAllocatorHolder* c)
+	{
+		throw new NotImplementedException();
 	}
 
 	internal unsafe static std.ListNodeHost._Node** GetStringNodeNext(std.ListNodeHost._Node* _Pnode)
@@ -658,7 +668,7 @@ internal partial class Module1
 
 	internal unsafe static StatAdditionIterator* IncrementStatAdditionIterator(StatAdditionIterator* c)
 	{
-		IncrementIterator((StatAdditionIteratorBase*)c);
+		IncrementIterator((StatAdditionList.StatAdditionIteratorBase*)c);
 		return c;
 	}
 
@@ -761,6 +771,41 @@ internal partial class Module1
 		return c;
 	}
 
+	internal unsafe static std._Iterator_base_aux* ConstructIteratorBase(std._Iterator_base_aux* c)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal unsafe static void AdoptContainer(std._Iterator_base_aux* c, std._Container_base_aux* _Pcont)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal unsafe static std._Container_base_aux* GetIteratorContainer(std._Iterator_base_aux* c)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal unsafe static std._Container_base_aux* GetContainer(std._Iterator_base_aux* c)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal unsafe static bool HasContainer(std._Iterator_base_aux* c)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal unsafe static bool HasSameContainer(std._Iterator_base_aux* c, std._Iterator_base_aux* _Other)
+	{
+		throw new NotImplementedException();
+	}
+
+	internal unsafe static bool SameContainer(std._Iterator_base_aux* c, std._Iterator_base_aux* _Other)
+	{
+		throw new NotImplementedException();
+	}
+
 	internal unsafe static std.ListNodeHost._Node** GetStringNodePrevious(std.ListNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_right;
@@ -787,7 +832,7 @@ internal partial class Module1
 			// The next pointer is read before the node is freed, because freeing makes the node's
 			// links unreadable.
 			std.ListNodeHost._Node* v2 = *GetStringNodeNext(v1);
-			DeallocateNode(&c->m_alnode, v1);
+			DeallocateNode((std.ep*)&c->m_alnode, (std.ei._Node*)v1);
 			FreeListNode(&c->m_alnode, v1, 1u);
 			v1 = v2;
 		}
@@ -814,14 +859,19 @@ internal partial class Module1
 		return AllocateListNodeMemory(_Count, 0);
 	}
 
+	internal unsafe static std.ListNodeHost._Node* AllocateListNodeMemory(uint _Count, int __unnamed001)
+	{
+		throw new NotImplementedException();
+	}
+
 	internal unsafe static void ConstructListNode(std.ListNodePointerAllocator* _Al, std.ListNodeHost._Node** _Ptr, std.ListNodeHost._Node** _Val)
 	{
-		AllocateEiNodePointer(_Ptr, _Val);
+		AllocateEiNodePointer((std.ei._Node**)_Ptr, (std.ei._Node**)_Val);
 	}
 
 	internal unsafe static void DestroyListNodes(std.ListNodePointerAllocator* _Al, std.ListNodeHost._Node** _Ptr)
 	{
-		DeallocateEiNodePointer(_Ptr);
+		DeallocateEiNodePointer((std.ei._Node**)_Ptr);
 	}
 
 	internal unsafe static std.StatAdditionNodeHost._Node** GetStatAdditionNodeHead(std.StatAdditionNodeHost._Node* _Pnode)
@@ -847,7 +897,7 @@ internal partial class Module1
 		while (v1 != c->m_headnode)
 		{
 			std.StatAdditionNodeHost._Node* v2 = *GetStatAdditionListHead(v1);
-			ReleaseListNode(&c->m_alnode, v1);
+			ReleaseListNode((std.er*)&c->m_alnode, (std.ej._Node*)v1);
 			FreeStatAdditionNode(&c->m_alnode, v1, 1u);
 			v1 = v2;
 		}
@@ -866,14 +916,19 @@ internal partial class Module1
 		return AllocateStatAdditionNodeMemory(_Count, 0);
 	}
 
+	internal unsafe static std.StatAdditionNodeHost._Node* AllocateStatAdditionNodeMemory(uint _Count, int __unnamed001)
+	{
+		throw new NotImplementedException();
+	}
+
 	internal unsafe static void ConstructStatAdditionNode(std.StatAdditionNodePointerAllocator* _Al, std.StatAdditionNodeHost._Node** _Ptr, std.StatAdditionNodeHost._Node** _Val)
 	{
-		AllocateEjNodePointer(_Ptr, _Val);
+		AllocateEjNodePointer((std.ej._Node**)_Ptr, (std.ej._Node**)_Val);
 	}
 
 	internal unsafe static void DestroyStatAdditionNodes(std.StatAdditionNodePointerAllocator* _Al, std.StatAdditionNodeHost._Node** _Ptr)
 	{
-		DeallocateEjNodePointer(_Ptr);
+		DeallocateEjNodePointer((std.ej._Node**)_Ptr);
 	}
 
 	/// <summary>

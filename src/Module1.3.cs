@@ -19,7 +19,7 @@ internal partial class Module1
     }
     internal static unsafe std.ej._Node* GetIteratorNode(std.StatAdditionList.StatAdditionIteratorBase* c)
     { 
-        return (c->mNode);
+        return ((std.ej._Node*)c->mNode);
     }
     internal static unsafe void DeallocateNode(std.ep* c, std.ei._Node* _Ptr)
     { 
@@ -143,6 +143,32 @@ internal partial class Module1
         }
         return (c);
     }
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool dte(std._Iterator_base_aux* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static unsafe bool dtd(std._Iterator_base_aux* c, std._Iterator_base_aux* _Other)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.ListBase* dtc(std._Iterator_base_aux* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void dtb(std._Iterator_base_aux* c, std._Container_base_aux* _Pcont)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.em* dzi(std.em* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.ei._Node** dzs(std.ei._Node* _Pnode)
+    { 
+        throw new System.NotImplementedException();
+    }
     /// <summary>
     /// The branch always picks 1073741823, which is 2^30 - 1, because the constant test is always
     /// true. The fallback of 1 never runs.
@@ -214,6 +240,38 @@ internal partial class Module1
     internal static unsafe std._Aux_cont* AllocateContainerAux(std.ElementBase* c, uint _Count)
     { 
         return (eea(_Count, (0)));
+    }
+    internal static unsafe std._Aux_cont* eea(uint _Count, int __unnamed001)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.MapNodeHost._Node* edm(uint _Count, int __unnamed001)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.CompactNodeHost._Node* edq(uint _Count, int __unnamed001)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.SetNodeHost._Node* edu(uint _Count, int __unnamed001)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.mg._Node* evx(uint _Count, int __unnamed001)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.mf._Node* ewc(uint _Count, int __unnamed001)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe std.mf._Node* euo(std.NodeList* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void edz(D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
+    { 
+        throw new System.NotImplementedException();
     }
     internal static unsafe uint GetDefaultMaxSizeDu(std.du* c)
     { 
@@ -606,7 +664,7 @@ internal partial class Module1
             }
             // When a type is given, the element must have that type and match on name or
             // classname. A null type accepts any type.
-            if ((((type) == null) || ((re->type) == (type))) && (dtf((&re->name), name) || dtf((&re->classname), name)))
+            if ((((type) == null) || ((re->type) == (type))) && (dtf((&re->general.name), name) || dtf((&re->classname), name)))
             {
                 return (true);
             }
@@ -834,7 +892,7 @@ internal partial class Module1
                 info->mPrereqProcess[(i++)] = child_re->mLevelRequirements;
                 // A child whose type equals catalog entry 6 keeps its mask. Its value is still
                 // saved, so restore writes back the same value.
-                if ((child_re->type) != (ws.db->mRulesCatalog[6]))
+                if ((child_re->type) != ((D20RulesEngine.D20Type*) ws.db->mRulesCatalog[6]))
                 {
                     child_re->mLevelRequirements = (0);
                 }
@@ -904,6 +962,46 @@ internal partial class Module1
     {
         eiw((std.jn*) c);
     }
+    internal static unsafe void eio(std.jl* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void eis(std.jm* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void eiw(std.jn* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void eua(std.mi* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void dyf(std.ek* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void esu(std.NodeList* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void eta(std.StdList* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe void FreeList(std.StdList* c)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe string GetEntryName(std.StdList* c, uint index)
+    { 
+        throw new System.NotImplementedException();
+    }
+    internal static unsafe int GetEntryValue(std.StdList* c, uint index)
+    { 
+        throw new System.NotImplementedException();
+    }
     /// <summary>
     /// Empties the tree first, then destroys the head's two link slots, then frees the head node
     /// itself. The head must be released last because the link accessors read from it. mHead is
@@ -912,10 +1010,10 @@ internal partial class Module1
     internal static unsafe void ResetHnContainer(std.CharacterStatList* c)
     {
         ClearFirstTree(c);
-        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeLink(c->mHead));
-        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeHead(c->mHead));
-        DeallocateD20StatBuffer(&c->mNodeAllocator, c->mHead, (1u));
-        c->mHead = null;
+        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeLink(c->m_headnode));
+        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeHead(c->m_headnode));
+        DeallocateD20StatBuffer(&c->mNodeAllocator, c->m_headnode, (1u));
+        c->m_headnode = null;
     }
     internal static unsafe std.NodeOffset* ReturnIrContainer(std.NodeOffset* c)
     {
@@ -932,10 +1030,10 @@ internal partial class Module1
     internal static unsafe void ResetHhContainer(std.ElementLinkList* c)
     {
         ClearSecondTree(c);
-        DestroyLinkNodes(&c->mPointerAllocator, GetListNodeLink(c->mHead));
-        DestroyLinkNodes(&c->mPointerAllocator, GetElementLinkNodeHead(c->mHead));
-        DeallocateLinkBuffer(&c->mNodeAllocator, c->mHead, (1u));
-        c->mHead = null;
+        DestroyLinkNodes(&c->mPointerAllocator, GetListNodeLink(c->m_headnode));
+        DestroyLinkNodes(&c->mPointerAllocator, GetElementLinkNodeHead(c->m_headnode));
+        DeallocateLinkBuffer(&c->mNodeAllocator, c->m_headnode, (1u));
+        c->m_headnode = null;
     }
     internal static unsafe std.KeyOffset* ReturnHzContainer(std.KeyOffset* c)
     {

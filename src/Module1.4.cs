@@ -334,9 +334,9 @@ unsafe partial class Module1
 		// entry is left held.
 		ResetLootCustomization(&i->customization);
 		i->next = null;
-		i->base_elem = 0;
-		i->enchant_elem = 0;
-		i->stanceEnchant_elem = 0;
+		i->base_elem = null;
+		i->enchant_elem = null;
+		i->stanceEnchant_elem = null;
 		i->quantity = 0;
 		i->claimable_id = 0;
 		i->isEquipped = false;
@@ -811,7 +811,7 @@ unsafe partial class Module1
 		{
 			// Only as many characters as the stored entry has are compared, so a score that merely
 			// starts with an entry also matches.
-			if (_wcsnicmp(ws.character->feats[i], score, wcslen(ws.character->feats[i])) == 0)
+			if (_wcsnicmp((char*)ws.character->feats[i], score, wcslen((char*)ws.character->feats[i])) == 0)
 			{
 				return true;
 			}
@@ -1119,7 +1119,7 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool WriteElement(D20Workspace ws, int element, int level, D20CharIO io, int indent, int flags)
+	internal static bool WriteElement(D20Workspace ws, CharElement* element, int level, D20CharIO io, int indent, int flags)
 	{
 		throw new NotImplementedException();
 	}

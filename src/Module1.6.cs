@@ -1164,7 +1164,7 @@ internal unsafe partial class Module1
         throw new System.NotImplementedException();
     }
 
-    internal static CharElement* FindElement(int elem)
+    internal static CharElement* FindElement(CharElement* elem)
     {
         throw new System.NotImplementedException();
     }

@@ -155,7 +155,7 @@ internal partial class Module1
         int val = *(int*)((byte*)add + 16);
         if (*(int*)((byte*)add + 52) != 0)
         {
-            val = ComputeStatValue(ws, level, *(int*)((byte*)add + 52), type_max, non_zero, zero);
+            val = ComputeStatValue(ws, level, (D20Stat*)*(int*)((byte*)add + 52), type_max, non_zero, zero);
             // Negation happens before halving and the floor of 1, so a linked value of -7 becomes
             // 7, then 3 if halved, and is then multiplied by the amount.
             if (*(byte*)((byte*)add + 24) != 0)
@@ -184,7 +184,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe StdList.ListNodeRef* InitFromHead(StdList* list, StdList.ListNodeRef* node)
     {
-        ResetNodeWithList(node, *(ListNodeBase._Node**)GetNodeLeftPointer(*(ListNodeBase._Node**)((byte*)list + 20)), list);
+        ResetNodeWithList(node, *(ListNodeBase._Node**)GetNodeLeftPointer((mg._Node*)*(ListNodeBase._Node**)((byte*)list + 20)), list);
         return node;
     }
 
@@ -281,7 +281,7 @@ internal partial class Module1
         // Advancing past the end sentinel is an invalid-parameter error.
         if (*(int*)((byte*)it + 4) == *(int*)((byte*)GetContainer((_Iterator_base_aux*)it) + 20))
             _invalid_parameter_noinfo();
-        *(ListNodeBase._Node**)((byte*)it + 4) = *(ListNodeBase._Node**)GetNodeLeftPointer(*(ListNodeBase._Node**)((byte*)it + 4));
+        *(ListNodeBase._Node**)((byte*)it + 4) = *(ListNodeBase._Node**)GetNodeLeftPointer((mg._Node*)*(ListNodeBase._Node**)((byte*)it + 4));
         return it;
     }
 
@@ -508,6 +508,174 @@ internal partial class Module1
         return result;
     }
 
+    internal static unsafe StringTableEntryStruct* CreateEntry(StringTableStruct* table, char* str, uint len)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableEntryStruct* GetTableEntry(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* ConstructStr(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* ConstructStr(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe void ReleaseString(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* AssignStr(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* StrCopy(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* CopyTableString(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe char* StrChars(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe char* GetStrText(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe char* GetText(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe string StrToString(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool StrEquals(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool StringsEqual(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* StringTableSetAssign(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe void StringTableSetClean(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* StringTableSetCopy(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* StringTableSetCopy(StringTableStr* c, char* str, StringTableStruct* table)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* StringTableSetCopy(StringTableStr* c, char* str, uint len, StringTableStruct* table)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe char* StringTableSetGet(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool StringTableSetIsEqual(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe string StringTableSetToString(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe char* dqg(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* dqi(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* dqj(StringTableStr* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe StringTableStr* dqj(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool dtf(StringTableStr* c, StringTableStr* source)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe void* dtg(void* c)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool GrowingStringAddChar(GrowingString* str, [MarshalAs(UnmanagedType.U2)] char ch)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool AppendChar(GrowingString* str, [MarshalAs(UnmanagedType.U2)] char ch)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool AppendText(GrowingString* str, char* text)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool AppendNumber(GrowingString* str, int number)
+    {
+        throw new System.NotImplementedException();
+    }
+
     /// <summary>
     /// Appends the rule at the tail of the class's rule chain so rules keep insertion order.
     /// </summary>
@@ -614,6 +782,38 @@ internal partial class Module1
         if (FindNextTag(parse))
             result = ParseTag(parse);
         return result;
+    }
+
+    internal static unsafe XMLParse* OpenXmlParse(char* fname)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe void* DeleteXmlParse(XMLParse* parse, uint flags)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U2)]
+    internal static unsafe char ReadChar(XMLParse* parse)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool FindNextTag(XMLParse* parse)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe Tag* ParseTag(XMLParse* parse)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    internal static unsafe void DestroyTag(Tag* tag)
+    {
+        throw new System.NotImplementedException();
     }
 
     /// <summary>

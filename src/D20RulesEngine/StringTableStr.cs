@@ -12,6 +12,8 @@ namespace D20RulesEngine
     [CLSCompliant(false)]
     public unsafe struct StringTableStr
     {
+        public StringTableStr(string str) { throw new NotImplementedException(); }
+
         [System.Runtime.CompilerServices.SpecialName]
         public static unsafe void CopyFrom(StringTableStr* target, StringTableStr* source) { Module1.ConstructStr(target, source); }
     }

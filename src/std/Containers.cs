@@ -36,15 +36,56 @@ namespace std
     public struct mm { }
     public struct CharacterStatIteratorCore { }
     public struct CharacterStatIteratorRoot { }
-    public struct CharacterStatList { }
+    /// <summary>
+    /// The list of character stats. Its head sentinel node sits at offset 20 and the element count
+    /// at offset 24, as in the other list containers.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 28)]
+    public unsafe struct CharacterStatList
+    {
+        [FieldOffset(8)] public SetBase mNodeAllocator;
+        [FieldOffset(12)] public IteratorBase mPointerAllocator;
+        [FieldOffset(16)] public NodeOffset mValueAllocator;
+        [FieldOffset(20)] public SetNodeHost._Node* m_headnode;
+        /// <summary>The head sentinel under the name that Module1.3 uses for it.</summary>
+    }
     public struct CompactTreeBase { }
     public struct ElementBase { }
     public struct ElementLinkIteratorCore { }
     public struct ElementLinkIteratorRoot { }
-    public struct ElementLinkList { }
+    /// <summary>
+    /// The list of character element links: head sentinel at offset 20, count at offset 24.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 28)]
+    public unsafe struct ElementLinkList
+    {
+        [FieldOffset(8)] public MapBase mNodeAllocator;
+        [FieldOffset(12)] public TreeHandle mPointerAllocator;
+        [FieldOffset(16)] public KeyOffset mValueAllocator;
+        [FieldOffset(20)] public MapNodeHost._Node* m_headnode;
+        /// <summary>The head sentinel under the name that Module1.3 uses for it.</summary>
+    }
     public struct IteratorBase { }
     public struct KeyOffset { }
-    public struct ListBase { }
+    /// <summary>
+    /// The part every list container shares: its head sentinel at offset 20. The head is untyped
+    /// here because each list has its own node type.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 28)]
+    public unsafe struct ListBase
+    {
+        [FieldOffset(20)] public void* mHead;
+    }
+    /// <summary>
+    /// The element count of a list, at offset 24 of the list containers.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 4)]
+    public struct InnerObj
+    {
+        [FieldOffset(0)] public uint m_size;
+    }
+    public struct ListAllocatorHolder { }
+    public struct StatAdditionAllocatorHolder { }
     public struct ListIteratorCore { }
     public struct ListIteratorRoot { }
     public struct ListNodeAllocator { }
@@ -52,7 +93,15 @@ namespace std
     public struct ListNodeStorage { }
     public struct ListValue { }
     public struct MapBase { }
-    public struct MapTree { }
+    /// <summary>
+    /// The list of character stat links: head sentinel at offset 20, count at offset 24.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 28)]
+    public unsafe struct MapTree
+    {
+        [FieldOffset(16)] public TreeIterator mValueAllocator;
+        [FieldOffset(20)] public CompactNodeHost._Node* m_headnode;
+    }
     public struct NodeOffset { }
     public struct SetBase { }
     public struct StatAdditionBase { }
@@ -68,15 +117,38 @@ namespace std
     public struct TreeHandle { }
     public struct TreeIterator { }
     public struct CharacterStatIterator { }
-    public struct CharacterStatIteratorBase { }
+    /// <summary>
+    /// Iterators hold their container link at offset 0 and the current node at offset 4.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 8)]
+    public unsafe struct CharacterStatIteratorBase
+    {
+        [FieldOffset(4)] public SetNodeHost._Node* m_ptnode;
+    }
     public struct ElementLinkIterator { }
-    public struct ElementLinkIteratorBase { }
+    [StructLayout(LayoutKind.Explicit, Size = 8)]
+    public unsafe struct ElementLinkIteratorBase
+    {
+        [FieldOffset(4)] public MapNodeHost._Node* m_ptnode;
+    }
     public struct ListIterator { }
-    public struct ListIteratorBase { }
+    [StructLayout(LayoutKind.Explicit, Size = 8)]
+    public unsafe struct ListIteratorBase
+    {
+        [FieldOffset(4)] public ListNodeHost._Node* m_ptnode;
+    }
     public struct StatAdditionIterator { }
-    public struct StatAdditionIteratorBase { }
+    [StructLayout(LayoutKind.Explicit, Size = 8)]
+    public unsafe struct StatAdditionIteratorBase
+    {
+        [FieldOffset(4)] public StatAdditionNodeHost._Node* m_ptnode;
+    }
     public struct StatLinkIterator { }
-    public struct StatLinkIteratorBase { }
+    [StructLayout(LayoutKind.Explicit, Size = 8)]
+    public unsafe struct StatLinkIteratorBase
+    {
+        [FieldOffset(4)] public CompactNodeHost._Node* m_ptnode;
+    }
     public struct ListAllocator { }
     public struct ListIteratorAuxBase { }
     public struct StatMax { }
@@ -85,17 +157,101 @@ namespace std
     public struct runtime_error { }
     public struct mf { public struct _Node { } }
     public struct mg { public struct _Node { } }
-    public struct CompactNodeHost { public struct _Node { } }
-    public struct SetNodeHost { public struct _Node { } }
-    public struct MapNodeHost { public struct _Node { } }
-    public struct StatAdditionNodeHost { public struct _Node { } }
-    public struct ListNodeHost { public struct _Node { } }
+    /// <summary>
+    /// List nodes: the next node (m_left) at offset 0, the previous node (m_right) at offset 4 and
+    /// the value at offset 8. The head sentinel links to itself when the list is empty.
+    /// </summary>
+    public struct CompactNodeHost
+    {
+        [StructLayout(LayoutKind.Explicit, Size = 12)]
+        public unsafe struct _Node
+        {
+            [FieldOffset(0)] public _Node* m_left;
+            [FieldOffset(4)] public _Node* m_right;
+            [FieldOffset(8)] public D20RulesEngine.CharStatLink* m_value;
+        }
+    }
+    public struct SetNodeHost
+    {
+        [StructLayout(LayoutKind.Explicit, Size = 12)]
+        public unsafe struct _Node
+        {
+            [FieldOffset(0)] public _Node* m_left;
+            [FieldOffset(4)] public _Node* m_right;
+            [FieldOffset(8)] public D20RulesEngine.D20Stat* m_value;
+        }
+    }
+    public struct MapNodeHost
+    {
+        [StructLayout(LayoutKind.Explicit, Size = 12)]
+        public unsafe struct _Node
+        {
+            [FieldOffset(0)] public _Node* m_left;
+            [FieldOffset(4)] public _Node* m_right;
+            [FieldOffset(8)] public D20RulesEngine.CharElemLink* m_value;
+        }
+    }
+    public struct StatAdditionNodeHost
+    {
+        [StructLayout(LayoutKind.Explicit, Size = 12)]
+        public unsafe struct _Node
+        {
+            [FieldOffset(0)] public _Node* m_left;
+            [FieldOffset(4)] public _Node* m_right;
+            [FieldOffset(8)] public D20RulesEngine.D20StatAdd* m_value;
+        }
+    }
+    public struct ListNodeHost
+    {
+        [StructLayout(LayoutKind.Explicit, Size = 12)]
+        public unsafe struct _Node
+        {
+            [FieldOffset(0)] public _Node* m_left;
+            [FieldOffset(4)] public _Node* m_right;
+            [FieldOffset(8)] public D20RulesEngine.StringTableStr m_value;
+        }
+    }
     public struct ListNodeBase { public struct _Node { } }
     public struct ei { public struct _Node { } }
     public struct ej { public struct _Node { } }
     public struct NodeList { public struct iterator { } public struct const_iterator { } }
     public struct StdList { public struct ListIterator { } public struct ListNodeRef { } }
-    public struct StatAdditionList { public struct StatAdditionIteratorBase { } }
-    public struct ListContainer { public struct ListIteratorBase { } }
+    /// <summary>
+    /// The list of stat additions: node allocator at 8, pointer allocator at 12, value allocator
+    /// at 16, head sentinel at 20 and count at 24.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 28)]
+    public unsafe struct StatAdditionList
+    {
+        [FieldOffset(8)] public StatAdditionNodeAllocator m_alnode;
+        [FieldOffset(12)] public StatAdditionNodePointerAllocator m_alptr;
+        [FieldOffset(16)] public ea mValueAllocator;
+        [FieldOffset(20)] public StatAdditionNodeHost._Node* m_headnode;
+        [FieldOffset(24)] public InnerObj m_innerObj;
+
+        [StructLayout(LayoutKind.Explicit, Size = 8)]
+        public unsafe struct StatAdditionIteratorBase
+        {
+            [FieldOffset(4)] public StatAdditionNodeHost._Node* mNode;
+        }
+    }
+    /// <summary>
+    /// The list of strings, laid out like StatAdditionList.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 28)]
+    public unsafe struct ListContainer
+    {
+        [FieldOffset(8)] public ListNodeAllocator m_alnode;
+        [FieldOffset(12)] public ListNodePointerAllocator m_alptr;
+        [FieldOffset(16)] public du mValueAllocator;
+        [FieldOffset(20)] public ListNodeHost._Node* m_headnode;
+        [FieldOffset(24)] public InnerObj m_innerObj;
+
+        [StructLayout(LayoutKind.Explicit, Size = 8)]
+        public unsafe struct ListIteratorBase
+        {
+            [FieldOffset(4)] public ei._Node* mNode;
+        }
+    }
     public struct locale { public struct facet { } }
 }
