@@ -321,6 +321,11 @@ internal partial class Module1
     }
 
     /// <summary>
+    /// The table made last, in which a StringTableStr built from a managed string is interned.
+    /// </summary>
+    internal static unsafe StringTableStruct* CurrentStringTable;
+
+    /// <summary>
     /// A table is 65536 bucket pointers of 4 bytes, 262144 bytes, each starting null.
     /// </summary>
     internal static unsafe StringTableStruct* CreateStringTable()
@@ -330,6 +335,7 @@ internal partial class Module1
         {
             for (uint i = 0; i < 0x10000; ++i)
                 ((int*)result)[i] = 0;
+            CurrentStringTable = result;
         }
         return result;
     }
@@ -510,115 +516,127 @@ internal partial class Module1
 
     internal static unsafe StringTableEntryStruct* CreateEntry(StringTableStruct* table, char* str, uint len)
     {
-        throw new System.NotImplementedException();
+        // Both children, and the slots at 8 to 24, start null; the text follows at 28 with its
+        // terminator.
+        StringTableEntryStruct* entry = (StringTableEntryStruct*)malloc(28 + (len + 1) * 2);
+        if (entry != null)
+        {
+            memset(entry, 0, 28);
+            char* text = (char*)((byte*)entry + 28);
+            for (uint i = 0; i < len; ++i)
+                text[i] = str[i];
+            text[len] = (char)0;
+        }
+        return entry;
     }
 
     internal static unsafe StringTableEntryStruct* GetTableEntry(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return GetStringTableEntry(c);
     }
 
     internal static unsafe StringTableStr* ConstructStr(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return ClearStringRef(c);
     }
 
     internal static unsafe StringTableStr* ConstructStr(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, source);
     }
 
     internal static unsafe void ReleaseString(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        // The text belongs to the table, so only the handle is dropped.
+        ClearStringRef(c);
     }
 
     internal static unsafe StringTableStr* AssignStr(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, source);
     }
 
     internal static unsafe StringTableStr* StrCopy(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, source);
     }
 
     internal static unsafe StringTableStr* CopyTableString(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, source);
     }
 
     internal static unsafe char* StrChars(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return GetStringPointer(c);
     }
 
     internal static unsafe char* GetStrText(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return GetStringPointer(c);
     }
 
     internal static unsafe char* GetText(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return GetStringPointer(c);
     }
 
     internal static unsafe string StrToString(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return GetStringValue(c);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool StrEquals(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return StringRefsEqual(c, source);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool StringsEqual(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return StringRefsEqual(c, source);
     }
 
     internal static unsafe StringTableStr* StringTableSetAssign(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, source);
     }
 
     internal static unsafe void StringTableSetClean(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        ClearStringRef(c);
     }
 
     internal static unsafe StringTableStr* StringTableSetCopy(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, source);
     }
 
     internal static unsafe StringTableStr* StringTableSetCopy(StringTableStr* c, char* str, StringTableStruct* table)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, str, table);
     }
 
     internal static unsafe StringTableStr* StringTableSetCopy(StringTableStr* c, char* str, uint len, StringTableStruct* table)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, str, len, table);
     }
 
     internal static unsafe char* StringTableSetGet(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return GetStringPointer(c);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool StringTableSetIsEqual(StringTableStr* c, StringTableStr* source)
     {
-        throw new System.NotImplementedException();
+        return StringRefsEqual(c, source);
     }
 
     internal static unsafe string StringTableSetToString(StringTableStr* c)
     {
-        throw new System.NotImplementedException();
+        return GetStringValue(c);
     }
 
     internal static unsafe char* dqg(StringTableStr* c)
@@ -655,25 +673,39 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool GrowingStringAddChar(GrowingString* str, [MarshalAs(UnmanagedType.U2)] char ch)
     {
-        throw new System.NotImplementedException();
+        // The length in chars is at offset 8, the capacity at 12 and the growth step at 16; a full
+        // buffer grows by one step, and a failed growth leaves the text as it was.
+        if (*(uint*)((byte*)str + 8) >= *(uint*)((byte*)str + 12))
+        {
+            uint capacity = *(uint*)((byte*)str + 12) + *(uint*)((byte*)str + 16);
+            char* grown = (char*)realloc(str->buf, capacity * 2);
+            if (grown == null)
+                return false;
+            str->buf = grown;
+            *(uint*)((byte*)str + 12) = capacity;
+        }
+        str->buf[*(uint*)((byte*)str + 8)] = ch;
+        ++*(uint*)((byte*)str + 8);
+        return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool AppendChar(GrowingString* str, [MarshalAs(UnmanagedType.U2)] char ch)
     {
-        throw new System.NotImplementedException();
+        return GrowingStringAddChar(str, ch);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool AppendText(GrowingString* str, char* text)
     {
-        throw new System.NotImplementedException();
+        return AppendString(str, text);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool AppendNumber(GrowingString* str, int number)
     {
-        throw new System.NotImplementedException();
+        fixed (char* text = number.ToString())
+            return AppendString(str, text);
     }
 
     /// <summary>

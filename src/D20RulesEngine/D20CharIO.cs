@@ -17,7 +17,7 @@ namespace D20RulesEngine
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool Write(char* text) { bool tmp0 = Output(text); return tmp0; }
 		[return: MarshalAs(UnmanagedType.U1)]
-		public bool WriteChar([MarshalAs(UnmanagedType.U2)] char single_char) { throw new NotImplementedException(); }
+		public bool WriteChar([MarshalAs(UnmanagedType.U2)] char single_char) { bool tmp0 = Output(single_char); return tmp0; }
 		public virtual bool Save(D20Workspace ws, char* filename) { throw new NotImplementedException(); }
         /// <summary>
         /// DestroyGrowingString is only called for a non-null buffer; its result is ignored.

@@ -12,7 +12,11 @@ namespace D20RulesEngine
     [CLSCompliant(false)]
     public unsafe struct StringTableStr
     {
-        public StringTableStr(string str) { throw new NotImplementedException(); }
+        public StringTableStr(string str)
+        {
+            fixed (StringTableStr* self = &this)
+                Module1.AssignStringRef(self, str, Module1.CurrentStringTable);
+        }
 
         [System.Runtime.CompilerServices.SpecialName]
         public static unsafe void CopyFrom(StringTableStr* target, StringTableStr* source) { Module1.ConstructStr(target, source); }
