@@ -816,36 +816,147 @@ internal partial class Module1
         return result;
     }
 
+    /// <summary>
+    /// Reads the whole file, as UTF-8, into the buffer at 524 and reads it from offset 0 up to
+    /// the length at 532; a file that does not exist gives null.
+    /// </summary>
     internal static unsafe XMLParse* OpenXmlParse(char* fname)
     {
-        throw new System.NotImplementedException();
+        string path = new string(fname);
+        if (!System.IO.File.Exists(path))
+            return null;
+        string text = System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8);
+        XMLParse* parse = InitXmlParser((XMLParse*)@new(536u), fname);
+        char* buffer = (char*)Marshal.AllocHGlobal(text.Length * 2).ToPointer();
+        for (int i = 0; i < text.Length; ++i)
+            buffer[i] = text[i];
+        *(char**)((byte*)parse + 524) = buffer;
+        *(int*)((byte*)parse + 532) = text.Length;
+        return parse;
     }
 
-    internal static unsafe void* DeleteXmlParse(XMLParse* parse, uint flags)
-    {
-        throw new System.NotImplementedException();
-    }
-
+    /// <summary>
+    /// Gives the character at the read position and steps past it, counting lines at 4; at the
+    /// end of the buffer it gives '\0' and stays there.
+    /// </summary>
     [return: MarshalAs(UnmanagedType.U2)]
     internal static unsafe char ReadChar(XMLParse* parse)
     {
-        throw new System.NotImplementedException();
+        int pos = *(int*)((byte*)parse + 528);
+        if (pos >= *(int*)((byte*)parse + 532))
+            return '\0';
+        char result = (*(char**)((byte*)parse + 524))[pos];
+        *(int*)((byte*)parse + 528) = pos + 1;
+        if (result == '\n')
+            ++*(int*)((byte*)parse + 4);
+        return result;
     }
 
+    /// <summary>
+    /// Reads past the next '<' that opens a tag, skipping declarations and comments ("<?" and
+    /// "<!", up to the next '>'); false when no tag is left.
+    /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool FindNextTag(XMLParse* parse)
     {
-        throw new System.NotImplementedException();
+        for (;;)
+        {
+            char c = ReadChar(parse);
+            while (c != '\0' && c != '<')
+                c = ReadChar(parse);
+            c = ReadChar(parse);
+            if (c == '\0')
+                return false;
+            if (c != '?' && c != '!')
+            {
+                // ParseTag reads the tag from its first character.
+                DecrementDepth(parse);
+                return true;
+            }
+            while (c != '\0' && c != '>')
+                c = ReadChar(parse);
+        }
     }
 
+    /// <summary>
+    /// Copies the buffer text from start to end into a new string for free, turning the five
+    /// XML entities back into their characters.
+    /// </summary>
+    internal static unsafe char* CopyXmlText(XMLParse* parse, int start, int end)
+    {
+        string text = new string(*(char**)((byte*)parse + 524), start, end - start);
+        text = text.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
+        return StrdupManaged(text);
+    }
+
+    /// <summary>
+    /// Reads a tag after its '<': the name at 0, the attributes at 4 in the file's order, and the
+    /// text up to the next tag at 8 (null when there is only white space); 12 marks an end tag
+    /// ("</name>") and 16 an empty one ("<name/>"). The '<' of the next tag is left unread.
+    /// </summary>
     internal static unsafe Tag* ParseTag(XMLParse* parse)
     {
-        throw new System.NotImplementedException();
+        Tag* tag = ResetTag((Tag*)@new(20u));
+        TagAttribute** last = (TagAttribute**)((byte*)tag + 4);
+        char c = ReadChar(parse);
+        if (c == '/')
+        {
+            *(int*)((byte*)tag + 12) = 1;
+            c = ReadChar(parse);
+        }
+        int start = *(int*)((byte*)parse + 528) - 1;
+        while (c != '\0' && c != '>' && c != '/' && iswspace(c) == 0)
+            c = ReadChar(parse);
+        *(char**)tag = CopyXmlText(parse, start, *(int*)((byte*)parse + 528) - (c != '\0' ? 1 : 0));
+        if (iswspace(c) != 0)
+            c = SkipWhitespace(parse);
+        // Each attribute is name="value" or name='value'.
+        while (c != '\0' && c != '>' && c != '/')
+        {
+            start = *(int*)((byte*)parse + 528) - 1;
+            while (c != '\0' && c != '=')
+                c = ReadChar(parse);
+            TagAttribute* attr = (TagAttribute*)malloc(12u);
+            *(TagAttribute**)attr = null;
+            *(char**)((byte*)attr + 4) = CopyXmlText(parse, start, *(int*)((byte*)parse + 528) - (c != '\0' ? 1 : 0));
+            char quote = ReadChar(parse);
+            start = *(int*)((byte*)parse + 528);
+            c = ReadChar(parse);
+            while (c != '\0' && c != quote)
+                c = ReadChar(parse);
+            *(char**)((byte*)attr + 8) = CopyXmlText(parse, start, *(int*)((byte*)parse + 528) - (c != '\0' ? 1 : 0));
+            *last = attr;
+            last = (TagAttribute**)attr;
+            c = SkipWhitespace(parse);
+        }
+        if (c == '/')
+        {
+            *(int*)((byte*)tag + 16) = 1;
+            c = ReadChar(parse);
+        }
+        c = SkipWhitespace(parse);
+        start = *(int*)((byte*)parse + 528) - (c != '\0' ? 1 : 0);
+        while (c != '\0' && c != '<')
+            c = ReadChar(parse);
+        if (c == '<')
+            DecrementDepth(parse);
+        int end = *(int*)((byte*)parse + 528);
+        while (end > start && iswspace((*(char**)((byte*)parse + 524))[end - 1]) != 0)
+            --end;
+        if (end > start)
+            *(char**)((byte*)tag + 8) = CopyXmlText(parse, start, end);
+        return tag;
     }
 
+    /// <summary>
+    /// Frees the name, the attributes and the text; ReleaseTag frees the tag itself.
+    /// </summary>
     internal static unsafe void DestroyTag(Tag* tag)
     {
-        throw new System.NotImplementedException();
+        ResetTagState((char**)tag, (TagAttribute**)((byte*)tag + 4));
+        if (*(char**)((byte*)tag + 8) != null)
+            free(*(char**)((byte*)tag + 8));
+        *(char**)((byte*)tag + 8) = null;
     }
 
     /// <summary>
@@ -876,7 +987,7 @@ internal partial class Module1
         else
         {
             uint hash = GenerateHash(*(char**)((byte*)parse + 524) + *(int*)((byte*)parse + 528), (uint)(*(int*)((byte*)parse + 532) - *(int*)((byte*)parse + 528)));
-            DeleteXmlParse(parse, 1u);
+            DestroyXmlParse(parse, 1u);
             result = hash;
         }
         return result;
