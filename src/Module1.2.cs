@@ -381,14 +381,19 @@ internal partial class Module1
 		DestroyStatAdditionAllocatorHolder((std.StatAdditionAllocatorHolder*)c);
 	}
 
+	/// <summary>
+	/// The last step of every container's destructor: the record that iterators reach the
+	/// container through is freed.
+	/// </summary>
 	internal unsafe static void DestroyListAllocatorHolder(std.ListAllocatorHolder* c)
 	{
-		throw new NotImplementedException();
+		ReleaseListAllocation(&c->m_alaux, c->m_ownedaux, 1u);
+		ReleaseContainerBase((std._Container_base_aux*)c);
 	}
 
 	internal unsafe static void DestroyStatAdditionAllocatorHolder(std.StatAdditionAllocatorHolder* c)
 	{
-		throw new NotImplementedException();
+		DestroyListAllocatorHolder((std.ListAllocatorHolder*)c);
 	}
 
 	internal unsafe static std.ListNodeHost._Node** GetStringNodeNext(std.ListNodeHost._Node* _Pnode)
@@ -773,37 +778,40 @@ internal partial class Module1
 
 	internal unsafe static std._Iterator_base_aux* ConstructIteratorBase(std._Iterator_base_aux* c)
 	{
-		throw new NotImplementedException();
+		return InitIteratorBase(c);
 	}
 
 	internal unsafe static void AdoptContainer(std._Iterator_base_aux* c, std._Container_base_aux* _Pcont)
 	{
-		throw new NotImplementedException();
+		BindIteratorToContainer(c, _Pcont);
 	}
 
+	/// <summary>
+	/// An iterator holds the container's record, and the record holds the container.
+	/// </summary>
 	internal unsafe static std._Container_base_aux* GetIteratorContainer(std._Iterator_base_aux* c)
 	{
-		throw new NotImplementedException();
+		return GetAuxContainer(*(std._Aux_cont**)c);
 	}
 
 	internal unsafe static std._Container_base_aux* GetContainer(std._Iterator_base_aux* c)
 	{
-		throw new NotImplementedException();
+		return GetIteratorContainer(c);
 	}
 
 	internal unsafe static bool HasContainer(std._Iterator_base_aux* c)
 	{
-		throw new NotImplementedException();
+		return IteratorHasTarget(c);
 	}
 
 	internal unsafe static bool HasSameContainer(std._Iterator_base_aux* c, std._Iterator_base_aux* _Other)
 	{
-		throw new NotImplementedException();
+		return IteratorsEqual(c, _Other);
 	}
 
 	internal unsafe static bool SameContainer(std._Iterator_base_aux* c, std._Iterator_base_aux* _Other)
 	{
-		throw new NotImplementedException();
+		return HasSameContainer(c, _Other);
 	}
 
 	internal unsafe static std.ListNodeHost._Node** GetStringNodePrevious(std.ListNodeHost._Node* _Pnode)
@@ -861,7 +869,7 @@ internal partial class Module1
 
 	internal unsafe static std.ListNodeHost._Node* AllocateListNodeMemory(uint _Count, int __unnamed001)
 	{
-		throw new NotImplementedException();
+		return (std.ListNodeHost._Node*)@new((uint)(_Count * sizeof(std.ListNodeHost._Node)));
 	}
 
 	internal unsafe static void ConstructListNode(std.ListNodePointerAllocator* _Al, std.ListNodeHost._Node** _Ptr, std.ListNodeHost._Node** _Val)
@@ -918,7 +926,7 @@ internal partial class Module1
 
 	internal unsafe static std.StatAdditionNodeHost._Node* AllocateStatAdditionNodeMemory(uint _Count, int __unnamed001)
 	{
-		throw new NotImplementedException();
+		return (std.StatAdditionNodeHost._Node*)@new((uint)(_Count * sizeof(std.StatAdditionNodeHost._Node)));
 	}
 
 	internal unsafe static void ConstructStatAdditionNode(std.StatAdditionNodePointerAllocator* _Al, std.StatAdditionNodeHost._Node** _Ptr, std.StatAdditionNodeHost._Node** _Val)

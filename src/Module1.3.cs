@@ -6,11 +6,11 @@ internal partial class Module1
     /// </summary>
     internal static unsafe std.StatAdditionList.StatAdditionIteratorBase* IncrementIterator(std.StatAdditionList.StatAdditionIteratorBase* c)
     { 
-        if (!dte((std._Iterator_base_aux*) c))
+        if (!IteratorHasTarget((std._Iterator_base_aux*) c))
         {
             _invalid_parameter_noinfo();
         }
-        if (c->mNode == dtc((std._Iterator_base_aux*) c)->mHead)
+        if (c->mNode == ((std.ListBase*) GetIteratorContainer((std._Iterator_base_aux*) c))->mHead)
         {
             _invalid_parameter_noinfo();
         }
@@ -43,12 +43,12 @@ internal partial class Module1
     /// </summary>
     internal static unsafe std.ListContainer.ListIteratorBase* DecrementIterator(std.ListContainer.ListIteratorBase* c)
     { 
-        if (!dte((std._Iterator_base_aux*) c))
+        if (!IteratorHasTarget((std._Iterator_base_aux*) c))
         {
             _invalid_parameter_noinfo();
         }
-        c->mNode = *dzs(c->mNode);
-        if (c->mNode == dtc((std._Iterator_base_aux*) c)->mHead)
+        c->mNode = *(std.ei._Node**) GetStringNodePrevious((std.ListNodeHost._Node*) c->mNode);
+        if (c->mNode == ((std.ListBase*) GetIteratorContainer((std._Iterator_base_aux*) c))->mHead)
         {
             _invalid_parameter_noinfo();
         }
@@ -132,42 +132,16 @@ internal partial class Module1
     /// </summary>
     internal static unsafe std.StatAdditionList.StatAdditionIteratorBase* AdvanceIteratorChecked(std.StatAdditionList.StatAdditionIteratorBase* c)
     { 
-        if (!dte((std._Iterator_base_aux*) c))
+        if (!IteratorHasTarget((std._Iterator_base_aux*) c))
         {
             _invalid_parameter_noinfo();
         }
         c->mNode = *GetStatAdditionNodeHead(c->mNode);
-        if (c->mNode == dtc((std._Iterator_base_aux*) c)->mHead)
+        if (c->mNode == ((std.ListBase*) GetIteratorContainer((std._Iterator_base_aux*) c))->mHead)
         {
             _invalid_parameter_noinfo();
         }
         return (c);
-    }
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool dte(std._Iterator_base_aux* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool dtd(std._Iterator_base_aux* c, std._Iterator_base_aux* _Other)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe std.ListBase* dtc(std._Iterator_base_aux* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void dtb(std._Iterator_base_aux* c, std._Container_base_aux* _Pcont)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe std.em* dzi(std.em* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe std.ei._Node** dzs(std.ei._Node* _Pnode)
-    { 
-        throw new System.NotImplementedException();
     }
     /// <summary>
     /// The branch always picks 1073741823, which is 2^30 - 1, because the constant test is always
@@ -243,35 +217,30 @@ internal partial class Module1
     }
     internal static unsafe std._Aux_cont* eea(uint _Count, int __unnamed001)
     { 
-        throw new System.NotImplementedException();
+        return ((std._Aux_cont*) @new((uint) (_Count * sizeof(std._Aux_cont))));
     }
     internal static unsafe std.MapNodeHost._Node* edm(uint _Count, int __unnamed001)
     { 
-        throw new System.NotImplementedException();
+        return ((std.MapNodeHost._Node*) @new((uint) (_Count * sizeof(std.MapNodeHost._Node))));
     }
     internal static unsafe std.CompactNodeHost._Node* edq(uint _Count, int __unnamed001)
     { 
-        throw new System.NotImplementedException();
+        return ((std.CompactNodeHost._Node*) @new((uint) (_Count * sizeof(std.CompactNodeHost._Node))));
     }
     internal static unsafe std.SetNodeHost._Node* edu(uint _Count, int __unnamed001)
     { 
-        throw new System.NotImplementedException();
+        return ((std.SetNodeHost._Node*) @new((uint) (_Count * sizeof(std.SetNodeHost._Node))));
     }
-    internal static unsafe std.mg._Node* evx(uint _Count, int __unnamed001)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe std.mf._Node* ewc(uint _Count, int __unnamed001)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe std.mf._Node* euo(std.NodeList* c)
-    { 
-        throw new System.NotImplementedException();
-    }
+    /// <summary>
+    /// Placement copy of a string handle into the slot at _Ptr, as the node pointer copies do.
+    /// </summary>
     internal static unsafe void edz(D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
     { 
-        throw new System.NotImplementedException();
+        D20RulesEngine.StringTableStr* slot = (D20RulesEngine.StringTableStr*) @new((uint) sizeof(D20RulesEngine.StringTableStr), _Ptr);
+        if (slot != null)
+        {
+            AssignStringRef(slot, _Val);
+        }
     }
     internal static unsafe uint GetDefaultMaxSizeDu(std.du* c)
     { 
@@ -469,12 +438,12 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool HasPrimaryName(D20RulesEngine.InternalRule* c)
     { 
-        return (dqg(&c->mPrimaryName) != null);
+        return (GetStringPointer(&c->mPrimaryName) != null);
     }
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool HasSecondaryName(D20RulesEngine.InternalRule* c)
     { 
-        return (dqg(&c->mSecondaryName) != null);
+        return (GetStringPointer(&c->mSecondaryName) != null);
     }
     /// <summary>
     /// Sets bit number level in the element's level mask. The shift is on a 32-bit int, so level
@@ -598,7 +567,7 @@ internal partial class Module1
     }
     internal static unsafe void DisposeCharString(D20RulesEngine.CharString* str)
     { 
-        ((int*) dtg(&str->mString))[6] = (0);
+        ((int*) GetStringTableEntry(&str->mString))[6] = (0);
         free((str->mStrBp));
         free(str);
     }
@@ -664,12 +633,12 @@ internal partial class Module1
             }
             // When a type is given, the element must have that type and match on name or
             // classname. A null type accepts any type.
-            if ((((type) == null) || ((re->type) == (type))) && (dtf((&re->general.name), name) || dtf((&re->classname), name)))
+            if ((((type) == null) || ((re->type) == (type))) && (StringRefsEqual((&re->general.name), name) || StringRefsEqual((&re->classname), name)))
             {
                 return (true);
             }
             // res8 is tested only when no type filter is given.
-            if ((((type) == null) && dtf((&re->res8), name)))
+            if ((((type) == null) && StringRefsEqual((&re->res8), name)))
             {
                 return (true);
             }
@@ -790,8 +759,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe D20RulesEngine.D20Choice* InitD20Choice(D20RulesEngine.D20Choice* c, D20RulesEngine.D20Character* character, D20RulesEngine.CharElement* _ch_elem, D20RulesEngine.CharElement* _parent, D20RulesEngine.InternalRule* _rule, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]bool _optional)
     {
-        dqj((&c->mDescString));
-        dqj((&c->mResolveString));
+        ClearStringRef((&c->mDescString));
+        ClearStringRef((&c->mResolveString));
         c->next = null;
         c->prev = null;
         if ((character->mChoices) != null)
@@ -810,7 +779,7 @@ internal partial class Module1
         c->mOwner = _parent;
         c->mOptional = _optional;
         c->mDefault = (sbyte) (_rule->mDefaultIt);
-        dqi((&c->mDescString), (&_rule->mTypeString));
+        AssignStringRef((&c->mDescString), (&_rule->mTypeString));
         c->mSearchAll = 0;
         c->mSelectRules = null;
         c->mSelectType = null;
@@ -848,9 +817,9 @@ internal partial class Module1
             ApplyCategoryMatch(match, ws.db, dqn((ws.LatestLevel()->mChargenOrigClass)));
             match->mHardMatch = (sbyte) (1);
         }
-        else if (dqg(&ch->mInternalRule->mMatchString) != null)
+        else if (GetStringPointer(&ch->mInternalRule->mMatchString) != null)
         {
-            char* colon = wcschr(dqg(&ch->mInternalRule->mMatchString), ':');
+            char* colon = wcschr(GetStringPointer(&ch->mInternalRule->mMatchString), ':');
             if (colon != null)
             {
                 faj(match, ws.table, ws.db, colon + 1);
@@ -952,55 +921,15 @@ internal partial class Module1
     }
     internal static unsafe void DestroyHsObject(std.SetNodeHost* c)
     {
-        eio((std.jl*) c);
+        DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
     internal static unsafe void DestroyHqObject(std.MapNodeHost* c)
     {
-        eis((std.jm*) c);
+        DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
     internal static unsafe void DestroyHrObject(std.CompactNodeHost* c)
     {
-        eiw((std.jn*) c);
-    }
-    internal static unsafe void eio(std.jl* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void eis(std.jm* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void eiw(std.jn* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void eua(std.mi* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void dyf(std.ek* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void esu(std.NodeList* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void eta(std.StdList* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe void FreeList(std.StdList* c)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe string GetEntryName(std.StdList* c, uint index)
-    { 
-        throw new System.NotImplementedException();
-    }
-    internal static unsafe int GetEntryValue(std.StdList* c, uint index)
-    { 
-        throw new System.NotImplementedException();
+        DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
     /// <summary>
     /// Empties the tree first, then destroys the head's two link slots, then frees the head node

@@ -33,6 +33,14 @@ internal partial class Module1 {
     }
 
     /// <summary>
+    /// The list's destructor: the nodes and the head go first, then the container's record.
+    /// </summary>
+    internal static unsafe void eta(std.StdList* c) {
+        ClearHashTable(c);
+        DisposeMapHead((std.mb*)c);
+    }
+
+    /// <summary>
     /// Reads lines like "+2 power bonus.": bonus gets 2 and "power" is returned, lower-cased. The
     /// line must start with '+' or '-', be at least 10 chars long, and end in " bonus" or "
     /// penalty". Any other shape gives null.
@@ -163,6 +171,20 @@ internal partial class Module1 {
         esu((std.NodeList*)c);
     }
 
+    /// <summary>
+    /// The tree's destructor: the nodes, then the head's three link slots and the head itself,
+    /// then the container's record.
+    /// </summary>
+    internal static unsafe void esu(std.NodeList* c) {
+        ClearListNodes(c);
+        DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeLeftLink(*(std.mf._Node**)((nint)c + 24)));
+        DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeParentLink(*(std.mf._Node**)((nint)c + 24)));
+        DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeRightLink(*(std.mf._Node**)((nint)c + 24)));
+        DeallocateNode((std.mj*)((nint)c + 12), *(std.mf._Node**)((nint)c + 24), 1u);
+        *(int*)((nint)c + 24) = 0;
+        DisposeSetHead((std.lv*)c);
+    }
+
     internal static unsafe std.NodeList.iterator* GetBeginIterator(std.NodeList* c, std.NodeList.iterator* d) {
         // Offset 24 holds the head (sentinel) node. Begin is taken from the head's left link as
         // laid out in this tree.
@@ -171,7 +193,7 @@ internal partial class Module1 {
     }
 
     internal static unsafe bool IteratorsEqual(std.NodeList.const_iterator* c, std.NodeList.const_iterator* _Right) {
-        if (!dte((std._Iterator_base_aux*)c) || !dtd((std._Iterator_base_aux*)c, (std._Iterator_base_aux*)_Right)) {
+        if (!IteratorHasTarget((std._Iterator_base_aux*)c) || !IteratorsEqual((std._Iterator_base_aux*)c, (std._Iterator_base_aux*)_Right)) {
             global::Module1._invalid_parameter_noinfo();
         }
         // Both iterators must be valid and belong to the same container before their node pointers
@@ -183,6 +205,44 @@ internal partial class Module1 {
         // The element count is kept at offset 24 of the table.
         uint d = (uint)(*(int*)((nint)c + 24));
         return d;
+    }
+
+    /// <summary>
+    /// The list owns the StatMax entries it points to: each is deleted, then the list.
+    /// </summary>
+    internal static unsafe void FreeList(std.StdList* c) {
+        std.StdList.ListNodeRef node;
+        std.StdList.ListNodeRef end;
+        InitFromHead(c, &node);
+        InitFromSentinel(c, &end);
+        while (IsNotSameIterator((std.StdList.ListIterator*)&node, (std.StdList.ListIterator*)&end))
+        {
+            delete((void*)*NodeValueSlot(&node));
+            MoveNextNode(&node);
+        }
+        ReleaseHashTable(c, 1u);
+    }
+
+    /// <summary>
+    /// The entry at index, counted from the front; an index past the last entry is an
+    /// invalid-parameter error.
+    /// </summary>
+    internal static unsafe std.StatMax* GetListEntry(std.StdList* c, uint index) {
+        std.StdList.ListNodeRef node;
+        InitFromHead(c, &node);
+        for (uint i = 0; i < index; i++)
+        {
+            MoveNextNode(&node);
+        }
+        return *NodeValueSlot(&node);
+    }
+
+    internal static unsafe string GetEntryName(std.StdList* c, uint index) {
+        return GetStringValue((StringTableStr*)GetListEntry(c, index));
+    }
+
+    internal static unsafe int GetEntryValue(std.StdList* c, uint index) {
+        return *(int*)((nint)GetListEntry(c, index) + 4);
     }
 
     internal static unsafe void DisposeSetHead(std.lv* c) {
@@ -206,11 +266,11 @@ internal partial class Module1 {
     }
 
     internal static unsafe void DisposeMapRoot(std.mg* c) {
-        eua((std.mi*)c);
+        DestroyListAllocatorHolder((std.ListAllocatorHolder*)c);
     }
 
     internal static unsafe void DisposeSetStorage(std.mh* c) {
-        dyf((std.ek*)c);
+        DestroyListAllocatorHolder((std.ListAllocatorHolder*)c);
     }
 
     /// <summary>
@@ -313,6 +373,20 @@ internal partial class Module1 {
     internal static unsafe uint GetSizeFromAllocator(std.NodeList* c) {
         uint d = GetDefaultMaxSizeDu((std.du*)((nint)c + 20));
         return d;
+    }
+
+    /// <summary>
+    /// A new head node: null links, black (1), and not yet marked as the sentinel.
+    /// </summary>
+    internal static unsafe std.mf._Node* euo(std.NodeList* c) {
+        std.mf._Node* node = AllocateListNode((std.mj*)((nint)c + 12), 1u);
+        std.mf._Node* link = null;
+        ConstructNodeSlot((std.mk*)((nint)c + 16), GetNodeLeftLink(node), &link);
+        ConstructNodeSlot((std.mk*)((nint)c + 16), GetNodeParentLink(node), &link);
+        ConstructNodeSlot((std.mk*)((nint)c + 16), GetNodeRightLink(node), &link);
+        *GetNodeColorFlag(node) = 1;
+        *GetNodeIsNilFlag(node) = 0;
+        return node;
     }
 
     internal static unsafe void InitializeListHead(std.NodeList* c) {
@@ -428,13 +502,13 @@ internal partial class Module1 {
 
     internal static unsafe std.NodeList.const_iterator* InitConstIterator(std.NodeList.const_iterator* c, std.mf._Node* _Pnode, std.NodeList* _Plist)
     {
-        dzi((std.em*)c);
+        InitIteratorBase((std._Iterator_base_aux*)c);
         *(std.mf._Node**)((nint)c + 4) = _Pnode;
         if (_Plist == null)
         {
             global::Module1._invalid_parameter_noinfo();
         }
-        dtb((std._Iterator_base_aux*)c, (std._Container_base_aux*)_Plist);
+        BindIteratorToContainer((std._Iterator_base_aux*)c, (std._Container_base_aux*)_Plist);
         return c;
     }
 
@@ -484,6 +558,10 @@ internal partial class Module1 {
         return d;
     }
 
+    internal static unsafe std.mg._Node* evx(uint _Count, int __unnamed001) {
+        return (std.mg._Node*)@new((uint)(_Count * sizeof(std.mg._Node)));
+    }
+
     internal static unsafe void ConstructNodePointer(std.mm* c, std.mg._Node** _Ptr, std.mg._Node** _Val)
     {
       AllocateNodePointer(_Ptr, _Val);
@@ -510,6 +588,10 @@ internal partial class Module1 {
         return d;
     }
 
+    internal static unsafe std.mf._Node* ewc(uint _Count, int __unnamed001) {
+        return (std.mf._Node*)@new((uint)(_Count * sizeof(std.mf._Node)));
+    }
+
     internal static unsafe bool IteratorsNotEqual(std.NodeList.const_iterator* c, std.NodeList.const_iterator* _Right) {
         if (IteratorsEqual(c, _Right))
         {
@@ -523,7 +605,7 @@ internal partial class Module1 {
     /// the tree is empty and an invalid-parameter report is raised.
     /// </summary>
     internal static unsafe void MoveIteratorForward(std.NodeList.const_iterator* c) {
-        if (!dte((std._Iterator_base_aux*)c))
+        if (!IteratorHasTarget((std._Iterator_base_aux*)c))
         {
             global::Module1._invalid_parameter_noinfo();
         }
@@ -577,7 +659,7 @@ internal partial class Module1 {
         *(std.mf._Node**)c = _Larg;
         *(std.mf._Node**)((nint)c + 4) = _Parg;
         *(std.mf._Node**)((nint)c + 8) = _Rarg;
-        dqj((StringTableStr*)((nint)c + 12), _Val);
+        AssignStringRef((StringTableStr*)((nint)c + 12), _Val);
         *(sbyte*)((nint)c + 16) = _Carg;
         *(sbyte*)((nint)c + 17) = 0;
         return c;
@@ -634,7 +716,7 @@ internal partial class Module1 {
     /// Stepping back from the head is reported as an invalid parameter instead of wrapping.
     /// </summary>
     internal static unsafe void DecrementConstIterator(std.NodeList.const_iterator* c) {
-        if (!dte((std._Iterator_base_aux*)c))
+        if (!IteratorHasTarget((std._Iterator_base_aux*)c))
         {
             global::Module1._invalid_parameter_noinfo();
         }
@@ -727,7 +809,7 @@ internal partial class Module1 {
     }
 
     internal static unsafe Prereq* ResetPrereq(Prereq* c) {
-        dqj((StringTableStr*)c);
+        ClearStringRef((StringTableStr*)c);
         return c;
     }
 
@@ -825,7 +907,7 @@ internal partial class Module1 {
             {
                 break;
             }
-            if (_wcsnicmp(dqg((StringTableStr*)((nint)iter + 52)), str, count) != 0)
+            if (_wcsnicmp(GetStringPointer((StringTableStr*)((nint)iter + 52)), str, count) != 0)
             {
                 continue;
             }
@@ -887,13 +969,13 @@ internal partial class Module1 {
         } else {
             result = eyz(ws, level, elem, list);
         }
-        if (!result && dqg(reason) == null && dqg((StringTableStr*)list) != null)
+        if (!result && GetStringPointer(reason) == null && GetStringPointer((StringTableStr*)list) != null)
         {
-            dqi(reason, (StringTableStr*)list);
+            AssignStringRef(reason, (StringTableStr*)list);
         }
-        else if (dqg(reason) != null && *(byte*)((nint)list + 12) == 0)
+        else if (GetStringPointer(reason) != null && *(byte*)((nint)list + 12) == 0)
         {
-            dqi(reason, (StringTableStr*)list);
+            AssignStringRef(reason, (StringTableStr*)list);
         }
         return result;
     }

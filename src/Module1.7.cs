@@ -639,36 +639,11 @@ internal partial class Module1
         return GetStringValue(c);
     }
 
-    internal static unsafe char* dqg(StringTableStr* c)
-    {
-        throw new System.NotImplementedException();
-    }
 
-    internal static unsafe StringTableStr* dqi(StringTableStr* c, StringTableStr* source)
-    {
-        throw new System.NotImplementedException();
-    }
 
-    internal static unsafe StringTableStr* dqj(StringTableStr* c)
-    {
-        throw new System.NotImplementedException();
-    }
 
-    internal static unsafe StringTableStr* dqj(StringTableStr* c, StringTableStr* source)
-    {
-        throw new System.NotImplementedException();
-    }
 
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool dtf(StringTableStr* c, StringTableStr* source)
-    {
-        throw new System.NotImplementedException();
-    }
 
-    internal static unsafe void* dtg(void* c)
-    {
-        throw new System.NotImplementedException();
-    }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool GrowingStringAddChar(GrowingString* str, [MarshalAs(UnmanagedType.U2)] char ch)

@@ -2,13 +2,15 @@ using System.Runtime.InteropServices;
 
 namespace std
 {
+    /// <summary>
+    /// The record a container owns (its first field) and its iterators hold: the container pointer.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 4)]
     public struct _Aux_cont { }
     public struct _Container_base_aux { }
     public struct _Iterator_base_aux { }
     public struct du { }
     public struct ea { }
-    public struct ek { }
-    public struct em { }
     public struct ep { }
     public struct eq { }
     public struct er { }
@@ -20,16 +22,12 @@ namespace std
     public struct ji { }
     public struct jj { }
     public struct jk { }
-    public struct jl { }
-    public struct jm { }
-    public struct jn { }
     public struct lv { }
     public struct lw { }
     public struct mb { }
     public struct mc { }
     public struct md { }
     public struct mh { }
-    public struct mi { }
     public struct mj { }
     public struct mk { }
     public struct ml { }
@@ -84,7 +82,15 @@ namespace std
     {
         [FieldOffset(0)] public uint m_size;
     }
-    public struct ListAllocatorHolder { }
+    /// <summary>
+    /// The base every container starts with: its record at offset 0 and the record's allocator at 4.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 8)]
+    public unsafe struct ListAllocatorHolder
+    {
+        [FieldOffset(0)] public _Aux_cont* m_ownedaux;
+        [FieldOffset(4)] public ElementBase m_alaux;
+    }
     public struct StatAdditionAllocatorHolder { }
     public struct ListIteratorCore { }
     public struct ListIteratorRoot { }
@@ -151,12 +157,22 @@ namespace std
     }
     public struct ListAllocator { }
     public struct ListIteratorAuxBase { }
+    /// <summary>
+    /// An entry of a bonus list: the name at offset 0, the value at 4 and a flag byte at 8.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 12)]
     public struct StatMax { }
     public struct _Fac_node { }
     public struct logic_error { }
     public struct runtime_error { }
-    public struct mf { public struct _Node { } }
-    public struct mg { public struct _Node { } }
+    /// <summary>
+    /// Tree node: left 0, parent 4, right 8, key 12, color byte 16, sentinel byte 17.
+    /// </summary>
+    public struct mf { [StructLayout(LayoutKind.Explicit, Size = 20)] public struct _Node { } }
+    /// <summary>
+    /// List node: next 0, previous 4, value 8.
+    /// </summary>
+    public struct mg { [StructLayout(LayoutKind.Explicit, Size = 12)] public struct _Node { } }
     /// <summary>
     /// List nodes: the next node (m_left) at offset 0, the previous node (m_right) at offset 4 and
     /// the value at offset 8. The head sentinel links to itself when the list is empty.
@@ -215,7 +231,15 @@ namespace std
     public struct ei { public struct _Node { } }
     public struct ej { public struct _Node { } }
     public struct NodeList { public struct iterator { } public struct const_iterator { } }
-    public struct StdList { public struct ListIterator { } public struct ListNodeRef { } }
+    public struct StdList
+    {
+        public struct ListIterator { }
+        /// <summary>
+        /// An iterator: the container's record at offset 0 and the node at 4.
+        /// </summary>
+        [StructLayout(LayoutKind.Explicit, Size = 8)]
+        public struct ListNodeRef { }
+    }
     /// <summary>
     /// The list of stat additions: node allocator at 8, pointer allocator at 12, value allocator
     /// at 16, head sentinel at 20 and count at 24.
