@@ -220,30 +220,37 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Runs the functions registered with _atexit_m_appdomain, last registered first, then frees
-	/// the table. _encode_pointer is the identity, so the stored table pointers are used as they
-	/// are.
+	/// Runs the functions of one exit table, last registered first, then frees the table.
+	/// _encode_pointer is the identity, so the stored table pointers are used as they are.
 	/// </summary>
-	internal unsafe static void _app_exit_callback()
+	internal unsafe static void RunExitTable(ref void* head, ref void* tail)
 	{
-		if (Module1.__onexitbegin_app_domain == null)
+		if (head == null)
 		{
 			return;
 		}
-		while (Module1.__onexitend_app_domain > Module1.__onexitbegin_app_domain)
+		while (tail > head)
 		{
-			Module1.__onexitend_app_domain = (void**)Module1.__onexitend_app_domain - 1;
-			void* pf = *(void**)Module1.__onexitend_app_domain;
+			tail = (void**)tail - 1;
+			void* pf = *(void**)tail;
 			if (pf != null)
 			{
 				((delegate*<void>)pf)();
 			}
 		}
-		Marshal.FreeHGlobal(new IntPtr(Module1.__onexitbegin_app_domain));
-		Module1.__onexitbegin_app_domain = null;
-		Module1.__onexitend_app_domain = null;
-		Module1.__exit_list_size_app_domain = 0u;
+		Marshal.FreeHGlobal(new IntPtr(head));
+		head = null;
+		tail = null;
 		Module1.ReleaseStateRef();
+	}
+
+	/// <summary>
+	/// Runs the functions registered with _atexit_m_appdomain.
+	/// </summary>
+	internal unsafe static void _app_exit_callback()
+	{
+		Module1.RunExitTable(ref Module1.__onexitbegin_app_domain, ref Module1.__onexitend_app_domain);
+		Module1.__exit_list_size_app_domain = 0u;
 	}
 
 	/// <summary>
@@ -251,24 +258,8 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void _exit_callback()
 	{
-		if (Module1.AtexitHead == null)
-		{
-			return;
-		}
-		while (Module1.AtexitTail > Module1.AtexitHead)
-		{
-			Module1.AtexitTail = (void**)Module1.AtexitTail - 1;
-			void* pf = *(void**)Module1.AtexitTail;
-			if (pf != null)
-			{
-				((delegate*<void>)pf)();
-			}
-		}
-		Marshal.FreeHGlobal(new IntPtr(Module1.AtexitHead));
-		Module1.AtexitHead = null;
-		Module1.AtexitTail = null;
+		Module1.RunExitTable(ref Module1.AtexitHead, ref Module1.AtexitTail);
 		Module1.AtexitCapacity = 0u;
-		Module1.ReleaseStateRef();
 	}
 
 	/// <summary>
