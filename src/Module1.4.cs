@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using D20RulesEngine;
+using D20XML;
 
 unsafe partial class Module1
 {
@@ -157,10 +158,316 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	static bool InitializeRulesDb(StringTableStruct* table, RulesDB* db, char* dbdir, D20Workspace.PROGRESS cb)
+	internal static bool InitializeRulesDb(StringTableStruct* table, RulesDB* db, char* dbdir, D20Workspace.PROGRESS cb)
 	{
-		
+		// The stock types come first, so each catalog slot holds its type even when no file has
+		// an element of it. Every file of dbdir is then read, and the texts that name other
+		// elements are resolved once all of them are in.
+		for (int i = 0; i < StockTypeNames.Length; i++)
+		{
+			fixed (char* name = StockTypeNames[i])
+				db->mRulesCatalog[i] = (int)FindTypeInTree(db, name, wcslen(name), true);
+		}
+		if (!System.IO.Directory.Exists(new string(dbdir)))
+			return false;
+		string[] files = System.IO.Directory.GetFiles(new string(dbdir), "*.xml");
+		Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+		for (int i = 0; i < files.Length; i++)
+		{
+			fixed (char* fname = files[i])
+			{
+				if (!LoadRulesFile(table, db, fname))
+					return false;
+			}
+			if (cb != null)
+				cb((i + 1) * 100 / files.Length);
+		}
+		for (RulesTypeDB* typeDb = *(RulesTypeDB**)((byte*)db + 8); typeDb != null; typeDb = *(RulesTypeDB**)typeDb)
+		{
+			for (int i = 0; i < *(int*)((byte*)typeDb + 16); i++)
+				ResolveElementTexts(table, db, (*(RulesElement***)((byte*)typeDb + 8))[i]);
+		}
+		return *(int*)((byte*)db + 20) > 0;
+	}
+
+	/// <summary>
+	/// The names of the stock types, one for each 4-byte catalog slot from db+24 on.
+	/// </summary>
+	static readonly string[] StockTypeNames = {
+		"Replace", "Message", "Source", "Feat", "Level", "Power", "Ability Score", "Category", "Skill",
+		"Skill Usage", "Skill Training", "Class", "Subclass", "Build", "Class Feature", "Race", "Racial Trait",
+		"Race Ability Bonus", "Language", "Vision", "Ritual", "Ritual Scroll", "Grants", "Information",
+		"Proficiency", "Paragon Path", "Epic Destiny", "Trait Package", "Theme", "Deity", "Ability Increase",
+		"Alignment", "Gender", "Size", "Armor", "Gear", "Weapon", "Superior Implement", "Magic Item", "Item Set",
+		"Item Set Benefit", "Campaign", "Background", "Companion", "Familiar", "Hybrid Class", "Summon",
+		"Weapon Form Power", "God Fragment", "Attuned Shield", "Grafted Weapon Power", "Grafted Shield Power" };
+
+	/// <summary>
+	/// The type tree at db+16 is a binary search tree on the name, ignoring case: left at 0, right
+	/// at 4, name at 8 and the type's element database at 12. With add, a missing type is made.
+	/// </summary>
+	internal static D20Type* FindTypeInTree(RulesDB* db, char* name, uint len, bool add)
+	{
+		D20Type** slot = (D20Type**)((byte*)db + 16);
+		while (*slot != null)
+		{
+			char* typeName = *(char**)((byte*)*slot + 8);
+			int cmp = _wcsnicmp(name, typeName, len);
+			if (cmp == 0 && wcslen(typeName) == len)
+				return *slot;
+			slot = cmp < 0 || (cmp == 0 && wcslen(typeName) > len) ? (D20Type**)*slot : (D20Type**)((byte*)*slot + 4);
+		}
+		if (!add)
+			return null;
+		D20Type* type = (D20Type*)calloc(1, 16);
+		RulesTypeDB* typeDb = (RulesTypeDB*)calloc(1, 20);
+		*(char**)((byte*)type + 8) = (char*)calloc(len + 1, 2);
+		for (uint i = 0; i < len; i++)
+			(*(char**)((byte*)type + 8))[i] = name[i];
+		*(RulesTypeDB**)((byte*)type + 12) = typeDb;
+		*(D20Type**)((byte*)typeDb + 4) = type;
+		*(RulesTypeDB**)typeDb = *(RulesTypeDB**)((byte*)db + 8);
+		*(RulesTypeDB**)((byte*)db + 8) = typeDb;
+		*slot = type;
+		return type;
+	}
+
+	/// <summary>
+	/// Adds the element at the end of the type database's array; its owner goes at 0 and its
+	/// index at 4.
+	/// </summary>
+	internal static void AddToTypeDatabase(RulesTypeDB* typeDb, RulesElement* elem)
+	{
+		int count = *(int*)((byte*)typeDb + 16);
+		if (count == *(int*)((byte*)typeDb + 12))
+		{
+			*(int*)((byte*)typeDb + 12) = count == 0 ? 16 : count * 2;
+			*(RulesElement***)((byte*)typeDb + 8) = (RulesElement**)realloc(*(void**)((byte*)typeDb + 8), (uint)*(int*)((byte*)typeDb + 12) * 4);
+		}
+		(*(RulesElement***)((byte*)typeDb + 8))[count] = elem;
+		*(RulesTypeDB**)elem = typeDb;
+		*(int*)((byte*)elem + 4) = count;
+		*(int*)((byte*)typeDb + 16) = count + 1;
+	}
+
+	/// <summary>
+	/// A new element of the type, named and linked into the table entry of its name, so that
+	/// FindRulesElement finds it.
+	/// </summary>
+	internal static RulesElement* CreateRulesElement(StringTableStruct* table, RulesDB* db, RulesTypeDB* typeDb, D20Type* type, char* name)
+	{
+		RulesElement* elem = (RulesElement*)calloc(1, 644);
+		*(D20Type**)((byte*)elem + 76) = type;
+		AssignStringRef((StringTableStr*)((byte*)elem + 52), name, table);
+		AddToTypeDatabase(typeDb, elem);
+		LinkElementToTable(null, elem);
+		*(int*)((byte*)db + 20) = *(int*)((byte*)db + 20) + 1;
+		return elem;
+	}
+
+	static char* GetTagAttribute(Tag* tag, string name)
+	{
+		for (TagAttribute* attr = *(TagAttribute**)((byte*)tag + 4); attr != null; attr = *(TagAttribute**)attr)
+		{
+			if (new string(*(char**)((byte*)attr + 4)) == name)
+				return *(char**)((byte*)attr + 8);
+		}
+		return null;
+	}
+
+	static void SetTagString(StringTableStr* str, char* text, StringTableStruct* table)
+	{
+		if (text == null)
+			return;
+		while (iswspace(*text) != 0)
+			text++;
+		uint len = wcslen(text);
+		while (len > 0 && iswspace(text[len - 1]) != 0)
+			len--;
+		AssignStringRef(str, text, len, table);
+	}
+
+	/// <summary>
+	/// Reads one rules file: a D20Rules root whose game-system is the database's (db+4), holding
+	/// RulesElement tags with their texts, specifics and internal rules. A file of another system
+	/// is skipped; a file that cannot be opened fails the load.
+	/// </summary>
+	static bool LoadRulesFile(StringTableStruct* table, RulesDB* db, char* fname)
+	{
+		XMLParse* parse = OpenXmlParse(fname);
+		if (parse == null)
+			return false;
+		RulesElement* elem = null;
+		bool inRules = false;
+		Tag* tag;
+		while ((tag = ReadTag(parse)) != null)
+		{
+			string name = new string(*(char**)tag);
+			char* text = *(char**)((byte*)tag + 8);
+			if (*(int*)((byte*)tag + 12) != 0)
+			{
+				if (name == RULE.RULES_ELEMENT)
+					elem = null;
+				else if (name == RULE.RULES)
+					inRules = false;
+			}
+			else if (name == RULE.D20RULES)
+			{
+				char* system = GetTagAttribute(tag, RULE.GAME_SYSTEM);
+				if (system == null || _wcsicmp(system, *(char**)((byte*)db + 4)) != 0)
+				{
+					ReleaseTag(tag, 1u);
+					break;
+				}
+			}
+			else if (name == RULE.RULES_ELEMENT)
+			{
+				char* typeName = GetTagAttribute(tag, RULE.TYPE);
+				char* elemName = GetTagAttribute(tag, RULE.NAME);
+				if (typeName != null && elemName != null)
+				{
+					D20Type* type = FindTypeInTree(db, typeName, wcslen(typeName), true);
+					elem = CreateRulesElement(table, db, *(RulesTypeDB**)((byte*)type + 12), type, elemName);
+					SetTagString((StringTableStr*)((byte*)elem + 56), GetTagAttribute(tag, RULE.INTERNAL_ID), table);
+					SetTagString((StringTableStr*)((byte*)elem + 64), GetTagAttribute(tag, RULE.ALIAS), table);
+					SetTagString((StringTableStr*)((byte*)elem + 60), GetTagAttribute(tag, RULE.SHORT_DESC), table);
+					SetTagString((StringTableStr*)((byte*)elem + 92), GetTagAttribute(tag, RULE.SOURCE), table);
+				}
+			}
+			else if (elem != null && inRules)
+				AddRuleFromTag(table, db, elem, tag, name);
+			else if (elem != null)
+			{
+				if (name == RULE.CATEGORY)
+					SetTagString((StringTableStr*)((byte*)elem + 112), text, table);
+				else if (name == RULE.PREREQS)
+					SetTagString((StringTableStr*)((byte*)elem + 84), text, table);
+				else if (name == RULE.PRINT_PREREQS)
+					SetTagString((StringTableStr*)((byte*)elem + 88), text, table);
+				else if (name == RULE.FLAVOR_TEXT)
+					SetTagString((StringTableStr*)((byte*)elem + 68), text, table);
+				else if (name == RULE.SPECIFIC)
+					AddSpecific(table, elem, GetTagAttribute(tag, RULE.NAME), text);
+				else if (name == RULE.RULES && *(int*)((byte*)tag + 16) == 0)
+					inRules = true;
+			}
+			ReleaseTag(tag, 1u);
+		}
+		DestroyXmlParse(parse, 1u);
 		return true;
+	}
+
+	/// <summary>
+	/// The specific names and values are two parallel arrays of string handles at +104 and +108,
+	/// with the count at +100.
+	/// </summary>
+	static void AddSpecific(StringTableStruct* table, RulesElement* elem, char* name, char* value)
+	{
+		if (name == null)
+			return;
+		int count = *(int*)((byte*)elem + 100);
+		*(StringTableStr**)((byte*)elem + 104) = (StringTableStr*)realloc(*(void**)((byte*)elem + 104), (uint)(count + 1) * 4);
+		*(StringTableStr**)((byte*)elem + 108) = (StringTableStr*)realloc(*(void**)((byte*)elem + 108), (uint)(count + 1) * 4);
+		ClearStringRef(*(StringTableStr**)((byte*)elem + 104) + count);
+		ClearStringRef(*(StringTableStr**)((byte*)elem + 108) + count);
+		SetTagString(*(StringTableStr**)((byte*)elem + 104) + count, name, table);
+		SetTagString(*(StringTableStr**)((byte*)elem + 108) + count, value, table);
+		*(int*)((byte*)elem + 100) = count + 1;
+	}
+
+	static readonly string[] RuleKindNames = { null, "statadd", "textstring", "grant", "suggest", "select", "replace", "drop", "modify" };
+
+	/// <summary>
+	/// One internal rule from a tag inside rules, appended at the end of the element's rule list
+	/// at +96 so the rules keep the file's order.
+	/// </summary>
+	static void AddRuleFromTag(StringTableStruct* table, RulesDB* db, RulesElement* elem, Tag* tag, string name)
+	{
+		InternalRule* rule = CreateRuleRecord(null);
+		int kind = Array.IndexOf(RuleKindNames, name);
+		if (kind > 0)
+			*(int*)((byte*)rule + 4) = kind;
+		*(RulesElement**)((byte*)rule + 8) = elem;
+		SetTagString((StringTableStr*)((byte*)rule + 12), GetTagAttribute(tag, RULE.NAME), table);
+		char* type = GetTagAttribute(tag, RULE.TYPE);
+		if (kind == 1)
+		{
+			SetTagString((StringTableStr*)((byte*)rule + 556), GetTagAttribute(tag, RULE.NAME), table);
+			SetTagString((StringTableStr*)((byte*)rule + 560), GetTagAttribute(tag, RULE.STATLINK), table);
+			*((byte*)rule + 564) = (byte)(GetTagAttribute(tag, RULE.ABILMOD) != null ? 1 : 0);
+			*(int*)((byte*)rule + 572) = _wtoi(GetTagAttribute(tag, RULE.VALUE));
+			SetTagString((StringTableStr*)((byte*)rule + 576), type, table);
+		}
+		else
+		{
+			*(int*)((byte*)rule + 572) = _wtoi(GetTagAttribute(tag, RULE.NUMBER));
+			SetTagString((StringTableStr*)((byte*)rule + 608), type, table);
+			if (type != null)
+				*(D20Type**)((byte*)rule + 16) = FindTypeInTree(db, type, wcslen(type), true);
+		}
+		SetTagString((StringTableStr*)((byte*)rule + 584), GetTagAttribute(tag, RULE.REQUIRES), table);
+		SetTagString((StringTableStr*)((byte*)rule + 588), GetTagAttribute(tag, RULE.WEARING), table);
+		SetTagString((StringTableStr*)((byte*)rule + 592), GetTagAttribute(tag, RULE.NOT_WEARING), table);
+		SetTagString((StringTableStr*)((byte*)rule + 552), GetTagAttribute(tag, RULE.CATEGORY), table);
+		SetTagString((StringTableStr*)((byte*)rule + 604), GetTagAttribute(tag, RULE.VALUE), table);
+		SetTagString((StringTableStr*)((byte*)rule + 1168), GetTagAttribute(tag, RULE.POWERSWAP), table);
+		SetTagString((StringTableStr*)((byte*)rule + 1712), GetTagAttribute(tag, RULE.FIELD), table);
+		*(int*)((byte*)rule + 596) = _wtoi(GetTagAttribute(tag, RULE.LEVEL));
+		*((byte*)rule + 1704) = (byte)(GetTagAttribute(tag, RULE.RETRAIN) != null ? 1 : 0);
+		*((byte*)rule + 1728) = (byte)(GetTagAttribute(tag, RULE.OPTIONAL) != null ? 1 : 0);
+		InternalRule** last = (InternalRule**)((byte*)elem + 96);
+		while (*last != null)
+			last = (InternalRule**)*last;
+		*last = rule;
+	}
+
+	/// <summary>
+	/// Sources (the name at +92) become the source elements at +12 with their count at +40; the
+	/// category text becomes the category at +116, and each rule's category text its match at +20.
+	/// </summary>
+	static void ResolveElementTexts(StringTableStruct* table, RulesDB* db, RulesElement* elem)
+	{
+		RulesElement* source = *(char**)((byte*)elem + 92) == null ? null :
+			FindElementInDatabase(db, (StringTableStr*)((byte*)elem + 92), *(D20Type**)((byte*)db + 32));
+		if (source != null)
+		{
+			*(RulesElement**)((byte*)elem + 12) = source;
+			*(int*)((byte*)elem + 40) = 1;
+		}
+		InitializeCategory((Category*)((byte*)elem + 116), table, db, *(char**)((byte*)elem + 112));
+		for (InternalRule* rule = *(InternalRule**)((byte*)elem + 96); rule != null; rule = *(InternalRule**)rule)
+		{
+			if (*(char**)((byte*)rule + 552) != null)
+				faj((CategoryMatch*)((byte*)rule + 20), table, db, *(char**)((byte*)rule + 552));
+		}
+	}
+
+	/// <summary>
+	/// The element whose name, internal id or alias is the text (a null type matches any type).
+	/// Names are found through the chain of the name's table entry; ids and aliases by a walk over
+	/// the type databases.
+	/// </summary>
+	internal static RulesElement* FindElementInDatabase(RulesDB* db, StringTableStr* name, D20Type* type)
+	{
+		if (GetStringPointer(name) == null)
+			return null;
+		for (RulesElement* elem = *(RulesElement**)((byte*)GetTableEntry(name) + 8); elem != null; elem = *(RulesElement**)((byte*)elem + 8))
+		{
+			if (type == null || *(D20Type**)((byte*)elem + 76) == type)
+				return elem;
+		}
+		for (RulesTypeDB* typeDb = *(RulesTypeDB**)((byte*)db + 8); typeDb != null; typeDb = *(RulesTypeDB**)typeDb)
+		{
+			if (type != null && *(D20Type**)((byte*)typeDb + 4) != type)
+				continue;
+			for (int i = 0; i < *(int*)((byte*)typeDb + 16); i++)
+			{
+				RulesElement* elem = (*(RulesElement***)((byte*)typeDb + 8))[i];
+				if (StringRefsEqual((StringTableStr*)((byte*)elem + 56), name) || StringRefsEqual((StringTableStr*)((byte*)elem + 64), name))
+					return elem;
+			}
+		}
+		return null;
 	}
 
 	static long GetTime64(long * time)
@@ -920,17 +1227,24 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsStringSetActive(D20Workspace ws, RulesElement* set)
 	{
-		throw new NotImplementedException();
+		// A string set is active when the character holds its element.
+		return set != null && ws.character != null && HasCharLevelFlag(ws.character, set, null);
 	}
 
 	internal static StringTableStr* AppendElementText(StringTableStr* ret, D20Workspace ws, char* name)
 	{
-		throw new NotImplementedException();
+		// Names are joined into one list with ", ".
+		string text = StringTableSetGet(ret) == null ? "" : StringTableSetToString(ret) + ", ";
+		AssignStringRef(ret, text + new string(name), ws.table);
+		return ret;
 	}
 
 	internal static StringTableStr* AppendElementLabel(StringTableStr* ret, D20Workspace ws, char* name)
 	{
-		throw new NotImplementedException();
+		// A label is the name followed by ": ", after any text already there.
+		string text = StringTableSetGet(ret) == null ? "" : StringTableSetToString(ret);
+		AssignStringRef(ret, text + new string(name) + ": ", ws.table);
+		return ret;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -995,7 +1309,8 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool PrereqMatches(D20Workspace ws, RulesElement* elem, RulesElement* match)
 	{
-		throw new NotImplementedException();
+		// match must be one of the elements named in elem's prerequisites.
+		return PrereqMatches(*(Prereq**)((byte*)elem + 80), match);
 	}
 
 	internal static RulesElement* FindMagicalEnchantment(D20Workspace ws, RulesElement* @base)

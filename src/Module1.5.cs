@@ -1034,7 +1034,7 @@ internal partial class Module1 {
 
     internal static unsafe char* FindSubstring(char* _Str, char* _SubStr)
     {
-        char* c = fjm(_Str, _SubStr);
+        char* c = wcsstr(_Str, _SubStr);
         return c;
     }
 
@@ -1064,38 +1064,159 @@ internal partial class Module1 {
     // Prerequisites
 
     internal static unsafe Prereq* ewm(RulesDB* db) {
-        throw new System.NotImplementedException();
+        return (Prereq*)calloc(1, 40);
     }
 
+    /// <summary>
+    /// LineParse holds nothing and nothing reads it, so there is nothing to fill in.
+    /// </summary>
     internal static unsafe void ewo(LineParse* c, char* input, uint len, char sep) {
-        throw new System.NotImplementedException();
     }
 
+    /// <summary>
+    /// The text is trimmed; ',' joins with AND, then " or " joins with OR, and every node keeps
+    /// its text at 0. A leaf is "level n" or "nth level" (flag 2, minimum at 36), an ability score
+    /// name and minimum (flag 1, index at 28, minimum at 32), or an element id or name of any type
+    /// (flag 0; an unknown one keeps a null element and is never met). Empty text gives null.
+    /// </summary>
     internal static unsafe Prereq* eys(D20Workspace ws, RulesElement* elem, char* text, uint len, int flags) {
-        throw new System.NotImplementedException();
+        while (len > 0 && iswspace(*text) != 0)
+        {
+            text++;
+            len--;
+        }
+        while (len > 0 && iswspace(text[len - 1]) != 0)
+            len--;
+        if (len == 0)
+            return null;
+        uint i = 0;
+        while (i < len && text[i] != ',')
+            i++;
+        bool isAnd = i < len;
+        uint skip = 1;
+        if (!isAnd)
+        {
+            skip = 4;
+            fixed (char* sep = " or ")
+            {
+                i = 0;
+                while (i + 4 <= len && _wcsnicmp(text + i, sep, 4) != 0)
+                    i++;
+            }
+        }
+        Prereq* p;
+        if (i + skip <= len)
+        {
+            Prereq* left = eys(ws, elem, text, i, flags);
+            Prereq* right = eys(ws, elem, text + i + skip, len - i - skip, flags);
+            if (left == null || right == null)
+                return left == null ? right : left;
+            p = CreatePrereqBinary(ws.db, left, right, isAnd);
+        }
+        else
+        {
+            p = null;
+            char* item = GetEntryTextWithLength(ws.table, text, len);
+            char* space = FindLastCharNative(item, ' ');
+            fixed (char* levelWord = "level ", levelSuffix = " level")
+            {
+                if ((_wcsnicmp(item, levelWord, 6) == 0 && IsWholeNumber(item + 6)) ||
+                    (len > 6 && iswdigit(*item) != 0 && _wcsicmp(item + len - 6, levelSuffix) == 0))
+                {
+                    p = ewm(ws.db);
+                    *(sbyte*)((nint)p + 20) = 2;
+                    *(int*)((nint)p + 36) = _wtoi(iswdigit(*item) != 0 ? item : item + 6);
+                }
+            }
+            if (p == null && space != null && IsWholeNumber(space + 1))
+            {
+                uint nameLength = (uint)(space - item);
+                uint index = 0;
+                RulesElement* score = null;
+                while ((score = ws.IterateRulesElements(score, ws.StockTypeAbilityScore())) != null)
+                {
+                    char* name = GetStringPointer((StringTableStr*)((nint)score + 52));
+                    if (name != null && _wcsnicmp(name, item, nameLength) == 0 && name[nameLength] == '\0')
+                    {
+                        p = CreatePrereqIndexed(ws.db, elem, index, (uint)_wtoi(space + 1));
+                        *(sbyte*)((nint)p + 20) = 1;
+                        break;
+                    }
+                    index++;
+                }
+            }
+            if (p == null)
+                p = ews(ws, FindRulesElement(ws, item, null), false, null, 0);
+        }
+        StringTableSetCopy((StringTableStr*)p, text, len, ws.table);
+        return p;
     }
 
+    internal static unsafe bool IsWholeNumber(char* text) {
+        if (iswdigit(*text) == 0)
+            return false;
+        while (iswdigit(*text) != 0)
+            text++;
+        return *text == '\0';
+    }
+
+    /// <summary>
+    /// The first half of a prerequisite pair must name a rules element (internal-id or name).
+    /// </summary>
     internal static unsafe bool exf(D20Workspace ws, char* text, uint len) {
-        throw new System.NotImplementedException();
+        return FindRulesElement(ws, GetEntryTextWithLength(ws.table, text, len), null) != null;
     }
 
+    /// <summary>
+    /// The second half of a prerequisite pair must name a rules element too.
+    /// </summary>
     internal static unsafe bool exg(D20Workspace ws, char* text, uint len) {
-        throw new System.NotImplementedException();
+        return exf(ws, text, len);
     }
 
+    /// <summary>
+    /// Makes a plain element leaf and joins it to thisItem (AND when flag is set, else OR); with no
+    /// tree the leaf is the tree. index is not used.
+    /// </summary>
     internal static unsafe Prereq* ews(D20Workspace ws, RulesElement* elem, bool flag, Prereq* thisItem, int index) {
-        throw new System.NotImplementedException();
+        Prereq* leaf = ewm(ws.db);
+        *(RulesElement**)((nint)leaf + 16) = elem;
+        if (thisItem == null)
+            return leaf;
+        return CreatePrereqBinary(ws.db, thisItem, leaf, flag);
     }
 
+    /// <summary>
+    /// Flag 1: the character's score at the index at 28 reaches the minimum at 32. Flag 2: the
+    /// level (the latest one when level is null) reaches the minimum at 36. Otherwise the
+    /// character must hold the element at 16. With no character nothing is met.
+    /// </summary>
     internal static unsafe bool eyz(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* leaf) {
-        throw new System.NotImplementedException();
+        if (ws.character == null)
+            return false;
+        switch (*(sbyte*)((nint)leaf + 20))
+        {
+            case 1:
+                return (int)ws.score_value((uint)*(int*)((nint)leaf + 28)) >= *(int*)((nint)leaf + 32);
+            case 2:
+                if (level == null)
+                    level = ws.LatestLevel();
+                return level != null && *(int*)((nint)level + 12) >= *(int*)((nint)leaf + 36);
+            default:
+                return HasCharLevelFlag(ws.character, *(RulesElement**)((nint)leaf + 16), level);
+        }
     }
 
+    /// <summary>
+    /// Depth first, left before right: the first leaf element whose type (at 76) is type.
+    /// </summary>
     internal static unsafe RulesElement* ezm(Prereq* p, D20Type* type) {
-        throw new System.NotImplementedException();
-    }
-
-    internal static unsafe char* fjm(char* _Str, char* _SubStr) {
-        throw new System.NotImplementedException();
+        if (p == null)
+            return null;
+        RulesElement* e = *(RulesElement**)((nint)p + 16);
+        if (e != null && *(D20Type**)((nint)e + 76) == type)
+            return e;
+        e = ezm(*(Prereq**)((nint)p + 4), type);
+        return e != null ? e : ezm(*(Prereq**)((nint)p + 8), type);
     }
 }

@@ -989,67 +989,215 @@ internal unsafe partial class Module1
 
     internal static RulesElement* FindRulesElement(D20Workspace ws, char* name, D20Type* type)
     {
-        throw new System.NotImplementedException();
+        if (name == null)
+        {
+            return null;
+        }
+        StringTableStr key;
+        AssignStringRef(&key, name, ws.table);
+        return FindElementInDatabase(ws.db, &key, type);
     }
 
     internal static D20Type* FindTypeByNameLength(D20Workspace ws, char* type, uint len)
     {
-        throw new System.NotImplementedException();
+        return FindTypeInTree(ws.db, type, len, false);
     }
 
+    /// <summary>
+    /// A custom element of that name and type is reused; a new one goes into the custom element
+    /// database at db+12, flagged custom (+45), with the description and an URL specific.
+    /// </summary>
     internal static RulesElement* FindRulesElementCustom(D20Workspace ws, char* name, D20Type* type, char* desc, char* url)
     {
-        throw new System.NotImplementedException();
+        RulesElement* elem;
+        StringTableStr key;
+        AssignStringRef(&key, name, ws.table);
+        for (elem = (RulesElement*)((int*)(((sbyte*)(GetTableEntry(&key))) + 8))[0]; elem != null; elem = (RulesElement*)((int*)(((sbyte*)(elem)) + 8))[0])
+        {
+            if (((bool*)(((sbyte*)(elem)) + 45))[0] && ((int*)(((sbyte*)(elem)) + 76))[0] == ((int)(type)))
+            {
+                return elem;
+            }
+        }
+        if (((int*)(((sbyte*)(ws.db)) + 12))[0] == 0)
+        {
+            ((int*)(((sbyte*)(ws.db)) + 12))[0] = ((int)(calloc(1, 20)));
+        }
+        elem = CreateRulesElement(ws.table, ws.db, (RulesTypeDB*)((int*)(((sbyte*)(ws.db)) + 12))[0], type, name);
+        ((bool*)(((sbyte*)(elem)) + 45))[0] = true;
+        AssignStringRef(((StringTableStr*)(((sbyte*)(elem)) + 68)), desc, ws.table);
+        if (url != null)
+        {
+            fixed (char* field = RULE.URL)
+            {
+                AddSpecific(ws.table, elem, field, url);
+            }
+        }
+        return elem;
     }
 
+    /// <summary>
+    /// Frees every type database and the custom one, the type tree, and the database itself.
+    /// </summary>
     internal static void DatabaseDelete(D20Workspace ws, RulesDB* db)
     {
-        throw new System.NotImplementedException();
+        RulesTypeDB* next;
+        FreeRulesDatabase(db);
+        for (RulesTypeDB* typeDb = (RulesTypeDB*)((int*)(((sbyte*)(db)) + 8))[0]; typeDb != null; typeDb = next)
+        {
+            next = (RulesTypeDB*)((int*)(typeDb))[0];
+            FreeTypeDatabase(typeDb);
+        }
+        if (((int*)(((sbyte*)(db)) + 12))[0] != 0)
+        {
+            FreeTypeDatabase((RulesTypeDB*)((int*)(((sbyte*)(db)) + 12))[0]);
+        }
+        FreeTypeTree((D20Type*)((int*)(((sbyte*)(db)) + 16))[0]);
+        free(db);
+    }
+
+    /// <summary>
+    /// Frees the database's elements, their array, its type's name and the database.
+    /// </summary>
+    internal static void FreeTypeDatabase(RulesTypeDB* typeDb)
+    {
+        for (int i = 0; (i < ((int*)(((sbyte*)(typeDb)) + 16))[0]); i = (i + 1))
+        {
+            FreeRulesElement(((RulesElement**)((int*)(((sbyte*)(typeDb)) + 8))[0])[i]);
+        }
+        free(((void*)(((int*)(((sbyte*)(typeDb)) + 8))[0])));
+        if (((int*)(((sbyte*)(typeDb)) + 4))[0] != 0)
+        {
+            free(((void*)(((int*)(((sbyte*)(((int*)(((sbyte*)(typeDb)) + 4))[0])) + 8))[0])));
+        }
+        free(typeDb);
     }
 
     internal static string DescriptionText(D20Workspace ws, char* text)
     {
-        throw new System.NotImplementedException();
+        return text == null ? "" : new string(text);
     }
 
+    /// <summary>
+    /// An element is internal when one of its sources is the source named Internal.
+    /// </summary>
     internal static bool IsInternalRulesElement(RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        for (int i = 0; (i < ((int*)(((sbyte*)(elem)) + 40))[0]); i = (i + 1))
+        {
+            if (GetStringValue((StringTableStr*)(((int*)(((sbyte*)(elem)) + 12))[i] + 52)) == RULE.INTERNAL)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     internal static bool RulesElementIsAParagonPath(RulesDB* db, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        return ((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(db)) + 124))[0];
     }
 
     internal static bool RulesElementIsAEpicDestiny(RulesDB* db, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        return ((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(db)) + 128))[0];
     }
 
+    /// <summary>
+    /// An element the campaign restricts (+640) is never usable. Otherwise, with all content
+    /// allowed or no entitlements set, every element is; with entitlements, an element needs one
+    /// of its sources among them, and an element without sources passes.
+    /// </summary>
     internal static bool IsElementUsable(D20Workspace ws, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        if ((elem == null) || ((bool*)(((sbyte*)(elem)) + 640))[0])
+        {
+            return false;
+        }
+        if (ws.UseAllContent || (ws.entitlements == null) || (((int*)(((sbyte*)(elem)) + 40))[0] == 0))
+        {
+            return true;
+        }
+        for (int i = 0; (i < ((int*)(((sbyte*)(elem)) + 40))[0]); i = (i + 1))
+        {
+            for (RulesElement** source = ws.entitlements; source[0] != null; source = source + 1)
+            {
+                if (((int)(source[0])) == ((int*)(((sbyte*)(elem)) + 12))[i])
+                {
+                    return true;
+                }
+            }
+        }
+        return false;
     }
 
     internal static StringTableStr* GetElementName(StringTableStr* c, D20Workspace ws, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        return AssignStringRef(c, ((StringTableStr*)(((sbyte*)(elem)) + 52)));
     }
 
+    /// <summary>
+    /// The name matches the element's name, internal id or alias, ignoring case.
+    /// </summary>
     internal static bool MatchesName(D20Workspace ws, RulesElement* elem, char* name)
     {
-        throw new System.NotImplementedException();
+        if (name == null)
+        {
+            return false;
+        }
+        for (int offset = 52; (offset <= 64); offset = (offset + 4))
+        {
+            if ((offset != 60) && (GetText(((StringTableStr*)(((sbyte*)(elem)) + offset))) != null) && (_wcsicmp(name, GetText(((StringTableStr*)(((sbyte*)(elem)) + offset)))) == 0))
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
+    internal static void FreePrereqTree(Prereq* prereq)
+    {
+        if (prereq != null)
+        {
+            FreePrereqTree((Prereq*)((int*)(((sbyte*)(prereq)) + 4))[0]);
+            FreePrereqTree((Prereq*)((int*)(((sbyte*)(prereq)) + 8))[0]);
+            free(prereq);
+        }
+    }
+
+    /// <summary>
+    /// Frees the element's internal rules and its parsed prerequisites; the element itself stays.
+    /// </summary>
     internal static void FreeElementData(RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        InternalRule* rule = (InternalRule*)((int*)(((sbyte*)(elem)) + 96))[0];
+        while (rule != null)
+        {
+            InternalRule* next = (InternalRule*)((int*)(rule))[0];
+            FreeRuleRecord(rule);
+            rule = next;
+        }
+        ((int*)(((sbyte*)(elem)) + 96))[0] = 0;
+        FreePrereqTree((Prereq*)((int*)(((sbyte*)(elem)) + 80))[0]);
+        ((int*)(((sbyte*)(elem)) + 80))[0] = 0;
     }
 
+    /// <summary>
+    /// Takes the element out of the chain of its name's table entry, so look-ups by name no longer
+    /// find it.
+    /// </summary>
     internal static void UnlinkRuleElement(D20Workspace ws, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        int* link = (int*)(((sbyte*)(GetTableEntry(((StringTableStr*)(((sbyte*)(elem)) + 52))))) + 8);
+        while (link[0] != 0)
+        {
+            if (link[0] == ((int)(elem)))
+            {
+                link[0] = ((int*)(((sbyte*)(elem)) + 8))[0];
+                return;
+            }
+            link = (int*)(((sbyte*)(link[0])) + 8);
+        }
     }
 
     internal static void NukeElement(D20Character* character, CharElement* chelem, CharElement* nuker)
@@ -1057,24 +1205,74 @@ internal unsafe partial class Module1
         throw new System.NotImplementedException();
     }
 
+    /// <summary>
+    /// One item of a category list: a leading '!' sets flag 2, and parts joined by '|' are added
+    /// with flag 1 on all but the last. Each part is an element's name, id or alias; a text that
+    /// names no element becomes an element of type Category (db+52).
+    /// </summary>
     internal static void AddCategoryItem(Category* category, StringTableStruct* table, RulesDB* db, char* start, char* end)
     {
-        throw new System.NotImplementedException();
+        int flags = 0;
+        if ((start < end) && (((ushort)(start[0])) == 33))
+        {
+            flags = 2;
+            start = start + 1;
+        }
+        while (start < end)
+        {
+            char* bar = start;
+            while ((bar < end) && (((ushort)(bar[0])) != 124))
+            {
+                bar = bar + 1;
+            }
+            char* last = bar;
+            while ((last > start) && (iswspace(((ushort)(last[-1]))) != 0))
+            {
+                last = last - 1;
+            }
+            while ((start < last) && (iswspace(((ushort)(start[0]))) != 0))
+            {
+                start = start + 1;
+            }
+            if (start < last)
+            {
+                StringTableStr key;
+                AssignStringRef(&key, start, ((uint)(last - start)), table);
+                RulesElement* elem = FindElementInDatabase(db, &key, null);
+                if (elem == null)
+                {
+                    D20Type* type = (D20Type*)((int*)(((sbyte*)(db)) + 52))[0];
+                    elem = CreateRulesElement(table, db, (RulesTypeDB*)((int*)(((sbyte*)(type)) + 12))[0], type, GetText(&key));
+                    AssignStringRef(((StringTableStr*)(((sbyte*)(elem)) + 56)), &key);
+                }
+                AddElementToCategory(category, db, elem, (bar < end) ? (flags | 1) : flags);
+            }
+            start = bar + 1;
+        }
     }
 
+    /// <summary>
+    /// A match with no category and no number accepts everything; otherwise it holds only once
+    /// its category has been found real.
+    /// </summary>
     internal static bool MatchesCategory(CategoryMatch* match)
     {
-        throw new System.NotImplementedException();
+        return ((match->mValidCat.mCatLen == 0) && (match->mValidCat.mMoreValue == 0)) || (match->mRealMatch != 0);
     }
 
     internal static void eed(CategoryMatch* c, GrowingString* result, bool useNames)
     {
-        throw new System.NotImplementedException();
+        AppendCategoryText(&c->mValidCat, result, useNames);
     }
 
+    /// <summary>
+    /// Parses a category list into the match; the match is real when the list names anything.
+    /// </summary>
     internal static void faj(CategoryMatch* match, StringTableStruct* table, RulesDB* db, char* text)
     {
-        throw new System.NotImplementedException();
+        ResetCategoryMatch(match);
+        InitializeCategory(&match->mValidCat, table, db, text);
+        match->mRealMatch = (sbyte)(((match->mValidCat.mCatLen != 0) || (match->mValidCat.mMoreValue != 0)) ? 1 : 0);
     }
 
     // Character, ability scores, levels and history

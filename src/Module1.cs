@@ -50,6 +50,24 @@ internal partial class Module1
 	// Loads of the module not yet matched by an exit.
 	internal static int ActiveRefCount;
 
+	/// <summary>
+	/// Stands in for the module constructor of the mixed-mode assembly: the load glue runs once,
+	/// on the first use of Module1, after the static fields are set.
+	/// </summary>
+	unsafe static Module1()
+	{
+		LanguageSupport languageSupport;
+		Module1.CreateHandleSlot(&languageSupport);
+		try
+		{
+			Module1.LoadNativeModule(&languageSupport);
+		}
+		finally
+		{
+			Module1.FreeHandleSlot(&languageSupport);
+		}
+	}
+
 	internal static bool IsDllMainReasonSet()
 	{
 		uint num;
@@ -897,6 +915,30 @@ internal partial class Module1
 		}
 		while (*(_Str++) != '\0');
 		return result;
+	}
+
+	/// <summary>
+	/// An empty _SubStr matches at the start; no match gives null.
+	/// </summary>
+	internal unsafe static char* wcsstr(char* _Str, char* _SubStr)
+	{
+		while (true)
+		{
+			uint num = 0u;
+			while (_SubStr[num] != '\0' && _Str[num] == _SubStr[num])
+			{
+				num += 1u;
+			}
+			if (_SubStr[num] == '\0')
+			{
+				return _Str;
+			}
+			if (*_Str == '\0')
+			{
+				return null;
+			}
+			_Str++;
+		}
 	}
 
 	internal unsafe static uint wcslen(char* str)

@@ -13,39 +13,103 @@ namespace D20RulesEngine
         // Database
         //
 
+        /// <summary>
+        /// Sets up the string table, the database and the system's name; the rules are loaded by
+        /// InitDatabase. A failure shows in Failed().
+        /// </summary>
         void init(string system, PROGRESS prog_cb)
         {
-            throw new NotImplementedException();
+            rules_system = Module1.StrdupManaged(system);
+            table = Module1.CreateStringTable();
+            db = (RulesDB*)Module1.calloc(1, 232);
+            if (rules_system == null || table == null || db == null)
+            {
+                failed = true;
+                return;
+            }
+            *(StringTableStruct**)db = table;
+            *(char**)((byte*)db + 4) = rules_system;
         }
 
+        /// <summary>
+        /// The rules files are in the Rules folder beside this assembly; those of the workspace's
+        /// system are read, then every element's prerequisite text is parsed.
+        /// </summary>
         public bool InitDatabase(PROGRESS prog_cb)
         {
-            throw new NotImplementedException();
+            if (failed)
+                return false;
+            string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(D20Workspace).Assembly.Location), "Rules");
+            fixed (char* dbdir = dir)
+                db_loaded = Module1.InitializeRulesDb(table, db, dbdir, prog_cb);
+            for (RulesElement* elem = db_loaded ? IterateRulesElements(null, null) : null; elem != null; elem = IterateRulesElements(elem, null))
+            {
+                if (Module1.StrChars((StringTableStr*)((byte*)elem + 84)) != null)
+                    *(Prereq**)((byte*)elem + 80) = Module1.ParsePrereqText(this, elem, Module1.StrChars((StringTableStr*)((byte*)elem + 84)));
+            }
+            failed = !db_loaded;
+            return db_loaded;
         }
 
         public RulesElement* FindRulesElement(string name, D20Type* type)
         {
-            throw new NotImplementedException();
+            if (name == null)
+                return null;
+            fixed (char* text = name)
+                return Module1.FindRulesElement(this, text, type);
         }
 
+        /// <summary>
+        /// Walks the type's element database in load order; with no type, every database in turn.
+        /// Pass null to get the first element.
+        /// </summary>
         public RulesElement* IterateRulesElements(RulesElement* prev, D20Type* type)
         {
-            throw new NotImplementedException();
+            RulesTypeDB* typeDb;
+            int next = 0;
+            if (prev != null)
+            {
+                typeDb = *(RulesTypeDB**)prev;
+                next = *(int*)((byte*)prev + 4) + 1;
+            }
+            else
+                typeDb = type != null ? *(RulesTypeDB**)((byte*)type + 12) : *(RulesTypeDB**)((byte*)db + 8);
+            while (typeDb != null)
+            {
+                if (next < *(int*)((byte*)typeDb + 16))
+                    return (*(RulesElement***)((byte*)typeDb + 8))[next];
+                if (type != null)
+                    return null;
+                typeDb = *(RulesTypeDB**)typeDb;
+                next = 0;
+            }
+            return null;
         }
 
+        /// <summary>
+        /// The value of the element's specific of that name (ignoring case), or null.
+        /// </summary>
         public string RulesElementField(RulesElement* elem, string field)
         {
-            throw new NotImplementedException();
+            for (int i = 0; i < *(int*)((byte*)elem + 100); i++)
+            {
+                if (string.Equals(RulesElementSpecificField(elem, i), field, StringComparison.OrdinalIgnoreCase))
+                    return RulesElementSpecificValue(elem, i);
+            }
+            return null;
         }
 
         public string RulesElementFMPID(RulesElement* elem)
         {
-            throw new NotImplementedException();
+            return RulesElementID(elem);
         }
 
+        /// <summary>
+        /// A power's augmented versions are unlocked once the character holds the power.
+        /// </summary>
         public bool IsUnlockedAugmentablePower(RulesElement* power)
         {
-            throw new NotImplementedException();
+            return character != null && Module1.HasCharLevelFlag(character, power, null);
         }
 
         //

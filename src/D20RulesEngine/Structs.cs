@@ -221,7 +221,7 @@ namespace D20RulesEngine
         [FieldOffset(56)] public StringTableStr classname;
         [FieldOffset(64)] public StringTableStr res8;
         [FieldOffset(76)] public D20Type* type;
-        [FieldOffset(632)] public int mLevelRequirements;
+        [FieldOffset(48)] public int mLevelRequirements;
         [FieldOffset(640)] public byte restrict;
     }
     public struct RulesElementArray { }
