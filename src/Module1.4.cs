@@ -204,7 +204,8 @@ unsafe partial class Module1
 
 	/// <summary>
 	/// The type tree at db+16 is a binary search tree on the name, ignoring case: left at 0, right
-	/// at 4, name at 8 and the type's element database at 12. With add, a missing type is made.
+	/// at 4, name at 8, its English name at 12 (the same text) and the type's element database at
+	/// 16. With add, a missing type is made.
 	/// </summary>
 	internal static D20Type* FindTypeInTree(RulesDB* db, char* name, uint len, bool add)
 	{
@@ -219,12 +220,13 @@ unsafe partial class Module1
 		}
 		if (!add)
 			return null;
-		D20Type* type = (D20Type*)calloc(1, 16);
+		D20Type* type = (D20Type*)calloc(1, 20);
 		RulesTypeDB* typeDb = (RulesTypeDB*)calloc(1, 20);
 		*(char**)((byte*)type + 8) = (char*)calloc(len + 1, 2);
 		for (uint i = 0; i < len; i++)
 			(*(char**)((byte*)type + 8))[i] = name[i];
-		*(RulesTypeDB**)((byte*)type + 12) = typeDb;
+		*(char**)((byte*)type + 12) = *(char**)((byte*)type + 8);
+		*(RulesTypeDB**)((byte*)type + 16) = typeDb;
 		*(D20Type**)((byte*)typeDb + 4) = type;
 		*(RulesTypeDB**)typeDb = *(RulesTypeDB**)((byte*)db + 8);
 		*(RulesTypeDB**)((byte*)db + 8) = typeDb;
@@ -327,7 +329,7 @@ unsafe partial class Module1
 				if (typeName != null && elemName != null)
 				{
 					D20Type* type = FindTypeInTree(db, typeName, wcslen(typeName), true);
-					elem = CreateRulesElement(table, db, *(RulesTypeDB**)((byte*)type + 12), type, elemName);
+					elem = CreateRulesElement(table, db, *(RulesTypeDB**)((byte*)type + 16), type, elemName);
 					SetTagString((StringTableStr*)((byte*)elem + 56), GetTagAttribute(tag, RULE.INTERNAL_ID), table);
 					SetTagString((StringTableStr*)((byte*)elem + 64), GetTagAttribute(tag, RULE.ALIAS), table);
 					SetTagString((StringTableStr*)((byte*)elem + 60), GetTagAttribute(tag, RULE.SHORT_DESC), table);

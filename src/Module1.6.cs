@@ -1242,7 +1242,7 @@ internal unsafe partial class Module1
                 if (elem == null)
                 {
                     D20Type* type = (D20Type*)((int*)(((sbyte*)(db)) + 52))[0];
-                    elem = CreateRulesElement(table, db, (RulesTypeDB*)((int*)(((sbyte*)(type)) + 12))[0], type, GetText(&key));
+                    elem = CreateRulesElement(table, db, (RulesTypeDB*)((int*)(((sbyte*)(type)) + 16))[0], type, GetText(&key));
                     AssignStringRef(((StringTableStr*)(((sbyte*)(elem)) + 56)), &key);
                 }
                 AddElementToCategory(category, db, elem, (bar < end) ? (flags | 1) : flags);

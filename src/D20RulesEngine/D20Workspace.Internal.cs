@@ -73,7 +73,7 @@ namespace D20RulesEngine
                 next = *(int*)((byte*)prev + 4) + 1;
             }
             else
-                typeDb = type != null ? *(RulesTypeDB**)((byte*)type + 12) : *(RulesTypeDB**)((byte*)db + 8);
+                typeDb = type != null ? *(RulesTypeDB**)((byte*)type + 16) : *(RulesTypeDB**)((byte*)db + 8);
             while (typeDb != null)
             {
                 if (next < *(int*)((byte*)typeDb + 16))
