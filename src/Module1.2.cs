@@ -7,7 +7,7 @@ internal partial class Module1
 	/// <summary>
 	/// Releases every string held by the record and returns the same pointer so calls can be
 	/// chained. The first release casts the record itself, so it relies on a string being the
-	/// record's first field. The flags field is released through a string cast as well.
+	/// record's first field.
 	/// </summary>
 	internal unsafe static SharedStatAdd* ResetSharedStatAddition(SharedStatAdd* c)
 	{
@@ -15,9 +15,9 @@ internal partial class Module1
 		ReleaseString(&c->m_appliesto);
 		ReleaseString(&c->m_description);
 		ReleaseString(&c->m_bonustype);
-		ReleaseString(&c->m_altbonustype);
-		ReleaseString((StringTableStr*)&c->m_flags);
-		ReleaseString(&c->m_t);
+		ReleaseString(&c->m_requires);
+		ReleaseString(&c->m_wearing);
+		ReleaseString(&c->m_notwearing);
 		return c;
 	}
 

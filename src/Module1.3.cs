@@ -532,7 +532,7 @@ internal partial class Module1
         c->mRules = null;
         c->mInputString = null;
         c->mFirstSelection = null;
-        dqo(c, elem);
+        SetCharRulesElement(c, elem);
         return (c);
     }
     /// <summary>
@@ -621,7 +621,7 @@ internal partial class Module1
             {
                 continue;
             }
-            D20RulesEngine.RulesElement* re = dqn(walk);
+            D20RulesEngine.RulesElement* re = rules_element(walk);
             if ((re) == null)
             {
                 continue;
@@ -657,7 +657,7 @@ internal partial class Module1
         D20RulesEngine.D20Choice* choice;
         for (choice = ws.character->mChoices; choice != null; choice = choice->next)
         {
-            D20RulesEngine.RulesElement* elem = dqq(choice);
+            D20RulesEngine.RulesElement* elem = GetChoiceElement(choice);
             if ((elem) != null)
             {
                 if (!ws.RulesElementIsOwned(elem))
@@ -679,7 +679,7 @@ internal partial class Module1
             // Two entries count as the same when they resolve to the same rules element, not when
             // they are the same entry. Two entries that both resolve to null also count as the
             // same.
-            if ((dqn(*walk)) == (dqn(elem)))
+            if ((rules_element(*walk)) == (rules_element(elem)))
             {
                 return (true);
             }
@@ -708,6 +708,7 @@ internal partial class Module1
     }
     internal static unsafe void ResetRulesDB(D20RulesEngine.RulesDB* db)
     { 
+        FreeRulesDatabase(db);
     }
     /// <summary>
     /// Brings every owned element's bit for this level in line with mHasInputValue, setting it when
@@ -719,7 +720,7 @@ internal partial class Module1
         D20RulesEngine.CharElement* elem;
         for (elem = character->mCharElemList; elem != null; elem = elem->mCharElemNext)
         {
-            D20RulesEngine.RulesElement* theone = dqn(elem);
+            D20RulesEngine.RulesElement* theone = rules_element(elem);
             if ((theone) != null)
             {
                 if (elem->mHasInputValue)
@@ -814,7 +815,7 @@ internal partial class Module1
             CopyCategoryMatch(match, &ch->mInternalRule->mCategoryMatch);
             // LatestLevel must exist and have a class element here, because no null test comes
             // before this call.
-            ApplyCategoryMatch(match, ws.db, dqn((ws.LatestLevel()->mChargenOrigClass)));
+            ApplyCategoryMatch(match, ws.db, rules_element((ws.LatestLevel()->mChargenOrigClass)));
             match->mHardMatch = (sbyte) (1);
         }
         else if (GetStringPointer(&ch->mInternalRule->mMatchString) != null)
@@ -834,7 +835,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void SavePreserveInfo(D20RulesEngine.D20Workspace ws, D20RulesEngine.CharElement* ch_elem, D20RulesEngine.PreserveInfo* info)
     { 
-        D20RulesEngine.RulesElement* re = dqn(ch_elem);
+        D20RulesEngine.RulesElement* re = rules_element(ch_elem);
         if ((re) == null)
         {
             return;
@@ -853,7 +854,7 @@ internal partial class Module1
             {
                 break;
             }
-            D20RulesEngine.RulesElement* child_re = dqn(walk);
+            D20RulesEngine.RulesElement* child_re = rules_element(walk);
             // Children with no rules element take no slot, so i counts only children that resolve.
             // Restore skips the same children so the slots stay lined up.
             if ((child_re) != null)
@@ -874,7 +875,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void RestorePreserveInfo(D20RulesEngine.CharElement* ch_elem, D20RulesEngine.PreserveInfo* info)
     { 
-        D20RulesEngine.RulesElement* re = dqn(ch_elem);
+        D20RulesEngine.RulesElement* re = rules_element(ch_elem);
         if ((re) == null)
         {
             return;
@@ -888,7 +889,7 @@ internal partial class Module1
             {
                 break;
             }
-            D20RulesEngine.RulesElement* child_re = dqn(walk);
+            D20RulesEngine.RulesElement* child_re = rules_element(walk);
             if ((child_re) != null)
             {
                 child_re->mLevelRequirements = info->mPrereqProcess[(i++)];

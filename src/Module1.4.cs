@@ -154,7 +154,7 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasCharElements(D20Workspace ws)
 	{
-		return (ws.IterateCharElements(null, ws.db->type_Message)!=null);
+		return (ws.IterateCharElements(null, ws.db->type_Companion)!=null);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -377,7 +377,7 @@ unsafe partial class Module1
 		*(int*)((byte*)elem + 100) = count + 1;
 	}
 
-	static readonly string[] RuleKindNames = { null, "statadd", "textstring", "grant", "suggest", "select", "replace", "drop", "modify" };
+	static readonly string[] RuleKindNames = { "statadd", "textstring", "suggest", "grant", "drop", "select", "replace", null, "modify" };
 
 	/// <summary>
 	/// One internal rule from a tag inside rules, appended at the end of the element's rule list
@@ -386,13 +386,13 @@ unsafe partial class Module1
 	static void AddRuleFromTag(StringTableStruct* table, RulesDB* db, RulesElement* elem, Tag* tag, string name)
 	{
 		InternalRule* rule = CreateRuleRecord(null);
+		// Kind 0 is a stat addition, as a stat user edit is; an unknown tag keeps kind 9.
 		int kind = Array.IndexOf(RuleKindNames, name);
-		if (kind > 0)
+		if (kind >= 0)
 			*(int*)((byte*)rule + 4) = kind;
-		*(RulesElement**)((byte*)rule + 8) = elem;
 		SetTagString((StringTableStr*)((byte*)rule + 12), GetTagAttribute(tag, RULE.NAME), table);
 		char* type = GetTagAttribute(tag, RULE.TYPE);
-		if (kind == 1)
+		if (kind == 0)
 		{
 			SetTagString((StringTableStr*)((byte*)rule + 556), GetTagAttribute(tag, RULE.NAME), table);
 			SetTagString((StringTableStr*)((byte*)rule + 560), GetTagAttribute(tag, RULE.STATLINK), table);
@@ -619,7 +619,7 @@ unsafe partial class Module1
 				continue; // quantity 0 is used for claiming placeholder
 			}
 
-			if (!IsPairableLoot(ws, GetRulesElement(ins->base_elem)))
+			if (!IsPairableLoot(ws, rules_element(ins->base_elem)))
 			{
 				continue;
 			}
@@ -711,7 +711,7 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	static bool IsEquippedInOtherSlot(D20Workspace ws, CharLoot* current, CharElement* chelem, [MarshalAs(UnmanagedType.U1)] bool arms_slot_used)
 	{
-		RulesElement* adding = GetRulesElement(chelem);
+		RulesElement* adding = rules_element(chelem);
 		// Only entries ahead of current are compared, so the item under test never matches itself.
 		for (var ins = ws.character->loot.setForUse; ins != current; ins = ins->next)
 		{
@@ -719,7 +719,7 @@ unsafe partial class Module1
 			{
 				continue;
 			}
-			if(adding == GetRulesElement(ins->base_elem))
+			if(adding == rules_element(ins->base_elem))
 			{
 				return true;
 			}
@@ -730,7 +730,7 @@ unsafe partial class Module1
 			{
 				continue;
 			}
-			if (adding == GetRulesElement(ins->enchant_elem))
+			if (adding == rules_element(ins->enchant_elem))
 			{
 				return true;
 			}
@@ -809,7 +809,7 @@ unsafe partial class Module1
 		return true;
 	}
 
-	static void CarryOverUnits(ref double smaller, ref double larger, double rate)
+	internal static void CarryOverUnits(ref double smaller, ref double larger, double rate)
 	{
 		// A positive smaller unit carries whole multiples into the larger one. Example: smaller
 		// 250 at rate 100 adds 2 to larger and leaves 50.
@@ -1217,13 +1217,14 @@ unsafe partial class Module1
 
 	internal static void FreeLootCustomizationCustomSentientPowers(LootCustomization* a)
 	{
-		throw new NotImplementedException();
+		// The 32-byte customization keeps no list of custom sentient powers: nothing is held.
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsPairableLoot(D20Workspace ws, RulesElement* elem)
 	{
-		throw new NotImplementedException();
+		// A one-handed weapon can be paired with another in the off hand.
+		return elem != null && elem->type == ws.StockTypeWeapon() && ItemSlot(ws, elem) == "Main Hand";
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1252,60 +1253,82 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ExceptionEquipmentSlot(D20Workspace ws, CharElement* chelem, CharLevel* level, [MarshalAs(UnmanagedType.U1)] bool arms_slot)
 	{
-		throw new NotImplementedException();
+		// An element of an equipped entry must not share its slot with an entry equipped before it.
+		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		{
+			if (ins->base_elem == chelem || ins->enchant_elem == chelem)
+				return !IsLootClaimed(ws, ins, arms_slot) || CanClaimLoot(ws, ins, ins->claimable_id, ins);
+		}
+		return true;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLootClaimed(D20Workspace ws, CharLoot* loot)
 	{
-		throw new NotImplementedException();
+		// An entry claims its slot when something of it is equipped.
+		return loot != null && loot->claimable_id > 0 && GetLootItemSlot(ws, loot) != "";
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLootClaimed(D20Workspace ws, CharLoot* loot, [MarshalAs(UnmanagedType.U1)] bool arms_slot_used)
 	{
-		throw new NotImplementedException();
+		// With the arms slot unused, an entry worn on the arms does not count.
+		return IsLootClaimed(ws, loot) && (arms_slot_used || GetLootItemSlot(ws, loot) != "Arms");
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsSetAvailableForHierarchy(D20Workspace ws, RulesElement* loot, RulesElement* enchant, uint mask)
 	{
-		throw new NotImplementedException();
+		// The enchantment's "Magic Item Type" names the base's type ("Weapon", "Armor") or "Implement";
+		// every slot variant of the mask takes the same bases.
+		string kind = enchant == null ? null : ws.RulesElementField(enchant, RULE.MAGIC_ITEM_TYPE);
+		return enchant == null || (loot != null && kind != null &&
+			(string.Equals(kind, ws.D20TypeName(loot->type), StringComparison.OrdinalIgnoreCase) || (kind == RULE.IMPLEMENT && ws.IsImplement(loot))));
 	}
 
 	internal static RulesElement* ResolveLoot(CharLoot* loot)
 	{
-		throw new NotImplementedException();
+		return loot == null || loot->base_elem == null ? null : rules_element(loot->base_elem);
 	}
 
 	internal static RulesElement* ResolveLootEnchant(CharLoot* loot)
 	{
-		throw new NotImplementedException();
+		return loot == null || loot->enchant_elem == null ? null : rules_element(loot->enchant_elem);
 	}
 
 	internal static string GetEnchantedName(D20Workspace ws, RulesElement* @base, RulesElement* ench_elem)
 	{
-		throw new NotImplementedException();
+		// "Flaming Weapon +1" on a sword reads "Flaming Sword +1"; an enchantment whose name holds
+		// no such word goes in front of the base's name.
+		string base_name = @base == null ? null : ws.RulesElementName(@base);
+		if (ench_elem == null)
+			return base_name ?? "";
+		string ret = ws.RulesElementName(ench_elem);
+		if (base_name == null || TryInsertBaseName(base_name, ret, ref ret, "weapon") || TryInsertBaseName(base_name, ret, ref ret, "armor") || TryInsertBaseName(base_name, ret, ref ret, "implement"))
+			return ret;
+		return ret + " " + base_name;
 	}
 
 	internal static char* GetLootDescription(D20Workspace ws, RulesElement* @base, RulesElement* enchant)
 	{
-		throw new NotImplementedException();
+		// The enchantment's description, else the base's.
+		RulesElement* elem = enchant != null ? enchant : @base;
+		return elem == null ? null : GetStringPointer((StringTableStr*)((byte*)elem + 68));
 	}
 
 	internal static RulesElement* UseBaseWeapon(D20Workspace ws, CharLoot* weapon, RulesElement* power)
 	{
-		throw new NotImplementedException();
+		return ResolveLoot(weapon);
 	}
 
 	internal static RulesElement* UseOffhandBaseWeapon(D20Workspace ws, CharLoot* weapon, RulesElement* power)
 	{
-		throw new NotImplementedException();
+		return ResolveLoot(weapon);
 	}
 
 	internal static RulesElement* UseEnchWeapon(D20Workspace ws, CharLoot* weapon, RulesElement* power)
 	{
-		throw new NotImplementedException();
+		return ResolveLootEnchant(weapon);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1317,112 +1340,338 @@ unsafe partial class Module1
 
 	internal static RulesElement* FindMagicalEnchantment(D20Workspace ws, RulesElement* @base)
 	{
-		throw new NotImplementedException();
+		// A base that stands for an enchanted item names its enchantment in "EnchantEquiv".
+		string equiv = @base == null ? null : ws.RulesElementField(@base, RULE.ENCHANT_EQUIV);
+		return equiv == null ? null : ws.FindRulesElement(equiv, ws.StockTypeMagicItem());
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasWeaponPower(D20Workspace ws, RulesElement* base_rule, RulesElement* ench_rule, RulesElement* power)
 	{
-		throw new NotImplementedException();
+		return power != null && (GrantsPower(base_rule, power) || GrantsPower(ench_rule, power));
 	}
 
 	internal static void DeleteLootElement(D20Character* character, CharLoot* loot)
 	{
-		throw new NotImplementedException();
+		CharLoot** link = &character->loot.setForUse;
+		while (*link != null && *link != loot)
+			link = &(*link)->next;
+		if (*link != null)
+			*link = loot->next;
+		if (loot->base_elem != null)
+			DestroyCharElement(loot->base_elem, 1u);
+		if (loot->enchant_elem != null)
+			DestroyCharElement(loot->enchant_elem, 1u);
+		ReleaseCharLoot(loot);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsMeleeOrRangedOrBow(D20Workspace ws, RulesElement* @base)
 	{
-		throw new NotImplementedException();
+		if (@base == null || @base->type != ws.StockTypeWeapon())
+			return false;
+		string category = ws.RulesElementField(@base, RULE.WEAPON_CATEGORY) ?? "";
+		return category.Contains("Melee") || category.Contains("Ranged") || (ws.RulesElementField(@base, RULE.GROUP) ?? "").Contains("Bow");
 	}
 
 	internal static void CreateLoot(D20Workspace ws, RulesElement* @base)
 	{
-		throw new NotImplementedException();
+		ws.AddLoot(@base, null, 1, 0, false);
 	}
 
 	internal static void ForcedClaimLoot(D20Workspace ws)
 	{
-		throw new NotImplementedException();
+		// In list order, an equipped entry that clashes with one equipped before it is unequipped.
+		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		{
+			if (ins->claimable_id > 0 && !CanClaimLoot(ws, ins, ins->claimable_id, ins))
+				ins->claimable_id = 0;
+			ins->isEquipped = ins->claimable_id > 0;
+		}
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool CanUsePowerWithWeapons(D20Workspace ws, CharLoot* mainhand, CharLoot* offhand, RulesElement* power)
 	{
-		throw new NotImplementedException();
+		// A power with the Weapon keyword needs a weapon in hand, one with Implement an implement;
+		// other powers need neither. No power asks for a weapon.
+		string keywords = power == null ? RULE.WEAPON : ws.RulesElementField(power, RULE.KEYWORDS) ?? "";
+		bool weapon = keywords.IndexOf(RULE.WEAPON, StringComparison.OrdinalIgnoreCase) >= 0;
+		bool implement = keywords.IndexOf(RULE.IMPLEMENT, StringComparison.OrdinalIgnoreCase) >= 0;
+		if (!weapon && !implement)
+			return true;
+		RulesElement* main = UseBaseWeapon(ws, mainhand, power), off = UseOffhandBaseWeapon(ws, offhand, power);
+		return (weapon && ((main != null && main->type == ws.StockTypeWeapon()) || (off != null && off->type == ws.StockTypeWeapon()))) ||
+			(implement && ((main != null && ws.IsImplement(main)) || (off != null && ws.IsImplement(off))));
 	}
 
 	internal static char* GetImplementKitType(D20Workspace ws, RulesElement* item)
 	{
-		throw new NotImplementedException();
+		// The item's "Implement" specific: "Wand", "Staff", "Holy Symbol", "Ki Focus", ...
+		for (int i = 0; item != null && i < *(int*)((byte*)item + 100); i++)
+		{
+			if (string.Equals(GetStringValue(*(StringTableStr**)((byte*)item + 104) + i), RULE.IMPLEMENT, StringComparison.OrdinalIgnoreCase))
+				return GetStringPointer(*(StringTableStr**)((byte*)item + 108) + i);
+		}
+		return null;
 	}
 
 	internal static CharLoot* FindLootByID(D20Workspace ws, CharLootID lootID, CharLoot* first)
 	{
-		throw new NotImplementedException();
+		if (lootID == null)
+			return null;
+		RulesElement* @base = lootID.GetBase(ws), enchant = lootID.GetEnchant(ws);
+		for (CharLoot* ins = first; ins != null; ins = ins->next)
+		{
+			if (ResolveLoot(ins) == @base && ResolveLootEnchant(ins) == enchant)
+				return ins;
+		}
+		return null;
 	}
 
 	internal static void CharLootSetModified(D20Workspace ws, CharLoot* loot)
 	{
-		throw new NotImplementedException();
+		// Bit 0 of the flags marks an entry the user changed.
+		loot->flags |= 1;
 	}
 
 	internal static string GetLootItemSlot(D20Workspace ws, CharLoot* loot)
 	{
-		throw new NotImplementedException();
+		// The base's slot, else the enchantment's (a magic item without a base); "" for none.
+		string slot = ItemSlot(ws, ResolveLoot(loot));
+		return slot ?? ItemSlot(ws, ResolveLootEnchant(loot)) ?? "";
 	}
 
 	internal static string CharLootNoteKey(D20Workspace ws, CharLoot* loot)
 	{
-		throw new NotImplementedException();
+		// The note's text string is keyed by the ids (or names) of the base and the enchantment.
+		RulesElement* @base = ResolveLoot(loot), enchant = ResolveLootEnchant(loot);
+		return RULE.USER_NOTE_PREDICATE + LootKey(ws, @base) + (enchant == null ? "" : "_" + LootKey(ws, enchant));
 	}
 
 	internal static void CharClearAllLoot(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay)
 	{
-		throw new NotImplementedException();
+		// When paying, each entry's price is given back to the carried money.
+		while (ws.character->loot.setForUse != null)
+		{
+			CharLoot* loot = ws.character->loot.setForUse;
+			D20Currency cost = new D20Currency();
+			D20Currency money = new D20Currency();
+			if (pay && ws.LootCost(ResolveLoot(loot), ResolveLootEnchant(loot), cost) && money.FromString(ws.GetPerLevelString(RULE.CARRIED_MONEY, 0)))
+			{
+				cost.Multiply(-loot->quantity);
+				money.Subtract(cost);
+				ws.SetPerLevelString(RULE.CARRIED_MONEY, 0, money.ToString());
+			}
+			DeleteLootElement(ws.character, loot);
+		}
 	}
 
 	internal static void CharAddTypedLoot(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay, RulesElement* base_elem, RulesElement* enchant_elem, int num)
 	{
-		throw new NotImplementedException();
+		AddLootItem(ws, pay, base_elem, enchant_elem, num);
 	}
 
 	internal static void AddSimpleWeapons(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay)
 	{
-		throw new NotImplementedException();
+		// Each simple weapon the character is proficient with.
+		for (RulesElement* weapon = ws.IterateRulesElements(null, ws.StockTypeWeapon()); weapon != null; weapon = ws.IterateRulesElements(weapon, ws.StockTypeWeapon()))
+		{
+			if ((ws.RulesElementField(weapon, RULE.WEAPON_CATEGORY) ?? "").Contains("Simple") && IsProficient(ws, weapon))
+				AddLootItem(ws, pay, weapon, null, 1);
+		}
 	}
 
 	internal static RulesElement* GetDefaultLootElement(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay)
 	{
-		throw new NotImplementedException();
+		// The first body armor the character is proficient with (and, when paying, can afford).
+		for (RulesElement* armor = ws.IterateRulesElements(null, ws.StockTypeArmor()); armor != null; armor = ws.IterateRulesElements(armor, ws.StockTypeArmor()))
+		{
+			if (ItemSlot(ws, armor) == RULE.ARMOR && IsProficient(ws, armor) && (!pay || CanAddLoot(ws, armor, null)))
+				return armor;
+		}
+		return null;
 	}
 
 	internal static CharLoot* FindDefaultWeapon(D20Workspace ws, RulesElement* power)
 	{
-		throw new NotImplementedException();
+		// The first equipped item the power can use, a ranged weapon first for a ranged power and
+		// any other weapon first for the rest.
+		bool ranged = power != null && (ws.RulesElementField(power, RULE.ATTACK_TYPE) ?? "").Contains("Ranged");
+		CharLoot* first = null;
+		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		{
+			if (!IsLootClaimed(ws, ins) || !CanUsePowerWithWeapons(ws, ins, null, power))
+				continue;
+			if ((ws.RulesElementField(ResolveLoot(ins), RULE.WEAPON_CATEGORY) ?? "").Contains("Ranged") == ranged)
+				return ins;
+			if (first == null)
+				first = ins;
+		}
+		return first;
 	}
 
 	internal static RulesElement* FindDefaultPower(D20Workspace ws, CharLoot* weapon, uint flags)
 	{
-		throw new NotImplementedException();
+		// The first basic attack the character holds that the weapon can make (any, unarmed), a
+		// melee or ranged one first when the flags prefer it.
+		RulesElement* first = null;
+		for (CharElement* ch = ws.IterateCharElements(null, ws.StockTypePower()); ch != null; ch = ws.IterateCharElements(ch, ws.StockTypePower()))
+		{
+			RulesElement* power = rules_element(ch);
+			if (!IsBasicAttack(ws, power) || ((flags & D20Workspace.UNARMED) == 0 && !CanUsePowerWithWeapons(ws, weapon, null, power)))
+				continue;
+			string attack_type = ws.RulesElementField(power, RULE.ATTACK_TYPE) ?? "";
+			if (((flags & D20Workspace.PREFER_MELEE) != 0 && attack_type.Contains("Melee")) || ((flags & D20Workspace.PREFER_RANGE) != 0 && attack_type.Contains("Ranged")))
+				return power;
+			if (first == null)
+				first = power;
+		}
+		return first;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsSpellbook(D20Workspace ws, CharElement* chelem)
 	{
-		throw new NotImplementedException();
+		RulesElement* elem = chelem == null ? null : rules_element(chelem);
+		return elem != null && ws.RulesElementName(elem).IndexOf("Spellbook", StringComparison.OrdinalIgnoreCase) >= 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsBasicAttack(D20Workspace ws, RulesElement* power)
 	{
-		throw new NotImplementedException();
+		// A power of the "Basic Attack" category.
+		return power != null && Array.Exists(ws.RulesElementCategory(power).Split(','), c => c.Trim() == "Basic Attack");
 	}
 
 	internal static string esm(string components)
 	{
-		throw new NotImplementedException();
+		// One component a line: blank lines and the spaces around each line go.
+		return components == null ? null : string.Join("\n", Array.FindAll(Array.ConvertAll(components.Split('\n'), l => l.Trim()), l => l.Length > 0));
+	}
+
+	/// <summary>
+	/// A new entry at the end of the character's loot list: its base and enchantment are
+	/// character elements of their own (not in the character's element list), its weight -1
+	/// (computed from the elements).
+	/// </summary>
+	internal static CharLoot* NewCharLoot(D20Workspace ws, RulesElement* @base, RulesElement* enchant)
+	{
+		CharLoot* loot = InitializeCharLoot((CharLoot*)calloc(1, (uint)sizeof(CharLoot)), 0);
+		loot->base_elem = InitCharElement((CharElement*)calloc(1, 72), ws.character, @base, null);
+		if (enchant != null)
+			loot->enchant_elem = InitCharElement((CharElement*)calloc(1, 72), ws.character, enchant, null);
+		loot->weight = -1;
+		CharLoot** link = &ws.character->loot.setForUse;
+		while (*link != null)
+			link = &(*link)->next;
+		*link = loot;
+		return loot;
+	}
+
+	/// <summary>
+	/// Whether equip items of the entry can be equipped: it needs a slot, one item fills it, and
+	/// no other entry equipped before stop (null: anywhere) may hold a clashing slot.
+	/// </summary>
+	internal static bool CanClaimLoot(D20Workspace ws, CharLoot* loot, int equip, CharLoot* stop)
+	{
+		string slot = GetLootItemSlot(ws, loot);
+		if (equip <= 0)
+			return true;
+		if (slot == "" || equip > 1)
+			return false;
+		for (CharLoot* ins = ws.character->loot.setForUse; ins != stop; ins = ins->next)
+		{
+			if (ins != loot && IsLootClaimed(ws, ins) && SlotsClash(slot, GetLootItemSlot(ws, ins)))
+				return false;
+		}
+		return true;
+	}
+
+	// A two-handed item fills both hands; any other slot holds one item.
+	static bool SlotsClash(string a, string b)
+	{
+		if (a == "Two Hands" || b == "Two Hands")
+			return (a == "Two Hands" || a == "Main Hand" || a == "Off-Hand") && (b == "Two Hands" || b == "Main Hand" || b == "Off-Hand");
+		return a == b;
+	}
+
+	/// <summary>
+	/// The element's "Item Slot" specific; a weapon without one goes in the main hand (both
+	/// hands when "Hands Required" says two-handed), armor on the body; other items have none.
+	/// </summary>
+	static string ItemSlot(D20Workspace ws, RulesElement* elem)
+	{
+		if (elem == null)
+			return null;
+		string slot = ws.RulesElementField(elem, RULE.ITEM_SLOT);
+		if (slot == null && elem->type == ws.StockTypeWeapon())
+			slot = (ws.RulesElementField(elem, RULE.HANDS_REQUIRED) ?? "").StartsWith("Two") ? "Two Hands" : "Main Hand";
+		if (slot == null && elem->type == ws.StockTypeArmor())
+			slot = RULE.ARMOR;
+		return slot;
+	}
+
+	// A grant rule of the item names the power by id or name.
+	static bool GrantsPower(RulesElement* item, RulesElement* power)
+	{
+		for (InternalRule* rule = item == null ? null : *(InternalRule**)((byte*)item + 96); rule != null; rule = *(InternalRule**)rule)
+		{
+			if (*(int*)((byte*)rule + 4) == 3 && GetStringPointer((StringTableStr*)((byte*)rule + 12)) != null &&
+				(StringRefsEqual((StringTableStr*)((byte*)rule + 12), (StringTableStr*)((byte*)power + 52)) || StringRefsEqual((StringTableStr*)((byte*)rule + 12), (StringTableStr*)((byte*)power + 56))))
+				return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// The character is proficient with an item that the category of a Proficiency element it
+	/// holds lists.
+	/// </summary>
+	internal static bool IsProficient(D20Workspace ws, RulesElement* item)
+	{
+		for (CharElement* ch = ws.IterateCharElements(null, ws.StockTypeProficiency()); ch != null; ch = ws.IterateCharElements(ch, ws.StockTypeProficiency()))
+		{
+			if (IsInCategory(rules_element(ch), item))
+				return true;
+		}
+		return false;
+	}
+
+	static string LootKey(D20Workspace ws, RulesElement* elem)
+	{
+		string id = ws.RulesElementID(elem);
+		return id.Length > 0 ? id : ws.RulesElementName(elem);
+	}
+
+	/// <summary>
+	/// A bonus list as FreeList frees it: its iterator record at 0, the head node at 20 (linked to
+	/// itself when empty), the count at 24, and one StatMax made with @new for each part.
+	/// </summary>
+	internal static std.StdList* NewBonusList(D20Workspace ws, System.Collections.Generic.List<NameIntPair> parts)
+	{
+		std.StdList* list = (std.StdList*)@new(28);
+		*(std._Aux_cont**)list = InitAuxContainer(AllocateContainerAux((std.ElementBase*)((byte*)list + 4), 1), (std._Container_base_aux*)list);
+		std.mg._Node* head = AllocateTreeNodes((std.ml*)((byte*)list + 8), 1);
+		*GetNodeLeftPointer(head) = head;
+		*GetNodeRightPointer(head) = head;
+		*(std.mg._Node**)((byte*)list + 20) = head;
+		*(int*)((byte*)list + 24) = 0;
+		foreach (NameIntPair part in parts)
+		{
+			std.mg._Node* last = *GetNodeRightPointer(head);
+			std.mg._Node* node = AllocateTreeNodes((std.ml*)((byte*)list + 8), 1);
+			std.StatMax* entry = ResetStatMax((std.StatMax*)@new((uint)sizeof(std.StatMax)));
+			AssignStringRef((StringTableStr*)entry, part.Name, ws.table);
+			*(int*)((byte*)entry + 4) = part.Value;
+			*NodeValueAddress((std.ListNodeBase._Node*)node) = entry;
+			*GetNodeLeftPointer(node) = head;
+			*GetNodeRightPointer(node) = last;
+			*GetNodeLeftPointer(last) = node;
+			*GetNodeRightPointer(head) = node;
+			*(int*)((byte*)list + 24) += 1;
+		}
+		return list;
 	}
 
 	internal static char* FindWorkspaceString(D20Workspace ws, int flags)

@@ -985,7 +985,7 @@ internal partial class Module1 {
     /// first field. The node itself counts as a match.
     /// </summary>
     internal static unsafe bool HasChildElement(CharElement* parent, RulesElement* child) {
-        if (dqn(parent) == child)
+        if (rules_element(parent) == child)
             return true;
         for (CharElement* current = *(CharElement**)((nint)parent + 52); current != null; current = *(CharElement**)current)
         {

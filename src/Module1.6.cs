@@ -270,11 +270,11 @@ internal unsafe partial class Module1
         {
             return false;
         }
-        if (((parent == null) || (GetRulesElement(parent) == null)))
+        if (((parent == null) || (rules_element(parent) == null)))
         {
             return false;
         }
-        parentElem = GetRulesElement(parent);
+        parentElem = rules_element(parent);
         return (((int*)(((sbyte*)(parentElem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0])
             && HasCharLevelFlag(ws.character, (RulesElement*)((int*)(((sbyte*)(ws.character)) + 2200))[0], level)
             && IsFeatureAvailable(ws, elem)
@@ -300,7 +300,7 @@ internal unsafe partial class Module1
         {
             return false;
         }
-        parentElem = GetRulesElement(parent);
+        parentElem = rules_element(parent);
         return (((int)(parentElem)) == ((int*)(((sbyte*)(ws.character)) + 2216))[0])
             && HasCharLevelFlag(ws.character, (RulesElement*)((int*)(((sbyte*)(ws.character)) + 2212))[0], level)
             && IsFeatureAvailable(ws, elem);
@@ -411,6 +411,8 @@ internal unsafe partial class Module1
         uint i;
         for (i = 0; (i < (uint)((int*)(((sbyte*)(db)) + 16))[0]); i = (i + 1))
         {
+            // A rebuild finds again at which levels the character holds each element.
+            ((RulesElement**)((int*)(((sbyte*)(db)) + 8))[0])[i]->mLevelRequirements = 0;
         }
     }
 
@@ -483,7 +485,7 @@ internal unsafe partial class Module1
         RulesElement* rulesElem;
         for (CharElement* chelem = (CharElement*)((int*)(((sbyte*)(character)) + 28))[0]; chelem != null; chelem = (CharElement*)((int*)(((sbyte*)(chelem)) + 4))[0])
         {
-            rulesElem = GetRulesElement(chelem);
+            rulesElem = rules_element(chelem);
             if (!((rulesElem != null) && HasCharLevelFlag(character, rulesElem, null)))
             {
                 continue;
@@ -785,7 +787,7 @@ internal unsafe partial class Module1
         NukeElement(character, chelem, nuker);
         for (child = (CharElement*)((int*)(((sbyte*)(chelem)) + 52))[0]; child != null; child = (CharElement*)((int*)(child))[0])
         {
-            if ((GetRulesElement(child) == null))
+            if ((rules_element(child) == null))
             {
                 continue;
             }
@@ -948,6 +950,7 @@ internal unsafe partial class Module1
                         flagged = true;
                     }
                     choice = InitD20Choice(memory, ws.character, added, elem, rule, flagged);
+                    InitializeChoice(choice, ws, null);
                 }
                 else
                 {
@@ -1004,8 +1007,8 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// A custom element of that name and type is reused; a new one goes into the custom element
-    /// database at db+12, flagged custom (+45), with the description and an URL specific.
+    /// A custom element of that name and type is reused; a new one goes at the end of the type's
+    /// element database, flagged custom (+45), with the description and an URL specific.
     /// </summary>
     internal static RulesElement* FindRulesElementCustom(D20Workspace ws, char* name, D20Type* type, char* desc, char* url)
     {
@@ -1019,11 +1022,7 @@ internal unsafe partial class Module1
                 return elem;
             }
         }
-        if (((int*)(((sbyte*)(ws.db)) + 12))[0] == 0)
-        {
-            ((int*)(((sbyte*)(ws.db)) + 12))[0] = ((int)(calloc(1, 20)));
-        }
-        elem = CreateRulesElement(ws.table, ws.db, (RulesTypeDB*)((int*)(((sbyte*)(ws.db)) + 12))[0], type, name);
+        elem = CreateRulesElement(ws.table, ws.db, (RulesTypeDB*)((int*)(((sbyte*)(type)) + 16))[0], type, name);
         ((bool*)(((sbyte*)(elem)) + 45))[0] = true;
         AssignStringRef(((StringTableStr*)(((sbyte*)(elem)) + 68)), desc, ws.table);
         if (url != null)
@@ -1202,7 +1201,16 @@ internal unsafe partial class Module1
 
     internal static void NukeElement(D20Character* character, CharElement* chelem, CharElement* nuker)
     {
-        throw new System.NotImplementedException();
+        // A lost element stops counting from the nuker's level on: it is not active, and its level
+        // bits from that level are cleared. It stays listed for the levels before.
+        chelem->mHasInputValue = false;
+        if ((chelem->mRules != null) && (nuker != null) && (nuker->mParent != null))
+        {
+            for (int level = nuker->mParent->mLevelNum; (level < 32); level = (level + 1))
+            {
+                ClearRulesElementLevelFlag(chelem->mRules, (uint)level);
+            }
+        }
     }
 
     /// <summary>
@@ -1279,92 +1287,253 @@ internal unsafe partial class Module1
 
     internal static D20Character* CharacterCreate(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // The ability names are those of the database's Ability Score elements, in load order, and
+        // the first level and the grab-bag element exist from the start.
+        D20Character* character = (D20Character*)calloc(1, 2976);
+        if (character == null)
+        {
+            return null;
+        }
+        int count = 0;
+        for (RulesElement* score = ws.IterateRulesElements(null, ws.StockTypeAbilityScore()); (score != null) && (count < 64); score = ws.IterateRulesElements(score, ws.StockTypeAbilityScore()))
+        {
+            ((int*)(((sbyte*)(character)) + 300))[count] = ((int)(GetText(((StringTableStr*)(((sbyte*)(score)) + 52)))));
+            count = count + 1;
+        }
+        ((int*)(((sbyte*)(character)) + 40))[0] = count;
+        character->mKnowledgeLevel = CreatePrivateElement(ws, character);
+        character->mCharLevels = CreateCharLevel(ws, character, 1, ws.FindRulesElement("1", ws.StockTypeLevel()));
+        return character;
     }
 
     internal static void CharacterDelete(D20Workspace ws, D20Character* character)
     {
-        throw new System.NotImplementedException();
+        if (character == null)
+        {
+            return;
+        }
+        CharLevel* level = character->mCharLevels;
+        while (level != null)
+        {
+            CharLevel* next = level->mNextLevel;
+            DestroyCharLevel(level, 1u);
+            level = next;
+        }
+        FreeRulesElement(rules_element(character->mKnowledgeLevel));
+        DestroyCharElement(character->mKnowledgeLevel, 1u);
+        while (character->loot.setForUse != null)
+        {
+            CharLoot* loot = character->loot.setForUse;
+            character->loot.setForUse = loot->next;
+            ReleaseCharLoot(loot);
+        }
+        while (((int*)(((sbyte*)(character)) + 576))[0] != 0)
+        {
+            RulesElementMod* mod = (RulesElementMod*)((int*)(((sbyte*)(character)) + 576))[0];
+            ((int*)(((sbyte*)(character)) + 576))[0] = ((int*)(mod))[0];
+            free(mod);
+        }
+        free(character);
+    }
+
+    /// <summary>
+    /// An element with a rules element of its own (no type, no rules yet), for the edits of a level
+    /// and for the grab bag; the character frees both.
+    /// </summary>
+    internal static CharElement* CreatePrivateElement(D20Workspace ws, D20Character* character)
+    {
+        RulesElement* own = (RulesElement*)calloc(1, 644);
+        return InitCharElement((CharElement*)calloc(1, 72), character, own, null);
+    }
+
+    /// <summary>
+    /// A level of the given number: its own element at +20 and the database Level element at +24.
+    /// </summary>
+    internal static CharLevel* CreateCharLevel(D20Workspace ws, D20Character* character, int number, RulesElement* levelElem)
+    {
+        CharLevel* level = (CharLevel*)calloc(1, 28);
+        level->mLevelNum = number;
+        level->mChargenOrigClass = CreatePrivateElement(ws, character);
+        level->mNewElements = InitCharElement((CharElement*)calloc(1, 72), character, levelElem, level);
+        return level;
+    }
+
+    internal static void UnlinkChoice(D20Character* character, D20Choice* choice)
+    {
+        if (choice->prev != null)
+        {
+            choice->prev->next = choice->next;
+        }
+        else if (character->mChoices == choice)
+        {
+            character->mChoices = choice->next;
+        }
+        if (choice->next != null)
+        {
+            choice->next->prev = choice->prev;
+        }
     }
 
     internal static void DestructCharElement(CharElement* c)
     {
-        throw new System.NotImplementedException();
+        // Children first; a choice slot's choice leaves the character's choice list with it.
+        while (c->mFirstChild != null)
+        {
+            CharElement* child = c->mFirstChild;
+            c->mFirstChild = child->mNextElem;
+            DestroyCharElement(child, 1u);
+        }
+        if (c->mFirstSelection != null)
+        {
+            UnlinkChoice(c->mCharacter, c->mFirstSelection);
+            DisposeD20Choice(c->mFirstSelection, 1u);
+            c->mFirstSelection = null;
+        }
+        free(c->mInputString);
+        c->mInputString = null;
     }
 
     internal static void DestructCharLevel(CharLevel* c)
     {
-        throw new System.NotImplementedException();
+        // The level's own rules element (+20) belongs to the character; the database element at
+        // +24 does not.
+        FreeRulesElement(rules_element(c->mChargenOrigClass));
+        DestroyCharElement(c->mChargenOrigClass, 1u);
+        DestroyCharElement(c->mNewElements, 1u);
     }
 
     internal static int AbilityModifier(int value)
     {
-        throw new System.NotImplementedException();
+        return GetAbilityModifier(value);
     }
 
+    /// <summary>
+    /// The point-buy rule: a spread is legal while blank (a score still 0) or when it spends
+    /// exactly the standard 22 points.
+    /// </summary>
     internal static bool AbilityScoreLegal(AbilityBlock* abilities)
     {
-        throw new System.NotImplementedException();
+        return IsStandardAbilitySpread(abilities);
     }
 
     internal static int AbilityScorePointValue(AbilityBlock* abilities)
     {
-        throw new System.NotImplementedException();
+        return ComputeAbilityScoreTotal(abilities);
     }
 
     internal static bool AbilityScoresBlank(AbilityBlock* abilities)
     {
-        throw new System.NotImplementedException();
+        return HasZeroAbility(abilities);
     }
 
+    /// <summary>
+    /// 8 costs nothing, each point up to 13 costs 1, up to 16 costs 2, then 17 costs 3 and 18
+    /// costs 4 more; a score outside 8..18 cannot be bought (-1). Five 10s and an 8 cost 10, which
+    /// ComputeAbilityScoreTotal counts as 0 points spent.
+    /// </summary>
     internal static int GetAbilityPointCost(int score)
     {
-        throw new System.NotImplementedException();
+        if ((score < 8) || (score > 18))
+        {
+            return -1;
+        }
+        if (score <= 13)
+        {
+            return score - 8;
+        }
+        if (score <= 16)
+        {
+            return 5 + ((score - 13) * 2);
+        }
+        return (score == 17) ? 14 : 18;
     }
 
+    /// <summary>
+    /// The score's stat (made on first use) takes the base value; false when no stat can be made.
+    /// </summary>
     internal static bool SetCharScore(D20Character* character, StringTableStruct* table, char* name, int value)
     {
-        throw new System.NotImplementedException();
+        if (name == null)
+        {
+            return false;
+        }
+        StringTableStr key;
+        AssignStringRef(&key, name, table);
+        D20Stat* stat = MakeStat(&key);
+        if (stat == null)
+        {
+            return false;
+        }
+        ((int*)(((sbyte*)(stat)) + 8))[0] = value;
+        return true;
     }
 
+    /// <summary>
+    /// Puts each base score (+44) into its stat again once the rebuild is done.
+    /// </summary>
     internal static void InitAbilityScores(D20Character* character, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        for (int i = 0; (i < ((int*)(((sbyte*)(character)) + 40))[0]); i = (i + 1))
+        {
+            SetCharScore(character, ws.table, (char*)((int*)(((sbyte*)(character)) + 300))[i], ((int*)(((sbyte*)(character)) + 44))[i]);
+        }
     }
 
     internal static RulesElement* rules_element(CharElement* chelem)
     {
-        throw new System.NotImplementedException();
-    }
-
-    internal static RulesElement* GetRulesElement(CharElement* chelem)
-    {
-        throw new System.NotImplementedException();
-    }
-
-    internal static RulesElement* dqn(CharElement* chelem)
-    {
-        throw new System.NotImplementedException();
+        return chelem == null ? null : chelem->mRules;
     }
 
     internal static RulesElement* GetClassData(RulesElement* classElem)
     {
-        throw new System.NotImplementedException();
+        // The slot a level keeps at +20 holds its CharElement; the rules element behind it is the
+        // level's own.
+        return rules_element((CharElement*)classElem);
     }
 
     internal static CharElement* AddChildElement(D20Character* character, CharElement* parent, CharElement*** child, RulestextOption option)
     {
-        throw new System.NotImplementedException();
+        // child points at the link where the next child goes. A child left there by an earlier
+        // rebuild is reused, so applying the same rules again adds nothing twice.
+        CharElement* c = **child;
+        if (c == null)
+        {
+            c = InitCharElement((CharElement*)calloc(1, 72), character, null, null);
+            ((byte*)(c))[48] = 1;
+            ((int*)(((sbyte*)(c)) + 56))[0] = ((int)(parent));
+            **child = c;
+        }
+        *child = &c->mNextElem;
+        return c;
     }
 
     internal static void SetCharRulesElement(CharElement* chelem, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        // A new element drops what the old one added under it.
+        if (chelem->mRules == elem)
+        {
+            return;
+        }
+        while (chelem->mFirstChild != null)
+        {
+            CharElement* child = chelem->mFirstChild;
+            chelem->mFirstChild = child->mNextElem;
+            DestroyCharElement(child, 1u);
+        }
+        chelem->mRules = elem;
     }
 
     internal static CharElement* FindElement(CharElement* elem)
     {
-        throw new System.NotImplementedException();
+        // The held element of the character that stands for the same rules element.
+        for (CharElement* walk = elem->mCharacter->mCharElemList; walk != null; walk = walk->mCharElemNext)
+        {
+            if (walk->mRules == elem->mRules)
+            {
+                return walk;
+            }
+        }
+        return null;
     }
 
     internal static void PreserveCharName(D20Workspace ws)
@@ -1379,270 +1548,961 @@ internal unsafe partial class Module1
 
     internal static void efc(CharElement* list, CharElement* lose)
     {
-        throw new System.NotImplementedException();
+        // Takes lose out of the tree under list.
+        if (list == null)
+        {
+            return;
+        }
+        for (CharElement** link = &list->mFirstChild; *link != null; link = &(*link)->mNextElem)
+        {
+            if (*link == lose)
+            {
+                *link = lose->mNextElem;
+                lose->mNextElem = null;
+                return;
+            }
+            efc(*link, lose);
+        }
     }
 
     internal static void ffk(D20Stat* c)
     {
-        throw new System.NotImplementedException();
+        FreeStatAdditions(c);
     }
 
     internal static void ehy(std.CharacterStatList* c)
     {
-        throw new System.NotImplementedException();
+        ResetHnContainer(c);
     }
 
     internal static void eia(std.ElementLinkList* c)
     {
-        throw new System.NotImplementedException();
+        ResetHhContainer(c);
     }
 
     internal static void eic(std.MapTree* c)
     {
-        throw new System.NotImplementedException();
+        ClearNodeTree(c);
     }
 
     // Rules application, choices and Update
 
+    /// <summary>
+    /// The slot of a made choice that shows and gives up this element (ChooseToLose), or null.
+    /// </summary>
+    internal static CharElement* IsLostElement(D20Workspace ws, CharElement* chelem)
+    {
+        for (D20Choice* choice = ws.character->mChoices; choice != null; choice = choice->next)
+        {
+            if ((((int*)(((sbyte*)(choice)) + 56))[0] == ((int)(chelem))) && (GetChoiceElement(choice) != null) && ChoiceVisible(choice, ws))
+            {
+                return choice->mCharElem;
+            }
+        }
+        return null;
+    }
+
+    internal static void ClearActiveFlags(CharElement* chelem)
+    {
+        if (chelem == null)
+        {
+            return;
+        }
+        chelem->mHasInputValue = false;
+        for (CharElement* child = chelem->mFirstChild; child != null; child = child->mNextElem)
+        {
+            ClearActiveFlags(child);
+        }
+    }
+
+    /// <summary>
+    /// The element matches a category when it is in one entry of every group (entries joined by
+    /// flag 1), a flag-2 entry counting when the element is not in it. A number in the category
+    /// picks the Level element of that number.
+    /// </summary>
+    internal static bool ElementMatchesCategory(D20Workspace ws, RulesElement* elem, CategoryMatch* match)
+    {
+        Category* category = &match->mValidCat;
+        if ((category->mMoreValue != 0) && (((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0]))
+        {
+            return _wtoi(GetText(((StringTableStr*)(((sbyte*)(elem)) + 52)))) == category->mMoreValue;
+        }
+        int i = 0;
+        while (i < category->mCatLen)
+        {
+            bool any = false;
+            bool joined;
+            do
+            {
+                any = any || (IsInCategory(elem, (RulesElement*)category->mCat[i]) != ((category->mValue[i] & 2) != 0));
+                joined = (category->mValue[i] & 1) != 0;
+                i = i + 1;
+            }
+            while (joined && (i < category->mCatLen));
+            if (!any)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
     internal static bool AddCharRulesElement(D20Workspace ws, CharElement* chelem, CharLevel* level, bool strict)
     {
-        throw new System.NotImplementedException();
+        // The strict passes apply the element's rules; an element whose prerequisites fail waits
+        // for the non-strict sweep, which only keeps the element and its children in step.
+        if ((chelem == null) || (rules_element(chelem) == null))
+        {
+            return true;
+        }
+        chelem->mParent = level;
+        PrepareElement(ws, chelem);
+        if (!chelem->mHasInputValue || (strict && (((byte*)(chelem))[48] == 0)))
+        {
+            return true;
+        }
+        return ApplyElementAtLevel(ws, chelem, level, strict);
     }
 
     internal static void PrepareElement(D20Workspace ws, CharElement* chelem)
     {
-        throw new System.NotImplementedException();
+        // An element is active in this rebuild unless a made choice loses it; an active element
+        // joins the character's element list once for its rules element, and its legality is its
+        // prerequisites at its level.
+        bool legal = true;
+        RulesElement* elem = rules_element(chelem);
+        CharElement* nuker = IsLostElement(ws, chelem);
+        chelem->mHasInputValue = (elem != null) && (nuker == null);
+        if (nuker != null)
+        {
+            NukeElementTree(ws.character, chelem, nuker);
+        }
+        if (!chelem->mHasInputValue)
+        {
+            return;
+        }
+        CheckElementLegal(ws, chelem->mParent, elem, &legal);
+        ((bool*)(((sbyte*)(chelem)) + 48))[0] = legal;
+        // The rules elements of a level's edits and of the grab bag have no type and are not listed.
+        if (((int*)(((sbyte*)(elem)) + 76))[0] == 0)
+        {
+            return;
+        }
+        CharElement** link = &ws.character->mCharElemList;
+        while (*link != null)
+        {
+            if ((*link == chelem) || ((*link)->mRules == elem))
+            {
+                return;
+            }
+            link = &(*link)->mCharElemNext;
+        }
+        *link = chelem;
+        chelem->mCharElemNext = null;
     }
 
     internal static bool ApplyElementAtLevel(D20Workspace ws, CharElement* chelem, CharLevel* level, bool apply)
     {
-        throw new System.NotImplementedException();
+        // Walks the element's rules with a cursor over its children, so each rule finds the child
+        // it made before. A Level element's rules belong to its own level: chosen elsewhere, it
+        // only marks the level that AddLevelSpecials adds.
+        RulesElement* elem = rules_element(chelem);
+        if ((elem == null) || !chelem->mHasInputValue)
+        {
+            return true;
+        }
+        if ((((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0]) && ((chelem->mParent == null) || (chelem->mParent->mNewElements != chelem)))
+        {
+            return true;
+        }
+        CharElement** cursor = &chelem->mFirstChild;
+        for (InternalRule* rule = (InternalRule*)((int*)(((sbyte*)(elem)) + 96))[0]; rule != null; rule = (InternalRule*)((int*)(rule))[0])
+        {
+            if (!apply)
+            {
+                if (!CheckRuleChildren(ws, chelem, rule, &cursor))
+                {
+                    return false;
+                }
+                continue;
+            }
+            switch (((int*)(((sbyte*)(rule)) + 4))[0])
+            {
+                case 3:
+                    if (!TryAddSkeletonElement(ws, chelem, FindRulesElement(ws, GetText(((StringTableStr*)(((sbyte*)(rule)) + 12))), (D20Type*)((int*)(((sbyte*)(rule)) + 16))[0]), &cursor, level, rule, true))
+                    {
+                        return false;
+                    }
+                    break;
+                case 5:
+                case 6:
+                    int count = (((int*)(((sbyte*)(rule)) + 4))[0] == 6) ? 1 : ((int*)(((sbyte*)(rule)) + 572))[0];
+                    for (int i = 0; (i < count); i = (i + 1))
+                    {
+                        if (!TryAddChoiceElement(ws, chelem, level, &cursor, rule, true))
+                        {
+                            return false;
+                        }
+                    }
+                    break;
+                case 8:
+                    RulesElement* target = FindRulesElement(ws, GetText(((StringTableStr*)(((sbyte*)(rule)) + 12))), (D20Type*)((int*)(((sbyte*)(rule)) + 16))[0]);
+                    if ((target != null) && (GetText(((StringTableStr*)(((sbyte*)(rule)) + 1712))) != null))
+                    {
+                        SetFieldText(ws, target, ((StringTableStr*)(((sbyte*)(rule)) + 1712)), ((StringTableStr*)(((sbyte*)(rule)) + 604)));
+                    }
+                    break;
+            }
+        }
+        return true;
     }
 
     internal static bool AddLevelSpecials(D20Workspace ws, CharLevel* level)
     {
-        throw new System.NotImplementedException();
+        // Elements put off to this level are applied now, and the next level is added when the
+        // character holds the Level element that follows this one.
+        D20Character* character = ws.character;
+        CharElement* due = null;
+        CharElement** link = &character->mLevelAffectList;
+        while (*link != null)
+        {
+            CharElement* walk = *link;
+            if (walk->mParent == level)
+            {
+                *link = walk->mCharElemNext;
+                walk->mCharElemNext = due;
+                due = walk;
+            }
+            else
+            {
+                link = &walk->mCharElemNext;
+            }
+        }
+        while (due != null)
+        {
+            CharElement* walk = due;
+            due = walk->mCharElemNext;
+            walk->mCharElemNext = null;
+            if (!ApplyCharacterElement(ws, walk))
+            {
+                return false;
+            }
+        }
+        if (level->mNextLevel == null)
+        {
+            RulesElement* next = ws.FindRulesElement((level->mLevelNum + 1).ToString(), ws.StockTypeLevel());
+            if ((next != null) && (ws.RulesToCharElement(next) != null))
+            {
+                level->mNextLevel = CreateCharLevel(ws, character, level->mLevelNum + 1, next);
+            }
+        }
+        return true;
     }
 
     internal static void CharacterClearLimits(D20Character* character)
     {
-        throw new System.NotImplementedException();
+        // The class elements that InitCategoryOpt records are found again in each rebuild.
+        ((int*)(((sbyte*)(character)) + 2200))[0] = 0;
+        ((int*)(((sbyte*)(character)) + 2212))[0] = 0;
+        ((int*)(((sbyte*)(character)) + 2216))[0] = 0;
     }
 
     internal static void CharacterClearOptions(D20Character* character)
     {
-        throw new System.NotImplementedException();
+        // The element lists are rebuilt from the levels, so they start empty and no element is
+        // active until the rebuild reaches it again.
+        character->mCharElemList = null;
+        character->mLevelAffectList = null;
+        ClearActiveFlags(character->mKnowledgeLevel);
+        for (CharLevel* level = character->mCharLevels; level != null; level = level->mNextLevel)
+        {
+            ClearActiveFlags(level->mChargenOrigClass);
+            ClearActiveFlags(level->mNewElements);
+        }
     }
 
     internal static void InitCharProf(D20Character* character)
     {
-        throw new System.NotImplementedException();
+        // Proficiencies are the Proficiency elements the character holds, read from its element
+        // list, so there is no set of its own to reset.
     }
 
     internal static void InitCharResistances(D20Character* character)
     {
-        throw new System.NotImplementedException();
+        // Resistances are stat additions of the held elements, computed when read.
     }
 
     internal static void InitCharImmune(D20Character* character)
     {
-        throw new System.NotImplementedException();
+        // Immunities are stat additions of the held elements, computed when read.
     }
 
     internal static void InitCategoryOpt(CategoryOpt* opt, D20Workspace ws, CharLevel* level)
     {
-        throw new System.NotImplementedException();
+        // Records the character's class (at character +2200) for the level-feature matches.
+        CharElement* classElem = ws.IterateCharElements(null, ws.StockTypeClass(), level);
+        ((int*)(((sbyte*)(ws.character)) + 2200))[0] = ((int)(rules_element(classElem)));
     }
 
     internal static bool RetrainChoices(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // A retraining choice whose element is no longer legal gives it up.
+        for (D20Choice* choice = ws.character->mChoices; choice != null; choice = choice->next)
+        {
+            if (((bool*)(((sbyte*)(choice->mInternalRule)) + 1704))[0] && ChoiceVisible(choice, ws) && (GetChoiceElement(choice) != null))
+            {
+                RefreshChoice(choice, ws);
+                if (!IsChoiceValid(choice, ws))
+                {
+                    UpdateChoiceElement(choice, ws, -1);
+                }
+            }
+        }
+        return true;
     }
 
     internal static bool IsFeatureAvailable(D20Workspace ws, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        return IsElementUsable(ws, elem) && !IsInternalRulesElement(elem);
     }
 
     internal static bool DoesClassAssignDeity(D20Workspace ws, RulesElement* classElem)
     {
-        throw new System.NotImplementedException();
+        // A class assigns a deity when one of its rules selects one.
+        for (InternalRule* rule = (InternalRule*)((int*)(((sbyte*)(classElem)) + 96))[0]; rule != null; rule = (InternalRule*)((int*)(rule))[0])
+        {
+            if ((((int*)(((sbyte*)(rule)) + 4))[0] == 5) && (((int*)(((sbyte*)(rule)) + 16))[0] == ((int)(ws.StockTypeDeity()))))
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     internal static bool ChoiceVisible(D20Choice* choice, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // A choice shows while the element whose rule opened it is active.
+        return (choice->mOwner != null) && choice->mOwner->mHasInputValue;
     }
 
     internal static void UpdateChoiceElement(D20Choice* choice, D20Workspace ws, int index)
     {
-        throw new System.NotImplementedException();
+        RulesTypeDB* typeDb = (RulesTypeDB*)((int*)(((sbyte*)(choice)) + 20))[0];
+        if ((index < -1) || (typeDb == null) || (index >= ((int*)(((sbyte*)(typeDb)) + 16))[0]))
+        {
+            index = -1;
+        }
+        ((int*)(((sbyte*)(choice)) + 28))[0] = index;
+        SetCharRulesElement(choice->mCharElem, GetChoiceElement(choice));
+        MarkCharacterDirty(ws.character);
     }
 
     internal static void UpdateChoiceElement(D20Choice* choice, D20Workspace ws, string name)
     {
-        throw new System.NotImplementedException();
+        // A name that is no element of the choice's type is chosen as a custom element.
+        RulesElement* elem = ws.FindRulesElement(name, (D20Type*)((int*)(((sbyte*)(choice->mInternalRule)) + 16))[0]);
+        if ((elem == null) && !string.IsNullOrEmpty(name))
+        {
+            ChooseCustomElement(choice, ws, name, null);
+            return;
+        }
+        UpdateChoiceElement(choice, ws, elem);
     }
 
     internal static void SetChoiceElement(D20Choice* choice, D20Workspace ws, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        ((int*)(((sbyte*)(choice)) + 32))[0] = ((int)(elem));
     }
 
     internal static RulesElement* GetChoiceElement(D20Choice* choice)
     {
-        throw new System.NotImplementedException();
+        // An existing-element choice holds its element; the others hold an index into the type's
+        // element database (-1 for none).
+        if (((bool*)(((sbyte*)(choice)) + 24))[0])
+        {
+            return (RulesElement*)((int*)(((sbyte*)(choice)) + 32))[0];
+        }
+        int index = ((int*)(((sbyte*)(choice)) + 28))[0];
+        RulesTypeDB* typeDb = (RulesTypeDB*)((int*)(((sbyte*)(choice)) + 20))[0];
+        if ((typeDb == null) || (index < 0) || (index >= ((int*)(((sbyte*)(typeDb)) + 16))[0]))
+        {
+            return null;
+        }
+        return ((RulesElement**)((int*)(((sbyte*)(typeDb)) + 8))[0])[index];
     }
 
     internal static RulesElement* GetChosenElement(D20Choice* choice)
     {
-        throw new System.NotImplementedException();
-    }
-
-    internal static RulesElement* dqq(D20Choice* choice)
-    {
-        throw new System.NotImplementedException();
-    }
-
-    internal static void dqo(CharElement* c, RulesElement* elem)
-    {
-        throw new System.NotImplementedException();
+        // The element the choice's slot holds in the character.
+        return rules_element(choice->mCharElem);
     }
 
     internal static D20Choice* egz(D20Choice* c, D20Character* character)
     {
-        throw new System.NotImplementedException();
+        for (D20Choice* walk = character->mChoices; walk != null; walk = walk->next)
+        {
+            if (walk == c)
+            {
+                return c;
+            }
+        }
+        return null;
     }
 
     internal static CharLevel* GetChoiceLevel(D20Choice* choice)
     {
-        throw new System.NotImplementedException();
+        return choice->mCharElem == null ? null : choice->mCharElem->mParent;
     }
 
     internal static void ResetChoice(D20Choice* choice)
     {
-        throw new System.NotImplementedException();
+        // The options come from the element database of the rule's type and match the rule's
+        // category; nothing is lost yet.
+        InternalRule* rule = choice->mInternalRule;
+        D20Type* type = (D20Type*)((int*)(((sbyte*)(rule)) + 16))[0];
+        ((int*)(((sbyte*)(choice)) + 20))[0] = (type == null) ? 0 : ((int*)(((sbyte*)(type)) + 16))[0];
+        ((bool*)(((sbyte*)(choice)) + 24))[0] = false;
+        ((int*)(((sbyte*)(choice)) + 48))[0] = 0;
+        ((int*)(((sbyte*)(choice)) + 56))[0] = 0;
+        CopyCategoryMatch(&choice->mMatch, &rule->mCategoryMatch);
+        AssignStringRef(&choice->mResolveString, &rule->mMatchString);
     }
 
     internal static void RefreshChoice(D20Choice* choice, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // For each element of the type: whether it is offered (+36), whether it is legal (+40) and
+        // why not (+44); +52 holds how many elements the flags cover.
+        RulesTypeDB* typeDb = (RulesTypeDB*)((int*)(((sbyte*)(choice)) + 20))[0];
+        if (typeDb == null)
+        {
+            return;
+        }
+        int count = ((int*)(((sbyte*)(typeDb)) + 16))[0];
+        ReleaseChoiceResources(choice);
+        choice->mSelectRules = calloc((uint)count + 1, 1);
+        choice->mSelectType = calloc((uint)count + 1, 1);
+        choice->mSelectMisc = calloc((uint)count + 1, 4);
+        choice->mSearchAll = count;
+        RulesElement* chosen = GetChoiceElement(choice);
+        for (int i = 0; (i < count); i = (i + 1))
+        {
+            RulesElement* elem = ((RulesElement**)((int*)(((sbyte*)(typeDb)) + 8))[0])[i];
+            StringTableStr* reason = (StringTableStr*)choice->mSelectMisc + i;
+            bool offered = IsFeatureAvailable(ws, elem) && ElementMatchesCategory(ws, elem, &choice->mMatch);
+            bool legal = offered && CheckPrereqListWithReason(ws, GetChoiceLevel(choice), elem, (Prereq*)((int*)(((sbyte*)(elem)) + 80))[0], reason);
+            if (!offered)
+            {
+                AssignStringRef(reason, "Not an option of this choice", ws.table);
+            }
+            else if (legal && (elem != chosen) && (ws.RulesToCharElement(elem) != null))
+            {
+                legal = false;
+                AssignStringRef(reason, "Already chosen", ws.table);
+            }
+            ((bool*)(choice->mSelectRules))[i] = offered;
+            ((bool*)(choice->mSelectType))[i] = legal;
+        }
     }
 
     internal static bool ValidateChoice(D20Choice* choice, D20Workspace ws, bool strict)
     {
-        throw new System.NotImplementedException();
+        // Without a selection a choice passes when it is optional, or, strictly, when nothing can
+        // be chosen for it.
+        if (!strict)
+        {
+            return choice->mOptional;
+        }
+        RefreshChoice(choice, ws);
+        for (int i = 0; (i < choice->mSearchAll); i = (i + 1))
+        {
+            if (IsChoiceLegal(choice, (uint)i))
+            {
+                return false;
+            }
+        }
+        return true;
     }
 
     internal static bool AutoCompleteChoice(D20Choice* choice, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // Takes the first legal option.
+        RefreshChoice(choice, ws);
+        for (int i = 0; (i < choice->mSearchAll); i = (i + 1))
+        {
+            if (IsChoiceLegal(choice, (uint)i))
+            {
+                UpdateChoiceElement(choice, ws, i);
+                return true;
+            }
+        }
+        return false;
     }
 
     internal static bool PerPageAutoCompleteChoice(D20Choice* choice, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // Fills this choice and every other open choice of its type that shows.
+        bool done = false;
+        for (D20Choice* walk = ws.character->mChoices; walk != null; walk = walk->next)
+        {
+            if (((walk == choice) || ((((int*)(((sbyte*)(walk)) + 20))[0] == ((int*)(((sbyte*)(choice)) + 20))[0]) && ChoiceVisible(walk, ws))) && (GetChoiceElement(walk) == null))
+            {
+                done = AutoCompleteChoice(walk, ws) || done;
+            }
+        }
+        return done;
     }
 
     internal static bool IsChoiceSelected(D20Choice* choice, uint index)
     {
-        throw new System.NotImplementedException();
+        RulesElement* elem = GetChoiceElement(choice);
+        return (elem != null) && (((uint)((int*)(((sbyte*)(elem)) + 4))[0]) == index);
     }
 
     internal static bool IsChoiceLegal(D20Choice* choice, uint index)
     {
-        throw new System.NotImplementedException();
+        return (choice->mSelectType != null) && (index < (uint)choice->mSearchAll) && ((bool*)(choice->mSelectType))[index];
     }
 
     internal static char* GetIllegalExplanation(D20Choice* choice, D20Workspace ws, uint index)
     {
-        throw new System.NotImplementedException();
+        char* text = null;
+        if ((choice->mSelectMisc != null) && (index < (uint)choice->mSearchAll))
+        {
+            text = GetText((StringTableStr*)choice->mSelectMisc + index);
+        }
+        return (text != null) ? text : InternString(ws.table, "");
     }
 
     internal static bool IsChoiceValid(D20Choice* choice, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // A made choice is valid when its element is legal for it; an open one when it is optional.
+        RulesElement* elem = GetChoiceElement(choice);
+        if (elem == null)
+        {
+            return choice->mOptional;
+        }
+        return ((bool*)(((sbyte*)(choice)) + 24))[0] || IsChoiceLegal(choice, (uint)((int*)(((sbyte*)(elem)) + 4))[0]);
     }
 
     internal static bool IsChoiceMade(D20Choice* choice, D20Character* character)
     {
-        throw new System.NotImplementedException();
+        return GetChoiceElement(choice) != null;
     }
 
     internal static bool IsChoiceUserEdit(D20Choice* choice, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // A user edit's choice is opened by a level's own element or the grab bag.
+        if (choice->mOwner == ws.character->mKnowledgeLevel)
+        {
+            return true;
+        }
+        for (CharLevel* level = ws.character->mCharLevels; level != null; level = level->mNextLevel)
+        {
+            if (choice->mOwner == level->mChargenOrigClass)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     internal static bool RemoveUserEdit(D20Choice* choice, D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // Takes the choice back out: no element and nothing lost.
+        LoseChoiceElement(choice, ws, null);
+        UpdateChoiceElement(choice, ws, -1);
+        return true;
     }
 
     internal static RulesElement* ChooseCustomElement(D20Choice* choice, D20Workspace ws, string name, string url)
     {
-        throw new System.NotImplementedException();
+        RulesElement* elem;
+        fixed (char* text = name)
+        fixed (char* link = url)
+        {
+            elem = FindRulesElementCustom(ws, text, (D20Type*)((int*)(((sbyte*)(choice->mInternalRule)) + 16))[0], null, link);
+        }
+        UpdateChoiceElement(choice, ws, elem);
+        return elem;
     }
 
     internal static void LoseChoiceElement(D20Choice* choice, D20Workspace ws, RulesElement* elem)
     {
-        throw new System.NotImplementedException();
+        // The element the choice gives up (+56) is the character's element for elem; +48 counts it.
+        CharElement* lost = (elem == null) ? null : ws.RulesToCharElement(elem);
+        ((int*)(((sbyte*)(choice)) + 56))[0] = ((int)(lost));
+        ((int*)(((sbyte*)(choice)) + 48))[0] = (lost != null) ? 1 : 0;
+        MarkCharacterDirty(ws.character);
     }
 
     // Character statistics
 
+    /// <summary>
+    /// A stat lives on the string-table entry of its name: the entry's +20 holds its D20Stat.
+    /// </summary>
     internal static StringTableEntryStruct* FindStatEntry(StringTableStr* name)
     {
-        throw new System.NotImplementedException();
+        return GetTableEntry(name);
+    }
+
+    /// <summary>
+    /// The stat of that name, made (with no base and no additions) when its entry has none yet.
+    /// </summary>
+    internal static D20Stat* MakeStat(StringTableStr* name)
+    {
+        D20Stat** slot = (D20Stat**)(((sbyte*)(FindStatEntry(name))) + 20);
+        if (slot[0] == null)
+        {
+            D20Stat* stat = (D20Stat*)malloc(92);
+            if (stat == null)
+            {
+                return null;
+            }
+            AssignStringRef(((StringTableStr*)(stat)), name);
+            ((int*)(((sbyte*)(stat)) + 4))[0] = 0;
+            ((int*)(((sbyte*)(stat)) + 8))[0] = 0;
+            ClearStatBuffer(stat);
+            slot[0] = stat;
+        }
+        return slot[0];
+    }
+
+    internal static void FreeStatAdditions(D20Stat* stat)
+    {
+        while (((int*)(((sbyte*)(stat)) + 4))[0] != 0)
+        {
+            D20StatAdd* add = (D20StatAdd*)((int*)(((sbyte*)(stat)) + 4))[0];
+            ((int*)(((sbyte*)(stat)) + 4))[0] = ((int*)(((sbyte*)(add)) + 28))[0];
+            free(add);
+        }
+    }
+
+    /// <summary>
+    /// Appends an addition for each statadd rule (kind 0) of elem that names the stat. A linked
+    /// addition with no value of its own counts its linked stat once. held is the element that must
+    /// be held for the addition to apply (null for equipped loot); a Level element's additions
+    /// apply from its own level on, as its other rules do.
+    /// </summary>
+    internal static D20StatAdd** AddElementStatAdditions(D20Workspace ws, D20Stat* stat, CharElement* source, RulesElement* elem, RulesElement* held, D20StatAdd** last)
+    {
+        int levelMin = 0;
+        if (((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0])
+        {
+            levelMin = 32;
+            for (CharLevel* level = ws.character->mCharLevels; level != null; level = level->mNextLevel)
+            {
+                if (rules_element(level->mNewElements) == elem)
+                {
+                    levelMin = level->mLevelNum;
+                }
+            }
+        }
+        for (InternalRule* rule = (InternalRule*)((int*)(((sbyte*)(elem)) + 96))[0]; rule != null; rule = (InternalRule*)((int*)(rule))[0])
+        {
+            if ((((int*)(((sbyte*)(rule)) + 4))[0] != 0) || !StrEquals(((StringTableStr*)(((sbyte*)(rule)) + 556)), ((StringTableStr*)(stat))))
+            {
+                continue;
+            }
+            D20StatAdd* add = (D20StatAdd*)calloc(1, 56);
+            if (add == null)
+            {
+                break;
+            }
+            AssignStringRef(((StringTableStr*)(add)), ((StringTableStr*)(((sbyte*)(rule)) + 576)));
+            AssignStringRef(((StringTableStr*)(((sbyte*)(add)) + 4)), ((StringTableStr*)(((sbyte*)(rule)) + 584)));
+            ((int*)(((sbyte*)(add)) + 8))[0] = ((int)(((sbyte*)(rule)) + 556));
+            ((int*)(((sbyte*)(add)) + 12))[0] = ((int)(held));
+            ((int*)(((sbyte*)(add)) + 16))[0] = ((int*)(((sbyte*)(rule)) + 572))[0];
+            ((int*)(((sbyte*)(add)) + 20))[0] = (((int*)(((sbyte*)(rule)) + 596))[0] > levelMin) ? ((int*)(((sbyte*)(rule)) + 596))[0] : levelMin;
+            ((bool*)(((sbyte*)(add)) + 24))[0] = ((bool*)(((sbyte*)(rule)) + 564))[0];
+            ((int*)(((sbyte*)(add)) + 44))[0] = ((int)(source));
+            if (HasText(((StringTableStr*)(((sbyte*)(rule)) + 560))))
+            {
+                ((int*)(((sbyte*)(add)) + 52))[0] = ((int)(MakeStat(((StringTableStr*)(((sbyte*)(rule)) + 560)))));
+                if (!HasText(((StringTableStr*)(((sbyte*)(rule)) + 604))))
+                {
+                    ((int*)(((sbyte*)(add)) + 16))[0] = 1;
+                }
+            }
+            last[0] = add;
+            last = (D20StatAdd**)(((sbyte*)(add)) + 28);
+        }
+        return last;
+    }
+
+    internal static bool HasText(StringTableStr* str)
+    {
+        return (GetText(str) != null) && (((ushort*)(GetText(str)))[0] != 0);
+    }
+
+    /// <summary>
+    /// Rebuilds the stat's additions from the elements the character holds (its element list, one
+    /// entry a rules element) and from the base and enchantment of each equipped loot item.
+    /// </summary>
+    internal static void BuildStatAdditions(D20Workspace ws, D20Stat* stat)
+    {
+        FreeStatAdditions(stat);
+        if (ws.character == null)
+        {
+            return;
+        }
+        D20StatAdd** last = (D20StatAdd**)(((sbyte*)(stat)) + 4);
+        for (CharElement* chelem = ws.character->mCharElemList; chelem != null; chelem = chelem->mCharElemNext)
+        {
+            if (rules_element(chelem) != null)
+            {
+                last = AddElementStatAdditions(ws, stat, chelem, rules_element(chelem), rules_element(chelem), last);
+            }
+        }
+        for (CharLoot* loot = ws.character->loot.setForUse; loot != null; loot = loot->next)
+        {
+            if (loot->isEquipped && (rules_element(loot->base_elem) != null))
+            {
+                last = AddElementStatAdditions(ws, stat, loot->base_elem, rules_element(loot->base_elem), null, last);
+            }
+            if (loot->isEquipped && (rules_element(loot->enchant_elem) != null))
+            {
+                last = AddElementStatAdditions(ws, stat, loot->enchant_elem, rules_element(loot->enchant_elem), null, last);
+            }
+        }
     }
 
     internal static int GetCharStatValue(D20Workspace ws, CharLevel* level, D20Stat* stat, std.StdList* type_max, int* non_zero, int* zero)
     {
-        throw new System.NotImplementedException();
+        return ComputeStatValue(ws, level, stat, type_max, non_zero, zero);
     }
 
+    /// <summary>
+    /// The stat's base plus the additions that apply at the level (the latest one when null),
+    /// rebuilt from the character as it is now. Untyped additions all add; of the additions of one
+    /// bonus type only the highest counts. A stat met again while it is computed at that level (a
+    /// statlink loop) gives its base. non_zero and zero, when given, count the additions that
+    /// applied with a value and without one; type_max is only passed on to linked stats.
+    /// </summary>
     internal static int ComputeStatValue(D20Workspace ws, CharLevel* level, D20Stat* stat, std.StdList* type_max, int* non_zero, int* zero)
     {
-        throw new System.NotImplementedException();
+        if ((level == null) && (ws.character != null))
+        {
+            level = ws.LatestLevel();
+        }
+        int index = (level == null) ? 0 : ((level->mLevelNum > 30) ? 30 : level->mLevelNum);
+        int total = ((int*)(((sbyte*)(stat)) + 8))[0];
+        if (((sbyte*)(((sbyte*)(stat)) + 60))[index] != 0)
+        {
+            return total;
+        }
+        // The additions are rebuilt unless a computation at another level is reading them.
+        bool busy = false;
+        for (int k = 0; (k < 31); k = (k + 1))
+        {
+            busy = busy || (((sbyte*)(((sbyte*)(stat)) + 60))[k] != 0);
+        }
+        ((sbyte*)(((sbyte*)(stat)) + 60))[index] = 1;
+        if (!busy)
+        {
+            BuildStatAdditions(ws, stat);
+        }
+        int count = 0;
+        D20StatAdd* add;
+        for (add = (D20StatAdd*)((int*)(((sbyte*)(stat)) + 4))[0]; add != null; add = (D20StatAdd*)((int*)(((sbyte*)(add)) + 28))[0])
+        {
+            count = count + 1;
+        }
+        int* values = stackalloc int[count + 1];
+        bool* applies = stackalloc bool[count + 1];
+        int i = 0;
+        for (add = (D20StatAdd*)((int*)(((sbyte*)(stat)) + 4))[0]; add != null; add = (D20StatAdd*)((int*)(((sbyte*)(add)) + 28))[0])
+        {
+            applies[i] = CharStatAddApplies(ws, level, add);
+            values[i] = applies[i] ? ComputeStatAddValue(ws, level, add, type_max, non_zero, zero) : 0;
+            i = i + 1;
+        }
+        i = 0;
+        for (add = (D20StatAdd*)((int*)(((sbyte*)(stat)) + 4))[0]; add != null; add = (D20StatAdd*)((int*)(((sbyte*)(add)) + 28))[0])
+        {
+            bool counts = applies[i];
+            int j = 0;
+            for (D20StatAdd* other = (D20StatAdd*)((int*)(((sbyte*)(stat)) + 4))[0]; counts && HasText(((StringTableStr*)(add))) && (other != null); other = (D20StatAdd*)((int*)(((sbyte*)(other)) + 28))[0])
+            {
+                if ((j != i) && applies[j] && StrEquals(((StringTableStr*)(other)), ((StringTableStr*)(add))) && ((values[j] > values[i]) || ((values[j] == values[i]) && (j < i))))
+                {
+                    counts = false;
+                }
+                j = j + 1;
+            }
+            if (counts)
+            {
+                total = total + values[i];
+                if ((non_zero != null) && (values[i] != 0))
+                {
+                    non_zero[0] = non_zero[0] + 1;
+                }
+                if ((zero != null) && (values[i] == 0))
+                {
+                    zero[0] = zero[0] + 1;
+                }
+            }
+            i = i + 1;
+        }
+        ((sbyte*)(((sbyte*)(stat)) + 60))[index] = 0;
+        return total;
     }
 
+    /// <summary>
+    /// What an abilmod addition takes from the ability score it links: the score's modifier.
+    /// </summary>
     internal static int NegateStat(int value)
     {
-        throw new System.NotImplementedException();
+        return AbilityModifier(value);
     }
 
+    /// <summary>
+    /// An addition applies at a level (the latest one when null) when its element is held there,
+    /// the level reaches its minimum level and its conditions hold.
+    /// </summary>
     internal static bool CharStatAddApplies(D20Workspace ws, CharLevel* level, D20StatAdd* add)
     {
-        throw new System.NotImplementedException();
+        if ((level == null) && (ws.character != null))
+        {
+            level = ws.LatestLevel();
+        }
+        if (level == null)
+        {
+            return false;
+        }
+        if ((((int*)(((sbyte*)(add)) + 12))[0] != 0) && !HasCharLevelFlag(ws.character, (RulesElement*)((int*)(((sbyte*)(add)) + 12))[0], level))
+        {
+            return false;
+        }
+        if (((int*)(((sbyte*)(add)) + 20))[0] > level->mLevelNum)
+        {
+            return false;
+        }
+        return (((int*)(((sbyte*)(add)) + 8))[0] == 0) || MeetsStatCondition((SharedStatAdd*)((int*)(((sbyte*)(add)) + 8))[0], ws, (CharElement*)((int*)(((sbyte*)(add)) + 44))[0], level);
     }
 
+    /// <summary>
+    /// requires (+28) is read as prerequisite text (elements, "Strength 13", "level 2", joined by
+    /// ',' and " or ") and must hold at the level; wearing (+32) needs an equipped loot item that
+    /// matches it and not-wearing (+36) none. No condition text: always met.
+    /// </summary>
     internal static bool MeetsStatCondition(SharedStatAdd* condition, D20Workspace ws, CharElement* me, CharLevel* level)
     {
-        throw new System.NotImplementedException();
+        if (!HasAnyText(condition))
+        {
+            return true;
+        }
+        if (level == null)
+        {
+            level = ws.LatestLevel();
+        }
+        if (HasText(((StringTableStr*)(((sbyte*)(condition)) + 28))))
+        {
+            Prereq* prereq = ParsePrereqText(ws, rules_element(me), GetText(((StringTableStr*)(((sbyte*)(condition)) + 28))));
+            bool met = CheckPrereqList(ws, level, rules_element(me), prereq);
+            FreePrereqTree(prereq);
+            if (!met)
+            {
+                return false;
+            }
+        }
+        if (HasText(((StringTableStr*)(((sbyte*)(condition)) + 32))) && !IsWearing(ws, GetText(((StringTableStr*)(((sbyte*)(condition)) + 32)))))
+        {
+            return false;
+        }
+        return !HasText(((StringTableStr*)(((sbyte*)(condition)) + 36))) || !IsWearing(ws, GetText(((StringTableStr*)(((sbyte*)(condition)) + 36))));
     }
 
+    /// <summary>
+    /// True when an equipped loot item's base or enchantment is the element the text names, or in
+    /// its category, or of the type of that name.
+    /// </summary>
+    internal static bool IsWearing(D20Workspace ws, char* text)
+    {
+        RulesElement* named = FindRulesElement(ws, text, null);
+        for (CharLoot* loot = ws.character->loot.setForUse; loot != null; loot = loot->next)
+        {
+            for (int i = 12; loot->isEquipped && (i <= 16); i = i + 4)
+            {
+                RulesElement* item = rules_element((CharElement*)((int*)(((sbyte*)(loot)) + i))[0]);
+                if ((item != null) && (((named != null) && IsInCategory(item, named)) || (_wcsicmp(text, *(char**)(((sbyte*)(item->type)) + 8)) == 0)))
+                {
+                    return true;
+                }
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Makes the stat of every statadd rule, and of the stat it links, of the character's elements
+    /// and equipped loot, so each is found by name; the numbers (defenses, hit points, healing
+    /// surges, initiative, speed, ...) are computed when read, at the level asked for.
+    /// </summary>
     internal static void CalcCombatStats(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        for (CharElement* chelem = ws.character->mCharElemList; chelem != null; chelem = chelem->mCharElemNext)
+        {
+            MakeElementStats(rules_element(chelem));
+        }
+        for (CharLoot* loot = ws.character->loot.setForUse; loot != null; loot = loot->next)
+        {
+            if (loot->isEquipped)
+            {
+                MakeElementStats(rules_element(loot->base_elem));
+                MakeElementStats(rules_element(loot->enchant_elem));
+            }
+        }
     }
 
+    internal static void MakeElementStats(RulesElement* elem)
+    {
+        for (InternalRule* rule = (elem == null) ? null : (InternalRule*)((int*)(((sbyte*)(elem)) + 96))[0]; rule != null; rule = (InternalRule*)((int*)(rule))[0])
+        {
+            if ((((int*)(((sbyte*)(rule)) + 4))[0] == 0) && HasText(((StringTableStr*)(((sbyte*)(rule)) + 556))))
+            {
+                MakeStat(((StringTableStr*)(((sbyte*)(rule)) + 556)));
+            }
+            if ((((int*)(((sbyte*)(rule)) + 4))[0] == 0) && HasText(((StringTableStr*)(((sbyte*)(rule)) + 560))))
+            {
+                MakeStat(((StringTableStr*)(((sbyte*)(rule)) + 560)));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The beast companion's numbers are the stats "Beast <score name>", "Beast Attack Bonus",
+    /// "Beast Hit Points" and "Beast Healing Surges" that its Companion element adds to; without a
+    /// companion they are 0.
+    /// </summary>
     internal static uint ComputeBeastAbilityScore(D20Workspace ws, uint index)
     {
-        throw new System.NotImplementedException();
+        if (index >= ws.num_scores())
+        {
+            return 0;
+        }
+        return (uint)GetBeastStat(ws, "Beast " + ws.score_name(index));
+    }
+
+    internal static int GetBeastStat(D20Workspace ws, string name)
+    {
+        StringTableStr key;
+        AssignStringRef(&key, name, ws.table);
+        return ws.GetCharStat(&key);
     }
 
     internal static uint CharacterBeastAttackBonus(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        return (uint)GetBeastStat(ws, "Beast Attack Bonus");
     }
 
     internal static uint CharacterBeastHitPoints(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        return (uint)GetBeastStat(ws, "Beast Hit Points");
     }
 
     internal static uint CharacterBeastHealingSurges(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        return (uint)GetBeastStat(ws, "Beast Healing Surges");
     }
 }

@@ -156,14 +156,14 @@ internal partial class Module1
         if (*(int*)((byte*)add + 52) != 0)
         {
             val = ComputeStatValue(ws, level, (D20Stat*)*(int*)((byte*)add + 52), type_max, non_zero, zero);
-            // Negation happens before halving and the floor of 1, so a linked value of -7 becomes
-            // 7, then 3 if halved, and is then multiplied by the amount.
+            // The abilmod flag turns the linked score into its modifier (NegateStat) before
+            // halving and the floor of 1; the result is then multiplied by the amount.
             if (*(byte*)((byte*)add + 24) != 0)
             {
                 val = NegateStat(val);
                 if (*(byte*)((byte*)add + 26) != 0)
                     val = val / 2;
-                // The minimum of 1 applies only when the negate flag is set.
+                // The minimum of 1 applies only when the abilmod flag is set.
                 if (*(byte*)((byte*)add + 25) != 0 && val < 1)
                     val = 1;
             }

@@ -47,7 +47,7 @@ namespace D20RulesEngine.Tests
             Assert.Equal(6, ws.RulesElementSpecificCount(fighter));
             Assert.Equal("A trained warrior who stands in front and holds the line.", ws.RulesElementDescription(fighter));
             InternalRule* rule = ws.RulesElement_rules(fighter);
-            Assert.Equal(1, ws.InternalRule_rule_type(rule));
+            Assert.Equal(0, ws.InternalRule_rule_type(rule));
             Assert.Equal("Fortitude Defense", ws.InternalRule_name(rule));
 
             RulesElement* hardy = ws.FindRulesElement("Hardy Frame", ws.StockTypeFeat());

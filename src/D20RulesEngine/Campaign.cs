@@ -150,14 +150,28 @@ namespace D20RulesEngine
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Puts the campaign back into effect: its elements are restricted again and its house
+        /// rules found by name again.
+        /// </summary>
         public void Relink(D20Workspace ws)
         {
-            throw new NotImplementedException();
+            for (uint i = 0; i < num_restricted; i++)
+                restricted_elems[i]->restrict = 1;
+            for (uint i = 0; i < num_houserules; i++)
+                Module1.LinkElementToTable(ws, houserule_elems[i]);
         }
 
+        /// <summary>
+        /// Takes the campaign out of effect without forgetting it: restrictions are lifted and
+        /// house rules are no longer found by name.
+        /// </summary>
         public void Unlink(D20Workspace ws)
         {
-            throw new NotImplementedException();
+            for (uint i = 0; i < num_restricted; i++)
+                restricted_elems[i]->restrict = 0;
+            for (uint i = 0; i < num_houserules; i++)
+                Module1.UnlinkRuleElement(ws, houserule_elems[i]);
         }
 
         // Loads the campaign configuration from a character file without destroying the current selection

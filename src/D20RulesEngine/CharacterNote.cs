@@ -18,6 +18,15 @@ namespace D20RulesEngine
             Text = text;
         }
 
-        public static void Update(D20Workspace ws) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Rebuilds the workspace's notes from its character: user edits, house rules and item notes.
+        /// </summary>
+        public static void Update(D20Workspace ws)
+        {
+            ws.characterNotes = new System.Collections.ObjectModel.ObservableCollection<CharacterNote>();
+            Module1.AddUserEditNotes(ws);
+            Module1.AddHouseRuleNotes(ws);
+            Module1.AddItemNotes(ws);
+        }
     }
 }

@@ -116,19 +116,33 @@ namespace D20RulesEngine
         // Character
         //
 
+        /// <summary>
+        /// The base score, put into its stat, with the additions of the character's elements (a
+        /// race's ability bonus) at the latest level.
+        /// </summary>
         public uint score_value(uint index)
         {
-            throw new NotImplementedException();
+            if (index >= num_scores())
+                return 0;
+            char* name = *(char**)((byte*)character + 300 + (int)(index * 4));
+            if (!Module1.SetCharScore(character, table, name, *(int*)((byte*)character + 44 + (int)(index * 4))))
+                return score_base(index);
+            StringTableStr key;
+            Module1.AssignStringRef(&key, name, table);
+            return (uint)GetCharStat(&key);
         }
 
         public RulesElement* CharToRulesElement(CharElement* elem)
         {
-            throw new NotImplementedException();
+            return Module1.rules_element(elem);
         }
 
         public bool RulesElementIsOwned(RulesElement* elem)
         {
-            throw new NotImplementedException();
+            // The database owns an element that its type database still holds at its index.
+            RulesTypeDB* typeDb = *(RulesTypeDB**)elem;
+            int index = *(int*)((byte*)elem + 4);
+            return typeDb != null && index < *(int*)((byte*)typeDb + 16) && (*(RulesElement***)((byte*)typeDb + 8))[index] == elem;
         }
 
         //
@@ -137,32 +151,89 @@ namespace D20RulesEngine
 
         bool DoUpdate(bool auto_opt)
         {
-            throw new NotImplementedException();
+            // With auto_opt, every choice that can be completed is filled in and the character
+            // rebuilt, until none is left.
+            bool rv = UpdateInternal(auto_opt);
+            D20Choice* choice;
+            while (rv && auto_opt && (choice = NextAutoChoice(null, true)) != null && Module1.AutoCompleteChoice(choice, this))
+                rv = UpdateInternal(auto_opt);
+            return rv;
         }
 
         bool UpdateSelections(bool auto_opt)
         {
-            throw new NotImplementedException();
+            // Every choice's options are computed again; an open needed choice leaves the character
+            // incomplete, an illegal selection or element makes it illegal.
+            for (D20Choice* choice = *(D20Choice**)((byte*)character + 556); choice != null; choice = *(D20Choice**)((byte*)choice + 4))
+            {
+                Module1.RefreshChoice(choice, this);
+                if (!Module1.ChoiceVisible(choice, this))
+                    continue;
+                if (Module1.GetChoiceElement(choice) == null && *((byte*)choice + 16) == 0)
+                    *((byte*)character + 5) = 0;
+                if (!Module1.IsChoiceValid(choice, this))
+                    *((byte*)character + 4) = 0;
+            }
+            for (CharElement* ch = *(CharElement**)((byte*)character + 28); ch != null; ch = *(CharElement**)((byte*)ch + 4))
+            {
+                if (*((byte*)ch + 48) == 0)
+                    *((byte*)character + 4) = 0;
+            }
+            return true;
         }
 
         public D20Choice* NextAutoChoice(D20Choice* prev, bool auto_opt)
         {
-            throw new NotImplementedException();
+            // The next open needed choice that can be filled on its own: with only one legal option,
+            // or with auto_opt any legal option.
+            while ((prev = IterateNeededChoices(prev, null, false, auto_opt)) != null)
+            {
+                int legal = 0;
+                Module1.RefreshChoice(prev, this);
+                for (uint i = 0; i < (uint)*(int*)((byte*)prev + 52); i++)
+                {
+                    if (Module1.IsChoiceLegal(prev, i))
+                        legal++;
+                }
+                if (legal == 1 || (auto_opt && legal > 0))
+                    return prev;
+            }
+            return null;
         }
 
         public D20Choice* IterateCharChoices(D20Choice* prev, D20Type* type)
         {
-            throw new NotImplementedException();
+            // The choices that show, of the type (null for all).
+            prev = prev == null ? *(D20Choice**)((byte*)character + 556) : *(D20Choice**)((byte*)prev + 4);
+            while (prev != null && (!Module1.ChoiceVisible(prev, this) ||
+                    (type != null && *(D20Type**)((byte*)*(InternalRule**)((byte*)prev + 600) + 16) != type)))
+                prev = *(D20Choice**)((byte*)prev + 4);
+            return prev;
         }
 
         public D20Choice* IterateReplaceChoices(D20Choice* prev)
         {
-            throw new NotImplementedException();
+            // The choices that show and come from replace rules (type 6, RT_REPLACE).
+            while ((prev = IterateCharChoices(prev, null)) != null &&
+                    *(int*)((byte*)*(InternalRule**)((byte*)prev + 600) + 4) != RT_REPLACE)
+            {
+            }
+            return prev;
         }
 
         public D20Choice* IterateNeededChoices(D20Choice* prev, D20Type* type, bool illegal, bool auto_opt)
         {
-            throw new NotImplementedException();
+            // Open choices that are not optional, and with illegal also made choices that are not
+            // legal.
+            while ((prev = IterateCharChoices(prev, type)) != null)
+            {
+                bool made = Module1.GetChoiceElement(prev) != null;
+                if (!made && *((byte*)prev + 16) == 0)
+                    break;
+                if (made && illegal && !Module1.IsChoiceValid(prev, this))
+                    break;
+            }
+            return prev;
         }
     }
 }

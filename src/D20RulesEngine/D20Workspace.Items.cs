@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace D20RulesEngine
 {
@@ -11,64 +13,211 @@ namespace D20RulesEngine
         // Character Loot
         //
 
+        /// <summary>
+        /// Adds count items and equip_count equipped ones to the entry of that base and enchantment
+        /// (a new entry at the end of the list when there is none; negative numbers take away). An
+        /// equip that the item's slot refuses (no slot, or a slot an equipped item already holds)
+        /// refuses the whole call: null, nothing changed. An entry left with no items and nothing
+        /// equipped is deleted, and null returned.
+        /// </summary>
         public CharLoot* AddLoot(RulesElement* base_elem, RulesElement* enchant_elem, int count, int equip_count, bool houserule)
         {
-            throw new NotImplementedException();
+            if (!IsValidLoot(base_elem, enchant_elem))
+                return null;
+            CharLoot* loot = FindLoot(base_elem, enchant_elem);
+            bool added = loot == null;
+            if (added)
+                loot = Module1.NewCharLoot(this, base_elem, enchant_elem);
+            int equip = Math.Max(0, *(int*)((byte*)loot + 24) + equip_count);
+            if (equip > *(int*)((byte*)loot + 24) && !Module1.CanClaimLoot(this, loot, equip, null))
+            {
+                if (added)
+                    Module1.DeleteLootElement(character, loot);
+                return null;
+            }
+            *(int*)((byte*)loot + 20) = Math.Max(0, *(int*)((byte*)loot + 20) + count);
+            *(int*)((byte*)loot + 24) = equip;
+            *((byte*)loot + 10) = (byte)(equip > 0 ? 1 : 0);
+            if (houserule)
+                *((byte*)loot + 8) = 1;
+            if (*(int*)((byte*)loot + 20) == 0 && equip == 0)
+            {
+                Module1.DeleteLootElement(character, loot);
+                return null;
+            }
+            return loot;
         }
 
+        /// <summary>
+        /// Adds count items with one of them equipped; when the slot refuses the equip, the items
+        /// are added unequipped.
+        /// </summary>
         public bool AddEquippedLoot(RulesElement* base_elem, RulesElement* enchant_elem, int count)
         {
-            throw new NotImplementedException();
+            return AddLoot(base_elem, enchant_elem, count, 1, false) != null || AddLoot(base_elem, enchant_elem, count, 0, false) != null;
         }
 
+        /// <summary>
+        /// Equipped items are tallied in list order: one that clashes with an item before it loses
+        /// its equip, and each entry's equipped flag follows its equip count.
+        /// </summary>
         bool TallyLoot()
         {
-            throw new NotImplementedException();
+            Module1.ForcedClaimLoot(this);
+            return true;
         }
 
+        /// <summary>
+        /// The "Weight" specifics of the base and the enchantment, added.
+        /// </summary>
         public double LootWeight(RulesElement* base_elem, RulesElement* enchant_elem)
         {
-            throw new NotImplementedException();
+            double weight = 0, value;
+            if (base_elem != null && double.TryParse(RulesElementField(base_elem, RULE.WEIGHT), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
+                weight += value;
+            if (enchant_elem != null && double.TryParse(RulesElementField(enchant_elem, RULE.WEIGHT), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
+                weight += value;
+            return weight;
         }
 
+        /// <summary>
+        /// A base of an item type (weapon, armor, gear, implement, magic item, ritual), and no
+        /// enchantment or a magic item that can enchant that base.
+        /// </summary>
         public bool IsValidLoot(RulesElement* base_elem, RulesElement* enchant_elem)
         {
-            throw new NotImplementedException();
+            if (base_elem == null)
+                return false;
+            D20Type* type = *(D20Type**)((byte*)base_elem + 76);
+            if (type != StockTypeWeapon() && type != StockTypeArmor() && type != StockTypeGear() && type != StockTypeSuperiorImplement() &&
+                type != StockTypeMagicItem() && type != StockTypeRitual() && type != StockTypeRitualScroll())
+                return false;
+            return enchant_elem == null ||
+                (*(D20Type**)((byte*)enchant_elem + 76) == StockTypeMagicItem() && Module1.IsSetAvailableForHierarchy(this, base_elem, enchant_elem, 2));
         }
 
+        /// <summary>
+        /// The price of the base and the enchantment from their Gold, Silver and Copper specifics;
+        /// false when a price is malformed.
+        /// </summary>
         public bool LootCost(RulesElement* base_elem, RulesElement* enchant_elem, D20Currency cost)
         {
-            throw new NotImplementedException();
+            string price = "";
+            foreach (string unit in new[] { RULE.GOLD, RULE.SILVER, RULE.COPPER })
+            {
+                if (base_elem != null && RulesElementField(base_elem, unit) != null)
+                    price += RulesElementField(base_elem, unit) + " " + unit + " ";
+                if (enchant_elem != null && RulesElementField(enchant_elem, unit) != null)
+                    price += RulesElementField(enchant_elem, unit) + " " + unit + " ";
+            }
+            return cost.FromString(price);
         }
 
         public RulesElement* CharLootEnchant(CharLoot* loot)
         {
-            throw new NotImplementedException();
+            return Module1.ResolveLootEnchant(loot);
         }
 
         public string CharLootItemSlot(CharLoot* loot)
         {
-            throw new NotImplementedException();
+            return Module1.GetLootItemSlot(this, loot);
         }
 
         public bool IsHolySymbol(RulesElement* item)
         {
-            throw new NotImplementedException();
+            return string.Equals(new string(Module1.GetImplementKitType(this, item)), "Holy Symbol", StringComparison.OrdinalIgnoreCase);
         }
 
         public bool IsKiFocus(RulesElement* item)
         {
-            throw new NotImplementedException();
+            return string.Equals(new string(Module1.GetImplementKitType(this, item)), "Ki Focus", StringComparison.OrdinalIgnoreCase);
         }
 
         public bool IsStaff(RulesElement* item)
         {
-            throw new NotImplementedException();
+            return string.Equals(new string(Module1.GetImplementKitType(this, item)), "Staff", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// The power's "Attack" specific ("Strength vs. Armor Class") names the attack ability and
+        /// the defense; the attack adds that ability's modifier, half the level, the weapon's
+        /// proficiency bonus (for a weapon power, when the character is proficient with it) and
+        /// the enchantment's enhancement bonus (for a weapon or implement power). The damage is the
+        /// "Hit" specific's dice ("2[W]" times the weapon's dice) plus the ability modifier when the
+        /// hit text names it, and the enhancement bonus. UNARMED uses no weapon.
+        /// </summary>
         public D20PowerStats PowerStats(CharLoot* weapon, RulesElement* power, uint flags)
         {
-            throw new NotImplementedException();
+            if (power == null)
+                return null;
+            if ((flags & UNARMED) != 0)
+                weapon = null;
+            D20PowerStats stats = new D20PowerStats { power = power, mainhandWeapon = weapon, healing = "", healing_components = "", conditions = "", notes = "" };
+            string attack = RulesElementField(power, RULE.ATTACK) ?? "", hit = RulesElementField(power, RULE.HIT) ?? "", keywords = RulesElementField(power, RULE.KEYWORDS) ?? "";
+            int vs = attack.IndexOf(" vs. ");
+            stats.attack_stat = stats.orig_attack_stat = (vs < 0 ? attack : attack.Substring(0, vs)).Trim();
+            stats.defense = vs < 0 ? "" : attack.Substring(vs + 5).Trim().TrimEnd('.');
+            int mod = 0;
+            for (uint i = 0; i < num_scores(); i++)
+            {
+                if (string.Equals(score_name(i), stats.attack_stat, StringComparison.OrdinalIgnoreCase))
+                    mod = score_mod(i);
+            }
+            bool weapon_power = keywords.IndexOf(RULE.WEAPON, StringComparison.OrdinalIgnoreCase) >= 0;
+            bool implement_power = keywords.IndexOf(RULE.IMPLEMENT, StringComparison.OrdinalIgnoreCase) >= 0;
+            RulesElement* @base = Module1.UseBaseWeapon(this, weapon, power);
+            RulesElement* ench = weapon_power || implement_power ? Module1.UseEnchWeapon(this, weapon, power) : null;
+            int prof = 0, enh = 0;
+            if (weapon_power && @base != null && Module1.IsProficient(this, @base))
+                int.TryParse(RulesElementField(@base, RULE.PROFICIENCY_BONUS), out prof);
+            if (ench != null)
+                int.TryParse(RulesElementField(ench, RULE.ENHANCEMENT), out enh);
+            stats.damage_stat = stats.attack_stat.Length > 0 && hit.IndexOf(stats.attack_stat + " modifier", StringComparison.OrdinalIgnoreCase) >= 0;
+
+            stats.hit_component_list = new List<NameIntPair>();
+            stats.dmg_component_list = new List<NameIntPair>();
+            AddComponent(stats.hit_component_list, stats.attack_stat, mod);
+            AddComponent(stats.hit_component_list, "Half Level", (int)Level() / 2);
+            AddComponent(stats.hit_component_list, RULE.PROFICIENCY, prof);
+            AddComponent(stats.hit_component_list, RULE.ENHANCEMENT, enh);
+            AddComponent(stats.dmg_component_list, stats.attack_stat, stats.damage_stat ? mod : 0);
+            AddComponent(stats.dmg_component_list, RULE.ENHANCEMENT, enh);
+
+            // The dice are the hit text's first word; "n[W]" is n times the weapon's dice (1d4
+            // unarmed).
+            string dice = hit.Split(' ')[0];
+            int w = dice.IndexOf("[W]");
+            if (w >= 0)
+            {
+                string[] weapon_dice = ((@base == null ? null : RulesElementField(@base, RULE.DAMAGE)) ?? "1d4").Trim().Split('d');
+                int times = w == 0 ? 1 : int.Parse(dice.Substring(0, w));
+                dice = times * int.Parse(weapon_dice[0]) + "d" + weapon_dice[1];
+            }
+            int dmg_bonus = 0;
+            stats.attack = 0;
+            foreach (NameIntPair part in stats.hit_component_list)
+                stats.attack += part.Value;
+            foreach (NameIntPair part in stats.dmg_component_list)
+                dmg_bonus += part.Value;
+            stats.damage = dice + (dmg_bonus == 0 ? "" : dmg_bonus.ToString("+0;-0"));
+            // A plain word just before "damage" that is not "modifier" is the damage type.
+            int d = hit.IndexOf(" damage");
+            string last = d < 0 ? "" : hit.Substring(0, d).Split(' ').Last();
+            stats.damage_type = last != "modifier" && last.All(char.IsLetter) ? last : "";
+
+            stats.hit_components = string.Join("\n", stats.hit_component_list.Select(p => p.Value.ToString("+0;-0") + " " + p.Name));
+            stats.dmg_components = string.Join("\n", stats.dmg_component_list.Select(p => p.Value.ToString("+0;-0") + " " + p.Name));
+            Module1.NormalizeComponents(stats);
+            stats.att_type_max = Module1.NewBonusList(this, stats.hit_component_list);
+            stats.dmg_type_max = Module1.NewBonusList(this, stats.dmg_component_list);
+            return stats;
+        }
+
+        // Only the parts that add something are listed.
+        static void AddComponent(List<NameIntPair> list, string name, int value)
+        {
+            if (value != 0)
+                list.Add(new NameIntPair { Name = name, Value = value });
         }
 
         //

@@ -8,6 +8,13 @@ namespace Wizards.DDI
     /// </summary>
     public class JournalEntry
     {
-        public static void Update(D20Workspace ws) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Rebuilds the workspace's journal for its character; the character keeps no entries of
+        /// its own, so the journal starts empty.
+        /// </summary>
+        public static void Update(D20Workspace ws)
+        {
+            ws.journalEntries = new System.Collections.ObjectModel.ObservableCollection<JournalEntry>();
+        }
     }
 }

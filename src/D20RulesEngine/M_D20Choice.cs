@@ -101,7 +101,7 @@ namespace D20RulesEngine
 
         public unsafe D20Type* type
         {
-            get { throw new NotImplementedException(); }
+            get { return *(D20Type**)((byte*)rule + 16); }
         }
 
         /// <summary>

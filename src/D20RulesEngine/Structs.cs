@@ -70,12 +70,17 @@ namespace D20RulesEngine
         [FieldOffset(24)] public CharElement* mNewElements;
     }
 
-    /// <summary>One loot entry: base and enchantment elements, counts, flags and customization.</summary>
+    /// <summary>
+    /// One loot entry: base and enchantment elements, item and equip counts, flags, the user's
+    /// weight (-1: computed), silver and power-card flags, the augment link and customization.
+    /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 96)]
     public unsafe struct CharLoot
     {
         [FieldOffset(0)] public CharLoot* next;
         [FieldOffset(4)] public int id;
+        [FieldOffset(8)] public bool houserule;
+        [FieldOffset(9)] public bool houseruleEquipped;
         [FieldOffset(10)] public bool isEquipped;
         [FieldOffset(11)] public bool isStored;
         [FieldOffset(12)] public CharElement* base_elem;
@@ -85,7 +90,11 @@ namespace D20RulesEngine
         [FieldOffset(28)] public CharElement* stanceEnchant_elem;
         [FieldOffset(32)] public CharElement* mCoins;
         [FieldOffset(36)] public CharElement* mValue;
+        [FieldOffset(40)] public double weight;
+        [FieldOffset(48)] public bool silver;
         [FieldOffset(52)] public int flags;
+        [FieldOffset(56)] public bool showPowerCard;
+        [FieldOffset(60)] public StringTableStr augment;
         [FieldOffset(64)] public LootCustomization customization;
     }
     public struct CharStatLink { }
@@ -145,8 +154,41 @@ namespace D20RulesEngine
         [FieldOffset(596)] public CharElement* mCharElem;
         [FieldOffset(600)] public InternalRule* mInternalRule;
     }
-    public struct D20Stat { }
-    public struct D20StatAdd { }
+
+    /// <summary>
+    /// One statistic, hung on its name's string-table entry (+20): its additions are rebuilt from
+    /// the character's elements each time it is read; ability scores keep their base value.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 92)]
+    public unsafe struct D20Stat
+    {
+        [FieldOffset(0)] public StringTableStr mName;
+        [FieldOffset(4)] public D20StatAdd* mAdditions;
+        [FieldOffset(8)] public int mBase;
+        /// <summary>Set while the stat is being computed at the level of that number (0..30).</summary>
+        [FieldOffset(60)] public fixed sbyte mComputing[31];
+    }
+
+    /// <summary>
+    /// One addition to a stat, made from a statadd rule of a held element or of equipped loot.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 56)]
+    public unsafe struct D20StatAdd
+    {
+        [FieldOffset(0)] public StringTableStr mBonusType;
+        [FieldOffset(4)] public StringTableStr mCondition;
+        [FieldOffset(8)] public SharedStatAdd* mShared;
+        /// <summary>The element that must be held at the level; null for equipped loot.</summary>
+        [FieldOffset(12)] public RulesElement* mElement;
+        [FieldOffset(16)] public int mValue;
+        [FieldOffset(20)] public int mLevel;
+        [FieldOffset(24)] public bool mAbilMod;
+        [FieldOffset(25)] public bool mMinOne;
+        [FieldOffset(26)] public bool mHalf;
+        [FieldOffset(28)] public D20StatAdd* mNext;
+        [FieldOffset(44)] public CharElement* mSource;
+        [FieldOffset(52)] public D20Stat* mLinked;
+    }
     public struct D20Type { }
 
     /// <summary>One internal rule of a rules element (grant, select, modify, replace, ...).</summary>
@@ -231,16 +273,20 @@ namespace D20RulesEngine
     public struct RulesElementMod { }
     public struct RulesTypeDB { }
 
-    /// <summary>A stat addition shared by rules: seven strings, flags and a number.</summary>
+    /// <summary>
+    /// A rule's stat addition (InternalRule +556): the stat name at 0, the linked stat, the abilmod
+    /// flag at 8, the value at 16, the bonus type, and the requires, wearing and not-wearing
+    /// conditions.
+    /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 40)]
     public struct SharedStatAdd
     {
         [FieldOffset(4)] public StringTableStr m_appliesto;
         [FieldOffset(12)] public StringTableStr m_description;
         [FieldOffset(20)] public StringTableStr m_bonustype;
-        [FieldOffset(28)] public StringTableStr m_altbonustype;
-        [FieldOffset(32)] public StringTableStr m_flags;
-        [FieldOffset(36)] public StringTableStr m_t;
+        [FieldOffset(28)] public StringTableStr m_requires;
+        [FieldOffset(32)] public StringTableStr m_wearing;
+        [FieldOffset(36)] public StringTableStr m_notwearing;
     }
     public struct StringTableEntryStruct { }
 
