@@ -115,6 +115,9 @@ namespace D20RulesEngine.Tests
             Assert.Empty(Elements(ws, ws.StockTypeClass(), null));
             Assert.DoesNotContain("Weapon Drill", Elements(ws, ws.StockTypeClassFeature(), null));
             Assert.False(ws.complete);
+            Choice(ws, ws.StockTypeClass()).Choose(ws, "Wizard");
+            Assert.True(ws.Update());
+            Assert.True(ws.ShouldChooseDeity());
             ws.Delete();
         }
     }
