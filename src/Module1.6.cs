@@ -1327,6 +1327,18 @@ internal unsafe partial class Module1
             character->loot.setForUse = loot->next;
             ReleaseCharLoot(loot);
         }
+        // The workspace's character owns the text strings in the table; a preserved one holds its
+        // own.
+        if (character == ws.character)
+        {
+            PreserveCharName(ws);
+        }
+        CharString** strings = (CharString**)((int*)(((sbyte*)(character)) + 16))[0];
+        for (int i = 0; (i < ((int*)(((sbyte*)(character)) + 24))[0]); i = (i + 1))
+        {
+            DisposeCharString(strings[i]);
+        }
+        free(strings);
         while (((int*)(((sbyte*)(character)) + 576))[0] != 0)
         {
             RulesElementMod* mod = (RulesElementMod*)((int*)(((sbyte*)(character)) + 576))[0];
@@ -1536,14 +1548,61 @@ internal unsafe partial class Module1
         return null;
     }
 
+    /// <summary>
+    /// Counts the text strings of an entry tree; with an array, also moves them into it, taking
+    /// them off their entries.
+    /// </summary>
+    internal static int CollectCharStrings(StringTableEntryStruct* entry, CharString** strings, int count)
+    {
+        if (entry == null)
+        {
+            return count;
+        }
+        count = CollectCharStrings(*(StringTableEntryStruct**)entry, strings, count);
+        count = CollectCharStrings(*(StringTableEntryStruct**)((byte*)entry + 4), strings, count);
+        if (((int*)(entry))[6] != 0)
+        {
+            if (strings != null)
+            {
+                strings[count] = (CharString*)((int*)(entry))[6];
+                ((int*)(entry))[6] = 0;
+            }
+            count = count + 1;
+        }
+        return count;
+    }
+
     internal static void PreserveCharName(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // The character's text strings live in the workspace's string table; they go with the
+        // preserved character, as an array at +16 with its count at +24.
+        int count = 0;
+        for (uint pass = 0; (pass < 2); pass = (pass + 1))
+        {
+            for (uint i = 0; (i < 65536); i = (i + 1))
+            {
+                count = CollectCharStrings(((StringTableEntryStruct**)ws.table)[i], (pass == 0) ? null : (CharString**)((int*)(((sbyte*)(ws.character)) + 16))[0], count);
+            }
+            if (pass == 0)
+            {
+                ((int*)(((sbyte*)(ws.character)) + 16))[0] = ((int)(calloc((uint)count + 1, 4)));
+                count = 0;
+            }
+        }
+        ((int*)(((sbyte*)(ws.character)) + 24))[0] = count;
     }
 
     internal static void RestoreCharName(D20Workspace ws)
     {
-        throw new System.NotImplementedException();
+        // Hangs the preserved text strings back on their entries.
+        CharString** strings = (CharString**)((int*)(((sbyte*)(ws.character)) + 16))[0];
+        for (int i = 0; (i < ((int*)(((sbyte*)(ws.character)) + 24))[0]); i = (i + 1))
+        {
+            ((int*)GetStringTableEntry(&strings[i]->mString))[6] = ((int)(strings[i]));
+        }
+        free(strings);
+        ((int*)(((sbyte*)(ws.character)) + 16))[0] = 0;
+        ((int*)(((sbyte*)(ws.character)) + 24))[0] = 0;
     }
 
     internal static void efc(CharElement* list, CharElement* lose)

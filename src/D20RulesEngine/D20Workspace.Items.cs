@@ -226,22 +226,42 @@ namespace D20RulesEngine
 
         public string GetTextString(string name)
         {
-            throw new NotImplementedException();
+            // A text string is a CharString hung at +24 of its name's string-table entry; a missing
+            // one, or one set empty (kept as RULE.EMPTY_TEXT_STRING), reads as "".
+            StringTableStr key = new StringTableStr();
+            Module1.AssignStringRef(&key, name, table);
+            CharString* str = *(CharString**)((byte*)Module1.GetTableEntry(&key) + 24);
+            if (str == null || str->mStrBp == null || new string(str->mStrBp) == RULE.EMPTY_TEXT_STRING)
+                return "";
+            return new string(str->mStrBp);
         }
 
         public bool SetTextString(string name, string text)
         {
-            throw new NotImplementedException();
+            StringTableStr key = new StringTableStr();
+            Module1.AssignStringRef(&key, name, table);
+            CharString** slot = (CharString**)((byte*)Module1.GetTableEntry(&key) + 24);
+            if (*slot == null)
+            {
+                *slot = (CharString*)Module1.calloc(1, 8);
+                if (*slot == null)
+                    return false;
+                Module1.AssignStringRef(&(*slot)->mString, &key);
+            }
+            Module1.free((*slot)->mStrBp);
+            (*slot)->mStrBp = Module1.StrdupManaged(string.IsNullOrEmpty(text) ? RULE.EMPTY_TEXT_STRING : text);
+            return (*slot)->mStrBp != null;
         }
 
         public string GetPerLevelString(string name, int level)
         {
-            throw new NotImplementedException();
+            // A per-level text is the text string of the name followed by '@' and the level.
+            return GetTextString(name + "@" + level);
         }
 
         public bool SetPerLevelString(string name, int level, string text)
         {
-            throw new NotImplementedException();
+            return SetTextString(name + "@" + level, text);
         }
 
         //
