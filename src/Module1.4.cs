@@ -1674,14 +1674,36 @@ unsafe partial class Module1
 		return list;
 	}
 
+	/// <summary>
+	/// The stored value of the workspace's text string number flags (0-based, in the order the
+	/// string table holds them), or null when there are fewer.
+	/// </summary>
 	internal static char* FindWorkspaceString(D20Workspace ws, int flags)
 	{
-		throw new NotImplementedException();
+		char* str = null;
+		for (uint i = 0; i < 65536 && str == null; i++)
+			str = FindCharString(((StringTableEntryStruct**)ws.table)[i], &flags);
+		return str;
 	}
 
+	static char* FindCharString(StringTableEntryStruct* entry, int* index)
+	{
+		if (entry == null)
+			return null;
+		char* str = FindCharString(*(StringTableEntryStruct**)entry, index);
+		if (str == null)
+			str = FindCharString(*(StringTableEntryStruct**)((byte*)entry + 4), index);
+		if (str == null && *(CharString**)((byte*)entry + 24) != null && (*index)-- == 0)
+			str = (*(CharString**)((byte*)entry + 24))->mStrBp;
+		return str;
+	}
+
+	/// <summary>
+	/// A stored value as the code reads it: RULE.EMPTY_TEXT_STRING stands for an empty text.
+	/// </summary>
 	internal static char* ResolveWorkspaceString(D20Workspace ws, char* str)
 	{
-		throw new NotImplementedException();
+		return new string(str) == RULE.EMPTY_TEXT_STRING ? str + wcslen(str) : str;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]

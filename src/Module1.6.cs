@@ -1777,7 +1777,7 @@ internal unsafe partial class Module1
         CharElement** cursor = &chelem->mFirstChild;
         for (InternalRule* rule = (InternalRule*)((int*)(((sbyte*)(elem)) + 96))[0]; rule != null; rule = (InternalRule*)((int*)(rule))[0])
         {
-            if (!apply)
+            if (!apply && (((int*)(((sbyte*)(rule)) + 4))[0] != 4))
             {
                 if (!CheckRuleChildren(ws, chelem, rule, &cursor))
                 {
@@ -1791,6 +1791,15 @@ internal unsafe partial class Module1
                     if (!TryAddSkeletonElement(ws, chelem, FindRulesElement(ws, GetText(((StringTableStr*)(((sbyte*)(rule)) + 12))), (D20Type*)((int*)(((sbyte*)(rule)) + 16))[0]), &cursor, level, rule, true))
                     {
                         return false;
+                    }
+                    break;
+                case 4:
+                    // A drop takes the held element away from this level on; it acts in the non-strict
+                    // sweep too, since the sweep re-adds the elements held at earlier levels.
+                    CharElement* dropped = ws.RulesToCharElement(FindRulesElement(ws, GetText(((StringTableStr*)(((sbyte*)(rule)) + 12))), (D20Type*)((int*)(((sbyte*)(rule)) + 16))[0]));
+                    if ((dropped != null))
+                    {
+                        NukeElementTree(ws.character, dropped, chelem);
                     }
                     break;
                 case 5:

@@ -1417,9 +1417,25 @@ namespace D20RulesEngine
         // User Edits
         //
 
+        /// <summary>
+        /// Records a drop (type 4) for the element's ID and type, with the comment, at the end of
+        /// the latest level's own rule list; Update then takes the element away from that level on.
+        /// </summary>
         public bool UserEditDropRulesElement(RulesElement* element, string comment)
         {
-            return false;
+            InternalRule* rule;
+            if (element == null || LatestLevel() == null || Module1.StrChars((StringTableStr*)((byte*)element + 56)) == null)
+                return false;
+
+            rule = Module1.CreateRuleRecord(this);
+            if (rule == null)
+                return false;
+
+            *(int*)((byte*)rule + 4) = 4;
+            Module1.AssignStringRef((StringTableStr*)((byte*)rule + 8), comment, table);
+            Module1.StrCopy((StringTableStr*)((byte*)rule + 12), (StringTableStr*)((byte*)element + 56));
+            *(D20Type**)((byte*)rule + 16) = *(D20Type**)((byte*)element + 76);
+            return Module1.AddRuleToLevel(LatestLevel(), rule);
         }
 
         public uint UserEditCount()
@@ -1470,7 +1486,8 @@ namespace D20RulesEngine
                     return "";
                 current = *(InternalRule**)current;
             }
-
+            if (current == null)
+                return "";
 
             return new string(Module1.StrChars((StringTableStr*)((byte*)current + 8)));
         }
@@ -1500,6 +1517,8 @@ namespace D20RulesEngine
                 prev = current;
                 current = *(InternalRule**)current;
             }
+            if (current == null)
+                return false;
 
             if (prev == null)
                 *(InternalRule**)((byte*)Module1.rules_element(*(CharElement**)((byte*)level + 20)) + 96) = *(InternalRule**)current;
@@ -1525,7 +1544,7 @@ namespace D20RulesEngine
             }
 
             // Rule type 0 marks a stat edit.
-            return *(int*)((byte*)current + 4) == 0 ? true : false;
+            return current != null && *(int*)((byte*)current + 4) == 0 ? true : false;
         }
 
         public bool GetStatUserEdit(CharLevel* level, uint count, ref string amount, ref string name)
@@ -1543,7 +1562,7 @@ namespace D20RulesEngine
                 current = *(InternalRule**)current;
             }
 
-            if (*(int*)((byte*)current + 4) == 0)
+            if (current != null && *(int*)((byte*)current + 4) == 0)
             {
                 // For a stat edit, the value field holds the amount and the name field holds the
                 // stat name.
