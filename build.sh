@@ -3,6 +3,7 @@
 # code reads raw memory at 4-byte pointer offsets, so it only runs in a 32-bit process.
 #   ./build.sh          install what is missing, then build
 #   ./build.sh test     ... then run the tests with xunit.console under 32-bit mono
+#   ./build.sh example [file]   ... then build and run the example program, saving to file
 set -euo pipefail
 cd "$(dirname "$0")"
 MONO32=/opt/mono32
@@ -30,5 +31,9 @@ case "${1:-}" in
   test)
     XUNIT=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)
     mono32 $XUNIT/xunit.console.exe tests/bin/Release/net48/D20RulesEngine.Tests.dll -noshadow -parallel none
+    ;;
+  example)
+    dotnet build -nologo -v q -c Release example/Example.csproj
+    mono32 example/bin/Release/net48/Example.exe "${2:-character.xml}"
     ;;
 esac

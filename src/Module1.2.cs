@@ -153,6 +153,56 @@ internal partial class Module1
 		return io.WriteChar('\n');
 	}
 
+	internal unsafe static bool WriteTagOpen(D20CharIO io, string tag)
+	{
+		fixed (char* chars = tag)
+		{
+			return WriteTagOpen(io, chars);
+		}
+	}
+
+	internal unsafe static bool WriteString(D20CharIO io, string text)
+	{
+		fixed (char* chars = text)
+		{
+			return io.Write(chars);
+		}
+	}
+
+	/// <summary>
+	/// Two spaces a step of indent, the text, and a new line.
+	/// </summary>
+	internal static bool WriteLine(D20CharIO io, int indent, string text)
+	{
+		return WriteString(io, new string(' ', indent * 2) + text) && WriteNewLine(io);
+	}
+
+	internal static string EscapeXml(string text)
+	{
+		return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+	}
+
+	/// <summary>
+	/// Writes name="value" and a space after an open tag; a null or empty value writes nothing.
+	/// </summary>
+	internal static bool WriteAttribute(D20CharIO io, string name, string value)
+	{
+		return string.IsNullOrEmpty(value) || WriteString(io, name + "=\"" + EscapeXml(value) + "\" ");
+	}
+
+	/// <summary>
+	/// A tag with no content on a line of its own: its attributes are name and value pairs.
+	/// </summary>
+	internal static bool WriteEmptyTag(D20CharIO io, int indent, string tag, params string[] attributes)
+	{
+		bool ok = WriteString(io, new string(' ', indent * 2)) && WriteTagOpen(io, tag);
+		for (int i = 0; i + 1 < attributes.Length; i += 2)
+		{
+			ok = ok && WriteAttribute(io, attributes[i], attributes[i + 1]);
+		}
+		return ok && WriteLine(io, 0, "/>");
+	}
+
 	/// <summary>
 	/// A null loot counts as success, so callers can pass optional loot without checking it. The
 	/// result is false only when a write fails.

@@ -267,7 +267,7 @@ unsafe partial class Module1
 		return elem;
 	}
 
-	static char* GetTagAttribute(Tag* tag, string name)
+	internal static char* GetTagAttribute(Tag* tag, string name)
 	{
 		for (TagAttribute* attr = *(TagAttribute**)((byte*)tag + 4); attr != null; attr = *(TagAttribute**)attr)
 		{
@@ -383,7 +383,7 @@ unsafe partial class Module1
 	/// One internal rule from a tag inside rules, appended at the end of the element's rule list
 	/// at +96 so the rules keep the file's order.
 	/// </summary>
-	static void AddRuleFromTag(StringTableStruct* table, RulesDB* db, RulesElement* elem, Tag* tag, string name)
+	internal static void AddRuleFromTag(StringTableStruct* table, RulesDB* db, RulesElement* elem, Tag* tag, string name)
 	{
 		InternalRule* rule = CreateRuleRecord(null);
 		// Kind 0 is a stat addition, as a stat user edit is; an unknown tag keeps kind 9.
@@ -414,6 +414,7 @@ unsafe partial class Module1
 		SetTagString((StringTableStr*)((byte*)rule + 604), GetTagAttribute(tag, RULE.VALUE), table);
 		SetTagString((StringTableStr*)((byte*)rule + 1168), GetTagAttribute(tag, RULE.POWERSWAP), table);
 		SetTagString((StringTableStr*)((byte*)rule + 1712), GetTagAttribute(tag, RULE.FIELD), table);
+		SetTagString((StringTableStr*)((byte*)rule + 8), GetTagAttribute(tag, RULE.NOTE), table);
 		*(int*)((byte*)rule + 596) = _wtoi(GetTagAttribute(tag, RULE.LEVEL));
 		*((byte*)rule + 1704) = (byte)(GetTagAttribute(tag, RULE.RETRAIN) != null ? 1 : 0);
 		*((byte*)rule + 1728) = (byte)(GetTagAttribute(tag, RULE.OPTIONAL) != null ? 1 : 0);
@@ -1706,9 +1707,67 @@ unsafe partial class Module1
 		return new string(str) == RULE.EMPTY_TEXT_STRING ? str + wcslen(str) : str;
 	}
 
+	/// <summary>
+	/// Writes the element as a RulesElement tag: its name, type and internal-id, its Level (that of
+	/// the level it is applied at, else the one given, none for 0) and legality="houserule" for a
+	/// custom element. An element that fills a choice also names the element whose rule opened the
+	/// choice (granter-name: its internal-id, else its name) and the element the choice gives up
+	/// (replaces). Flag 1, and a custom element always, adds its fields, its description (Flavor)
+	/// and specifics, as a rules file has them; without flag 4 the elements under it follow inside
+	/// its tag. An element with no rules element (an open choice) writes nothing.
+	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool WriteElement(D20Workspace ws, CharElement* element, int level, D20CharIO io, int indent, int flags)
 	{
-		throw new NotImplementedException();
+		RulesElement* elem = rules_element(element);
+		if (elem == null)
+			return true;
+		if (element->mParent != null)
+			level = element->mParent->mLevelNum;
+		D20Choice* choice = element->mFirstSelection;
+		CharElement* lost = choice == null ? null : *(CharElement**)((byte*)choice + 56);
+		bool fields = (flags & 1) != 0 || ws.RulesElementCustom(elem), children = (flags & 4) == 0 && element->mFirstChild != null;
+		bool ok = WriteString(io, new string(' ', indent * 2)) && WriteTagOpen(io, RULE.RULES_ELEMENT) &&
+			WriteAttribute(io, RULE.NAME, StrToString((StringTableStr*)((byte*)elem + 52))) &&
+			WriteAttribute(io, RULE.TYPE, elem->type == null ? null : ws.D20TypeName(elem->type)) &&
+			WriteAttribute(io, RULE.INTERNAL_ID, StrToString((StringTableStr*)((byte*)elem + 56))) &&
+			WriteAttribute(io, RULE.LEVEL, level == 0 ? null : level.ToString()) &&
+			WriteAttribute(io, RULE.LEGALITY, ws.RulesElementCustom(elem) ? RULE.ILLEGAL : null) &&
+			WriteAttribute(io, RULE.GRANTER_NAME, choice == null ? null : LootKey(ws, rules_element(choice->mOwner))) &&
+			WriteAttribute(io, RULE.REPLACES, lost == null ? null : LootKey(ws, rules_element(lost)));
+		if (!fields && !children)
+			return ok && WriteLine(io, 0, "/>");
+		ok = ok && WriteLine(io, 0, ">");
+		if (fields && GetText((StringTableStr*)((byte*)elem + 68)) != null)
+			ok = ok && WriteLine(io, indent + 1, "<" + RULE.FLAVOR_TEXT + ">" + EscapeXml(StrToString((StringTableStr*)((byte*)elem + 68))) + "</" + RULE.FLAVOR_TEXT + ">");
+		for (int i = 0; fields && i < ws.RulesElementSpecificCount(elem); i++)
+			ok = ok && WriteString(io, new string(' ', indent * 2 + 2)) && WriteTagOpen(io, RULE.SPECIFIC) && WriteAttribute(io, RULE.NAME, ws.RulesElementSpecificField(elem, i)) &&
+				WriteLine(io, 0, ">" + EscapeXml(ws.RulesElementSpecificValue(elem, i)) + "</" + RULE.SPECIFIC + ">");
+		for (CharElement* child = children ? element->mFirstChild : null; child != null; child = child->mNextElem)
+			ok = ok && WriteElement(ws, child, level, io, indent + 1, flags);
+		return ok && WriteLine(io, indent, "</" + RULE.RULES_ELEMENT + ">");
+	}
+
+	/// <summary>
+	/// Writes the element's internal rules inside a tag of the given name (with its Level when level
+	/// is not 0), each as a rules file spells it, with its name, type, value and comment (note). An
+	/// element without rules writes nothing.
+	/// </summary>
+	internal static bool WriteRules(D20Workspace ws, RulesElement* elem, D20CharIO io, int indent, string tag, int level)
+	{
+		InternalRule* rule = *(InternalRule**)((byte*)elem + 96);
+		if (rule == null)
+			return true;
+		bool ok = WriteString(io, new string(' ', indent * 2)) && WriteTagOpen(io, tag) && WriteAttribute(io, RULE.LEVEL, level == 0 ? null : level.ToString()) && WriteLine(io, 0, ">");
+		for (; rule != null; rule = *(InternalRule**)rule)
+		{
+			int kind = *(int*)((byte*)rule + 4);
+			D20Type* type = *(D20Type**)((byte*)rule + 16);
+			if (kind >= 0 && kind < RuleKindNames.Length && RuleKindNames[kind] != null)
+				ok = ok && WriteEmptyTag(io, indent + 1, RuleKindNames[kind], RULE.NAME, StrToString((StringTableStr*)((byte*)rule + 12)),
+					RULE.TYPE, kind == 0 ? StrToString((StringTableStr*)((byte*)rule + 576)) : type == null ? null : ws.D20TypeName(type),
+					RULE.VALUE, StrToString((StringTableStr*)((byte*)rule + 604)), RULE.NOTE, StrToString((StringTableStr*)((byte*)rule + 8)));
+		}
+		return ok && WriteLine(io, indent, "</" + tag + ">");
 	}
 }

@@ -1537,15 +1537,9 @@ internal unsafe partial class Module1
 
     internal static CharElement* FindElement(CharElement* elem)
     {
-        // The held element of the character that stands for the same rules element.
-        for (CharElement* walk = elem->mCharacter->mCharElemList; walk != null; walk = walk->mCharElemNext)
-        {
-            if (walk->mRules == elem->mRules)
-            {
-                return walk;
-            }
-        }
-        return null;
+        // The element itself when it stands for a rules element, as a loot entry's enchantment
+        // must to be written.
+        return (elem != null) && (elem->mRules != null) ? elem : null;
     }
 
     /// <summary>

@@ -145,9 +145,21 @@ namespace D20RulesEngine
             return ToXML(channel, character, table, 0);
         }
 
+        /// <summary>
+        /// A Campaign tag with the setting's name, holding the restricted elements and then the
+        /// house rules (custom elements, so written with legality="houserule" and their fields).
+        /// </summary>
         public bool ToXML(D20CharIO channel, D20Character* character, StringTableStruct* table, int indent)
         {
-            throw new NotImplementedException();
+            CharElement elem = new CharElement();
+            bool ok = Module1.WriteString(channel, new string(' ', indent * 2)) && Module1.WriteTagOpen(channel, RULE.CAMPAIGN) &&
+                Module1.WriteAttribute(channel, RULE.NAME, name) && Module1.WriteLine(channel, 0, ">");
+            for (uint i = 0; i < num_restricted + num_houserules; i++)
+            {
+                elem.mRules = i < num_restricted ? restricted_elems[i] : houserule_elems[i - num_restricted];
+                ok = ok && Module1.WriteElement(ws, &elem, 0, channel, indent + 1, 4);
+            }
+            return ok && Module1.WriteLine(channel, indent, "</" + RULE.CAMPAIGN + ">");
         }
 
         /// <summary>

@@ -268,9 +268,207 @@ namespace D20RulesEngine
         // Loading
         //
 
+        /// <summary>
+        /// Reads a character file as Save writes it. The file is read whole first: one that is
+        /// missing, not well formed, or not a character of this system gives false and leaves the
+        /// workspace as it was. A new character takes the ability scores, the text strings, the
+        /// campaign setting and the grab bag's rules; it is rebuilt and its saved choices made
+        /// again, with each level's user edits once the level exists, until a pass makes no more;
+        /// then it takes its loot and is rebuilt once more. LOAD_LIGHT loads the character alone:
+        /// its scores, choices and text strings, without loot, user edits, grab bag or campaign.
+        /// </summary>
         bool LoadInternal(string filename, uint flags)
         {
-            throw new NotImplementedException();
+            var tags = new List<IntPtr>();
+            fixed (char* name = filename)
+            {
+                D20XML.XMLParse* parse = name == null ? null : Module1.OpenXmlParse(name);
+                for (D20XML.Tag* tag = parse == null ? null : Module1.ReadTag(parse); tag != null; tag = Module1.ReadTag(parse))
+                    tags.Add((IntPtr)tag);
+                if (parse != null)
+                    Module1.DestroyXmlParse(parse, 1u);
+            }
+            try
+            {
+                bool full = (flags & LOAD_LIGHT) == 0;
+                if (!HasRights() || !IsCharacterFile(tags) || !Reset())
+                    return false;
+                var choices = new List<int>();
+                var edits = new List<int>();
+                var loot = new List<int>();
+                string section = null;
+                for (int i = 0; i < tags.Count; i++)
+                {
+                    IntPtr tag = tags[i];
+                    string name = TagName(tag);
+                    uint value;
+                    if (*(int*)((byte*)tag + 12) != 0)
+                        section = name == section ? null : section;
+                    else if (name == RULE.ABILITY && uint.TryParse(TagAttribute(tag, RULE.SCORE), out value))
+                    {
+                        for (uint score = 0; score < num_scores(); score++)
+                            if (score_name(score) == TagAttribute(tag, RULE.NAME))
+                                set_score(score, value);
+                    }
+                    else if (name == RULE.STRING && TagAttribute(tag, RULE.NAME) != null)
+                        SetTextString(TagAttribute(tag, RULE.NAME), TagAttribute(tag, RULE.VALUE));
+                    else if (name == RULE.CAMPAIGN || name == RULE.LOOT || name == RULE.USEREDIT || name == RULE.RULES)
+                    {
+                        section = *(int*)((byte*)tag + 16) != 0 || !full ? null : name;
+                        if (section == RULE.CAMPAIGN)
+                            CampaignSetting.name = TagAttribute(tag, RULE.NAME);
+                        else if (section == RULE.LOOT)
+                            loot.Add(i);
+                        else if (section == RULE.USEREDIT)
+                            edits.Add(i);
+                    }
+                    else if (section == RULE.RULES)
+                        Module1.AddRuleFromTag(table, db, Module1.rules_element(character->mKnowledgeLevel), (D20XML.Tag*)tag, name);
+                    else if (section == RULE.CAMPAIGN && name == RULE.RULES_ELEMENT)
+                    {
+                        RulesElement* elem = TagElement(tags, i);
+                        if (elem != null && TagAttribute(tag, RULE.LEGALITY) == RULE.ILLEGAL)
+                            CampaignSetting.AddHouserule(elem);
+                        else
+                            CampaignSetting.RestrictElement(elem);
+                    }
+                    else if (section == null && name == RULE.RULES_ELEMENT && TagAttribute(tag, RULE.GRANTER_NAME) != null)
+                        choices.Add(i);
+                }
+                for (bool made = true; made; )
+                {
+                    Update();
+                    made = false;
+                    foreach (int i in choices.ToArray())
+                    {
+                        if (MakeSavedChoice(tags, i) && choices.Remove(i))
+                            made = true;
+                    }
+                    foreach (int i in edits.ToArray())
+                    {
+                        uint number;
+                        CharLevel* level = uint.TryParse(TagAttribute(tags[i], RULE.LEVEL), out number) ? GetLevel(number) : null;
+                        if (level == null)
+                            continue;
+                        // The rules inside the UserEdit tag go on the level's own rules element.
+                        for (int j = i + 1; *(int*)((byte*)tags[j] + 12) == 0; j++)
+                            Module1.AddRuleFromTag(table, db, Module1.rules_element(level->mChargenOrigClass), (D20XML.Tag*)tags[j], TagName(tags[j]));
+                        made = true;
+                        edits.Remove(i);
+                    }
+                }
+                foreach (int i in loot)
+                {
+                    // The first RulesElement inside the loot tag is the base, a second one the
+                    // enchantment; an equip that the slot refuses now leaves the items unequipped.
+                    var elems = new List<IntPtr>();
+                    int count, equip;
+                    for (int j = i + 1; TagName(tags[j]) != RULE.LOOT; j++)
+                    {
+                        if (TagName(tags[j]) == RULE.RULES_ELEMENT && *(int*)((byte*)tags[j] + 12) == 0)
+                            elems.Add((IntPtr)TagElement(tags, j));
+                    }
+                    int.TryParse(TagAttribute(tags[i], RULE.COUNT), out count);
+                    int.TryParse(TagAttribute(tags[i], RULE.EQUIP_COUNT), out equip);
+                    RulesElement* @base = elems.Count > 0 ? (RulesElement*)elems[0] : null, enchant = elems.Count > 1 ? (RulesElement*)elems[1] : null;
+                    if (AddLoot(@base, enchant, count, equip, false) == null)
+                        AddLoot(@base, enchant, count, 0, false);
+                }
+                Update();
+                CharacterNote.Update(this);
+                return true;
+            }
+            finally
+            {
+                foreach (IntPtr tag in tags)
+                    Module1.ReleaseTag((D20XML.Tag*)tag, 1u);
+            }
+        }
+
+        static string TagName(IntPtr tag)
+        {
+            return new string(*(char**)tag);
+        }
+
+        static string TagAttribute(IntPtr tag, string name)
+        {
+            char* value = Module1.GetTagAttribute((D20XML.Tag*)tag, name);
+            return value == null ? null : new string(value);
+        }
+
+        /// <summary>
+        /// Every tag closed in order and nothing after the root, a D20Character of this system.
+        /// </summary>
+        bool IsCharacterFile(List<IntPtr> tags)
+        {
+            var open = new Stack<string>();
+            foreach (IntPtr tag in tags)
+            {
+                if (tag != tags[0] && open.Count == 0)
+                    return false;
+                if (*(int*)((byte*)tag + 12) != 0 && (open.Count == 0 || open.Pop() != TagName(tag)))
+                    return false;
+                if (*(int*)((byte*)tag + 12) == 0 && *(int*)((byte*)tag + 16) == 0)
+                    open.Push(TagName(tag));
+            }
+            return tags.Count > 0 && open.Count == 0 && TagName(tags[0]) == RULE.D20CHARACTER &&
+                string.Equals(TagAttribute(tags[0], RULE.GAME_SYSTEM), RulesSystem(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The element a RulesElement tag names, by internal-id (else name) and type. One with
+        /// legality="houserule" is the custom element of that name and type, made again with the
+        /// description and URL of the Flavor and specific tags inside it.
+        /// </summary>
+        RulesElement* TagElement(List<IntPtr> tags, int i)
+        {
+            D20Type* type = null;
+            string name = TagAttribute(tags[i], RULE.NAME), desc = null, url = null;
+            fixed (char* typeName = TagAttribute(tags[i], RULE.TYPE))
+                type = typeName == null ? null : Module1.FindTypeByName(this, typeName);
+            if (TagAttribute(tags[i], RULE.LEGALITY) != RULE.ILLEGAL)
+                return FindRulesElement(TagAttribute(tags[i], RULE.INTERNAL_ID) ?? name, type);
+            for (int j = i + 1; *(int*)((byte*)tags[i] + 16) == 0 && TagName(tags[j]) != RULE.RULES_ELEMENT; j++)
+            {
+                if (TagName(tags[j]) == RULE.FLAVOR_TEXT && *(int*)((byte*)tags[j] + 12) == 0)
+                    desc = new string(*(char**)((byte*)tags[j] + 8));
+                else if (TagName(tags[j]) == RULE.SPECIFIC && TagAttribute(tags[j], RULE.NAME) == RULE.URL)
+                    url = new string(*(char**)((byte*)tags[j] + 8));
+            }
+            fixed (char* n = name, d = desc, u = url)
+                return type == null || n == null ? null : Module1.FindRulesElementCustom(this, n, type, d, u);
+        }
+
+        /// <summary>
+        /// Makes a saved choice (a RulesElement tag with granter-name) again in an open choice of
+        /// the element's type that its granter opened at its level, the first one that offers the
+        /// element, else the first one; false while there is none, or while the character does not
+        /// hold yet the element that the choice gives up (replaces).
+        /// </summary>
+        bool MakeSavedChoice(List<IntPtr> tags, int i)
+        {
+            RulesElement* elem = TagElement(tags, i);
+            D20Choice* found = null;
+            for (D20Choice* choice = elem == null ? null : IterateCharChoices((D20Choice*)null, elem->type); choice != null; choice = IterateCharChoices(choice, elem->type))
+            {
+                RulesElement* owner = Module1.rules_element(choice->mOwner);
+                CharLevel* level = Module1.GetChoiceLevel(choice);
+                if (Module1.GetChoiceElement(choice) != null || (level != null && level->mLevelNum.ToString() != TagAttribute(tags[i], RULE.LEVEL)) ||
+                        (RulesElementID(owner).Length > 0 ? RulesElementID(owner) : RulesElementName(owner)) != TagAttribute(tags[i], RULE.GRANTER_NAME))
+                    continue;
+                Module1.RefreshChoice(choice, this);
+                bool offered = *(int*)((byte*)elem + 4) < choice->mSearchAll && ((bool*)choice->mSelectRules)[*(int*)((byte*)elem + 4)];
+                if (found == null || offered)
+                    found = choice;
+                if (offered)
+                    break;
+            }
+            RulesElement* lost = found == null ? null : FindRulesElement(TagAttribute(tags[i], RULE.REPLACES), elem->type);
+            if (found == null || (lost != null && RulesToCharElement(lost) == null))
+                return false;
+            Module1.LoseChoiceElement(found, this, lost);
+            Module1.UpdateChoiceElement(found, this, elem);
+            return true;
         }
     }
 }
