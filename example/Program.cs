@@ -87,6 +87,7 @@ unsafe class Program
 
         // Jobs 9 and 13: texts, a user edit, notes.
         ws.SetTextString(RULE.NAME, "Brannoc");
+        ws.SetTextString(RULE.USER_NOTE_PREDICATE + "ID_CORE_ARMOR_PADDED", "Patched at the left shoulder.");
         ws.UserEditDropRulesElement(ws.FindRulesElement("Stubborn", ws.StockTypeRacialTrait()), "not this trait");
         ws.Update();
         Console.WriteLine("Fortitude Defense without Stubborn: " + Stat(ws, RULE.FORTITUDE_DEFENSE));
