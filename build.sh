@@ -26,14 +26,17 @@ install_mono32() {
 mono32() { MONO_CONFIG=$MONO32/config $MONO32/usr/bin/mono-sgen "$@"; }
 
 install_mono32
-dotnet build -nologo -v q -c Release tests/D20RulesEngine.Tests.csproj
 case "${1:-}" in
   test)
+    dotnet build -nologo -v q -c Release tests/D20RulesEngine.Tests.csproj
     XUNIT=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)
     mono32 $XUNIT/xunit.console.exe tests/bin/Release/net48/D20RulesEngine.Tests.dll -noshadow -parallel none
     ;;
   example)
     dotnet build -nologo -v q -c Release example/Example.csproj
     mono32 example/bin/Release/net48/Example.exe "${2:-character.xml}"
+    ;;
+  *)
+    dotnet build -nologo -v q -c Release tests/D20RulesEngine.Tests.csproj
     ;;
 esac

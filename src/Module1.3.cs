@@ -400,7 +400,7 @@ internal partial class Module1
     }
     internal static unsafe void FormatCategoryMatch(D20RulesEngine.CategoryMatch* c, GrowingString* result)
     { 
-        eed(c, result, (false));
+        AppendCategoryText(&c->mValidCat, result, (false));
     }
     internal static unsafe void ResetCategoryMatch(D20RulesEngine.CategoryMatch* c)
     { 
@@ -576,7 +576,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void* DisposeD20Stat(D20RulesEngine.D20Stat* c, uint d)
     { 
-        ffk(c);
+        FreeStatAdditions(c);
         if ((d & 1u) != (0u))
         {
             delete(c);
@@ -585,7 +585,7 @@ internal partial class Module1
     }
     internal static unsafe void* DisposeHnObject(std.CharacterStatList* c, uint d)
     { 
-        ehy(c);
+        ResetHnContainer(c);
         if ((d & 1u) != (0u))
         {
             delete(c);
@@ -594,7 +594,7 @@ internal partial class Module1
     }
     internal static unsafe void* DisposeHkObject(std.MapTree* c, uint d)
     { 
-        eic(c);
+        ClearNodeTree(c);
         if ((d & 1u) != (0u))
         {
             delete(c);
@@ -603,7 +603,7 @@ internal partial class Module1
     }
     internal static unsafe void* DisposeHhObject(std.ElementLinkList* c, uint d)
     { 
-        eia(c);
+        ResetHhContainer(c);
         if ((d & 1u) != (0u))
         {
             delete(c);

@@ -222,9 +222,7 @@ unsafe partial class Module1
 			return null;
 		D20Type* type = (D20Type*)calloc(1, 20);
 		RulesTypeDB* typeDb = (RulesTypeDB*)calloc(1, 20);
-		*(char**)((byte*)type + 8) = (char*)calloc(len + 1, 2);
-		for (uint i = 0; i < len; i++)
-			(*(char**)((byte*)type + 8))[i] = name[i];
+		*(char**)((byte*)type + 8) = strndup(name, len);
 		*(char**)((byte*)type + 12) = *(char**)((byte*)type + 8);
 		*(RulesTypeDB**)((byte*)type + 16) = typeDb;
 		*(D20Type**)((byte*)typeDb + 4) = type;
@@ -1639,7 +1637,7 @@ unsafe partial class Module1
 		return false;
 	}
 
-	static string LootKey(D20Workspace ws, RulesElement* elem)
+	internal static string LootKey(D20Workspace ws, RulesElement* elem)
 	{
 		string id = ws.RulesElementID(elem);
 		return id.Length > 0 ? id : ws.RulesElementName(elem);

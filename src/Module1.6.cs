@@ -1036,20 +1036,15 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Frees every type database and the custom one, the type tree, and the database itself.
+    /// Frees every type database, the type tree, and the database itself.
     /// </summary>
     internal static void DatabaseDelete(D20Workspace ws, RulesDB* db)
     {
         RulesTypeDB* next;
-        FreeRulesDatabase(db);
         for (RulesTypeDB* typeDb = (RulesTypeDB*)((int*)(((sbyte*)(db)) + 8))[0]; typeDb != null; typeDb = next)
         {
             next = (RulesTypeDB*)((int*)(typeDb))[0];
             FreeTypeDatabase(typeDb);
-        }
-        if (((int*)(((sbyte*)(db)) + 12))[0] != 0)
-        {
-            FreeTypeDatabase((RulesTypeDB*)((int*)(((sbyte*)(db)) + 12))[0]);
         }
         FreeTypeTree((D20Type*)((int*)(((sbyte*)(db)) + 16))[0]);
         free(db);
@@ -1268,11 +1263,6 @@ internal unsafe partial class Module1
         return ((match->mValidCat.mCatLen == 0) && (match->mValidCat.mMoreValue == 0)) || (match->mRealMatch != 0);
     }
 
-    internal static void eed(CategoryMatch* c, GrowingString* result, bool useNames)
-    {
-        AppendCategoryText(&c->mValidCat, result, useNames);
-    }
-
     /// <summary>
     /// Parses a category list into the match; the match is real when the list names anything.
     /// </summary>
@@ -1323,9 +1313,7 @@ internal unsafe partial class Module1
         DestroyCharElement(character->mKnowledgeLevel, 1u);
         while (character->loot.setForUse != null)
         {
-            CharLoot* loot = character->loot.setForUse;
-            character->loot.setForUse = loot->next;
-            ReleaseCharLoot(loot);
+            DeleteLootElement(character, character->loot.setForUse);
         }
         // The workspace's character owns the text strings in the table; a preserved one holds its
         // own.
@@ -1386,15 +1374,20 @@ internal unsafe partial class Module1
         }
     }
 
+    internal static void DestroyChildren(CharElement* chelem)
+    {
+        while (chelem->mFirstChild != null)
+        {
+            CharElement* child = chelem->mFirstChild;
+            chelem->mFirstChild = child->mNextElem;
+            DestroyCharElement(child, 1u);
+        }
+    }
+
     internal static void DestructCharElement(CharElement* c)
     {
         // Children first; a choice slot's choice leaves the character's choice list with it.
-        while (c->mFirstChild != null)
-        {
-            CharElement* child = c->mFirstChild;
-            c->mFirstChild = child->mNextElem;
-            DestroyCharElement(child, 1u);
-        }
+        DestroyChildren(c);
         if (c->mFirstSelection != null)
         {
             UnlinkChoice(c->mCharacter, c->mFirstSelection);
@@ -1526,12 +1519,7 @@ internal unsafe partial class Module1
         {
             return;
         }
-        while (chelem->mFirstChild != null)
-        {
-            CharElement* child = chelem->mFirstChild;
-            chelem->mFirstChild = child->mNextElem;
-            DestroyCharElement(child, 1u);
-        }
+        DestroyChildren(chelem);
         chelem->mRules = elem;
     }
 
@@ -1616,26 +1604,6 @@ internal unsafe partial class Module1
             }
             efc(*link, lose);
         }
-    }
-
-    internal static void ffk(D20Stat* c)
-    {
-        FreeStatAdditions(c);
-    }
-
-    internal static void ehy(std.CharacterStatList* c)
-    {
-        ResetHnContainer(c);
-    }
-
-    internal static void eia(std.ElementLinkList* c)
-    {
-        ResetHhContainer(c);
-    }
-
-    internal static void eic(std.MapTree* c)
-    {
-        ClearNodeTree(c);
     }
 
     // Rules application, choices and Update
@@ -1741,13 +1709,13 @@ internal unsafe partial class Module1
         {
             return;
         }
+        if (ContainsCharElement(ws.character, chelem))
+        {
+            return;
+        }
         CharElement** link = &ws.character->mCharElemList;
         while (*link != null)
         {
-            if ((*link == chelem) || ((*link)->mRules == elem))
-            {
-                return;
-            }
             link = &(*link)->mCharElemNext;
         }
         *link = chelem;

@@ -802,10 +802,7 @@ internal partial class Module1
             return null;
         string text = System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8);
         XMLParse* parse = InitXmlParser((XMLParse*)@new(536u), fname);
-        char* buffer = (char*)Marshal.AllocHGlobal(text.Length * 2).ToPointer();
-        for (int i = 0; i < text.Length; ++i)
-            buffer[i] = text[i];
-        *(char**)((byte*)parse + 524) = buffer;
+        *(char**)((byte*)parse + 524) = StrdupManaged(text);
         *(int*)((byte*)parse + 532) = text.Length;
         return parse;
     }

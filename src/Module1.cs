@@ -515,16 +515,12 @@ internal partial class Module1
 		if (num >= Module1.__exit_list_size_app_domain)
 		{
 			uint num2 = Module1.__exit_list_size_app_domain + 32u;
-			IntPtr intPtr;
-			try
-			{
-				intPtr = Marshal.ReAllocHGlobal(new IntPtr(Module1.__onexitbegin_app_domain), new IntPtr((long)num2 * sizeof(void*)));
-			}
-			catch (OutOfMemoryException)
+			void* grown = Module1.realloc(Module1.__onexitbegin_app_domain, num2 * (uint)sizeof(void*));
+			if (grown == null)
 			{
 				return -1;
 			}
-			Module1.__onexitbegin_app_domain = Module1._encode_pointer(intPtr.ToPointer());
+			Module1.__onexitbegin_app_domain = Module1._encode_pointer(grown);
 			Module1.__onexitend_app_domain = (void**)Module1.__onexitbegin_app_domain + num;
 			Module1.__exit_list_size_app_domain = num2;
 		}

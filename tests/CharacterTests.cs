@@ -7,9 +7,7 @@ namespace D20RulesEngine.Tests
     {
         internal static D20Workspace NewCharacter(string race, string cls)
         {
-            var ws = new D20Workspace("Generic");
-            ws.AcquireRights("anyone", "anything");
-            Assert.True(ws.InitDatabase());
+            var ws = RulesDatabaseTests.Open();
             Assert.True(ws.Reset());
             uint[] scores = { 16, 14, 13, 11, 10, 12 };
             for (uint i = 0; i < scores.Length; i++)

@@ -4,18 +4,10 @@ namespace D20RulesEngine.Tests
 {
     public unsafe class LootTests
     {
-        static D20Workspace Open()
-        {
-            var ws = new D20Workspace("Generic");
-            ws.AcquireRights("anyone", "anything");
-            Assert.True(ws.InitDatabase());
-            return ws;
-        }
-
         // A level 1 fighter with Strength 16, made through the class choice and Update.
         static D20Workspace Fighter()
         {
-            var ws = Open();
+            var ws = RulesDatabaseTests.Open();
             Assert.True(ws.Reset());
             ws.set_score(0, 16);
             ws.Update();
@@ -31,12 +23,6 @@ namespace D20RulesEngine.Tests
             return elem;
         }
 
-        static int ArmorClass(D20Workspace ws)
-        {
-            var name = new StringTableStr(RULE.AC);
-            return ws.GetCharStat(&name);
-        }
-
         [Fact]
         public void LootIsBoughtEquippedListedAndFoundAgain()
         {
@@ -47,14 +33,14 @@ namespace D20RulesEngine.Tests
             CharLoot* dagger = ws.FindLoot(Item(ws, "Dagger"), null);
             Assert.Equal(1, ws.CharLootEquip(dagger));
 
-            int ac = ArmorClass(ws);
+            int ac = ws.GetCharStat(RULE.AC);
             Assert.True(ws.AddLoot(Item(ws, "Sword"), Item(ws, "Flaming Weapon +1"), 1, 1, false) == null);
             ws.AddLoot(Item(ws, "Dagger"), null, 0, -1, false);
             CharLoot* blade = ws.AddLoot(Item(ws, "Sword"), Item(ws, "Flaming Weapon +1"), 1, 1, false);
             CharLoot* armor = ws.AddLoot(Item(ws, "Padded Armor"), null, 1, 1, false);
             Assert.True(ws.AddLoot(Item(ws, "Hempen Rope"), null, 1, 1, false) == null);
             Assert.True(ws.Update());
-            Assert.Equal(ac + 2, ArmorClass(ws));
+            Assert.Equal(ac + 2, ws.GetCharStat(RULE.AC));
 
             var names = new System.Collections.Generic.List<string>();
             for (CharLoot* loot = ws.IterateCharLoot(null); loot != null; loot = ws.IterateCharLoot(loot))
@@ -109,7 +95,7 @@ namespace D20RulesEngine.Tests
             Assert.False(price.FromString("3 gp, five sp"));
             Assert.False(price.FromString("3 xp"));
 
-            var ws = Open();
+            var ws = RulesDatabaseTests.Open();
             Assert.True(ws.LootCost(Item(ws, "Trail Rations"), null, price));
             Assert.Equal("5 sp, 2 cp", price.ToString());
             ws.Delete();
@@ -118,7 +104,7 @@ namespace D20RulesEngine.Tests
         [Fact]
         public void EnchantedItemTakesTheBaseIntoItsNameAndKeepsItsWeight()
         {
-            var ws = Open();
+            var ws = RulesDatabaseTests.Open();
             Assert.Equal("Flaming Sword +1", ws.CharLootName(Item(ws, "Sword"), Item(ws, "Flaming Weapon +1")));
             Assert.Equal("Warding Padded Armor +1", ws.CharLootName(Item(ws, "Padded Armor"), Item(ws, "Warding Armor +1")));
             Assert.Equal(4.0, ws.LootWeight(Item(ws, "Sword"), Item(ws, "Flaming Weapon +1")));

@@ -5,7 +5,7 @@ namespace D20RulesEngine.Tests
 {
     public unsafe class RulesDatabaseTests
     {
-        static D20Workspace Open()
+        internal static D20Workspace Open()
         {
             var ws = new D20Workspace("Generic");
             ws.AcquireRights("anyone", "anything");

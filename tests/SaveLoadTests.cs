@@ -38,14 +38,6 @@ namespace D20RulesEngine.Tests
             return path;
         }
 
-        static D20Workspace Open()
-        {
-            var ws = new D20Workspace("Generic");
-            ws.AcquireRights("anyone", "anything");
-            Assert.True(ws.InitDatabase());
-            return ws;
-        }
-
         // The stat names go into the string table made last: read the newest workspace's sheet.
         static List<string> Sheet(D20Workspace ws)
         {
@@ -58,8 +50,7 @@ namespace D20RulesEngine.Tests
                 sheet.Add(ws.score_name(i) + " " + ws.score_value(i));
             foreach (string stat in new[] { "Hit Points", RULE.AC, RULE.FORTITUDE_DEFENSE, "Initiative", "Speed" })
             {
-                var name = new StringTableStr(stat);
-                sheet.Add(stat + " " + ws.GetCharStat(&name));
+                sheet.Add(stat + " " + ws.GetCharStat(stat));
             }
             for (CharLoot* loot = ws.IterateCharLoot(null); loot != null; loot = ws.IterateCharLoot(loot))
                 sheet.Add(ws.CharLootName(loot) + " " + ws.CharLootCount(loot) + "/" + ws.CharLootEquip(loot));
@@ -72,7 +63,7 @@ namespace D20RulesEngine.Tests
             var ws = Hero();
             string path = Save(ws);
             List<string> hero = Sheet(ws);
-            var loaded = Open();
+            var loaded = RulesDatabaseTests.Open();
             Assert.True(loaded.Load(path));
             Assert.Equal(hero, Sheet(loaded));
             Assert.Contains("Brom", Sheet(loaded));
@@ -168,7 +159,7 @@ namespace D20RulesEngine.Tests
         {
             var ws = Hero();
             string path = Save(ws);
-            var light = Open();
+            var light = RulesDatabaseTests.Open();
             Assert.True(light.LoadLight(path));
             Assert.Equal("Brom", light.GetTextString("Name"));
             Assert.Equal(2u, light.Level());

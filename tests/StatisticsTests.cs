@@ -8,9 +8,7 @@ namespace D20RulesEngine.Tests
         // Wisdom, Charisma.
         static D20Workspace Make(string race, string cls, params uint[] scores)
         {
-            var ws = new D20Workspace("Generic");
-            ws.AcquireRights("anyone", "anything");
-            Assert.True(ws.InitDatabase());
+            var ws = RulesDatabaseTests.Open();
             Assert.True(ws.Reset());
             for (uint i = 0; i < scores.Length; i++)
                 ws.set_score(i, scores[i]);
@@ -19,12 +17,6 @@ namespace D20RulesEngine.Tests
             ws.IterateCharChoices((M_D20Choice)null, ws.StockTypeClass()).Choose(ws, ws.FindRulesElement(cls, ws.StockTypeClass()));
             ws.Update();
             return ws;
-        }
-
-        static int Stat(D20Workspace ws, string name)
-        {
-            var key = new StringTableStr(name);
-            return ws.GetCharStat(&key);
         }
 
         static void AddLevel(D20Workspace ws, string number)
@@ -39,9 +31,7 @@ namespace D20RulesEngine.Tests
         [Fact]
         public void ScoresGiveBasesModifiersPointValueAndLegality()
         {
-            var ws = new D20Workspace("Generic");
-            ws.AcquireRights("anyone", "anything");
-            Assert.True(ws.InitDatabase());
+            var ws = RulesDatabaseTests.Open();
             Assert.True(ws.Reset());
             Assert.Equal(6u, ws.num_scores());
             Assert.Equal("Strength", ws.score_name(0));
@@ -67,16 +57,16 @@ namespace D20RulesEngine.Tests
         {
             var ws = Make("Human", "Fighter", 16, 14, 13, 12, 11, 10);
             Assert.Equal(12u, ws.score_value(5));
-            Assert.Equal(12, Stat(ws, "Charisma"));
+            Assert.Equal(12, ws.GetCharStat("Charisma"));
             Assert.Equal(16, ws.StockStatSTR());
-            Assert.Equal(10, Stat(ws, "Armor Class"));
-            Assert.Equal(14, Stat(ws, "Fortitude Defense"));
-            Assert.Equal(11, Stat(ws, "Reflex Defense"));
-            Assert.Equal(10, Stat(ws, "Will Defense"));
-            Assert.Equal(28, Stat(ws, "Hit Points"));
-            Assert.Equal(10, Stat(ws, "Healing Surges"));
-            Assert.Equal(2, Stat(ws, "Initiative"));
-            Assert.Equal(6, Stat(ws, "Speed"));
+            Assert.Equal(10, ws.GetCharStat("Armor Class"));
+            Assert.Equal(14, ws.GetCharStat("Fortitude Defense"));
+            Assert.Equal(11, ws.GetCharStat("Reflex Defense"));
+            Assert.Equal(10, ws.GetCharStat("Will Defense"));
+            Assert.Equal(28, ws.GetCharStat("Hit Points"));
+            Assert.Equal(10, ws.GetCharStat("Healing Surges"));
+            Assert.Equal(2, ws.GetCharStat("Initiative"));
+            Assert.Equal(6, ws.GetCharStat("Speed"));
             Assert.Equal(1, ws.StockStatBaseActionPoints());
             Assert.False(ws.HasBeast());
         }
@@ -89,19 +79,19 @@ namespace D20RulesEngine.Tests
             AddLevel(ws, "3");
             Assert.Equal(3u, ws.Level());
             Assert.True(ws.GetLevel(3) != null && ws.GetLevel(4) == null);
-            Assert.Equal(42, Stat(ws, "Hit Points"));
+            Assert.Equal(42, ws.GetCharStat("Hit Points"));
             Assert.Equal(2600, ws.StockStatXPNeeded());
             Assert.True(ws.History(2));
             Assert.Equal(2u, ws.Level());
             Assert.Equal(3u, ws.ActualLevel());
-            Assert.Equal(35, Stat(ws, "Hit Points"));
+            Assert.Equal(35, ws.GetCharStat("Hit Points"));
             Assert.Equal(1200, ws.StockStatXPNeeded());
             Assert.Equal(1, ws.StockStatHalfLevel());
             Assert.True(ws.History(1));
             Assert.Equal(0, ws.StockStatHalfLevel());
             Assert.True(ws.History(-1));
             Assert.Equal(3u, ws.Level());
-            Assert.Equal(42, Stat(ws, "Hit Points"));
+            Assert.Equal(42, ws.GetCharStat("Hit Points"));
             Assert.False(ws.History(5));
         }
 
@@ -115,7 +105,7 @@ namespace D20RulesEngine.Tests
             Assert.Equal(4u, ws.BeastAttackBonus());
             Assert.Equal(22u, ws.BeastHitPoints());
             Assert.Equal(4u, ws.BeastHealingSurges());
-            Assert.Equal(26, Stat(ws, "Hit Points"));
+            Assert.Equal(26, ws.GetCharStat("Hit Points"));
         }
 
         [Fact]
@@ -123,7 +113,7 @@ namespace D20RulesEngine.Tests
         {
             // Wisdom modifier 3, insight +2 (the wolf's insight +1 does not count) and untyped +1.
             var ws = Make("Human", "Tamer", 10, 14, 13, 11, 16, 12);
-            Assert.Equal(6, Stat(ws, "Perception"));
+            Assert.Equal(6, ws.GetCharStat("Perception"));
         }
 
         [Fact]
@@ -131,18 +121,16 @@ namespace D20RulesEngine.Tests
         {
             // Pack Senses gives Initiative +2 when Wisdom is 13 or more.
             var ws = Make("Human", "Tamer", 10, 14, 13, 11, 16, 12);
-            Assert.Equal(3, Stat(ws, "Initiative"));
+            Assert.Equal(3, ws.GetCharStat("Initiative"));
             ws.set_score(4, 12);
             ws.Update();
-            Assert.Equal(1, Stat(ws, "Initiative"));
+            Assert.Equal(1, ws.GetCharStat("Initiative"));
         }
 
         [Fact]
         public void PointBuyHasItsLimits()
         {
-            var ws = new D20Workspace("Generic");
-            ws.AcquireRights("anyone", "anything");
-            Assert.True(ws.InitDatabase());
+            var ws = RulesDatabaseTests.Open();
             Assert.True(ws.Reset());
             uint[][] spreads = { new uint[] { 18, 14, 11, 10, 10, 8 }, new uint[] { 10, 10, 10, 10, 10, 8 }, new uint[] { 18, 16, 10, 10, 8, 8 }, new uint[] { 19, 10, 10, 10, 10, 10 } };
             int[] values = { 22, 0, -1, -1 };

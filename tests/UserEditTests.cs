@@ -15,21 +15,15 @@ namespace D20RulesEngine.Tests
             return names;
         }
 
-        static int Stat(D20Workspace ws, string name)
-        {
-            var key = new StringTableStr(name);
-            return ws.GetCharStat(&key);
-        }
-
         [Fact]
         public void DroppedElementIsGoneUntilItsEditIsDeletedAndAGrabBagElementIsHeld()
         {
             var ws = CharacterTests.NewCharacter("Dwarf", "Fighter");
-            int fortitude = Stat(ws, RULE.FORTITUDE_DEFENSE);
+            int fortitude = ws.GetCharStat(RULE.FORTITUDE_DEFENSE);
             Assert.True(ws.UserEditDropRulesElement(ws.FindRulesElement("Stubborn", ws.StockTypeRacialTrait()), "no stubbornness"));
             Assert.True(ws.Update());
             Assert.DoesNotContain("Stubborn", Elements(ws, ws.StockTypeRacialTrait()));
-            Assert.Equal(fortitude - 1, Stat(ws, RULE.FORTITUDE_DEFENSE));
+            Assert.Equal(fortitude - 1, ws.GetCharStat(RULE.FORTITUDE_DEFENSE));
             Assert.Equal(1u, ws.UserEditCount());
             Assert.Equal("no stubbornness", ws.GetUserEditComment(0));
             Assert.False(ws.IsStatUserEdit(ws.LatestLevel(), 0));

@@ -454,10 +454,9 @@ namespace D20RulesEngine
                 RulesElement* owner = Module1.rules_element(choice->mOwner);
                 CharLevel* level = Module1.GetChoiceLevel(choice);
                 if (Module1.GetChoiceElement(choice) != null || (level != null && level->mLevelNum.ToString() != TagAttribute(tags[i], RULE.LEVEL)) ||
-                        (RulesElementID(owner).Length > 0 ? RulesElementID(owner) : RulesElementName(owner)) != TagAttribute(tags[i], RULE.GRANTER_NAME))
+                        Module1.LootKey(this, owner) != TagAttribute(tags[i], RULE.GRANTER_NAME))
                     continue;
-                Module1.RefreshChoice(choice, this);
-                bool offered = *(int*)((byte*)elem + 4) < choice->mSearchAll && ((bool*)choice->mSelectRules)[*(int*)((byte*)elem + 4)];
+                bool offered = Module1.IsFeatureAvailable(this, elem) && Module1.ElementMatchesCategory(this, elem, &choice->mMatch);
                 if (found == null || offered)
                     found = choice;
                 if (offered)

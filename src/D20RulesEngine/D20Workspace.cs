@@ -971,7 +971,7 @@ namespace D20RulesEngine
             return GetCharStat("StrLoadAdjust");
         }
 
-        int GetCharStat(string name)
+        internal int GetCharStat(string name)
         {
             StringTableStr key = new StringTableStr(name);
             return GetCharStat(&key);

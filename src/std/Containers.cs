@@ -45,7 +45,6 @@ namespace std
         [FieldOffset(12)] public IteratorBase mPointerAllocator;
         [FieldOffset(16)] public NodeOffset mValueAllocator;
         [FieldOffset(20)] public SetNodeHost._Node* m_headnode;
-        /// <summary>The head sentinel under the name that Module1.3 uses for it.</summary>
     }
     public struct CompactTreeBase { }
     public struct ElementBase { }
@@ -61,7 +60,6 @@ namespace std
         [FieldOffset(12)] public TreeHandle mPointerAllocator;
         [FieldOffset(16)] public KeyOffset mValueAllocator;
         [FieldOffset(20)] public MapNodeHost._Node* m_headnode;
-        /// <summary>The head sentinel under the name that Module1.3 uses for it.</summary>
     }
     public struct IteratorBase { }
     public struct KeyOffset { }
