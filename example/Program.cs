@@ -106,7 +106,6 @@ unsafe class Program
         Console.WriteLine("Wizard may be chosen in this campaign: " + ws.IterateCharChoices((M_D20Choice)null, ws.StockTypeClass()).Legal(wizard));
 
         // Job 10: save, load into another workspace, compare.
-        int hitPoints = Stat(ws, "Hit Points");
         var io = new D20CharIO();
         fixed (char* name = file)
             Console.WriteLine("saved to " + file + ": " + io.Save(ws, name));
@@ -114,7 +113,7 @@ unsafe class Program
         second.AcquireRights("reader", "secret");
         second.InitDatabase();
         Console.WriteLine("loaded: " + second.Load(file) + ", name " + second.GetTextString(RULE.NAME) + ", level " + second.Level() +
-            ", hit points " + Stat(second, "Hit Points") + " (saved " + hitPoints + ")");
+            ", hit points " + Stat(second, "Hit Points") + " (saved " + Stat(ws, "Hit Points") + ")");
 
         // Job 12: the campaign setting as text.
         var collector = new Collector();

@@ -321,9 +321,10 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The table made last, in which a StringTableStr built from a managed string is interned.
+    /// The module's own table, which no workspace frees, in which a StringTableStr built from a
+    /// managed string is interned.
     /// </summary>
-    internal static unsafe StringTableStruct* CurrentStringTable;
+    internal static unsafe StringTableStruct* ManagedStringTable = CreateStringTable();
 
     /// <summary>
     /// A table is 65536 bucket pointers of 4 bytes, 262144 bytes, each starting null.
@@ -335,7 +336,6 @@ internal partial class Module1
         {
             for (uint i = 0; i < 0x10000; ++i)
                 ((int*)result)[i] = 0;
-            CurrentStringTable = result;
         }
         return result;
     }

@@ -38,7 +38,6 @@ namespace D20RulesEngine.Tests
             return path;
         }
 
-        // The stat names go into the string table made last: read the newest workspace's sheet.
         static List<string> Sheet(D20Workspace ws)
         {
             var sheet = new List<string> { ws.GetTextString("Name"), ws.Level().ToString() };
@@ -62,9 +61,9 @@ namespace D20RulesEngine.Tests
         {
             var ws = Hero();
             string path = Save(ws);
-            List<string> hero = Sheet(ws);
             var loaded = RulesDatabaseTests.Open();
             Assert.True(loaded.Load(path));
+            List<string> hero = Sheet(ws);
             Assert.Equal(hero, Sheet(loaded));
             Assert.Contains("Brom", Sheet(loaded));
             Assert.Contains("Greataxe 2/1", Sheet(loaded));

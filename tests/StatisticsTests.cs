@@ -96,6 +96,26 @@ namespace D20RulesEngine.Tests
         }
 
         [Fact]
+        public void EachWorkspaceReadsItsOwnStatisticsWhileOthersAreOpenOrDeleted()
+        {
+            var a = Make("Dwarf", "Fighter", 16, 14, 13, 11, 10, 12);
+            AddLevel(a, "2");
+            var key = new StringTableStr("Hit Points");
+            int hitPoints = a.GetCharStat(&key);
+            var b = Make("Human", "Wizard", 10, 14, 13, 16, 12, 11);
+            Assert.Equal(hitPoints, a.GetCharStat(&key));
+            Assert.Equal(1, a.StockStatHalfLevel());
+            Assert.Equal(16, a.StockStatSTR());
+            Assert.Equal(0, b.StockStatHalfLevel());
+            Assert.Equal(10, b.StockStatSTR());
+            b.Delete();
+            Assert.Equal(hitPoints, a.GetCharStat(&key));
+            var c = Make("Human", "Fighter", 16, 14, 13, 12, 11, 10);
+            Assert.Equal(28, c.GetCharStat(&key));
+            Assert.Equal(16, a.StockStatSTR());
+        }
+
+        [Fact]
         public void ClassWithACompanionGivesTheBeastsNumbers()
         {
             var ws = Make("Human", "Tamer", 10, 14, 13, 11, 16, 12);

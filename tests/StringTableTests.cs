@@ -16,9 +16,8 @@ namespace D20RulesEngine.Tests
             Module1.AssignStringRef(&d, "Rogue\u2019s Cunning", table);
             Module1.AssignStringRef(&e, "Rogue's Cunning", table);
             Module1.AssignStringRef(&other, "Fighters", table);
-            StringTableStr key = new StringTableStr("fIGHTER");
 
-            Assert.True(Module1.StrEquals(&a, &b) && Module1.StrEquals(&a, &c) && Module1.StrEquals(&a, &key));
+            Assert.True(Module1.StrEquals(&a, &b) && Module1.StrEquals(&a, &c));
             Assert.Equal("Fighter", Module1.StrToString(&c));
             Assert.True(Module1.StrEquals(&d, &e));
             Assert.Equal("Rogue's Cunning", Module1.StrToString(&d));

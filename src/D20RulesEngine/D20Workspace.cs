@@ -981,8 +981,11 @@ namespace D20RulesEngine
         {
             if (Module1.StrChars(name) == null)
                 return 0;
+            // The stats hang on this workspace's own entry of the name, whichever table the key is in.
+            StringTableStr own;
+            Module1.AssignStringRef(&own, Module1.StrChars(name), table);
             // An unknown stat name, or a stat entry with no stat, reads as 0 rather than failing.
-            D20Stat* stat = *(D20Stat**)((byte*)Module1.FindStatEntry(name) + 20);
+            D20Stat* stat = *(D20Stat**)((byte*)Module1.FindStatEntry(&own) + 20);
             return stat == null ? 0 : Module1.GetCharStatValue(this, null, stat, null, null, null);
         }
 

@@ -15,7 +15,7 @@ namespace D20RulesEngine
         public StringTableStr(string str)
         {
             fixed (StringTableStr* self = &this)
-                Module1.AssignStringRef(self, str, Module1.CurrentStringTable);
+                Module1.AssignStringRef(self, str, Module1.ManagedStringTable);
         }
 
         [System.Runtime.CompilerServices.SpecialName]
