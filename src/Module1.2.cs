@@ -47,11 +47,15 @@ internal partial class Module1
 		}
 		if (level == null)
 		{
-			level = character->mCharLevels;
-			if (level == null)
+			// No level asks whether the element is held at any level of the character.
+			for (level = character->mCharLevels; level != null; level = level->mNextLevel)
 			{
-				return false;
+				if ((elem->mLevelRequirements & (1 << level->mLevelNum)) != 0)
+				{
+					return true;
+				}
 			}
+			return false;
 		}
 		// The class id is a bit index into the element's requirement mask. For example, class id 3
 		// tests mask bit 0x8. In C# only the low five bits of the shift count are used.

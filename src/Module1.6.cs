@@ -1327,13 +1327,18 @@ internal unsafe partial class Module1
             DisposeCharString(strings[i]);
         }
         free(strings);
+        FreeElementModifiers(character);
+        free(character);
+    }
+
+    internal static void FreeElementModifiers(D20Character* character)
+    {
         while (((int*)(((sbyte*)(character)) + 576))[0] != 0)
         {
             RulesElementMod* mod = (RulesElementMod*)((int*)(((sbyte*)(character)) + 576))[0];
             ((int*)(((sbyte*)(character)) + 576))[0] = ((int*)(mod))[0];
             free(mod);
         }
-        free(character);
     }
 
     /// <summary>
@@ -1790,7 +1795,7 @@ internal unsafe partial class Module1
     internal static bool AddLevelSpecials(D20Workspace ws, CharLevel* level)
     {
         // Elements put off to this level are applied now, and the next level is added when the
-        // character holds the Level element that follows this one.
+        // character holds the Level element that follows this one, and removed when it does not.
         D20Character* character = ws.character;
         CharElement* due = null;
         CharElement** link = &character->mLevelAffectList;
@@ -1818,12 +1823,27 @@ internal unsafe partial class Module1
                 return false;
             }
         }
-        if (level->mNextLevel == null)
+        RulesElement* next = ws.FindRulesElement((level->mLevelNum + 1).ToString(), ws.StockTypeLevel());
+        bool held = (next != null) && (ws.RulesToCharElement(next) != null);
+        if ((level->mNextLevel == null) && held)
         {
-            RulesElement* next = ws.FindRulesElement((level->mLevelNum + 1).ToString(), ws.StockTypeLevel());
-            if ((next != null) && (ws.RulesToCharElement(next) != null))
+            level->mNextLevel = CreateCharLevel(ws, character, level->mLevelNum + 1, next);
+        }
+        else if ((level->mNextLevel != null) && !held)
+        {
+            // Without the next Level element the levels after this one go, with any history
+            // cutoff among them; elements put off to them stay unplaced.
+            for (CharElement* walk = character->mLevelAffectList; walk != null; walk = walk->mCharElemNext)
             {
-                level->mNextLevel = CreateCharLevel(ws, character, level->mLevelNum + 1, next);
+                walk->mParent = null;
+            }
+            character->mLevelAffectList = null;
+            character->mCharLastLevel = null;
+            while (level->mNextLevel != null)
+            {
+                CharLevel* gone = level->mNextLevel;
+                level->mNextLevel = gone->mNextLevel;
+                DestroyCharLevel(gone, 1u);
             }
         }
         return true;
@@ -1839,10 +1859,11 @@ internal unsafe partial class Module1
 
     internal static void CharacterClearOptions(D20Character* character)
     {
-        // The element lists are rebuilt from the levels, so they start empty and no element is
-        // active until the rebuild reaches it again.
+        // The element lists and the modify rules' values are rebuilt from the levels, so they
+        // start empty and no element is active until the rebuild reaches it again.
         character->mCharElemList = null;
         character->mLevelAffectList = null;
+        FreeElementModifiers(character);
         ClearActiveFlags(character->mKnowledgeLevel);
         for (CharLevel* level = character->mCharLevels; level != null; level = level->mNextLevel)
         {
@@ -2216,12 +2237,14 @@ internal unsafe partial class Module1
     internal static D20StatAdd** AddElementStatAdditions(D20Workspace ws, D20Stat* stat, CharElement* source, RulesElement* elem, RulesElement* held, D20StatAdd** last)
     {
         int levelMin = 0;
-        if (((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0])
+        // A Level element, and a level's own element of user edits (no type), count from their
+        // level on.
+        if ((((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0]) || (((int*)(((sbyte*)(elem)) + 76))[0] == 0))
         {
             levelMin = 32;
             for (CharLevel* level = ws.character->mCharLevels; level != null; level = level->mNextLevel)
             {
-                if (rules_element(level->mNewElements) == elem)
+                if ((rules_element(level->mNewElements) == elem) || (rules_element(level->mChargenOrigClass) == elem))
                 {
                     levelMin = level->mLevelNum;
                 }
@@ -2267,7 +2290,8 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// Rebuilds the stat's additions from the elements the character holds (its element list, one
-    /// entry a rules element) and from the base and enchantment of each equipped loot item.
+    /// entry a rules element), from each level's user edits and from the base and enchantment of
+    /// each equipped loot item.
     /// </summary>
     internal static void BuildStatAdditions(D20Workspace ws, D20Stat* stat)
     {
@@ -2283,6 +2307,10 @@ internal unsafe partial class Module1
             {
                 last = AddElementStatAdditions(ws, stat, chelem, rules_element(chelem), rules_element(chelem), last);
             }
+        }
+        for (CharLevel* level = ws.character->mCharLevels; level != null; level = level->mNextLevel)
+        {
+            last = AddElementStatAdditions(ws, stat, level->mChargenOrigClass, rules_element(level->mChargenOrigClass), null, last);
         }
         for (CharLoot* loot = ws.character->loot.setForUse; loot != null; loot = loot->next)
         {

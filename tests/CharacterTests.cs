@@ -91,6 +91,29 @@ namespace D20RulesEngine.Tests
         }
 
         [Fact]
+        public void ElementsOfALaterLevelAreHeldUntilThatLevelIsTakenBack()
+        {
+            var ws = NewCharacter("Dwarf", "Fighter");
+            Assert.True(ws.AutoUpdate());
+            int hitPoints = ws.GetCharStat("Hit Points");
+            Choice(ws, ws.StockTypeLevel()).Choose(ws, ws.FindRulesElement("2", ws.StockTypeLevel()));
+            Assert.True(ws.Update());
+            RulesElement* hardy = ws.FindRulesElement("Hardy Frame", ws.StockTypeFeat());
+            ws.IterateNeededChoices((M_D20Choice)null, ws.StockTypeFeat(), false).Choose(ws, hardy);
+            Assert.True(ws.Update());
+            Assert.Equal(new[] { "Heavy Blow", "Hardy Frame" }, Elements(ws, ws.StockTypeFeat(), null));
+            Assert.True(ws.HasRulesElement(hardy) && ws.HasRulesElement(ws.FindRulesElement("Heavy Blow", ws.StockTypeFeat())));
+
+            Assert.True(Choice(ws, ws.StockTypeLevel()).Remove(ws));
+            Assert.True(ws.Update());
+            Assert.Equal(1u, ws.Level());
+            Assert.Equal(hitPoints, ws.GetCharStat("Hit Points"));
+            Assert.False(ws.HasRulesElement(hardy));
+            Assert.True(ws.IterateNeededChoices((M_D20Choice)null, ws.StockTypeFeat(), false) == null);
+            ws.Delete();
+        }
+
+        [Fact]
         public void RemovedChoiceTakesItsGrantsAwayAndALostPowerGoesAtItsLevel()
         {
             var ws = NewCharacter("Dwarf", "Fighter");

@@ -80,6 +80,32 @@ namespace D20RulesEngine.Tests
         }
 
         [Fact]
+        public void ModifyRuleGivesItsHolderTheNewFieldValueWhileItHoldsIt()
+        {
+            // A race of the user's own rules file changes what the basic attack uses.
+            string file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(D20Workspace).Assembly.Location), "Rules", "Elfkin.xml");
+            System.IO.File.WriteAllText(file, "<D20Rules game-system=\"Generic\"><RulesElement name=\"Elfkin\" type=\"Race\" internal-id=\"ID_TEST_RACE_ELFKIN\"><rules>" +
+                "<modify name=\"ID_CORE_POWER_BASIC_ATTACK\" type=\"Power\" Field=\"Attack\" value=\"Dexterity vs. Reflex Defense\" /></rules></RulesElement></D20Rules>");
+            D20Workspace ws;
+            try { ws = CharacterTests.NewCharacter("Elfkin", "Fighter"); }
+            finally { System.IO.File.Delete(file); }
+            RulesElement* basic = ws.FindRulesElement("Basic Attack", ws.StockTypePower());
+            Assert.Equal("Dexterity vs. Reflex Defense", ws.RulesElementField(basic, RULE.ATTACK));
+            CharLoot* sword = ws.AddLoot(Item(ws, "Sword"), null, 1, 1, false);
+            Assert.True(ws.Update());
+            using (D20PowerStats stats = ws.PowerStats(sword, basic))
+            {
+                Assert.Equal("Reflex Defense", stats.defense);
+                Assert.Equal("Dexterity", stats.AttBonusName(0));
+                Assert.Equal(1, stats.AttBonus(0));
+            }
+            Assert.True(ws.IterateCharChoices((M_D20Choice)null, ws.StockTypeRace()).Remove(ws));
+            Assert.True(ws.Update());
+            Assert.Equal("Strength vs. Armor Class", ws.RulesElementField(basic, RULE.ATTACK));
+            ws.Delete();
+        }
+
+        [Fact]
         public void CurrencyComputesInGoldSilverAndCopperAndRefusesAMalformedPrice()
         {
             var money = new D20Currency();

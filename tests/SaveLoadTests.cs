@@ -79,6 +79,22 @@ namespace D20RulesEngine.Tests
         }
 
         [Fact]
+        public void StatUserEditCountsFromItsLevelOn()
+        {
+            var ws = Hero();
+            string path = Save(ws);
+            File.WriteAllText(path, File.ReadAllText(path).Replace("</D20Character>", "<UserEdit Level=\"2\" ><statadd name=\"Initiative\" value=\"+3\" /></UserEdit></D20Character>"));
+            var loaded = RulesDatabaseTests.Open();
+            Assert.True(loaded.Load(path));
+            Assert.Equal(ws.GetCharStat("Initiative") + 3, loaded.GetCharStat("Initiative"));
+            Assert.True(ws.History(1) && loaded.History(1));
+            Assert.Equal(ws.GetCharStat("Initiative"), loaded.GetCharStat("Initiative"));
+            File.Delete(path);
+            loaded.Delete();
+            ws.Delete();
+        }
+
+        [Fact]
         public void CampaignSettingMovesOntoAnotherCharacter()
         {
             var ws = Hero();

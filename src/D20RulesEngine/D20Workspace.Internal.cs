@@ -91,6 +91,12 @@ namespace D20RulesEngine
         /// </summary>
         public string RulesElementField(RulesElement* elem, string field)
         {
+            // A modify rule of an element the character holds gives the character's own value.
+            StringTableStr key;
+            Module1.AssignStringRef(&key, field, table);
+            RulesElementMod* mod = Module1.FindElementModifier(character, elem, &key);
+            if (mod != null)
+                return Module1.StrToString((StringTableStr*)((byte*)mod + 12));
             for (int i = 0; i < *(int*)((byte*)elem + 100); i++)
             {
                 if (string.Equals(RulesElementSpecificField(elem, i), field, StringComparison.OrdinalIgnoreCase))
