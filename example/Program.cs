@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using D20RulesEngine;
 
-// A caller of the library: every job once, on the shipped rules files (system "Generic").
+// A caller of the library: the steps of the README's example, on the shipped rules files (system "Generic").
 unsafe class Program
 {
     // Collects what the library writes, as a caller's own output channel does.
@@ -33,7 +33,7 @@ unsafe class Program
     {
         string file = args.Length > 0 ? args[0] : "character.xml";
 
-        // Jobs 1 and 2: open a workspace, load the rules, read an element.
+        // Open a workspace, load the rules, read an element.
         var ws = new D20Workspace("Generic");
         ws.AcquireRights("reader", "secret");
         Console.Write("loading the rules: ");
@@ -44,7 +44,7 @@ unsafe class Program
         Console.WriteLine("Hardy Frame: category " + ws.RulesElementCategory(hardy) + ", prerequisites " + ws.RulesElementPrereqs(hardy));
         Console.WriteLine("a class named Paladin is in the rules: " + (ws.FindRulesElement("Paladin", ws.StockTypeClass()) != null));
 
-        // Jobs 3 and 4: a character, its scores and choices.
+        // A character, its scores and choices.
         ws.Reset();
         uint[] scores = { 16, 14, 13, 11, 10, 12 };
         for (uint i = 0; i < scores.Length; i++)
@@ -65,12 +65,12 @@ unsafe class Program
         Console.WriteLine("complete " + ws.complete + ", legal " + ws.legal);
         Numbers(ws);
 
-        // Job 5: a second level.
+        // A second level.
         ws.IterateCharChoices((M_D20Choice)null, ws.StockTypeLevel()).Choose(ws, ws.FindRulesElement("2", ws.StockTypeLevel()));
         ws.AutoUpdate();
         Console.WriteLine("level " + ws.Level() + ", hit points " + Stat(ws, "Hit Points"));
 
-        // Jobs 7 and 8: loot and a power's numbers.
+        // Loot and a power's numbers.
         ws.SetPerLevelString(RULE.CARRIED_MONEY, 0, "100 gp");
         ws.AutoEquip(true);
         ws.AddLoot(ws.FindRulesElement("Dagger", ws.StockTypeWeapon()), null, 0, -1, false);
@@ -85,7 +85,7 @@ unsafe class Program
         Console.WriteLine("Basic Attack: +" + stats.attack + " vs " + stats.defense + ", damage " + stats.damage + " (" + stats.hit_components.Replace("\n", ", ") + ")");
         Numbers(ws);
 
-        // Jobs 9 and 13: texts, a user edit, notes.
+        // Texts, a user edit, notes.
         ws.SetTextString(RULE.NAME, "Brannoc");
         ws.SetTextString(RULE.USER_NOTE_PREDICATE + "ID_CORE_ARMOR_PADDED", "Patched at the left shoulder.");
         ws.UserEditDropRulesElement(ws.FindRulesElement("Stubborn", ws.StockTypeRacialTrait()), "not this trait");
@@ -95,7 +95,7 @@ unsafe class Program
         foreach (CharacterNote note in ws.characterNotes)
             Console.WriteLine("note: " + note.Category + " / " + note.Name + " / " + note.Text);
 
-        // Job 11: the campaign setting.
+        // The campaign setting.
         ws.CampaignSetting.RestrictElement(ws.FindRulesElement("Wizard", ws.StockTypeClass()));
         var rite = new StringTableStr("Rite of Calm Waters");
         var url = default(StringTableStr);
@@ -105,7 +105,7 @@ unsafe class Program
         uint wizard = ws.RulesElementIndex(ws.FindRulesElement("Wizard", ws.StockTypeClass()));
         Console.WriteLine("Wizard may be chosen in this campaign: " + ws.IterateCharChoices((M_D20Choice)null, ws.StockTypeClass()).Legal(wizard));
 
-        // Job 10: save, load into another workspace, compare.
+        // Save, load into another workspace, compare.
         var io = new D20CharIO();
         fixed (char* name = file)
             Console.WriteLine("saved to " + file + ": " + io.Save(ws, name));
@@ -115,7 +115,7 @@ unsafe class Program
         Console.WriteLine("loaded: " + second.Load(file) + ", name " + second.GetTextString(RULE.NAME) + ", level " + second.Level() +
             ", hit points " + Stat(second, "Hit Points") + " (saved " + Stat(ws, "Hit Points") + ")");
 
-        // Job 12: the campaign setting as text.
+        // The campaign setting as text.
         var collector = new Collector();
         ws.CampaignSetting.ToXML(collector, ws.character, ws.table);
         Console.WriteLine(collector.Text);

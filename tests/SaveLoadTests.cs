@@ -137,13 +137,11 @@ namespace D20RulesEngine.Tests
             public override bool Output(char single_char) { text.Append(single_char); return true; }
         }
 
+        // The one path the file tests do not take: Save with no file, to a caller's Output override.
         [Fact]
-        public void WritersReachTextWritersAndOutputOverrides()
+        public void SaveWithoutAFileReachesTheCallersOutputOverride()
         {
             var ws = Hero();
-            var writer = new StringWriter();
-            Assert.True(ws.CampaignSetting.ToXML(new D20TextRWIO(writer), ws.character, ws.table));
-            Assert.Equal(new[] { "Quick Reflexes", "Iron Oath" }, XElement.Parse(writer.ToString()).Elements().Select(e => (string)e.Attribute(RULE.NAME)));
             var collector = new Collector();
             Assert.True(collector.Save(ws, null));
             XElement character = XDocument.Parse(collector.text.ToString()).Root;

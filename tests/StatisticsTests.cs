@@ -50,6 +50,12 @@ namespace D20RulesEngine.Tests
             ws.set_score(0, 18);
             Assert.Equal(29, ws.score_pointvalue());
             Assert.False(ws.legal_scores());
+            ws.set_score(0, 19);
+            Assert.Equal(-1, ws.score_pointvalue());
+            ws.set_score(0, 16);
+            ws.set_score(4, 8);
+            ws.set_score(5, 8);
+            Assert.Equal(-1, ws.score_pointvalue());
         }
 
         [Fact]
@@ -145,22 +151,6 @@ namespace D20RulesEngine.Tests
             ws.set_score(4, 12);
             ws.Update();
             Assert.Equal(1, ws.GetCharStat("Initiative"));
-        }
-
-        [Fact]
-        public void PointBuyHasItsLimits()
-        {
-            var ws = RulesDatabaseTests.Open();
-            Assert.True(ws.Reset());
-            uint[][] spreads = { new uint[] { 18, 14, 11, 10, 10, 8 }, new uint[] { 10, 10, 10, 10, 10, 8 }, new uint[] { 18, 16, 10, 10, 8, 8 }, new uint[] { 19, 10, 10, 10, 10, 10 } };
-            int[] values = { 22, 0, -1, -1 };
-            for (int s = 0; s < spreads.Length; s++)
-            {
-                for (uint i = 0; i < 6; i++)
-                    ws.set_score(i, spreads[s][i]);
-                Assert.Equal(values[s], ws.score_pointvalue());
-                Assert.Equal(s == 0, ws.legal_scores());
-            }
         }
     }
 }

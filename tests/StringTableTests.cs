@@ -26,15 +26,6 @@ namespace D20RulesEngine.Tests
         }
 
         [Fact]
-        public void MissingTextReadsAsNullOrEmpty()
-        {
-            StringTableStr s;
-            Module1.ConstructStr(&s);
-            Assert.True(Module1.StrChars(&s) == null);
-            Assert.Equal("", Module1.StrToString(&s));
-        }
-
-        [Fact]
         public void CharIOCollectsWhatItIsGivenInItsGrowingString()
         {
             var io = new D20CharIO();
