@@ -50,7 +50,7 @@ internal partial class Module1
 			// No level asks whether the element is held at any level of the character.
 			for (level = character->mCharLevels; level != null; level = level->mNextLevel)
 			{
-				if ((elem->mLevelRequirements & (1 << level->mLevelNum)) != 0)
+				if (IsRulesElementLevelFlagSet(elem, (uint)level->mLevelNum))
 				{
 					return true;
 				}
