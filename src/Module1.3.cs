@@ -551,8 +551,8 @@ internal partial class Module1
     internal static unsafe void ClearLostElements(D20RulesEngine.D20Character* character, D20RulesEngine.CharElement* lose)
     { 
         D20RulesEngine.CharLevel* level;
-        // Stops before mCharLastLevel, so the last level's lists are not cleared here. A null
-        // mCharLastLevel walks the whole chain.
+        // Stops at the history cutoff in mCharLastLevel, the first level left out, as the rebuild's
+        // level walks do. A null mCharLastLevel walks the whole chain.
         for (level = character->mCharLevels; level != (character->mCharLastLevel); level = level->mNextLevel)
         {
             // The knowledge list belongs to the character, not to a level, so it is cleared only

@@ -188,7 +188,7 @@ internal partial class Module1 {
     internal static unsafe std.NodeList.iterator* GetBeginIterator(std.NodeList* c, std.NodeList.iterator* d) {
         // Offset 24 holds the head (sentinel) node. Begin is taken from the head's left link as
         // laid out in this tree.
-        InitIteratorAt(d, *(std.mf._Node**)((nint)c + 24), c);
+        InitIteratorAt(d, *GetHeadLeftLink(c), c);
         return d;
     }
 
@@ -855,10 +855,11 @@ internal partial class Module1 {
     }
 
     /// <summary>
-    /// The index is stored at offset 28 and the minimum at offset 32.
+    /// The element is stored at offset 16, the index at offset 28 and the minimum at offset 32.
     /// </summary>
     internal static unsafe Prereq *CreatePrereqIndexed(RulesDB* db, RulesElement* elem, uint index, uint min) {
         Prereq *c = ewm(db);
+        *(RulesElement**)((nint)c + 16) = elem;
         *(int*)((nint)c + 28) = (int)index;
         *(int*)((nint)c + 32) = (int)min;
         Prereq *d = c;
@@ -1076,7 +1077,7 @@ internal partial class Module1 {
     /// <summary>
     /// The text is trimmed; ',' joins with AND, then " or " joins with OR, and every node keeps
     /// its text at 0. A leaf is "level n" or "nth level" (flag 2, minimum at 36), an ability score
-    /// name and minimum (flag 1, index at 28, minimum at 32), or an element id or name of any type
+    /// name and minimum (flag 1, the score at 16, index at 28, minimum at 32), or an element id or name of any type
     /// (flag 0; an unknown one keeps a null element and is never met). Empty text gives null.
     /// </summary>
     internal static unsafe Prereq* eys(D20Workspace ws, RulesElement* elem, char* text, uint len, int flags) {
@@ -1138,7 +1139,7 @@ internal partial class Module1 {
                     char* name = GetStringPointer((StringTableStr*)((nint)score + 52));
                     if (name != null && _wcsnicmp(name, item, nameLength) == 0 && name[nameLength] == '\0')
                     {
-                        p = CreatePrereqIndexed(ws.db, elem, index, (uint)_wtoi(space + 1));
+                        p = CreatePrereqIndexed(ws.db, score, index, (uint)_wtoi(space + 1));
                         *(sbyte*)((nint)p + 20) = 1;
                         break;
                     }

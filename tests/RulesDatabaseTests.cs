@@ -83,6 +83,7 @@ namespace D20RulesEngine.Tests
             Assert.True(ws.IsPrereq(hardy, ws.FindRulesElement("Dwarf", ws.StockTypeRace())));
             Assert.True(ws.IsPrereq(hardy, ws.FindRulesElement("Fighter", ws.StockTypeClass())));
             Assert.False(ws.IsPrereq(hardy, ws.FindRulesElement("Wizard", ws.StockTypeClass())));
+            Assert.True(ws.IsPrereq(hardy, ws.FindRulesElement("Constitution", ws.StockTypeAbilityScore())));
             Assert.Equal(1, *((byte*)tree + 12));
             Prereq* either = ws.Prereq_left(tree);
             Assert.Equal(0, *((byte*)either + 12));

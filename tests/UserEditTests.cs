@@ -95,6 +95,7 @@ namespace D20RulesEngine.Tests
             Assert.False(ws.DeleteUserEdit(1));
             Assert.True(ws.Update());
             Assert.Equal("first", ws.GetUserEditComment(0));
+            Assert.Equal("", ws.GetUserEditComment(1));
             Assert.DoesNotContain("Stubborn", Elements(ws, ws.StockTypeRacialTrait()));
             Assert.Contains("Stonespeak", Elements(ws, ws.StockTypeLanguage()));
             ws.Delete();
