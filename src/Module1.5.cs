@@ -1077,8 +1077,9 @@ internal partial class Module1 {
     /// <summary>
     /// The text is trimmed; ',' joins with AND, then " or " joins with OR, and every node keeps
     /// its text at 0. A leaf is "level n" or "nth level" (flag 2, minimum at 36), an ability score
-    /// name and minimum (flag 1, the score at 16, index at 28, minimum at 32), or an element id or name of any type
-    /// (flag 0; an unknown one keeps a null element and is never met). Empty text gives null.
+    /// name and minimum (flag 1, the score at 16, index at 28, minimum at 32), or an element id or
+    /// name of any type (flag 0; an unknown one keeps a null element and is never met). Empty text
+    /// gives null.
     /// </summary>
     internal static unsafe Prereq* eys(D20Workspace ws, RulesElement* elem, char* text, uint len, int flags) {
         while (len > 0 && iswspace(*text) != 0)
