@@ -1266,7 +1266,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Parses a category list into the match; the match is real when the list names anything.
     /// </summary>
-    internal static void faj(CategoryMatch* match, StringTableStruct* table, RulesDB* db, char* text)
+    internal static void InitializeCategoryMatch(CategoryMatch* match, StringTableStruct* table, RulesDB* db, char* text)
     {
         ResetCategoryMatch(match);
         InitializeCategory(&match->mValidCat, table, db, text);
@@ -1592,7 +1592,7 @@ internal unsafe partial class Module1
         ((int*)(((sbyte*)(ws.character)) + 24))[0] = 0;
     }
 
-    internal static void efc(CharElement* list, CharElement* lose)
+    internal static void RemoveFromElementTree(CharElement* list, CharElement* lose)
     {
         // Takes lose out of the tree under list.
         if (list == null)
@@ -1607,7 +1607,7 @@ internal unsafe partial class Module1
                 lose->mNextElem = null;
                 return;
             }
-            efc(*link, lose);
+            RemoveFromElementTree(*link, lose);
         }
     }
 
@@ -1988,7 +1988,7 @@ internal unsafe partial class Module1
         return rules_element(choice->mCharElem);
     }
 
-    internal static D20Choice* egz(D20Choice* c, D20Character* character)
+    internal static D20Choice* FindCharacterChoice(D20Choice* c, D20Character* character)
     {
         for (D20Choice* walk = character->mChoices; walk != null; walk = walk->next)
         {

@@ -68,7 +68,7 @@ internal partial class Module1
     }
     internal static unsafe std.MapNodeHost._Node* AllocateLinkBuffer(std.MapBase* c, uint _Count)
     { 
-        return (edm(_Count, (0)));
+        return (AllocateElementLinkNodeMemory(_Count, (0)));
     }
     internal static unsafe void ConstructLinkNodes(std.TreeHandle* c, std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
     { 
@@ -92,7 +92,7 @@ internal partial class Module1
     }
     internal static unsafe std.CompactNodeHost._Node* AllocateStatLinkBuffer(std.CompactTreeBase* c, uint _Count)
     { 
-        return (edq(_Count, (0)));
+        return (AllocateStatLinkNodeMemory(_Count, (0)));
     }
     internal static unsafe void ConstructStatLinkNodes(std.TreeCursor* c, std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
     { 
@@ -116,7 +116,7 @@ internal partial class Module1
     }
     internal static unsafe std.SetNodeHost._Node* AllocateD20StatBuffer(std.SetBase* c, uint _Count)
     { 
-        return (edu(_Count, (0)));
+        return (AllocateCharacterStatNodeMemory(_Count, (0)));
     }
     internal static unsafe void ConstructD20StatNodes(std.IteratorBase* c, std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
     { 
@@ -209,32 +209,32 @@ internal partial class Module1
     }
     internal static unsafe void CopyStringTableStrPointers(std.du* c, D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
     { 
-        edz(_Ptr, _Val);
+        ConstructStringInPlace(_Ptr, _Val);
     }
     internal static unsafe std._Aux_cont* AllocateContainerAux(std.ElementBase* c, uint _Count)
     { 
-        return (eea(_Count, (0)));
+        return (AllocateContainerAuxMemory(_Count, (0)));
     }
-    internal static unsafe std._Aux_cont* eea(uint _Count, int __unnamed001)
+    internal static unsafe std._Aux_cont* AllocateContainerAuxMemory(uint _Count, int __unnamed001)
     { 
         return ((std._Aux_cont*) @new((uint) (_Count * sizeof(std._Aux_cont))));
     }
-    internal static unsafe std.MapNodeHost._Node* edm(uint _Count, int __unnamed001)
+    internal static unsafe std.MapNodeHost._Node* AllocateElementLinkNodeMemory(uint _Count, int __unnamed001)
     { 
         return ((std.MapNodeHost._Node*) @new((uint) (_Count * sizeof(std.MapNodeHost._Node))));
     }
-    internal static unsafe std.CompactNodeHost._Node* edq(uint _Count, int __unnamed001)
+    internal static unsafe std.CompactNodeHost._Node* AllocateStatLinkNodeMemory(uint _Count, int __unnamed001)
     { 
         return ((std.CompactNodeHost._Node*) @new((uint) (_Count * sizeof(std.CompactNodeHost._Node))));
     }
-    internal static unsafe std.SetNodeHost._Node* edu(uint _Count, int __unnamed001)
+    internal static unsafe std.SetNodeHost._Node* AllocateCharacterStatNodeMemory(uint _Count, int __unnamed001)
     { 
         return ((std.SetNodeHost._Node*) @new((uint) (_Count * sizeof(std.SetNodeHost._Node))));
     }
     /// <summary>
     /// Placement copy of a string handle into the slot at _Ptr, as the node pointer copies do.
     /// </summary>
-    internal static unsafe void edz(D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
+    internal static unsafe void ConstructStringInPlace(D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
     { 
         D20RulesEngine.StringTableStr* slot = (D20RulesEngine.StringTableStr*) @new((uint) sizeof(D20RulesEngine.StringTableStr), _Ptr);
         if (slot != null)
@@ -559,10 +559,10 @@ internal partial class Module1
             // once, on the first level.
             if (level == character->mCharLevels)
             {
-                efc((character->mKnowledgeLevel), lose);
+                RemoveFromElementTree((character->mKnowledgeLevel), lose);
             }
-            efc((level->mChargenOrigClass), lose);
-            efc((level->mNewElements), lose);
+            RemoveFromElementTree((level->mChargenOrigClass), lose);
+            RemoveFromElementTree((level->mNewElements), lose);
         }
     }
     internal static unsafe void DisposeCharString(D20RulesEngine.CharString* str)
@@ -800,7 +800,7 @@ internal partial class Module1
     internal static unsafe bool IsChoiceForCharacter(D20RulesEngine.D20Choice* c, D20RulesEngine.D20Character* character)
     { 
         bool result;
-        result = ((egz(c, character)) == (c));
+        result = ((FindCharacterChoice(c, character)) == (c));
         return (result);
     }
     /// <summary>
@@ -823,7 +823,7 @@ internal partial class Module1
             char* colon = wcschr(GetStringPointer(&ch->mInternalRule->mMatchString), ':');
             if (colon != null)
             {
-                faj(match, ws.table, ws.db, colon + 1);
+                InitializeCategoryMatch(match, ws.table, ws.db, colon + 1);
             }
         }
     }

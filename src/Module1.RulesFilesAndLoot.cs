@@ -439,7 +439,7 @@ unsafe partial class Module1
 		for (InternalRule* rule = *(InternalRule**)((byte*)elem + 96); rule != null; rule = *(InternalRule**)rule)
 		{
 			if (*(char**)((byte*)rule + 552) != null)
-				faj((CategoryMatch*)((byte*)rule + 20), table, db, *(char**)((byte*)rule + 552));
+				InitializeCategoryMatch((CategoryMatch*)((byte*)rule + 20), table, db, *(char**)((byte*)rule + 552));
 		}
 	}
 
@@ -1543,7 +1543,7 @@ unsafe partial class Module1
 		return power != null && Array.Exists(ws.RulesElementCategory(power).Split(','), c => c.Trim() == "Basic Attack");
 	}
 
-	internal static string esm(string components)
+	internal static string NormalizeComponentLines(string components)
 	{
 		// One component a line: blank lines and the spaces around each line go.
 		return components == null ? null : string.Join("\n", Array.FindAll(Array.ConvertAll(components.Split('\n'), l => l.Trim()), l => l.Length > 0));

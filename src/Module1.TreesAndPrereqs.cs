@@ -24,7 +24,7 @@ internal partial class Module1 {
     /// pointer is returned either way, so a caller that passes an even d still owns the block.
     /// </summary>
     internal static unsafe void* ReleaseHashTable(std.StdList* c, uint d) {
-        eta(c);
+        DestroyBonusList(c);
         if ((d & 1) != 0)
         {
             delete((void*)c);
@@ -35,7 +35,7 @@ internal partial class Module1 {
     /// <summary>
     /// The list's destructor: the nodes and the head go first, then the container's record.
     /// </summary>
-    internal static unsafe void eta(std.StdList* c) {
+    internal static unsafe void DestroyBonusList(std.StdList* c) {
         ClearHashTable(c);
         DisposeMapHead((std.mb*)c);
     }
@@ -123,8 +123,8 @@ internal partial class Module1 {
     }
 
     internal static void NormalizeComponents(D20PowerStats stats) {
-        stats.hit_components = esm(stats.hit_components);
-        stats.dmg_components = esm(stats.dmg_components);
+        stats.hit_components = NormalizeComponentLines(stats.hit_components);
+        stats.dmg_components = NormalizeComponentLines(stats.dmg_components);
     }
 
     /// <summary>
@@ -168,14 +168,14 @@ internal partial class Module1 {
     }
 
     internal static unsafe void ClearVectorNodes(std.fu* c) {
-        esu((std.NodeList*)c);
+        DestroyKeywordTree((std.NodeList*)c);
     }
 
     /// <summary>
     /// The tree's destructor: the nodes, then the head's three link slots and the head itself,
     /// then the container's record.
     /// </summary>
-    internal static unsafe void esu(std.NodeList* c) {
+    internal static unsafe void DestroyKeywordTree(std.NodeList* c) {
         ClearListNodes(c);
         DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeLeftLink(*(std.mf._Node**)((nint)c + 24)));
         DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeParentLink(*(std.mf._Node**)((nint)c + 24)));
@@ -378,7 +378,7 @@ internal partial class Module1 {
     /// <summary>
     /// A new head node: null links, black (1), and not yet marked as the sentinel.
     /// </summary>
-    internal static unsafe std.mf._Node* euo(std.NodeList* c) {
+    internal static unsafe std.mf._Node* AllocateKeywordTreeHead(std.NodeList* c) {
         std.mf._Node* node = AllocateListNode((std.mj*)((nint)c + 12), 1u);
         std.mf._Node* link = null;
         ConstructNodeSlot((std.mk*)((nint)c + 16), GetNodeLeftLink(node), &link);
@@ -390,7 +390,7 @@ internal partial class Module1 {
     }
 
     internal static unsafe void InitializeListHead(std.NodeList* c) {
-        *(std.mf._Node**)((nint)c + 24) = euo(c);
+        *(std.mf._Node**)((nint)c + 24) = AllocateKeywordTreeHead(c);
         *GetNodeIsNilFlag(*(std.mf._Node**)((nint)c + 24)) = 1;
         *GetRootLink(c) = *(std.mf._Node**)((nint)c + 24);
         *GetHeadLeftLink(c) = *(std.mf._Node**)((nint)c + 24);
@@ -554,11 +554,11 @@ internal partial class Module1 {
     }
 
     internal static unsafe std.mg._Node* AllocateTreeNodes(std.ml* c, uint _Count) {
-        std.mg._Node* d = evx(_Count, 0);
+        std.mg._Node* d = AllocateBonusListNodeMemory(_Count, 0);
         return d;
     }
 
-    internal static unsafe std.mg._Node* evx(uint _Count, int __unnamed001) {
+    internal static unsafe std.mg._Node* AllocateBonusListNodeMemory(uint _Count, int __unnamed001) {
         return (std.mg._Node*)@new((uint)(_Count * sizeof(std.mg._Node)));
     }
 
@@ -584,11 +584,11 @@ internal partial class Module1 {
     }
 
     internal static unsafe std.mf._Node* AllocateListNode(std.mj* c, uint _Count) {
-        std.mf._Node* d = ewc(_Count, 0);
+        std.mf._Node* d = AllocateKeywordTreeNodeMemory(_Count, 0);
         return d;
     }
 
-    internal static unsafe std.mf._Node* ewc(uint _Count, int __unnamed001) {
+    internal static unsafe std.mf._Node* AllocateKeywordTreeNodeMemory(uint _Count, int __unnamed001) {
         return (std.mf._Node*)@new((uint)(_Count * sizeof(std.mf._Node)));
     }
 
@@ -818,7 +818,7 @@ internal partial class Module1 {
     /// means AND.
     /// </summary>
     internal static unsafe Prereq *CreatePrereqBinary(RulesDB* db, Prereq* left, Prereq* right, bool @and) {
-        Prereq *c = ewm(db);
+        Prereq *c = AllocatePrereq(db);
         *(Prereq**)((nint)c + 4) = left;
         *(Prereq**)((nint)c + 8) = right;
         *(bool*)((nint)c + 12) = @and;
@@ -827,12 +827,12 @@ internal partial class Module1 {
     }
 
     internal static unsafe LineParse* ParseLine(LineParse* c, char* input, char sep) {
-        ewo(c, input, wcslen(input), sep);
+        FillLineParse(c, input, wcslen(input), sep);
         return c;
     }
 
     internal static unsafe LineParse* ParseLine(LineParse* c, char *input, uint len, char sep) {
-        ewo(c, input, len, sep);
+        FillLineParse(c, input, len, sep);
         return c;
     }
 
@@ -841,7 +841,7 @@ internal partial class Module1 {
     /// unchanged and elem is not added.
     /// </summary>
     internal static unsafe Prereq *AppendPrereqElement(RulesDB* db, Prereq *thisItem, RulesElement* elem) {
-        Prereq *prereq = ewm(db);
+        Prereq *prereq = AllocatePrereq(db);
         Prereq *c;
         if (prereq == null) {
             c = thisItem;
@@ -858,7 +858,7 @@ internal partial class Module1 {
     /// The element is stored at offset 16, the index at offset 28 and the minimum at offset 32.
     /// </summary>
     internal static unsafe Prereq *CreatePrereqIndexed(RulesDB* db, RulesElement* elem, uint index, uint min) {
-        Prereq *c = ewm(db);
+        Prereq *c = AllocatePrereq(db);
         *(RulesElement**)((nint)c + 16) = elem;
         *(int*)((nint)c + 28) = (int)index;
         *(int*)((nint)c + 32) = (int)min;
@@ -867,7 +867,7 @@ internal partial class Module1 {
     }
 
     internal static unsafe Prereq *ParsePrereqText(D20Workspace ws, RulesElement* elem, char *text) {
-        Prereq *d = eys(ws, elem, text, wcslen(text), 0);
+        Prereq *d = ParsePrereqTextWithLength(ws, elem, text, wcslen(text), 0);
         return d;
     }
 
@@ -885,9 +885,9 @@ internal partial class Module1 {
         else
         {
             uint firstLength = (uint)(c - text);
-            if (exf(ws, text, firstLength) && exg(ws, c + 1, wcslen(c + 1)))
+            if (IsPrereqPairFirstValid(ws, text, firstLength) && IsPrereqPairSecondValid(ws, c + 1, wcslen(c + 1)))
             {
-                p_0 = CreatePrereqBinary(ws.db, eys(ws, elem, text, firstLength, 0), eys(ws, elem, c + 1, wcslen(c + 1), 0), true);
+                p_0 = CreatePrereqBinary(ws.db, ParsePrereqTextWithLength(ws, elem, text, firstLength, 0), ParsePrereqTextWithLength(ws, elem, c + 1, wcslen(c + 1), 0), true);
             } else {
                 p_0 = null;
             }
@@ -912,14 +912,14 @@ internal partial class Module1 {
             {
                 continue;
             }
-            result = ews(ws, iter, false, result, 0);
+            result = JoinPrereqElement(ws, iter, false, result, 0);
         }
         return result;
     }
 
     /// <summary>
     /// A null list always passes. A node with a left child is binary and is short-circuited on the
-    /// flag at 12: AND stops at the first false and OR stops at the first true. Leaves go to eyz.
+    /// flag at 12: AND stops at the first false and OR stops at the first true. Leaves go to CheckPrereqLeaf.
     /// </summary>
     internal static unsafe bool CheckPrereqList(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* list) {
         if (list == null)
@@ -938,7 +938,7 @@ internal partial class Module1 {
                 return true;
             return CheckPrereqList(ws, level, elem, *(Prereq**)((nint)list + 8));
         }
-        return eyz(ws, level, elem, list);
+        return CheckPrereqLeaf(ws, level, elem, list);
     }
 
     /// <summary>
@@ -968,7 +968,7 @@ internal partial class Module1 {
                 result = CheckPrereqListWithReason(ws, level, elem, *(Prereq**)((nint)list + 8), reason);
             }
         } else {
-            result = eyz(ws, level, elem, list);
+            result = CheckPrereqLeaf(ws, level, elem, list);
         }
         if (!result && GetStringPointer(reason) == null && GetStringPointer((StringTableStr*)list) != null)
         {
@@ -1015,7 +1015,7 @@ internal partial class Module1 {
     }
 
     internal static unsafe RulesElement* FindChildOfType(RulesElement* parent, D20Type* type) {
-        RulesElement *c = ezm(*(Prereq**)((nint)parent + 80), type);
+        RulesElement *c = FindPrereqElementOfType(*(Prereq**)((nint)parent + 80), type);
         return c;
     }
 
@@ -1064,14 +1064,14 @@ internal partial class Module1 {
 
     // Prerequisites
 
-    internal static unsafe Prereq* ewm(RulesDB* db) {
+    internal static unsafe Prereq* AllocatePrereq(RulesDB* db) {
         return (Prereq*)calloc(1, 40);
     }
 
     /// <summary>
     /// LineParse holds nothing and nothing reads it, so there is nothing to fill in.
     /// </summary>
-    internal static unsafe void ewo(LineParse* c, char* input, uint len, char sep) {
+    internal static unsafe void FillLineParse(LineParse* c, char* input, uint len, char sep) {
     }
 
     /// <summary>
@@ -1081,7 +1081,7 @@ internal partial class Module1 {
     /// name of any type (flag 0; an unknown one keeps a null element and is never met). Empty text
     /// gives null.
     /// </summary>
-    internal static unsafe Prereq* eys(D20Workspace ws, RulesElement* elem, char* text, uint len, int flags) {
+    internal static unsafe Prereq* ParsePrereqTextWithLength(D20Workspace ws, RulesElement* elem, char* text, uint len, int flags) {
         while (len > 0 && iswspace(*text) != 0)
         {
             text++;
@@ -1109,8 +1109,8 @@ internal partial class Module1 {
         Prereq* p;
         if (i + skip <= len)
         {
-            Prereq* left = eys(ws, elem, text, i, flags);
-            Prereq* right = eys(ws, elem, text + i + skip, len - i - skip, flags);
+            Prereq* left = ParsePrereqTextWithLength(ws, elem, text, i, flags);
+            Prereq* right = ParsePrereqTextWithLength(ws, elem, text + i + skip, len - i - skip, flags);
             if (left == null || right == null)
                 return left == null ? right : left;
             p = CreatePrereqBinary(ws.db, left, right, isAnd);
@@ -1125,7 +1125,7 @@ internal partial class Module1 {
                 if ((_wcsnicmp(item, levelWord, 6) == 0 && IsWholeNumber(item + 6)) ||
                     (len > 6 && iswdigit(*item) != 0 && _wcsicmp(item + len - 6, levelSuffix) == 0))
                 {
-                    p = ewm(ws.db);
+                    p = AllocatePrereq(ws.db);
                     *(sbyte*)((nint)p + 20) = 2;
                     *(int*)((nint)p + 36) = _wtoi(iswdigit(*item) != 0 ? item : item + 6);
                 }
@@ -1148,7 +1148,7 @@ internal partial class Module1 {
                 }
             }
             if (p == null)
-                p = ews(ws, FindRulesElement(ws, item, null), false, null, 0);
+                p = JoinPrereqElement(ws, FindRulesElement(ws, item, null), false, null, 0);
         }
         StringTableSetCopy((StringTableStr*)p, text, len, ws.table);
         return p;
@@ -1165,23 +1165,23 @@ internal partial class Module1 {
     /// <summary>
     /// The first half of a prerequisite pair must name a rules element (internal-id or name).
     /// </summary>
-    internal static unsafe bool exf(D20Workspace ws, char* text, uint len) {
+    internal static unsafe bool IsPrereqPairFirstValid(D20Workspace ws, char* text, uint len) {
         return FindRulesElement(ws, GetEntryTextWithLength(ws.table, text, len), null) != null;
     }
 
     /// <summary>
     /// The second half of a prerequisite pair must name a rules element too.
     /// </summary>
-    internal static unsafe bool exg(D20Workspace ws, char* text, uint len) {
-        return exf(ws, text, len);
+    internal static unsafe bool IsPrereqPairSecondValid(D20Workspace ws, char* text, uint len) {
+        return IsPrereqPairFirstValid(ws, text, len);
     }
 
     /// <summary>
     /// Makes a plain element leaf and joins it to thisItem (AND when flag is set, else OR); with no
     /// tree the leaf is the tree. index is not used.
     /// </summary>
-    internal static unsafe Prereq* ews(D20Workspace ws, RulesElement* elem, bool flag, Prereq* thisItem, int index) {
-        Prereq* leaf = ewm(ws.db);
+    internal static unsafe Prereq* JoinPrereqElement(D20Workspace ws, RulesElement* elem, bool flag, Prereq* thisItem, int index) {
+        Prereq* leaf = AllocatePrereq(ws.db);
         *(RulesElement**)((nint)leaf + 16) = elem;
         if (thisItem == null)
             return leaf;
@@ -1193,7 +1193,7 @@ internal partial class Module1 {
     /// level (the latest one when level is null) reaches the minimum at 36. Otherwise the
     /// character must hold the element at 16. With no character nothing is met.
     /// </summary>
-    internal static unsafe bool eyz(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* leaf) {
+    internal static unsafe bool CheckPrereqLeaf(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* leaf) {
         if (ws.character == null)
             return false;
         switch (*(sbyte*)((nint)leaf + 20))
@@ -1212,13 +1212,13 @@ internal partial class Module1 {
     /// <summary>
     /// Depth first, left before right: the first leaf element whose type (at 76) is type.
     /// </summary>
-    internal static unsafe RulesElement* ezm(Prereq* p, D20Type* type) {
+    internal static unsafe RulesElement* FindPrereqElementOfType(Prereq* p, D20Type* type) {
         if (p == null)
             return null;
         RulesElement* e = *(RulesElement**)((nint)p + 16);
         if (e != null && *(D20Type**)((nint)e + 76) == type)
             return e;
-        e = ezm(*(Prereq**)((nint)p + 4), type);
-        return e != null ? e : ezm(*(Prereq**)((nint)p + 8), type);
+        e = FindPrereqElementOfType(*(Prereq**)((nint)p + 4), type);
+        return e != null ? e : FindPrereqElementOfType(*(Prereq**)((nint)p + 8), type);
     }
 }

@@ -102,7 +102,7 @@ namespace D20RulesEngine.Tests
             Assert.False(Module1.IsInCategory(ws.FindRulesElement("Quick Reflexes", ws.StockTypeFeat()), combat));
             CategoryMatch match;
             fixed (char* text = "!Combat|General")
-                Module1.faj(&match, ws.table, ws.db, text);
+                Module1.InitializeCategoryMatch(&match, ws.table, ws.db, text);
             Assert.Equal(2, match.mValidCat.mCatLen);
             Assert.Equal(3, match.mValidCat.mValue[0]);
             Assert.True(Module1.MatchesCategory(&match));
