@@ -17,25 +17,25 @@ internal partial class Module1
         c->mNode = *GetStatAdditionListHead(c->mNode);
         return (c);
     }
-    internal static unsafe std.ej._Node* GetIteratorNode(std.StatAdditionList.StatAdditionIteratorBase* c)
+    internal static unsafe std.StatAdditionNodeHost._Node* GetIteratorNode(std.StatAdditionList.StatAdditionIteratorBase* c)
     { 
-        return ((std.ej._Node*)c->mNode);
+        return (c->mNode);
     }
-    internal static unsafe void DeallocateNode(std.ep* c, std.ei._Node* _Ptr)
+    internal static unsafe void DeallocateNode(std.ListNodeAllocator* c, std.ListNodeHost._Node* _Ptr)
     { 
-        DestroyEiNode(_Ptr);
+        StringNodeNoOp(_Ptr);
     }
     internal static unsafe uint GetElementListMaxSize(std.StatAdditionList* c)
     { 
-        return (GetDefaultMaxSizeEa(&c->mValueAllocator));
+        return (GetStatAdditionValueMaxSize(&c->mValueAllocator));
     }
-    internal static unsafe void CopyStatAddPointers(std.ea* c, D20RulesEngine.D20StatAdd** _Ptr, D20RulesEngine.D20StatAdd** _Val)
+    internal static unsafe void CopyStatAddPointers(std.StatAdditionValueAllocator* c, D20RulesEngine.D20StatAdd** _Ptr, D20RulesEngine.D20StatAdd** _Val)
     { 
         AllocateStatAddPointers(_Ptr, _Val);
     }
-    internal static unsafe void ReleaseListNode(std.er* c, std.ej._Node* _Ptr)
+    internal static unsafe void ReleaseListNode(std.StatAdditionNodeAllocator* c, std.StatAdditionNodeHost._Node* _Ptr)
     { 
-        DestroyEjNode(_Ptr);
+        StatAdditionNodeNoOp(_Ptr);
     }
     /// <summary>
     /// Moves back one node. Landing on the head means the iterator stepped back past the first
@@ -47,7 +47,7 @@ internal partial class Module1
         {
             _invalid_parameter_noinfo();
         }
-        c->mNode = *(std.ei._Node**) GetStringNodePrevious((std.ListNodeHost._Node*) c->mNode);
+        c->mNode = *GetStringNodePrevious(c->mNode);
         if (c->mNode == ((std.ListBase*) GetIteratorContainer((std._Iterator_base_aux*) c))->mHead)
         {
             _invalid_parameter_noinfo();
@@ -56,7 +56,7 @@ internal partial class Module1
     }
     internal static unsafe uint GetCharElemLinkMaxSize(std.ElementLinkList* c)
     { 
-        return (GetDefaultMaxSizeHz(&c->mValueAllocator));
+        return (GetElementLinkValueMaxSize(&c->mValueAllocator));
     }
     internal static unsafe void CopyCharElemLinkPointers(std.KeyOffset* c, D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
     { 
@@ -72,15 +72,15 @@ internal partial class Module1
     }
     internal static unsafe void ConstructLinkNodes(std.TreeHandle* c, std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
     { 
-        ConstructHqNodePointers(_Ptr, _Val);
+        ConstructElementLinkNodePointer(_Ptr, _Val);
     }
     internal static unsafe void DestroyLinkNodes(std.TreeHandle* c, std.MapNodeHost._Node** _Ptr)
     { 
-        DestroyHqNodes(_Ptr);
+        DestroyElementLinkNodePointer(_Ptr);
     }
     internal static unsafe uint GetCharStatLinkMaxSize(std.MapTree* c)
     { 
-        return (GetDefaultMaxSizeIi(&c->mValueAllocator));
+        return (GetStatLinkValueMaxSize(&c->mValueAllocator));
     }
     internal static unsafe void CopyCharStatLinkPointers(std.TreeIterator* c, D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
     { 
@@ -96,15 +96,15 @@ internal partial class Module1
     }
     internal static unsafe void ConstructStatLinkNodes(std.TreeCursor* c, std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
     { 
-        ConstructHrNodePointers(_Ptr, _Val);
+        ConstructStatLinkNodePointer(_Ptr, _Val);
     }
     internal static unsafe void DestroyStatLinkNodes(std.TreeCursor* c, std.CompactNodeHost._Node** _Ptr)
     { 
-        DestroyHrNodes(_Ptr);
+        DestroyStatLinkNodePointer(_Ptr);
     }
     internal static unsafe uint GetD20StatMaxSize(std.CharacterStatList* c)
     { 
-        return (GetDefaultMaxSizeIr(&c->mValueAllocator));
+        return (GetCharacterStatValueMaxSize(&c->mValueAllocator));
     }
     internal static unsafe void CopyD20StatPointers(std.NodeOffset* c, D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
     { 
@@ -120,11 +120,11 @@ internal partial class Module1
     }
     internal static unsafe void ConstructD20StatNodes(std.IteratorBase* c, std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
     { 
-        ConstructHsNodePointers(_Ptr, _Val);
+        ConstructCharacterStatNodePointer(_Ptr, _Val);
     }
     internal static unsafe void DestroyD20StatNodes(std.IteratorBase* c, std.SetNodeHost._Node** _Ptr)
     { 
-        DestroyHsNodes(_Ptr);
+        DestroyCharacterStatNodePointer(_Ptr);
     }
     /// <summary>
     /// Steps first and then checks. Unlike IncrementIterator, reaching the head after the step is
@@ -147,7 +147,7 @@ internal partial class Module1
     /// The branch always picks 1073741823, which is 2^30 - 1, because the constant test is always
     /// true. The fallback of 1 never runs.
     /// </summary>
-    internal static unsafe uint GetDefaultMaxSizeEa(std.ea* c)
+    internal static unsafe uint GetStatAdditionValueMaxSize(std.StatAdditionValueAllocator* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -160,11 +160,11 @@ internal partial class Module1
         }
         return (result);
     }
-    internal static unsafe std.ei._Node* GetDlNode(std.ListContainer.ListIteratorBase* c)
+    internal static unsafe std.ListNodeHost._Node* GetStringIteratorNode(std.ListContainer.ListIteratorBase* c)
     { 
         return (c->mNode);
     }
-    internal static unsafe uint GetDefaultMaxSizeHz(std.KeyOffset* c)
+    internal static unsafe uint GetElementLinkValueMaxSize(std.KeyOffset* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -177,7 +177,7 @@ internal partial class Module1
         }
         return (result);
     }
-    internal static unsafe uint GetDefaultMaxSizeIi(std.TreeIterator* c)
+    internal static unsafe uint GetStatLinkValueMaxSize(std.TreeIterator* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -190,7 +190,7 @@ internal partial class Module1
         }
         return (result);
     }
-    internal static unsafe uint GetDefaultMaxSizeIr(std.NodeOffset* c)
+    internal static unsafe uint GetCharacterStatValueMaxSize(std.NodeOffset* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -205,9 +205,9 @@ internal partial class Module1
     }
     internal static unsafe uint GetStringTableMaxSize(std.ListContainer* c)
     { 
-        return (GetDefaultMaxSizeDu(&c->mValueAllocator));
+        return (GetStringValueMaxSize(&c->mValueAllocator));
     }
-    internal static unsafe void CopyStringTableStrPointers(std.du* c, D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
+    internal static unsafe void CopyStringTableStrPointers(std.StringValueAllocator* c, D20RulesEngine.StringTableStr* _Ptr, D20RulesEngine.StringTableStr* _Val)
     { 
         ConstructStringInPlace(_Ptr, _Val);
     }
@@ -242,7 +242,7 @@ internal partial class Module1
             AssignStringRef(slot, _Val);
         }
     }
-    internal static unsafe uint GetDefaultMaxSizeDu(std.du* c)
+    internal static unsafe uint GetStringValueMaxSize(std.StringValueAllocator* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -255,7 +255,7 @@ internal partial class Module1
         }
         return (result);
     }
-    internal static unsafe std.eq* ProjectToSelf(std.eq* c, std.du* d)
+    internal static unsafe std.ListNodePointerAllocator* RebindListNodePointerAllocator(std.ListNodePointerAllocator* c, std.StringValueAllocator* d)
     { 
         return (c);
     }
@@ -263,40 +263,40 @@ internal partial class Module1
     /// Placement construction. It writes *_Val into the storage at _Ptr, and only if the placement
     /// returned a non-null slot.
     /// </summary>
-    internal static unsafe void AllocateEiNodePointer(std.ei._Node** _Ptr, std.ei._Node** _Val)
+    internal static unsafe void ConstructStringNodePointer(std.ListNodeHost._Node** _Ptr, std.ListNodeHost._Node** _Val)
     { 
-        std.ei._Node** slot = (std.ei._Node**) @new((uint) sizeof(std.ei._Node*), _Ptr);
+        std.ListNodeHost._Node** slot = (std.ListNodeHost._Node**) @new((uint) sizeof(std.ListNodeHost._Node*), _Ptr);
         if (slot != null)
         {
             *slot = *_Val;
         }
     }
-    internal static unsafe void DeallocateEiNodePointer(std.ei._Node** _Ptr)
+    internal static unsafe void DestroyStringNodePointer(std.ListNodeHost._Node** _Ptr)
     { 
     }
-    internal static unsafe std.es* ReturnEsContainer(std.es* c, std.ea* d)
+    internal static unsafe std.StatAdditionNodePointerAllocator* RebindStatAdditionNodePointerAllocator(std.StatAdditionNodePointerAllocator* c, std.StatAdditionValueAllocator* d)
     { 
         return (c);
     }
-    internal static unsafe void AllocateEjNodePointer(std.ej._Node** _Ptr, std.ej._Node** _Val)
+    internal static unsafe void ConstructStatAdditionNodePointer(std.StatAdditionNodeHost._Node** _Ptr, std.StatAdditionNodeHost._Node** _Val)
     { 
-        std.ej._Node** slot = (std.ej._Node**) @new((uint) sizeof(std.ej._Node*), _Ptr);
+        std.StatAdditionNodeHost._Node** slot = (std.StatAdditionNodeHost._Node**) @new((uint) sizeof(std.StatAdditionNodeHost._Node*), _Ptr);
         if (slot != null)
         {
             *slot = *_Val;
         }
     }
-    internal static unsafe void DeallocateEjNodePointer(std.ej._Node** _Ptr)
+    internal static unsafe void DestroyStatAdditionNodePointer(std.StatAdditionNodeHost._Node** _Ptr)
     { 
     }
-    internal static unsafe std.ep* ReturnEpContainer(std.ep* c, std.du* d)
+    internal static unsafe std.ListNodeAllocator* RebindListNodeAllocator(std.ListNodeAllocator* c, std.StringValueAllocator* d)
     { 
         return (c);
     }
-    internal static unsafe void DestroyEiNode(std.ei._Node* _Ptr)
+    internal static unsafe void StringNodeNoOp(std.ListNodeHost._Node* _Ptr)
     { 
     }
-    internal static unsafe std.er* ReturnErContainer(std.er* c, std.ea* d)
+    internal static unsafe std.StatAdditionNodeAllocator* RebindStatAdditionNodeAllocator(std.StatAdditionNodeAllocator* c, std.StatAdditionValueAllocator* d)
     { 
         return (c);
     }
@@ -308,7 +308,7 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void DestroyEjNode(std.ej._Node* _Ptr)
+    internal static unsafe void StatAdditionNodeNoOp(std.StatAdditionNodeHost._Node* _Ptr)
     { 
     }
     internal static unsafe void AllocateCharElemLinkPointers(D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
@@ -319,7 +319,7 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void ConstructHqNodePointers(std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
+    internal static unsafe void ConstructElementLinkNodePointer(std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
     { 
         std.MapNodeHost._Node** slot = (std.MapNodeHost._Node**) @new((uint) sizeof(std.MapNodeHost._Node*), _Ptr);
         if (slot != null)
@@ -327,7 +327,7 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void DestroyHqNodes(std.MapNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyElementLinkNodePointer(std.MapNodeHost._Node** _Ptr)
     { 
     }
     internal static unsafe void AllocateCharStatLinkPointers(D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
@@ -338,7 +338,7 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void ConstructHrNodePointers(std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
+    internal static unsafe void ConstructStatLinkNodePointer(std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
     { 
         std.CompactNodeHost._Node** slot = (std.CompactNodeHost._Node**) @new((uint) sizeof(std.CompactNodeHost._Node*), _Ptr);
         if (slot != null)
@@ -346,7 +346,7 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void DestroyHrNodes(std.CompactNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyStatLinkNodePointer(std.CompactNodeHost._Node** _Ptr)
     { 
     }
     internal static unsafe void AllocateD20StatPointers(D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
@@ -357,7 +357,7 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void ConstructHsNodePointers(std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
+    internal static unsafe void ConstructCharacterStatNodePointer(std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
     { 
         std.SetNodeHost._Node** slot = (std.SetNodeHost._Node**) @new((uint) sizeof(std.SetNodeHost._Node*), _Ptr);
         if (slot != null)
@@ -365,14 +365,14 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void DestroyHsNodes(std.SetNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyCharacterStatNodePointer(std.SetNodeHost._Node** _Ptr)
     { 
     }
-    internal static unsafe std.ElementBase* ReturnEoContainer(std.ElementBase* c, std.du* d)
+    internal static unsafe std.ElementBase* RebindStringAuxAllocator(std.ElementBase* c, std.StringValueAllocator* d)
     { 
         return (c);
     }
-    internal static unsafe std.ElementBase* ReturnEoContainerFromEa(std.ElementBase* c, std.ea* d)
+    internal static unsafe std.ElementBase* RebindStatAdditionAuxAllocator(std.ElementBase* c, std.StatAdditionValueAllocator* d)
     { 
         return (c);
     }
@@ -583,16 +583,16 @@ internal partial class Module1
         }
         return (c);
     }
-    internal static unsafe void* DisposeHnObject(std.CharacterStatList* c, uint d)
+    internal static unsafe void* DisposeCharacterStatList(std.CharacterStatList* c, uint d)
     { 
-        ResetHnContainer(c);
+        ClearCharacterStatList(c);
         if ((d & 1u) != (0u))
         {
             delete(c);
         }
         return (c);
     }
-    internal static unsafe void* DisposeHkObject(std.MapTree* c, uint d)
+    internal static unsafe void* DisposeStatLinkList(std.MapTree* c, uint d)
     { 
         ClearNodeTree(c);
         if ((d & 1u) != (0u))
@@ -601,9 +601,9 @@ internal partial class Module1
         }
         return (c);
     }
-    internal static unsafe void* DisposeHhObject(std.ElementLinkList* c, uint d)
+    internal static unsafe void* DisposeElementLinkList(std.ElementLinkList* c, uint d)
     { 
-        ResetHhContainer(c);
+        ClearElementLinkList(c);
         if ((d & 1u) != (0u))
         {
             delete(c);
@@ -896,39 +896,39 @@ internal partial class Module1
             }
         }
     }
-    internal static unsafe void DestroyJfBase(std.jf* c)
+    internal static unsafe void DestroyCharacterStatValue(std.CharacterStatValue* c)
     {
-        DestroyJiBase((std.ji*) c);
+        DestroyCharacterStatNodeStorage((std.CharacterStatNodeStorage*) c);
     }
-    internal static unsafe void DestroyJgBase(std.jg* c)
+    internal static unsafe void DestroyElementLinkValue(std.ElementLinkValue* c)
     {
-        DestroyJjBase((std.jj*) c);
+        DestroyElementLinkNodeStorage((std.ElementLinkNodeStorage*) c);
     }
-    internal static unsafe void DestroyJhBase(std.jh* c)
+    internal static unsafe void DestroyStatLinkValue(std.StatLinkValue* c)
     {
-        DestroyJkBase((std.jk*) c);
+        DestroyStatLinkNodeStorage((std.StatLinkNodeStorage*) c);
     }
-    internal static unsafe void DestroyJiBase(std.ji* c)
+    internal static unsafe void DestroyCharacterStatNodeStorage(std.CharacterStatNodeStorage* c)
     {
-        DestroyHsObject((std.SetNodeHost*) c);
+        DestroyCharacterStatNodeHost((std.SetNodeHost*) c);
     }
-    internal static unsafe void DestroyJjBase(std.jj* c)
+    internal static unsafe void DestroyElementLinkNodeStorage(std.ElementLinkNodeStorage* c)
     {
-        DestroyHqObject((std.MapNodeHost*) c);
+        DestroyElementLinkNodeHost((std.MapNodeHost*) c);
     }
-    internal static unsafe void DestroyJkBase(std.jk* c)
+    internal static unsafe void DestroyStatLinkNodeStorage(std.StatLinkNodeStorage* c)
     {
-        DestroyHrObject((std.CompactNodeHost*) c);
+        DestroyStatLinkNodeHost((std.CompactNodeHost*) c);
     }
-    internal static unsafe void DestroyHsObject(std.SetNodeHost* c)
-    {
-        DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
-    }
-    internal static unsafe void DestroyHqObject(std.MapNodeHost* c)
+    internal static unsafe void DestroyCharacterStatNodeHost(std.SetNodeHost* c)
     {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
-    internal static unsafe void DestroyHrObject(std.CompactNodeHost* c)
+    internal static unsafe void DestroyElementLinkNodeHost(std.MapNodeHost* c)
+    {
+        DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
+    }
+    internal static unsafe void DestroyStatLinkNodeHost(std.CompactNodeHost* c)
     {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
@@ -937,7 +937,7 @@ internal partial class Module1
     /// itself. The head must be released last because the link accessors read from it. mHead is
     /// null afterward.
     /// </summary>
-    internal static unsafe void ResetHnContainer(std.CharacterStatList* c)
+    internal static unsafe void ClearCharacterStatList(std.CharacterStatList* c)
     {
         ClearFirstTree(c);
         DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeLink(c->m_headnode));
@@ -945,19 +945,19 @@ internal partial class Module1
         DeallocateD20StatBuffer(&c->mNodeAllocator, c->m_headnode, (1u));
         c->m_headnode = null;
     }
-    internal static unsafe std.NodeOffset* ReturnIrContainer(std.NodeOffset* c)
+    internal static unsafe std.NodeOffset* InitCharacterStatValueAllocator(std.NodeOffset* c)
     {
         return (c);
     }
     [System.Runtime.CompilerServices.SpecialName]
-    internal static unsafe std.NodeOffset* ReturnIrContainerPair(std.NodeOffset* c, std.NodeOffset* d)
+    internal static unsafe std.NodeOffset* CopyCharacterStatValueAllocator(std.NodeOffset* c, std.NodeOffset* d)
     {
         return (c);
     }
     /// <summary>
-    /// Uses the same teardown order as ResetHnContainer, applied to the element link tree.
+    /// Uses the same teardown order as ClearCharacterStatList, applied to the element link tree.
     /// </summary>
-    internal static unsafe void ResetHhContainer(std.ElementLinkList* c)
+    internal static unsafe void ClearElementLinkList(std.ElementLinkList* c)
     {
         ClearSecondTree(c);
         DestroyLinkNodes(&c->mPointerAllocator, GetListNodeLink(c->m_headnode));
@@ -965,12 +965,12 @@ internal partial class Module1
         DeallocateLinkBuffer(&c->mNodeAllocator, c->m_headnode, (1u));
         c->m_headnode = null;
     }
-    internal static unsafe std.KeyOffset* ReturnHzContainer(std.KeyOffset* c)
+    internal static unsafe std.KeyOffset* InitElementLinkValueAllocator(std.KeyOffset* c)
     {
         return (c);
     }
     [System.Runtime.CompilerServices.SpecialName]
-    internal static unsafe std.KeyOffset* ReturnHzContainerPair(std.KeyOffset* c, std.KeyOffset* d)
+    internal static unsafe std.KeyOffset* CopyElementLinkValueAllocator(std.KeyOffset* c, std.KeyOffset* d)
     {
         return (c);
     }

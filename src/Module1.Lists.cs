@@ -894,7 +894,7 @@ internal partial class Module1
 			// The next pointer is read before the node is freed, because freeing makes the node's
 			// links unreadable.
 			std.ListNodeHost._Node* v2 = *GetStringNodeNext(v1);
-			DeallocateNode((std.ep*)&c->m_alnode, (std.ei._Node*)v1);
+			DeallocateNode(&c->m_alnode, v1);
 			FreeListNode(&c->m_alnode, v1, 1u);
 			v1 = v2;
 		}
@@ -928,12 +928,12 @@ internal partial class Module1
 
 	internal unsafe static void ConstructListNode(std.ListNodePointerAllocator* _Al, std.ListNodeHost._Node** _Ptr, std.ListNodeHost._Node** _Val)
 	{
-		AllocateEiNodePointer((std.ei._Node**)_Ptr, (std.ei._Node**)_Val);
+		ConstructStringNodePointer(_Ptr, _Val);
 	}
 
 	internal unsafe static void DestroyListNodes(std.ListNodePointerAllocator* _Al, std.ListNodeHost._Node** _Ptr)
 	{
-		DeallocateEiNodePointer((std.ei._Node**)_Ptr);
+		DestroyStringNodePointer(_Ptr);
 	}
 
 	internal unsafe static std.StatAdditionNodeHost._Node** GetStatAdditionNodeHead(std.StatAdditionNodeHost._Node* _Pnode)
@@ -959,7 +959,7 @@ internal partial class Module1
 		while (v1 != c->m_headnode)
 		{
 			std.StatAdditionNodeHost._Node* v2 = *GetStatAdditionListHead(v1);
-			ReleaseListNode((std.er*)&c->m_alnode, (std.ej._Node*)v1);
+			ReleaseListNode(&c->m_alnode, v1);
 			FreeStatAdditionNode(&c->m_alnode, v1, 1u);
 			v1 = v2;
 		}
@@ -985,12 +985,12 @@ internal partial class Module1
 
 	internal unsafe static void ConstructStatAdditionNode(std.StatAdditionNodePointerAllocator* _Al, std.StatAdditionNodeHost._Node** _Ptr, std.StatAdditionNodeHost._Node** _Val)
 	{
-		AllocateEjNodePointer((std.ej._Node**)_Ptr, (std.ej._Node**)_Val);
+		ConstructStatAdditionNodePointer(_Ptr, _Val);
 	}
 
 	internal unsafe static void DestroyStatAdditionNodes(std.StatAdditionNodePointerAllocator* _Al, std.StatAdditionNodeHost._Node** _Ptr)
 	{
-		DeallocateEjNodePointer((std.ej._Node**)_Ptr);
+		DestroyStatAdditionNodePointer(_Ptr);
 	}
 
 	/// <summary>

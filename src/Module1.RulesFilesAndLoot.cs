@@ -16,12 +16,12 @@ unsafe partial class Module1
 		*(std.CompactNodeHost._Node**)((byte*)tree + 20) = null;
 	}
 
-	static std.TreeIterator* Identity(std.TreeIterator* iterator)
+	static std.TreeIterator* InitStatLinkValueAllocator(std.TreeIterator* iterator)
 	{
 		return iterator;
 	}
 
-	static std.TreeIterator* PickFirst(std.TreeIterator* first, std.TreeIterator* second)
+	static std.TreeIterator* CopyStatLinkValueAllocator(std.TreeIterator* first, std.TreeIterator* second)
 	{
 		return first;
 	}
@@ -94,22 +94,22 @@ unsafe partial class Module1
 		ReleaseCompactNode(node);
 	}
 
-	static std.IteratorBase* SelfIterator(std.IteratorBase* self, std.NodeOffset* other)
+	static std.IteratorBase* RebindCharacterStatNodePointerAllocator(std.IteratorBase* self, std.NodeOffset* other)
 	{
 		return self;
 	}
 
-	static std.TreeHandle* SelfHandle(std.TreeHandle* self, std.KeyOffset* other)
+	static std.TreeHandle* RebindElementLinkNodePointerAllocator(std.TreeHandle* self, std.KeyOffset* other)
 	{
 		return self;
 	}
 
-	static std.TreeCursor* SelfCursor(std.TreeCursor* self, std.TreeIterator* other)
+	static std.TreeCursor* RebindStatLinkNodePointerAllocator(std.TreeCursor* self, std.TreeIterator* other)
 	{
 		return self;
 	}
 
-	static std.SetBase* SelfIndexer(std.SetBase* self, std.NodeOffset* other)
+	static std.SetBase* RebindCharacterStatNodeAllocator(std.SetBase* self, std.NodeOffset* other)
 	{
 		return self;
 	}
@@ -118,7 +118,7 @@ unsafe partial class Module1
 	{
 	}
 
-	static std.MapBase* SelfPointer(std.MapBase* self, std.KeyOffset* other)
+	static std.MapBase* RebindElementLinkNodeAllocator(std.MapBase* self, std.KeyOffset* other)
 	{
 		return self;
 	}
@@ -127,7 +127,7 @@ unsafe partial class Module1
 	{
 	}
 
-	static std.CompactTreeBase* SelfLink(std.CompactTreeBase* self, std.TreeIterator* other)
+	static std.CompactTreeBase* RebindStatLinkNodeAllocator(std.CompactTreeBase* self, std.TreeIterator* other)
 	{
 		return self;
 	}
@@ -136,17 +136,17 @@ unsafe partial class Module1
 	{
 	}
 
-	static std.ElementBase* SelfElement(std.ElementBase* self, std.NodeOffset* other)
+	static std.ElementBase* RebindCharacterStatAuxAllocator(std.ElementBase* self, std.NodeOffset* other)
 	{
 		return self;
 	}
 
-	static std.ElementBase* SelfReference(std.ElementBase* self, std.KeyOffset* other)
+	static std.ElementBase* RebindElementLinkAuxAllocator(std.ElementBase* self, std.KeyOffset* other)
 	{
 		return self;
 	}
 
-	static std.ElementBase* SelfBase(std.ElementBase* self, std.TreeIterator* other)
+	static std.ElementBase* RebindStatLinkAuxAllocator(std.ElementBase* self, std.TreeIterator* other)
 	{
 		return self;
 	}
@@ -1651,15 +1651,15 @@ unsafe partial class Module1
 	{
 		std.StdList* list = (std.StdList*)@new(28);
 		*(std._Aux_cont**)list = InitAuxContainer(AllocateContainerAux((std.ElementBase*)((byte*)list + 4), 1), (std._Container_base_aux*)list);
-		std.mg._Node* head = AllocateTreeNodes((std.ml*)((byte*)list + 8), 1);
+		std.BonusListNodeHost._Node* head = AllocateTreeNodes((std.BonusListNodeAllocator*)((byte*)list + 8), 1);
 		*GetNodeLeftPointer(head) = head;
 		*GetNodeRightPointer(head) = head;
-		*(std.mg._Node**)((byte*)list + 20) = head;
+		*(std.BonusListNodeHost._Node**)((byte*)list + 20) = head;
 		*(int*)((byte*)list + 24) = 0;
 		foreach (NameIntPair part in parts)
 		{
-			std.mg._Node* last = *GetNodeRightPointer(head);
-			std.mg._Node* node = AllocateTreeNodes((std.ml*)((byte*)list + 8), 1);
+			std.BonusListNodeHost._Node* last = *GetNodeRightPointer(head);
+			std.BonusListNodeHost._Node* node = AllocateTreeNodes((std.BonusListNodeAllocator*)((byte*)list + 8), 1);
 			std.StatMax* entry = ResetStatMax((std.StatMax*)@new((uint)sizeof(std.StatMax)));
 			AssignStringRef((StringTableStr*)entry, part.Name, ws.table);
 			*(int*)((byte*)entry + 4) = part.Value;

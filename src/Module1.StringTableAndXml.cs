@@ -184,7 +184,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe StdList.ListNodeRef* InitFromHead(StdList* list, StdList.ListNodeRef* node)
     {
-        ResetNodeWithList(node, *(ListNodeBase._Node**)GetNodeLeftPointer((mg._Node*)*(ListNodeBase._Node**)((byte*)list + 20)), list);
+        ResetNodeWithList(node, *(ListNodeBase._Node**)GetNodeLeftPointer((BonusListNodeHost._Node*)*(ListNodeBase._Node**)((byte*)list + 20)), list);
         return node;
     }
 
@@ -281,7 +281,7 @@ internal partial class Module1
         // Advancing past the end sentinel is an invalid-parameter error.
         if (*(int*)((byte*)it + 4) == *(int*)((byte*)GetContainer((_Iterator_base_aux*)it) + 20))
             _invalid_parameter_noinfo();
-        *(ListNodeBase._Node**)((byte*)it + 4) = *(ListNodeBase._Node**)GetNodeLeftPointer((mg._Node*)*(ListNodeBase._Node**)((byte*)it + 4));
+        *(ListNodeBase._Node**)((byte*)it + 4) = *(ListNodeBase._Node**)GetNodeLeftPointer((BonusListNodeHost._Node*)*(ListNodeBase._Node**)((byte*)it + 4));
         return it;
     }
 

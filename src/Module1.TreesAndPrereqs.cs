@@ -37,7 +37,7 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe void DestroyBonusList(std.StdList* c) {
         ClearHashTable(c);
-        DisposeMapHead((std.mb*)c);
+        DisposeMapHead((std.BonusListValue*)c);
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ internal partial class Module1 {
     /// <summary>
     /// Like ReleaseHashTable, bit 0 of d decides whether the block is deleted.
     /// </summary>
-    internal static unsafe void* ReleaseVector(std.fu* c, uint d) {
+    internal static unsafe void* ReleaseVector(std.KeywordSet* c, uint d) {
         ClearVectorNodes(c);
         if ((d & 1) != 0)
         {
@@ -167,7 +167,7 @@ internal partial class Module1 {
         return (void*)c;
     }
 
-    internal static unsafe void ClearVectorNodes(std.fu* c) {
+    internal static unsafe void ClearVectorNodes(std.KeywordSet* c) {
         DestroyKeywordTree((std.NodeList*)c);
     }
 
@@ -177,12 +177,12 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe void DestroyKeywordTree(std.NodeList* c) {
         ClearListNodes(c);
-        DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeLeftLink(*(std.mf._Node**)((nint)c + 24)));
-        DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeParentLink(*(std.mf._Node**)((nint)c + 24)));
-        DestroyNodePointer((std.mk*)((nint)c + 16), GetNodeRightLink(*(std.mf._Node**)((nint)c + 24)));
-        DeallocateNode((std.mj*)((nint)c + 12), *(std.mf._Node**)((nint)c + 24), 1u);
+        DestroyNodePointer((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeLeftLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)));
+        DestroyNodePointer((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeParentLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)));
+        DestroyNodePointer((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeRightLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)));
+        DeallocateNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), *(std.KeywordTreeNodeHost._Node**)((nint)c + 24), 1u);
         *(int*)((nint)c + 24) = 0;
-        DisposeSetHead((std.lv*)c);
+        DisposeSetHead((std.KeywordTreeValue*)c);
     }
 
     internal static unsafe std.NodeList.iterator* GetBeginIterator(std.NodeList* c, std.NodeList.iterator* d) {
@@ -245,54 +245,54 @@ internal partial class Module1 {
         return *(int*)((nint)GetListEntry(c, index) + 4);
     }
 
-    internal static unsafe void DisposeSetHead(std.lv* c) {
-        DisposeSetBase((std.mc*)c);
+    internal static unsafe void DisposeSetHead(std.KeywordTreeValue* c) {
+        DisposeSetBase((std.KeywordTreeNodeStorage*)c);
     }
 
-    internal static unsafe void DisposeMapHead(std.mb* c) {
-        DisposeMapBase((std.md*)c);
+    internal static unsafe void DisposeMapHead(std.BonusListValue* c) {
+        DisposeMapBase((std.BonusListNodeStorage*)c);
     }
 
-    internal static unsafe void DisposeSetBase(std.mc* c) {
-        DisposeSetRoot((std.mf*)c);
+    internal static unsafe void DisposeSetBase(std.KeywordTreeNodeStorage* c) {
+        DisposeSetRoot((std.KeywordTreeNodeHost*)c);
     }
 
-    internal static unsafe void DisposeMapBase(std.md* c) {
-        DisposeMapRoot((std.mg*)c);
+    internal static unsafe void DisposeMapBase(std.BonusListNodeStorage* c) {
+        DisposeMapRoot((std.BonusListNodeHost*)c);
     }
 
-    internal static unsafe void DisposeSetRoot(std.mf* c) {
-        DisposeSetStorage((std.mh*)c);
+    internal static unsafe void DisposeSetRoot(std.KeywordTreeNodeHost* c) {
+        DisposeSetStorage((std.KeywordTreeTraits*)c);
     }
 
-    internal static unsafe void DisposeMapRoot(std.mg* c) {
+    internal static unsafe void DisposeMapRoot(std.BonusListNodeHost* c) {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*)c);
     }
 
-    internal static unsafe void DisposeSetStorage(std.mh* c) {
+    internal static unsafe void DisposeSetStorage(std.KeywordTreeTraits* c) {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*)c);
     }
 
     /// <summary>
     /// The byte at 17 marks the sentinel. Every walk below stops on it instead of on null.
     /// </summary>
-    internal static unsafe sbyte* GetNodeIsNilFlag(std.mf._Node* _Pnode) {
+    internal static unsafe sbyte* GetNodeIsNilFlag(std.KeywordTreeNodeHost._Node* _Pnode) {
         sbyte* c = (sbyte*)((nint)_Pnode + 17);
         return c;
     }
 
-    internal static unsafe StringTableStr* GetNodeKeyValue(std.mf._Node* _Pnode) {
+    internal static unsafe StringTableStr* GetNodeKeyValue(std.KeywordTreeNodeHost._Node* _Pnode) {
         StringTableStr* c = PassThroughKey(GetNodeKeyPointer(_Pnode));
         return c;
     }
 
-    internal static unsafe std.mf._Node** GetNodeLeftLink(std.mf._Node* _Pnode) {
-        std.mf._Node** c = (std.mf._Node**)_Pnode;
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetNodeLeftLink(std.KeywordTreeNodeHost._Node* _Pnode) {
+        std.KeywordTreeNodeHost._Node** c = (std.KeywordTreeNodeHost._Node**)_Pnode;
         return c;
     }
 
-    internal static unsafe std.mf._Node** GetNodeRightLink(std.mf._Node* _Pnode) {
-        std.mf._Node** c = (std.mf._Node**)((nint)_Pnode + 8);
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetNodeRightLink(std.KeywordTreeNodeHost._Node* _Pnode) {
+        std.KeywordTreeNodeHost._Node** c = (std.KeywordTreeNodeHost._Node**)((nint)_Pnode + 8);
         return c;
     }
 
@@ -306,9 +306,9 @@ internal partial class Module1 {
         return d;
     }
 
-    internal static unsafe std.mf._Node** GetRootLink(std.NodeList* c) {
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetRootLink(std.NodeList* c) {
         // The head node's parent link holds the root, so an empty tree's root is the head itself.
-        std.mf._Node** d = GetNodeParentLink(*(std.mf._Node**)((nint)c + 24));
+        std.KeywordTreeNodeHost._Node** d = GetNodeParentLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24));
         return d;
     }
 
@@ -317,7 +317,7 @@ internal partial class Module1 {
         return c;
     }
 
-    internal static unsafe std.NodeList.iterator* InitIteratorAt(std.NodeList.iterator* c, std.mf._Node* _Pnode, std.NodeList* _Plist) {
+    internal static unsafe std.NodeList.iterator* InitIteratorAt(std.NodeList.iterator* c, std.KeywordTreeNodeHost._Node* _Pnode, std.NodeList* _Plist) {
         InitConstIterator((std.NodeList.const_iterator*)c, _Pnode, _Plist);
         return c;
     }
@@ -328,73 +328,73 @@ internal partial class Module1 {
         return d;
     }
 
-    internal static unsafe std.mf._Node* GetIteratorNode(std.NodeList.const_iterator* c) {
-        std.mf._Node* d = *(std.mf._Node**)((nint)c + 4);
+    internal static unsafe std.KeywordTreeNodeHost._Node* GetIteratorNode(std.NodeList.const_iterator* c) {
+        std.KeywordTreeNodeHost._Node* d = *(std.KeywordTreeNodeHost._Node**)((nint)c + 4);
         return d;
     }
 
     internal static unsafe void ClearHashTable(std.StdList* c) {
         ClearTreeNodes(c);
-        DestroyNodePointerSlot((std.mm*)((nint)c + 12), GetNodeLeftPointer(*(std.mg._Node**)((nint)c + 20)));
-        DestroyNodePointerSlot((std.mm*)((nint)c + 12), GetNodeRightPointer(*(std.mg._Node**)((nint)c + 20)));
-        DeallocateTreeNode((std.ml*)((nint)c + 8), *(std.mg._Node**)((nint)c + 20), 1u);
+        DestroyNodePointerSlot((std.BonusListNodePointerAllocator*)((nint)c + 12), GetNodeLeftPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)));
+        DestroyNodePointerSlot((std.BonusListNodePointerAllocator*)((nint)c + 12), GetNodeRightPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)));
+        DeallocateTreeNode((std.BonusListNodeAllocator*)((nint)c + 8), *(std.BonusListNodeHost._Node**)((nint)c + 20), 1u);
         *(int*)((nint)c + 20) = 0;
     }
 
-    internal static unsafe std.lw* AllocatorSelf(std.lw* c)
+    internal static unsafe std.BonusListValueAllocator* AllocatorSelf(std.BonusListValueAllocator* c)
     {
-      std.lw* d;
+      std.BonusListValueAllocator* d;
       d = c;
       return d;
     }
 
-    internal static unsafe std.lw* AssignAllocator(std.lw* c, std.lw* d)
+    internal static unsafe std.BonusListValueAllocator* AssignAllocator(std.BonusListValueAllocator* c, std.BonusListValueAllocator* d)
     {
-      std.lw* h;
+      std.BonusListValueAllocator* h;
       h = c;
       return h;
     }
 
-    internal static unsafe sbyte* GetNodeColorFlag(std.mf._Node* _Pnode) {
+    internal static unsafe sbyte* GetNodeColorFlag(std.KeywordTreeNodeHost._Node* _Pnode) {
         sbyte* c = (sbyte*)((nint)_Pnode + 16);
         return c;
     }
 
-    internal static unsafe std.mf._Node** GetNodeParentLink(std.mf._Node* _Pnode) {
-        std.mf._Node** c = (std.mf._Node**)((nint)_Pnode + 4);
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetNodeParentLink(std.KeywordTreeNodeHost._Node* _Pnode) {
+        std.KeywordTreeNodeHost._Node** c = (std.KeywordTreeNodeHost._Node**)((nint)_Pnode + 4);
         return c;
     }
 
-    internal static unsafe StringTableStr* GetNodeKeyPointer(std.mf._Node* _Pnode) {
+    internal static unsafe StringTableStr* GetNodeKeyPointer(std.KeywordTreeNodeHost._Node* _Pnode) {
         StringTableStr* c = (StringTableStr*)((nint)_Pnode + 12);
         return c;
     }
 
     internal static unsafe uint GetSizeFromAllocator(std.NodeList* c) {
-        uint d = GetDefaultMaxSizeDu((std.du*)((nint)c + 20));
+        uint d = GetStringValueMaxSize((std.StringValueAllocator*)((nint)c + 20));
         return d;
     }
 
     /// <summary>
     /// A new head node: null links, black (1), and not yet marked as the sentinel.
     /// </summary>
-    internal static unsafe std.mf._Node* AllocateKeywordTreeHead(std.NodeList* c) {
-        std.mf._Node* node = AllocateListNode((std.mj*)((nint)c + 12), 1u);
-        std.mf._Node* link = null;
-        ConstructNodeSlot((std.mk*)((nint)c + 16), GetNodeLeftLink(node), &link);
-        ConstructNodeSlot((std.mk*)((nint)c + 16), GetNodeParentLink(node), &link);
-        ConstructNodeSlot((std.mk*)((nint)c + 16), GetNodeRightLink(node), &link);
+    internal static unsafe std.KeywordTreeNodeHost._Node* AllocateKeywordTreeHead(std.NodeList* c) {
+        std.KeywordTreeNodeHost._Node* node = AllocateListNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), 1u);
+        std.KeywordTreeNodeHost._Node* link = null;
+        ConstructNodeSlot((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeLeftLink(node), &link);
+        ConstructNodeSlot((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeParentLink(node), &link);
+        ConstructNodeSlot((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeRightLink(node), &link);
         *GetNodeColorFlag(node) = 1;
         *GetNodeIsNilFlag(node) = 0;
         return node;
     }
 
     internal static unsafe void InitializeListHead(std.NodeList* c) {
-        *(std.mf._Node**)((nint)c + 24) = AllocateKeywordTreeHead(c);
-        *GetNodeIsNilFlag(*(std.mf._Node**)((nint)c + 24)) = 1;
-        *GetRootLink(c) = *(std.mf._Node**)((nint)c + 24);
-        *GetHeadLeftLink(c) = *(std.mf._Node**)((nint)c + 24);
-        *GetHeadRightLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *(std.KeywordTreeNodeHost._Node**)((nint)c + 24) = AllocateKeywordTreeHead(c);
+        *GetNodeIsNilFlag(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)) = 1;
+        *GetRootLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
+        *GetHeadLeftLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
+        *GetHeadRightLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
         *(int*)((nint)c + 28) = 0;
     }
 
@@ -402,9 +402,9 @@ internal partial class Module1 {
     /// Lower bound: this is the first node whose key is not less than _Keyval. If every key is
     /// less, the head is returned, so callers compare against the head to detect "not found".
     /// </summary>
-    internal static unsafe std.mf._Node* FindLowerBoundNode(std.NodeList* c, StringTableStr* _Keyval) {
-        std.mf._Node* node = *GetRootLink(c);
-        std.mf._Node* found = *(std.mf._Node**)((nint)c + 24);
+    internal static unsafe std.KeywordTreeNodeHost._Node* FindLowerBoundNode(std.NodeList* c, StringTableStr* _Keyval) {
+        std.KeywordTreeNodeHost._Node* node = *GetRootLink(c);
+        std.KeywordTreeNodeHost._Node* found = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
         while (*GetNodeIsNilFlag(node) == 0)
         {
             if (IsLessThanString((keywordSetCompare*)((nint)c + 8), GetNodeKeyValue(node), _Keyval))
@@ -420,8 +420,8 @@ internal partial class Module1 {
         return found;
     }
 
-    internal static unsafe std.mf._Node** GetHeadLeftLink(std.NodeList* c) {
-        std.mf._Node** d = GetNodeLeftLink(*(std.mf._Node**)((nint)c + 24));
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetHeadLeftLink(std.NodeList* c) {
+        std.KeywordTreeNodeHost._Node** d = GetNodeLeftLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24));
         return d;
     }
 
@@ -429,9 +429,9 @@ internal partial class Module1 {
     /// The pivot's left subtree must be re-parented before the pivot takes _Wherenode's place.
     /// Reordering these writes loses a subtree.
     /// </summary>
-    internal static unsafe void RotateLeft(std.NodeList* c, std.mf._Node* _Wherenode)
+    internal static unsafe void RotateLeft(std.NodeList* c, std.KeywordTreeNodeHost._Node* _Wherenode)
     {
-        std.mf._Node* pivot = *GetNodeRightLink(_Wherenode);
+        std.KeywordTreeNodeHost._Node* pivot = *GetNodeRightLink(_Wherenode);
         *GetNodeRightLink(_Wherenode) = *GetNodeLeftLink(pivot);
         // The nil sentinel is shared, so its parent link is never overwritten here.
         if (*GetNodeIsNilFlag(*GetNodeLeftLink(pivot)) == 0)
@@ -455,16 +455,16 @@ internal partial class Module1 {
         *GetNodeParentLink(_Wherenode) = pivot;
     }
 
-    internal static unsafe std.mf._Node** GetHeadRightLink(std.NodeList* c) {
-        std.mf._Node** d = GetNodeRightLink(*(std.mf._Node**)((nint)c + 24));
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetHeadRightLink(std.NodeList* c) {
+        std.KeywordTreeNodeHost._Node** d = GetNodeRightLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24));
         return d;
     }
 
     /// <summary>
     /// Mirror of RotateLeft with left and right swapped. The same order of writes is required.
     /// </summary>
-    internal static unsafe void RotateRight(std.NodeList* c, std.mf._Node* _Wherenode) {
-        std.mf._Node* pivot = *GetNodeLeftLink(_Wherenode);
+    internal static unsafe void RotateRight(std.NodeList* c, std.KeywordTreeNodeHost._Node* _Wherenode) {
+        std.KeywordTreeNodeHost._Node* pivot = *GetNodeLeftLink(_Wherenode);
         *GetNodeLeftLink(_Wherenode) = *GetNodeRightLink(pivot);
         if (*GetNodeIsNilFlag(*GetNodeRightLink(pivot)) == 0)
         {
@@ -490,20 +490,20 @@ internal partial class Module1 {
         *GetNodeParentLink(_Wherenode) = pivot;
     }
 
-    internal static unsafe void DeallocateNode(std.mj* c, std.mf._Node* _Ptr, uint __unnamed001)
+    internal static unsafe void DeallocateNode(std.KeywordTreeNodeAllocator* c, std.KeywordTreeNodeHost._Node* _Ptr, uint __unnamed001)
     {
       delete((void*) _Ptr);
     }
 
-    internal static unsafe void DestroyNodePointer(std.mk* c, std.mf._Node** _Ptr)
+    internal static unsafe void DestroyNodePointer(std.KeywordTreeNodePointerAllocator* c, std.KeywordTreeNodeHost._Node** _Ptr)
     {
       NodeSlotNoOp(_Ptr);
     }
 
-    internal static unsafe std.NodeList.const_iterator* InitConstIterator(std.NodeList.const_iterator* c, std.mf._Node* _Pnode, std.NodeList* _Plist)
+    internal static unsafe std.NodeList.const_iterator* InitConstIterator(std.NodeList.const_iterator* c, std.KeywordTreeNodeHost._Node* _Pnode, std.NodeList* _Plist)
     {
         InitIteratorBase((std._Iterator_base_aux*)c);
-        *(std.mf._Node**)((nint)c + 4) = _Pnode;
+        *(std.KeywordTreeNodeHost._Node**)((nint)c + 4) = _Pnode;
         if (_Plist == null)
         {
             global::Module1._invalid_parameter_noinfo();
@@ -518,13 +518,13 @@ internal partial class Module1 {
         return d;
     }
 
-    internal static unsafe std.mg._Node** GetNodeLeftPointer(std.mg._Node* _Pnode) {
-        std.mg._Node** c = (std.mg._Node**)_Pnode;
+    internal static unsafe std.BonusListNodeHost._Node** GetNodeLeftPointer(std.BonusListNodeHost._Node* _Pnode) {
+        std.BonusListNodeHost._Node** c = (std.BonusListNodeHost._Node**)_Pnode;
         return c;
     }
 
-    internal static unsafe std.mg._Node** GetNodeRightPointer(std.mg._Node* _Pnode) {
-        std.mg._Node** c = (std.mg._Node**)((nint)_Pnode + 4);
+    internal static unsafe std.BonusListNodeHost._Node** GetNodeRightPointer(std.BonusListNodeHost._Node* _Pnode) {
+        std.BonusListNodeHost._Node** c = (std.BonusListNodeHost._Node**)((nint)_Pnode + 4);
         return c;
     }
 
@@ -533,41 +533,41 @@ internal partial class Module1 {
     /// itself. The sentinel and count are reset first, then the old chain is freed.
     /// </summary>
     internal static unsafe void ClearTreeNodes(std.StdList* c) {
-        std.mg._Node* node = *GetNodeLeftPointer(*(std.mg._Node**)((nint)c + 20));
-        *GetNodeLeftPointer(*(std.mg._Node**)((nint)c + 20)) = *(std.mg._Node**)((nint)c + 20);
-        *GetNodeRightPointer(*(std.mg._Node**)((nint)c + 20)) = *(std.mg._Node**)((nint)c + 20);
+        std.BonusListNodeHost._Node* node = *GetNodeLeftPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20));
+        *GetNodeLeftPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)) = *(std.BonusListNodeHost._Node**)((nint)c + 20);
+        *GetNodeRightPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)) = *(std.BonusListNodeHost._Node**)((nint)c + 20);
         *(int*)((nint)c + 24) = 0;
-        while (node != *(std.mg._Node**)((nint)c + 20))
+        while (node != *(std.BonusListNodeHost._Node**)((nint)c + 20))
         {
             // The next link is read before the node is freed, because it cannot be read
             // afterwards.
-            std.mg._Node* next = *GetNodeLeftPointer(node);
-            DestroyTreeNodeStorage((std.ml*)((nint)c + 8), node);
-            DeallocateTreeNode((std.ml*)((nint)c + 8), node, 1u);
+            std.BonusListNodeHost._Node* next = *GetNodeLeftPointer(node);
+            DestroyTreeNodeStorage((std.BonusListNodeAllocator*)((nint)c + 8), node);
+            DeallocateTreeNode((std.BonusListNodeAllocator*)((nint)c + 8), node, 1u);
             node = next;
         }
     }
 
-    internal static unsafe void DeallocateTreeNode(std.ml* c, std.mg._Node* _Ptr, uint __unnamed001)
+    internal static unsafe void DeallocateTreeNode(std.BonusListNodeAllocator* c, std.BonusListNodeHost._Node* _Ptr, uint __unnamed001)
     {
       delete((void*)_Ptr);
     }
 
-    internal static unsafe std.mg._Node* AllocateTreeNodes(std.ml* c, uint _Count) {
-        std.mg._Node* d = AllocateBonusListNodeMemory(_Count, 0);
+    internal static unsafe std.BonusListNodeHost._Node* AllocateTreeNodes(std.BonusListNodeAllocator* c, uint _Count) {
+        std.BonusListNodeHost._Node* d = AllocateBonusListNodeMemory(_Count, 0);
         return d;
     }
 
-    internal static unsafe std.mg._Node* AllocateBonusListNodeMemory(uint _Count, int __unnamed001) {
-        return (std.mg._Node*)@new((uint)(_Count * sizeof(std.mg._Node)));
+    internal static unsafe std.BonusListNodeHost._Node* AllocateBonusListNodeMemory(uint _Count, int __unnamed001) {
+        return (std.BonusListNodeHost._Node*)@new((uint)(_Count * sizeof(std.BonusListNodeHost._Node)));
     }
 
-    internal static unsafe void ConstructNodePointer(std.mm* c, std.mg._Node** _Ptr, std.mg._Node** _Val)
+    internal static unsafe void ConstructNodePointer(std.BonusListNodePointerAllocator* c, std.BonusListNodeHost._Node** _Ptr, std.BonusListNodeHost._Node** _Val)
     {
       AllocateNodePointer(_Ptr, _Val);
     }
 
-    internal static unsafe void DestroyNodePointerSlot(std.mm* c, std.mg._Node** _Ptr)
+    internal static unsafe void DestroyNodePointerSlot(std.BonusListNodePointerAllocator* c, std.BonusListNodeHost._Node** _Ptr)
     {
       FreeNodePointer(_Ptr);
     }
@@ -577,19 +577,19 @@ internal partial class Module1 {
         // After the subtree is freed, the head is restored to the empty-tree shape set up by
         // InitializeListHead.
         ClearSubtree(c, *GetRootLink(c));
-        *GetRootLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *GetRootLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
         *(int*)((nint)c + 28) = 0;
-        *GetHeadLeftLink(c) = *(std.mf._Node**)((nint)c + 24);
-        *GetHeadRightLink(c) = *(std.mf._Node**)((nint)c + 24);
+        *GetHeadLeftLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
+        *GetHeadRightLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
     }
 
-    internal static unsafe std.mf._Node* AllocateListNode(std.mj* c, uint _Count) {
-        std.mf._Node* d = AllocateKeywordTreeNodeMemory(_Count, 0);
+    internal static unsafe std.KeywordTreeNodeHost._Node* AllocateListNode(std.KeywordTreeNodeAllocator* c, uint _Count) {
+        std.KeywordTreeNodeHost._Node* d = AllocateKeywordTreeNodeMemory(_Count, 0);
         return d;
     }
 
-    internal static unsafe std.mf._Node* AllocateKeywordTreeNodeMemory(uint _Count, int __unnamed001) {
-        return (std.mf._Node*)@new((uint)(_Count * sizeof(std.mf._Node)));
+    internal static unsafe std.KeywordTreeNodeHost._Node* AllocateKeywordTreeNodeMemory(uint _Count, int __unnamed001) {
+        return (std.KeywordTreeNodeHost._Node*)@new((uint)(_Count * sizeof(std.KeywordTreeNodeHost._Node)));
     }
 
     internal static unsafe bool IteratorsNotEqual(std.NodeList.const_iterator* c, std.NodeList.const_iterator* _Right) {
@@ -609,7 +609,7 @@ internal partial class Module1 {
         {
             global::Module1._invalid_parameter_noinfo();
         }
-        std.mf._Node** current = (std.mf._Node**)((nint)c + 4);
+        std.KeywordTreeNodeHost._Node** current = (std.KeywordTreeNodeHost._Node**)((nint)c + 4);
         if (*GetNodeIsNilFlag(*current) != 0)
         {
             *current = *GetNodeRightLink(*current);
@@ -624,7 +624,7 @@ internal partial class Module1 {
         }
         else
         {
-            std.mf._Node* parent;
+            std.KeywordTreeNodeHost._Node* parent;
             while (true)
             {
                 parent = *GetNodeParentLink(*current);
@@ -646,7 +646,7 @@ internal partial class Module1 {
         }
     }
 
-    internal static unsafe void DestroyTreeNodeStorage(std.ml* c, std.mg._Node* _Ptr) {
+    internal static unsafe void DestroyTreeNodeStorage(std.BonusListNodeAllocator* c, std.BonusListNodeHost._Node* _Ptr) {
         TreeNodeNoOp(_Ptr);
     }
 
@@ -654,11 +654,11 @@ internal partial class Module1 {
     /// Layout: left at 0, parent at 4, right at 8, key at 12, color byte at 16, nil flag at 17. New
     /// nodes are never the sentinel.
     /// </summary>
-    internal static unsafe std.mf._Node* InitializeNode(std.mf._Node* c, std.mf._Node* _Larg, std.mf._Node* _Parg, std.mf._Node* _Rarg, StringTableStr* _Val, sbyte _Carg)
+    internal static unsafe std.KeywordTreeNodeHost._Node* InitializeNode(std.KeywordTreeNodeHost._Node* c, std.KeywordTreeNodeHost._Node* _Larg, std.KeywordTreeNodeHost._Node* _Parg, std.KeywordTreeNodeHost._Node* _Rarg, StringTableStr* _Val, sbyte _Carg)
     {
-        *(std.mf._Node**)c = _Larg;
-        *(std.mf._Node**)((nint)c + 4) = _Parg;
-        *(std.mf._Node**)((nint)c + 8) = _Rarg;
+        *(std.KeywordTreeNodeHost._Node**)c = _Larg;
+        *(std.KeywordTreeNodeHost._Node**)((nint)c + 4) = _Parg;
+        *(std.KeywordTreeNodeHost._Node**)((nint)c + 8) = _Rarg;
         AssignStringRef((StringTableStr*)((nint)c + 12), _Val);
         *(sbyte*)((nint)c + 16) = _Carg;
         *(sbyte*)((nint)c + 17) = 0;
@@ -669,19 +669,19 @@ internal partial class Module1 {
     /// Recursion goes down the right side only and a loop walks the left, so stack depth is bounded
     /// by the right-spine depth rather than by the node count.
     /// </summary>
-    internal static unsafe void ClearSubtree(std.NodeList* c, std.mf._Node* _Rootnode) {
-        std.mf._Node* node = _Rootnode;
+    internal static unsafe void ClearSubtree(std.NodeList* c, std.KeywordTreeNodeHost._Node* _Rootnode) {
+        std.KeywordTreeNodeHost._Node* node = _Rootnode;
         while (*GetNodeIsNilFlag(node) == 0)
         {
             ClearSubtree(c, *GetNodeRightLink(node));
             node = *GetNodeLeftLink(node);
-            DestroyListNode((std.mj*)((nint)c + 12), _Rootnode);
-            DeallocateNode((std.mj*)((nint)c + 12), _Rootnode, 1u);
+            DestroyListNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), _Rootnode);
+            DeallocateNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), _Rootnode, 1u);
             _Rootnode = node;
         }
     }
 
-    internal static unsafe std.mf._Node* GetMinimumNode(std.mf._Node* _Pnode) {
+    internal static unsafe std.KeywordTreeNodeHost._Node* GetMinimumNode(std.KeywordTreeNodeHost._Node* _Pnode) {
         while (*GetNodeIsNilFlag(*GetNodeRightLink(_Pnode)) == 0)
         {
             _Pnode = *GetNodeRightLink(_Pnode);
@@ -689,7 +689,7 @@ internal partial class Module1 {
         return _Pnode;
     }
 
-    internal static unsafe std.mf._Node* GetMaximumNode(std.mf._Node* _Pnode) {
+    internal static unsafe std.KeywordTreeNodeHost._Node* GetMaximumNode(std.KeywordTreeNodeHost._Node* _Pnode) {
         while (*GetNodeIsNilFlag(*GetNodeLeftLink(_Pnode)) == 0)
         {
             _Pnode = *GetNodeLeftLink(_Pnode);
@@ -697,11 +697,11 @@ internal partial class Module1 {
         return _Pnode;
     }
 
-    internal static unsafe void DestroyListNode(std.mj* c, std.mf._Node* _Ptr) {
+    internal static unsafe void DestroyListNode(std.KeywordTreeNodeAllocator* c, std.KeywordTreeNodeHost._Node* _Ptr) {
         ListNodeNoOp(_Ptr);
     }
 
-    internal static unsafe void ConstructNodeSlot(std.mk* c, std.mf._Node** _Ptr, std.mf._Node** _Val)
+    internal static unsafe void ConstructNodeSlot(std.KeywordTreeNodePointerAllocator* c, std.KeywordTreeNodeHost._Node** _Ptr, std.KeywordTreeNodeHost._Node** _Val)
     {
       CopyNodePointer(_Ptr, _Val);
     }
@@ -720,7 +720,7 @@ internal partial class Module1 {
         {
             global::Module1._invalid_parameter_noinfo();
         }
-        std.mf._Node** current = (std.mf._Node**)((nint)c + 4);
+        std.KeywordTreeNodeHost._Node** current = (std.KeywordTreeNodeHost._Node**)((nint)c + 4);
         if (*GetNodeIsNilFlag(*current) != 0)
         {
             global::Module1._invalid_parameter_noinfo();
@@ -731,7 +731,7 @@ internal partial class Module1 {
         }
         else
         {
-            std.mf._Node* parent;
+            std.KeywordTreeNodeHost._Node* parent;
             while (true)
             {
                 parent = *GetNodeParentLink(*current);
@@ -745,24 +745,24 @@ internal partial class Module1 {
         }
     }
 
-    internal static unsafe void NodeSlotNoOp(std.mf._Node** _Ptr) { }
+    internal static unsafe void NodeSlotNoOp(std.KeywordTreeNodeHost._Node** _Ptr) { }
 
-    internal static unsafe std.mm* ReturnMapAllocator(std.mm* c, std.lw* d)
+    internal static unsafe std.BonusListNodePointerAllocator* ReturnMapAllocator(std.BonusListNodePointerAllocator* c, std.BonusListValueAllocator* d)
     {
       return c;
     }
 
-    internal static unsafe void AllocateNodePointer(std.mg._Node** _Ptr, std.mg._Node** _Val)
+    internal static unsafe void AllocateNodePointer(std.BonusListNodeHost._Node** _Ptr, std.BonusListNodeHost._Node** _Val)
     {
       // Placement new: the pointer is built in the caller's slot, and no new memory is taken.
-      std.mg._Node** slot = (std.mg._Node**)@new(4u, (void*)_Ptr);
+      std.BonusListNodeHost._Node** slot = (std.BonusListNodeHost._Node**)@new(4u, (void*)_Ptr);
       if (slot != null)
       {
         *slot = *_Val;
       }
     }
 
-    internal static unsafe void FreeNodePointer(std.mg._Node** _Ptr)
+    internal static unsafe void FreeNodePointer(std.BonusListNodeHost._Node** _Ptr)
     {
     }
 
@@ -774,37 +774,37 @@ internal partial class Module1 {
         }
     }
 
-    internal static unsafe std.mk* ReturnNodeAllocator(std.mk* c, std.du* arena) {
+    internal static unsafe std.KeywordTreeNodePointerAllocator* ReturnNodeAllocator(std.KeywordTreeNodePointerAllocator* c, std.StringValueAllocator* arena) {
         return c;
     }
 
-    internal static unsafe std.ml* ReturnTreeAllocator(std.ml* c, std.lw* arena) {
+    internal static unsafe std.BonusListNodeAllocator* ReturnTreeAllocator(std.BonusListNodeAllocator* c, std.BonusListValueAllocator* arena) {
         return c;
     }
 
-    internal static unsafe void TreeNodeNoOp(std.mg._Node* _Ptr)
+    internal static unsafe void TreeNodeNoOp(std.BonusListNodeHost._Node* _Ptr)
     {
     }
 
-    internal static unsafe std.mj* ReturnListAllocator(std.mj* c, std.du* d)
+    internal static unsafe std.KeywordTreeNodeAllocator* ReturnListAllocator(std.KeywordTreeNodeAllocator* c, std.StringValueAllocator* d)
     {
       return c;
     }
 
-    internal static unsafe void ListNodeNoOp(std.mf._Node* _Ptr)
+    internal static unsafe void ListNodeNoOp(std.KeywordTreeNodeHost._Node* _Ptr)
     {
     }
 
-    internal static unsafe void CopyNodePointer(std.mf._Node** _Ptr, std.mf._Node** _Val)
+    internal static unsafe void CopyNodePointer(std.KeywordTreeNodeHost._Node** _Ptr, std.KeywordTreeNodeHost._Node** _Val)
     {
-      std.mf._Node** slot = (std.mf._Node**)@new(4u, (void*)_Ptr);
+      std.KeywordTreeNodeHost._Node** slot = (std.KeywordTreeNodeHost._Node**)@new(4u, (void*)_Ptr);
       if (slot != null)
       {
         *slot = *_Val;
       }
     }
 
-    internal static unsafe std.ElementBase* ReturnEoAllocator(std.ElementBase* c, std.lw* d) {
+    internal static unsafe std.ElementBase* RebindBonusListAuxAllocator(std.ElementBase* c, std.BonusListValueAllocator* d) {
         return c;
     }
 

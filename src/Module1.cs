@@ -475,19 +475,19 @@ internal partial class Module1
 	internal unsafe static sbyte* GetLogicErrorWhat(logic_error* c)
 	{
 		// The exception message sits 12 bytes into the object.
-		sbyte* result = Module1.GetExceptionMessage((ai*)((byte*)c + 12));
+		sbyte* result = Module1.GetExceptionMessage((ErrorMessageString*)((byte*)c + 12));
 		return result;
 	}
 
 	internal unsafe static sbyte* GetRuntimeErrorWhat(runtime_error* c)
 	{
-		return Module1.GetExceptionMessage((ai*)((byte*)c + 12));
+		return Module1.GetExceptionMessage((ErrorMessageString*)((byte*)c + 12));
 	}
 
 	/// <summary>
 	/// The message string object starts with the pointer to its text.
 	/// </summary>
-	internal unsafe static sbyte* GetExceptionMessage(ai* c)
+	internal unsafe static sbyte* GetExceptionMessage(ErrorMessageString* c)
 	{
 		return *(sbyte**)c;
 	}
@@ -655,14 +655,14 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static CopyableBlock* AssignBd(CopyableBlock* c, CopyableBlock* d)
+	internal unsafe static CopyableBlock* AssignCopyableBlock(CopyableBlock* c, CopyableBlock* d)
 	{
 		return c;
 	}
 
 	internal unsafe static void CopyBlock(CopyableBlock* target, CopyableBlock* source)
 	{
-		Module1.AssignBd(target, source);
+		Module1.AssignCopyableBlock(target, source);
 	}
 
 	// A GCHandle (as its IntPtr) to the state object, which also serves as the state lock; null
@@ -1164,7 +1164,7 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static StringTableStr* AssignStringRef2(StringTableStr* c, StringTableStr* source)
+	internal unsafe static StringTableStr* CopyStringRef(StringTableStr* c, StringTableStr* source)
 	{
 		*(int*)c = *(int*)source;
 		return c;
@@ -1232,7 +1232,7 @@ internal partial class Module1
 
 	internal unsafe static StringTableStr* GetSharedStatName(SharedStatAdd* c, StringTableStr* d)
 	{
-		Module1.AssignStringRef2(d, (StringTableStr*)((byte*)c + 28));
+		Module1.CopyStringRef(d, (StringTableStr*)((byte*)c + 28));
 		return d;
 	}
 
@@ -1336,13 +1336,13 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static du* AssignDu(du* c, du* d)
+	internal unsafe static StringValueAllocator* AssignStringValueAllocator(StringValueAllocator* c, StringValueAllocator* d)
 	{
 		return c;
 	}
 
 	[SpecialName]
-	internal unsafe static ea* AssignEa(ea* c, ea* d)
+	internal unsafe static StatAdditionValueAllocator* AssignStatAdditionValueAllocator(StatAdditionValueAllocator* c, StatAdditionValueAllocator* d)
 	{
 		return c;
 	}

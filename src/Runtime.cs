@@ -7,7 +7,7 @@ public struct GcHandleSlot { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 public struct LanguageSupport { }
 // The message string of a logic_error or runtime_error; its text pointer is at offset 0.
-public struct ai { }
+public struct ErrorMessageString { }
 internal class ThisModule { }
 internal enum __enative_startup_state { __uninitialized, __initializing, __initialized }
 

@@ -27,7 +27,7 @@ namespace D20RulesEngine
         public RulesElement* power;
         public std.StdList* dmg_type_max;
         public std.StdList* att_type_max;
-        public std.fu* keywords;
+        public std.KeywordSet* keywords;
 
         // Accessor functions
         public uint DmgBonusCount() { return (uint)(dmg_type_max == null ? 0 : Module1.GetHashTableSize(dmg_type_max)); }

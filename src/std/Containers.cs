@@ -9,29 +9,25 @@ namespace std
     public struct _Aux_cont { }
     public struct _Container_base_aux { }
     public struct _Iterator_base_aux { }
-    public struct du { }
-    public struct ea { }
-    public struct ep { }
-    public struct eq { }
-    public struct er { }
-    public struct es { }
-    public struct fu { }
-    public struct jf { }
-    public struct jg { }
-    public struct jh { }
-    public struct ji { }
-    public struct jj { }
-    public struct jk { }
-    public struct lv { }
-    public struct lw { }
-    public struct mb { }
-    public struct mc { }
-    public struct md { }
-    public struct mh { }
-    public struct mj { }
-    public struct mk { }
-    public struct ml { }
-    public struct mm { }
+    public struct StringValueAllocator { }
+    public struct StatAdditionValueAllocator { }
+    public struct KeywordSet { }
+    public struct CharacterStatValue { }
+    public struct ElementLinkValue { }
+    public struct StatLinkValue { }
+    public struct CharacterStatNodeStorage { }
+    public struct ElementLinkNodeStorage { }
+    public struct StatLinkNodeStorage { }
+    public struct KeywordTreeValue { }
+    public struct BonusListValueAllocator { }
+    public struct BonusListValue { }
+    public struct KeywordTreeNodeStorage { }
+    public struct BonusListNodeStorage { }
+    public struct KeywordTreeTraits { }
+    public struct KeywordTreeNodeAllocator { }
+    public struct KeywordTreeNodePointerAllocator { }
+    public struct BonusListNodeAllocator { }
+    public struct BonusListNodePointerAllocator { }
     public struct CharacterStatIteratorCore { }
     public struct CharacterStatIteratorRoot { }
     /// <summary>
@@ -166,11 +162,11 @@ namespace std
     /// <summary>
     /// Tree node: left 0, parent 4, right 8, key 12, color byte 16, sentinel byte 17.
     /// </summary>
-    public struct mf { [StructLayout(LayoutKind.Explicit, Size = 20)] public struct _Node { } }
+    public struct KeywordTreeNodeHost { [StructLayout(LayoutKind.Explicit, Size = 20)] public struct _Node { } }
     /// <summary>
     /// List node: next 0, previous 4, value 8.
     /// </summary>
-    public struct mg { [StructLayout(LayoutKind.Explicit, Size = 12)] public struct _Node { } }
+    public struct BonusListNodeHost { [StructLayout(LayoutKind.Explicit, Size = 12)] public struct _Node { } }
     /// <summary>
     /// List nodes: the next node (m_left) at offset 0, the previous node (m_right) at offset 4 and
     /// the value at offset 8. The head sentinel links to itself when the list is empty.
@@ -226,8 +222,6 @@ namespace std
         }
     }
     public struct ListNodeBase { public struct _Node { } }
-    public struct ei { public struct _Node { } }
-    public struct ej { public struct _Node { } }
     public struct NodeList { public struct iterator { } public struct const_iterator { } }
     public struct StdList
     {
@@ -247,7 +241,7 @@ namespace std
     {
         [FieldOffset(8)] public StatAdditionNodeAllocator m_alnode;
         [FieldOffset(12)] public StatAdditionNodePointerAllocator m_alptr;
-        [FieldOffset(16)] public ea mValueAllocator;
+        [FieldOffset(16)] public StatAdditionValueAllocator mValueAllocator;
         [FieldOffset(20)] public StatAdditionNodeHost._Node* m_headnode;
         [FieldOffset(24)] public InnerObj m_innerObj;
 
@@ -265,14 +259,14 @@ namespace std
     {
         [FieldOffset(8)] public ListNodeAllocator m_alnode;
         [FieldOffset(12)] public ListNodePointerAllocator m_alptr;
-        [FieldOffset(16)] public du mValueAllocator;
+        [FieldOffset(16)] public StringValueAllocator mValueAllocator;
         [FieldOffset(20)] public ListNodeHost._Node* m_headnode;
         [FieldOffset(24)] public InnerObj m_innerObj;
 
         [StructLayout(LayoutKind.Explicit, Size = 8)]
         public unsafe struct ListIteratorBase
         {
-            [FieldOffset(4)] public ei._Node* mNode;
+            [FieldOffset(4)] public ListNodeHost._Node* mNode;
         }
     }
     public struct locale { public struct facet { } }
