@@ -14,26 +14,26 @@ internal partial class Module1
         {
             _invalid_parameter_noinfo();
         }
-        c->mNode = *GetStatAdditionListHead(c->mNode);
+        c->mNode = *GetStatAdditionNodeNext(c->mNode);
         return (c);
     }
     internal static unsafe std.StatAdditionNodeHost._Node* GetIteratorNode(std.StatAdditionList.StatAdditionIteratorBase* c)
     { 
         return (c->mNode);
     }
-    internal static unsafe void DeallocateNode(std.ListNodeAllocator* c, std.ListNodeHost._Node* _Ptr)
+    internal static unsafe void DestroyStringListNode(std.ListNodeAllocator* c, std.ListNodeHost._Node* _Ptr)
     { 
         StringNodeNoOp(_Ptr);
     }
-    internal static unsafe uint GetElementListMaxSize(std.StatAdditionList* c)
+    internal static unsafe uint GetStatAdditionListMaxSize(std.StatAdditionList* c)
     { 
         return (GetStatAdditionValueMaxSize(&c->mValueAllocator));
     }
     internal static unsafe void CopyStatAddPointers(std.StatAdditionValueAllocator* c, D20RulesEngine.D20StatAdd** _Ptr, D20RulesEngine.D20StatAdd** _Val)
     { 
-        AllocateStatAddPointers(_Ptr, _Val);
+        ConstructStatAddPointer(_Ptr, _Val);
     }
-    internal static unsafe void ReleaseListNode(std.StatAdditionNodeAllocator* c, std.StatAdditionNodeHost._Node* _Ptr)
+    internal static unsafe void DestroyStatAdditionListNode(std.StatAdditionNodeAllocator* c, std.StatAdditionNodeHost._Node* _Ptr)
     { 
         StatAdditionNodeNoOp(_Ptr);
     }
@@ -58,47 +58,47 @@ internal partial class Module1
     { 
         return (GetElementLinkValueMaxSize(&c->mValueAllocator));
     }
-    internal static unsafe void CopyCharElemLinkPointers(std.KeyOffset* c, D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
+    internal static unsafe void CopyCharElemLinkPointers(std.ElementLinkValueAllocator* c, D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
     { 
-        AllocateCharElemLinkPointers(_Ptr, _Val);
+        ConstructCharElemLinkPointer(_Ptr, _Val);
     }
-    internal static unsafe void DeallocateLinkBuffer(std.MapBase* c, std.MapNodeHost._Node* _Ptr, uint count)
+    internal static unsafe void DeallocateLinkBuffer(std.ElementLinkNodeAllocator* c, std.ElementLinkNodeHost._Node* _Ptr, uint count)
     { 
         delete(_Ptr);
     }
-    internal static unsafe std.MapNodeHost._Node* AllocateLinkBuffer(std.MapBase* c, uint _Count)
+    internal static unsafe std.ElementLinkNodeHost._Node* AllocateLinkBuffer(std.ElementLinkNodeAllocator* c, uint _Count)
     { 
         return (AllocateElementLinkNodeMemory(_Count, (0)));
     }
-    internal static unsafe void ConstructLinkNodes(std.TreeHandle* c, std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
+    internal static unsafe void ConstructLinkNodes(std.ElementLinkNodePointerAllocator* c, std.ElementLinkNodeHost._Node** _Ptr, std.ElementLinkNodeHost._Node** _Val)
     { 
         ConstructElementLinkNodePointer(_Ptr, _Val);
     }
-    internal static unsafe void DestroyLinkNodes(std.TreeHandle* c, std.MapNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyLinkNodes(std.ElementLinkNodePointerAllocator* c, std.ElementLinkNodeHost._Node** _Ptr)
     { 
         DestroyElementLinkNodePointer(_Ptr);
     }
-    internal static unsafe uint GetCharStatLinkMaxSize(std.MapTree* c)
+    internal static unsafe uint GetCharStatLinkMaxSize(std.StatLinkList* c)
     { 
         return (GetStatLinkValueMaxSize(&c->mValueAllocator));
     }
-    internal static unsafe void CopyCharStatLinkPointers(std.TreeIterator* c, D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
+    internal static unsafe void CopyCharStatLinkPointers(std.StatLinkValueAllocator* c, D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
     { 
-        AllocateCharStatLinkPointers(_Ptr, _Val);
+        ConstructCharStatLinkPointer(_Ptr, _Val);
     }
-    internal static unsafe void DeallocateStatLinkBuffer(std.CompactTreeBase* c, std.CompactNodeHost._Node* _Ptr, uint count)
+    internal static unsafe void DeallocateStatLinkBuffer(std.StatLinkNodeAllocator* c, std.StatLinkNodeHost._Node* _Ptr, uint count)
     { 
         delete(_Ptr);
     }
-    internal static unsafe std.CompactNodeHost._Node* AllocateStatLinkBuffer(std.CompactTreeBase* c, uint _Count)
+    internal static unsafe std.StatLinkNodeHost._Node* AllocateStatLinkBuffer(std.StatLinkNodeAllocator* c, uint _Count)
     { 
         return (AllocateStatLinkNodeMemory(_Count, (0)));
     }
-    internal static unsafe void ConstructStatLinkNodes(std.TreeCursor* c, std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
+    internal static unsafe void ConstructStatLinkNodes(std.StatLinkNodePointerAllocator* c, std.StatLinkNodeHost._Node** _Ptr, std.StatLinkNodeHost._Node** _Val)
     { 
         ConstructStatLinkNodePointer(_Ptr, _Val);
     }
-    internal static unsafe void DestroyStatLinkNodes(std.TreeCursor* c, std.CompactNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyStatLinkNodes(std.StatLinkNodePointerAllocator* c, std.StatLinkNodeHost._Node** _Ptr)
     { 
         DestroyStatLinkNodePointer(_Ptr);
     }
@@ -106,23 +106,23 @@ internal partial class Module1
     { 
         return (GetCharacterStatValueMaxSize(&c->mValueAllocator));
     }
-    internal static unsafe void CopyD20StatPointers(std.NodeOffset* c, D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
+    internal static unsafe void CopyD20StatPointers(std.CharacterStatValueAllocator* c, D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
     { 
-        AllocateD20StatPointers(_Ptr, _Val);
+        ConstructD20StatPointer(_Ptr, _Val);
     }
-    internal static unsafe void DeallocateD20StatBuffer(std.SetBase* c, std.SetNodeHost._Node* _Ptr, uint count)
+    internal static unsafe void DeallocateD20StatBuffer(std.CharacterStatNodeAllocator* c, std.CharacterStatNodeHost._Node* _Ptr, uint count)
     { 
         delete(_Ptr);
     }
-    internal static unsafe std.SetNodeHost._Node* AllocateD20StatBuffer(std.SetBase* c, uint _Count)
+    internal static unsafe std.CharacterStatNodeHost._Node* AllocateD20StatBuffer(std.CharacterStatNodeAllocator* c, uint _Count)
     { 
         return (AllocateCharacterStatNodeMemory(_Count, (0)));
     }
-    internal static unsafe void ConstructD20StatNodes(std.IteratorBase* c, std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
+    internal static unsafe void ConstructD20StatNodes(std.CharacterStatNodePointerAllocator* c, std.CharacterStatNodeHost._Node** _Ptr, std.CharacterStatNodeHost._Node** _Val)
     { 
         ConstructCharacterStatNodePointer(_Ptr, _Val);
     }
-    internal static unsafe void DestroyD20StatNodes(std.IteratorBase* c, std.SetNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyD20StatNodes(std.CharacterStatNodePointerAllocator* c, std.CharacterStatNodeHost._Node** _Ptr)
     { 
         DestroyCharacterStatNodePointer(_Ptr);
     }
@@ -130,13 +130,13 @@ internal partial class Module1
     /// Steps first and then checks. Unlike IncrementIterator, reaching the head after the step is
     /// treated as invalid.
     /// </summary>
-    internal static unsafe std.StatAdditionList.StatAdditionIteratorBase* AdvanceIteratorChecked(std.StatAdditionList.StatAdditionIteratorBase* c)
+    internal static unsafe std.StatAdditionList.StatAdditionIteratorBase* DecrementStatAdditionIterator(std.StatAdditionList.StatAdditionIteratorBase* c)
     { 
         if (!IteratorHasTarget((std._Iterator_base_aux*) c))
         {
             _invalid_parameter_noinfo();
         }
-        c->mNode = *GetStatAdditionNodeHead(c->mNode);
+        c->mNode = *GetStatAdditionNodePrevious(c->mNode);
         if (c->mNode == ((std.ListBase*) GetIteratorContainer((std._Iterator_base_aux*) c))->mHead)
         {
             _invalid_parameter_noinfo();
@@ -164,7 +164,7 @@ internal partial class Module1
     { 
         return (c->mNode);
     }
-    internal static unsafe uint GetElementLinkValueMaxSize(std.KeyOffset* c)
+    internal static unsafe uint GetElementLinkValueMaxSize(std.ElementLinkValueAllocator* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -177,7 +177,7 @@ internal partial class Module1
         }
         return (result);
     }
-    internal static unsafe uint GetStatLinkValueMaxSize(std.TreeIterator* c)
+    internal static unsafe uint GetStatLinkValueMaxSize(std.StatLinkValueAllocator* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -190,7 +190,7 @@ internal partial class Module1
         }
         return (result);
     }
-    internal static unsafe uint GetCharacterStatValueMaxSize(std.NodeOffset* c)
+    internal static unsafe uint GetCharacterStatValueMaxSize(std.CharacterStatValueAllocator* c)
     { 
         uint result;
         if ((1073741823u) > ((0u)))
@@ -203,7 +203,7 @@ internal partial class Module1
         }
         return (result);
     }
-    internal static unsafe uint GetStringTableMaxSize(std.ListContainer* c)
+    internal static unsafe uint GetStringListMaxSize(std.ListContainer* c)
     { 
         return (GetStringValueMaxSize(&c->mValueAllocator));
     }
@@ -211,7 +211,7 @@ internal partial class Module1
     { 
         ConstructStringInPlace(_Ptr, _Val);
     }
-    internal static unsafe std._Aux_cont* AllocateContainerAux(std.ElementBase* c, uint _Count)
+    internal static unsafe std._Aux_cont* AllocateContainerAux(std.ContainerAuxAllocator* c, uint _Count)
     { 
         return (AllocateContainerAuxMemory(_Count, (0)));
     }
@@ -219,17 +219,17 @@ internal partial class Module1
     { 
         return ((std._Aux_cont*) @new((uint) (_Count * sizeof(std._Aux_cont))));
     }
-    internal static unsafe std.MapNodeHost._Node* AllocateElementLinkNodeMemory(uint _Count, int __unnamed001)
+    internal static unsafe std.ElementLinkNodeHost._Node* AllocateElementLinkNodeMemory(uint _Count, int __unnamed001)
     { 
-        return ((std.MapNodeHost._Node*) @new((uint) (_Count * sizeof(std.MapNodeHost._Node))));
+        return ((std.ElementLinkNodeHost._Node*) @new((uint) (_Count * sizeof(std.ElementLinkNodeHost._Node))));
     }
-    internal static unsafe std.CompactNodeHost._Node* AllocateStatLinkNodeMemory(uint _Count, int __unnamed001)
+    internal static unsafe std.StatLinkNodeHost._Node* AllocateStatLinkNodeMemory(uint _Count, int __unnamed001)
     { 
-        return ((std.CompactNodeHost._Node*) @new((uint) (_Count * sizeof(std.CompactNodeHost._Node))));
+        return ((std.StatLinkNodeHost._Node*) @new((uint) (_Count * sizeof(std.StatLinkNodeHost._Node))));
     }
-    internal static unsafe std.SetNodeHost._Node* AllocateCharacterStatNodeMemory(uint _Count, int __unnamed001)
+    internal static unsafe std.CharacterStatNodeHost._Node* AllocateCharacterStatNodeMemory(uint _Count, int __unnamed001)
     { 
-        return ((std.SetNodeHost._Node*) @new((uint) (_Count * sizeof(std.SetNodeHost._Node))));
+        return ((std.CharacterStatNodeHost._Node*) @new((uint) (_Count * sizeof(std.CharacterStatNodeHost._Node))));
     }
     /// <summary>
     /// Placement copy of a string handle into the slot at _Ptr, as the node pointer copies do.
@@ -300,7 +300,7 @@ internal partial class Module1
     { 
         return (c);
     }
-    internal static unsafe void AllocateStatAddPointers(D20RulesEngine.D20StatAdd** _Ptr, D20RulesEngine.D20StatAdd** _Val)
+    internal static unsafe void ConstructStatAddPointer(D20RulesEngine.D20StatAdd** _Ptr, D20RulesEngine.D20StatAdd** _Val)
     { 
         D20RulesEngine.D20StatAdd** slot = (D20RulesEngine.D20StatAdd**) @new((uint) sizeof(D20RulesEngine.D20StatAdd*), _Ptr);
         if (slot != null)
@@ -311,7 +311,7 @@ internal partial class Module1
     internal static unsafe void StatAdditionNodeNoOp(std.StatAdditionNodeHost._Node* _Ptr)
     { 
     }
-    internal static unsafe void AllocateCharElemLinkPointers(D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
+    internal static unsafe void ConstructCharElemLinkPointer(D20RulesEngine.CharElemLink** _Ptr, D20RulesEngine.CharElemLink** _Val)
     { 
         D20RulesEngine.CharElemLink** slot = (D20RulesEngine.CharElemLink**) @new((uint) sizeof(D20RulesEngine.CharElemLink*), _Ptr);
         if (slot != null)
@@ -319,18 +319,18 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void ConstructElementLinkNodePointer(std.MapNodeHost._Node** _Ptr, std.MapNodeHost._Node** _Val)
+    internal static unsafe void ConstructElementLinkNodePointer(std.ElementLinkNodeHost._Node** _Ptr, std.ElementLinkNodeHost._Node** _Val)
     { 
-        std.MapNodeHost._Node** slot = (std.MapNodeHost._Node**) @new((uint) sizeof(std.MapNodeHost._Node*), _Ptr);
+        std.ElementLinkNodeHost._Node** slot = (std.ElementLinkNodeHost._Node**) @new((uint) sizeof(std.ElementLinkNodeHost._Node*), _Ptr);
         if (slot != null)
         {
             *slot = *_Val;
         }
     }
-    internal static unsafe void DestroyElementLinkNodePointer(std.MapNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyElementLinkNodePointer(std.ElementLinkNodeHost._Node** _Ptr)
     { 
     }
-    internal static unsafe void AllocateCharStatLinkPointers(D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
+    internal static unsafe void ConstructCharStatLinkPointer(D20RulesEngine.CharStatLink** _Ptr, D20RulesEngine.CharStatLink** _Val)
     { 
         D20RulesEngine.CharStatLink** slot = (D20RulesEngine.CharStatLink**) @new((uint) sizeof(D20RulesEngine.CharStatLink*), _Ptr);
         if (slot != null)
@@ -338,18 +338,18 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void ConstructStatLinkNodePointer(std.CompactNodeHost._Node** _Ptr, std.CompactNodeHost._Node** _Val)
+    internal static unsafe void ConstructStatLinkNodePointer(std.StatLinkNodeHost._Node** _Ptr, std.StatLinkNodeHost._Node** _Val)
     { 
-        std.CompactNodeHost._Node** slot = (std.CompactNodeHost._Node**) @new((uint) sizeof(std.CompactNodeHost._Node*), _Ptr);
+        std.StatLinkNodeHost._Node** slot = (std.StatLinkNodeHost._Node**) @new((uint) sizeof(std.StatLinkNodeHost._Node*), _Ptr);
         if (slot != null)
         {
             *slot = *_Val;
         }
     }
-    internal static unsafe void DestroyStatLinkNodePointer(std.CompactNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyStatLinkNodePointer(std.StatLinkNodeHost._Node** _Ptr)
     { 
     }
-    internal static unsafe void AllocateD20StatPointers(D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
+    internal static unsafe void ConstructD20StatPointer(D20RulesEngine.D20Stat** _Ptr, D20RulesEngine.D20Stat** _Val)
     { 
         D20RulesEngine.D20Stat** slot = (D20RulesEngine.D20Stat**) @new((uint) sizeof(D20RulesEngine.D20Stat*), _Ptr);
         if (slot != null)
@@ -357,22 +357,22 @@ internal partial class Module1
             *slot = *_Val;
         }
     }
-    internal static unsafe void ConstructCharacterStatNodePointer(std.SetNodeHost._Node** _Ptr, std.SetNodeHost._Node** _Val)
+    internal static unsafe void ConstructCharacterStatNodePointer(std.CharacterStatNodeHost._Node** _Ptr, std.CharacterStatNodeHost._Node** _Val)
     { 
-        std.SetNodeHost._Node** slot = (std.SetNodeHost._Node**) @new((uint) sizeof(std.SetNodeHost._Node*), _Ptr);
+        std.CharacterStatNodeHost._Node** slot = (std.CharacterStatNodeHost._Node**) @new((uint) sizeof(std.CharacterStatNodeHost._Node*), _Ptr);
         if (slot != null)
         {
             *slot = *_Val;
         }
     }
-    internal static unsafe void DestroyCharacterStatNodePointer(std.SetNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyCharacterStatNodePointer(std.CharacterStatNodeHost._Node** _Ptr)
     { 
     }
-    internal static unsafe std.ElementBase* RebindStringAuxAllocator(std.ElementBase* c, std.StringValueAllocator* d)
+    internal static unsafe std.ContainerAuxAllocator* RebindStringAuxAllocator(std.ContainerAuxAllocator* c, std.StringValueAllocator* d)
     { 
         return (c);
     }
-    internal static unsafe std.ElementBase* RebindStatAdditionAuxAllocator(std.ElementBase* c, std.StatAdditionValueAllocator* d)
+    internal static unsafe std.ContainerAuxAllocator* RebindStatAdditionAuxAllocator(std.ContainerAuxAllocator* c, std.StatAdditionValueAllocator* d)
     { 
         return (c);
     }
@@ -592,9 +592,9 @@ internal partial class Module1
         }
         return (c);
     }
-    internal static unsafe void* DisposeStatLinkList(std.MapTree* c, uint d)
+    internal static unsafe void* DisposeStatLinkList(std.StatLinkList* c, uint d)
     { 
-        ClearNodeTree(c);
+        ClearStatLinkList(c);
         if ((d & 1u) != (0u))
         {
             delete(c);
@@ -910,25 +910,25 @@ internal partial class Module1
     }
     internal static unsafe void DestroyCharacterStatNodeStorage(std.CharacterStatNodeStorage* c)
     {
-        DestroyCharacterStatNodeHost((std.SetNodeHost*) c);
+        DestroyCharacterStatNodeHost((std.CharacterStatNodeHost*) c);
     }
     internal static unsafe void DestroyElementLinkNodeStorage(std.ElementLinkNodeStorage* c)
     {
-        DestroyElementLinkNodeHost((std.MapNodeHost*) c);
+        DestroyElementLinkNodeHost((std.ElementLinkNodeHost*) c);
     }
     internal static unsafe void DestroyStatLinkNodeStorage(std.StatLinkNodeStorage* c)
     {
-        DestroyStatLinkNodeHost((std.CompactNodeHost*) c);
+        DestroyStatLinkNodeHost((std.StatLinkNodeHost*) c);
     }
-    internal static unsafe void DestroyCharacterStatNodeHost(std.SetNodeHost* c)
+    internal static unsafe void DestroyCharacterStatNodeHost(std.CharacterStatNodeHost* c)
     {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
-    internal static unsafe void DestroyElementLinkNodeHost(std.MapNodeHost* c)
+    internal static unsafe void DestroyElementLinkNodeHost(std.ElementLinkNodeHost* c)
     {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
-    internal static unsafe void DestroyStatLinkNodeHost(std.CompactNodeHost* c)
+    internal static unsafe void DestroyStatLinkNodeHost(std.StatLinkNodeHost* c)
     {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
@@ -939,18 +939,18 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ClearCharacterStatList(std.CharacterStatList* c)
     {
-        ClearFirstTree(c);
-        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeLink(c->m_headnode));
-        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeHead(c->m_headnode));
+        ClearCharacterStatNodes(c);
+        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodeNext(c->m_headnode));
+        DestroyD20StatNodes(&c->mPointerAllocator, GetCharacterStatNodePrevious(c->m_headnode));
         DeallocateD20StatBuffer(&c->mNodeAllocator, c->m_headnode, (1u));
         c->m_headnode = null;
     }
-    internal static unsafe std.NodeOffset* InitCharacterStatValueAllocator(std.NodeOffset* c)
+    internal static unsafe std.CharacterStatValueAllocator* InitCharacterStatValueAllocator(std.CharacterStatValueAllocator* c)
     {
         return (c);
     }
     [System.Runtime.CompilerServices.SpecialName]
-    internal static unsafe std.NodeOffset* CopyCharacterStatValueAllocator(std.NodeOffset* c, std.NodeOffset* d)
+    internal static unsafe std.CharacterStatValueAllocator* CopyCharacterStatValueAllocator(std.CharacterStatValueAllocator* c, std.CharacterStatValueAllocator* d)
     {
         return (c);
     }
@@ -959,18 +959,18 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ClearElementLinkList(std.ElementLinkList* c)
     {
-        ClearSecondTree(c);
-        DestroyLinkNodes(&c->mPointerAllocator, GetListNodeLink(c->m_headnode));
-        DestroyLinkNodes(&c->mPointerAllocator, GetElementLinkNodeHead(c->m_headnode));
+        ClearElementLinkNodes(c);
+        DestroyLinkNodes(&c->mPointerAllocator, GetElementLinkNodeNext(c->m_headnode));
+        DestroyLinkNodes(&c->mPointerAllocator, GetElementLinkNodePrevious(c->m_headnode));
         DeallocateLinkBuffer(&c->mNodeAllocator, c->m_headnode, (1u));
         c->m_headnode = null;
     }
-    internal static unsafe std.KeyOffset* InitElementLinkValueAllocator(std.KeyOffset* c)
+    internal static unsafe std.ElementLinkValueAllocator* InitElementLinkValueAllocator(std.ElementLinkValueAllocator* c)
     {
         return (c);
     }
     [System.Runtime.CompilerServices.SpecialName]
-    internal static unsafe std.KeyOffset* CopyElementLinkValueAllocator(std.KeyOffset* c, std.KeyOffset* d)
+    internal static unsafe std.ElementLinkValueAllocator* CopyElementLinkValueAllocator(std.ElementLinkValueAllocator* c, std.ElementLinkValueAllocator* d)
     {
         return (c);
     }

@@ -143,7 +143,7 @@ internal partial class Module1
 	/// <summary>
 	/// Writes "&lt;tag&gt;". It stops at the first failed write, just as WriteTagOpen does.
 	/// </summary>
-	internal unsafe static bool WriteTagClose(D20CharIO io, char* tag)
+	internal unsafe static bool WriteStartTag(D20CharIO io, char* tag)
 	{
 		if (io.WriteChar('<') && io.Write(tag))
 		{
@@ -245,7 +245,7 @@ internal partial class Module1
 	/// Builds an iterator on the node linked from the sentinel through m_left, which is the first
 	/// real node. On an empty list that is the sentinel itself, so it equals the head iterator.
 	/// </summary>
-	internal unsafe static ListIterator* AttachStatNodeAtEnd(ListContainer* c, ListIterator* d)
+	internal unsafe static ListIterator* GetListBeginIterator(ListContainer* c, ListIterator* d)
 	{
 		ConstructListIterator(d, *GetStringNodeNext(c->m_headnode), c);
 		return d;
@@ -255,23 +255,23 @@ internal partial class Module1
 	/// The sentinel position acts as the past-the-end marker. Dereferencing or advancing an
 	/// iterator there triggers _invalid_parameter_noinfo.
 	/// </summary>
-	internal unsafe static ListIterator* AttachListNodeAtHead(ListContainer* c, ListIterator* d)
+	internal unsafe static ListIterator* GetListEndIterator(ListContainer* c, ListIterator* d)
 	{
 		ConstructListIterator(d, c->m_headnode, c);
 		return d;
 	}
 
 	/// <summary>
-	/// Same rule as AttachStatNodeAtEnd: the iterator starts on the first real node, or on the
+	/// Same rule as GetListBeginIterator: the iterator starts on the first real node, or on the
 	/// sentinel when the list is empty.
 	/// </summary>
-	internal unsafe static StatAdditionIterator* AttachStatAdditionAtEnd(StatAdditionList* c, StatAdditionIterator* d)
+	internal unsafe static StatAdditionIterator* GetStatAdditionBeginIterator(StatAdditionList* c, StatAdditionIterator* d)
 	{
-		ConstructStatAdditionIterator(d, *GetStatAdditionListHead(c->m_headnode), c);
+		ConstructStatAdditionIterator(d, *GetStatAdditionNodeNext(c->m_headnode), c);
 		return d;
 	}
 
-	internal unsafe static StatAdditionIterator* AttachStatAdditionAtHead(StatAdditionList* c, StatAdditionIterator* d)
+	internal unsafe static StatAdditionIterator* GetStatAdditionEndIterator(StatAdditionList* c, StatAdditionIterator* d)
 	{
 		ConstructStatAdditionIterator(d, c->m_headnode, c);
 		return d;
@@ -297,13 +297,13 @@ internal partial class Module1
 	/// The iterator starts on the node after the sentinel, which is the sentinel itself when the
 	/// list is empty.
 	/// </summary>
-	internal unsafe static ElementLinkIterator* AttachElementLinkAtEnd(ElementLinkList* c, ElementLinkIterator* d)
+	internal unsafe static ElementLinkIterator* GetElementLinkBeginIterator(ElementLinkList* c, ElementLinkIterator* d)
 	{
-		ConstructElementLinkIterator(d, *GetListNodeLink(c->m_headnode), c);
+		ConstructElementLinkIterator(d, *GetElementLinkNodeNext(c->m_headnode), c);
 		return d;
 	}
 
-	internal unsafe static ElementLinkIterator* AttachElementLinkAtHead(ElementLinkList* c, ElementLinkIterator* d)
+	internal unsafe static ElementLinkIterator* GetElementLinkEndIterator(ElementLinkList* c, ElementLinkIterator* d)
 	{
 		ConstructElementLinkIterator(d, c->m_headnode, c);
 		return d;
@@ -329,13 +329,13 @@ internal partial class Module1
 	/// The iterator starts on the node after the sentinel, which is the sentinel itself when the
 	/// tree holds nothing.
 	/// </summary>
-	internal unsafe static StatLinkIterator* AttachStatLinkAtEnd(MapTree* c, StatLinkIterator* d)
+	internal unsafe static StatLinkIterator* GetStatLinkBeginIterator(StatLinkList* c, StatLinkIterator* d)
 	{
-		ConstructStatLinkIterator(d, *GetStatLinkNodeLink(c->m_headnode), c);
+		ConstructStatLinkIterator(d, *GetStatLinkNodeNext(c->m_headnode), c);
 		return d;
 	}
 
-	internal unsafe static StatLinkIterator* AttachStatLinkAtHead(MapTree* c, StatLinkIterator* d)
+	internal unsafe static StatLinkIterator* GetStatLinkEndIterator(StatLinkList* c, StatLinkIterator* d)
 	{
 		ConstructStatLinkIterator(d, c->m_headnode, c);
 		return d;
@@ -361,13 +361,13 @@ internal partial class Module1
 	/// The iterator starts on the node after the sentinel, which is the sentinel itself when the
 	/// list is empty.
 	/// </summary>
-	internal unsafe static CharacterStatIterator* AttachCharacterStatAtEnd(CharacterStatList* c, CharacterStatIterator* d)
+	internal unsafe static CharacterStatIterator* GetCharacterStatBeginIterator(CharacterStatList* c, CharacterStatIterator* d)
 	{
-		ConstructCharacterStatIterator(d, *GetCharacterStatNodeLink(c->m_headnode), c);
+		ConstructCharacterStatIterator(d, *GetCharacterStatNodeNext(c->m_headnode), c);
 		return d;
 	}
 
-	internal unsafe static CharacterStatIterator* AttachCharacterStatAtHead(CharacterStatList* c, CharacterStatIterator* d)
+	internal unsafe static CharacterStatIterator* GetCharacterStatEndIterator(CharacterStatList* c, CharacterStatIterator* d)
 	{
 		ConstructCharacterStatIterator(d, c->m_headnode, c);
 		return d;
@@ -441,7 +441,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void DestroyListAllocatorHolder(std.ListAllocatorHolder* c)
 	{
-		ReleaseListAllocation(&c->m_alaux, c->m_ownedaux, 1u);
+		FreeContainerAux(&c->m_alaux, c->m_ownedaux, 1u);
 		ReleaseContainerBase((std._Container_base_aux*)c);
 	}
 
@@ -474,7 +474,7 @@ internal partial class Module1
 		return _Left;
 	}
 
-	internal unsafe static std.StatAdditionNodeHost._Node** GetStatAdditionListHead(std.StatAdditionNodeHost._Node* _Pnode)
+	internal unsafe static std.StatAdditionNodeHost._Node** GetStatAdditionNodeNext(std.StatAdditionNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_left;
 	}
@@ -486,8 +486,8 @@ internal partial class Module1
 	internal unsafe static void ClearStatAdditionList(StatAdditionList* c)
 	{
 		ClearStatAdditionNodes(c);
-		DestroyStatAdditionNodes(&c->m_alptr, GetStatAdditionListHead(c->m_headnode));
-		DestroyStatAdditionNodes(&c->m_alptr, GetStatAdditionNodeHead(c->m_headnode));
+		DestroyStatAdditionNodes(&c->m_alptr, GetStatAdditionNodeNext(c->m_headnode));
+		DestroyStatAdditionNodes(&c->m_alptr, GetStatAdditionNodePrevious(c->m_headnode));
 		FreeStatAdditionNode(&c->m_alnode, c->m_headnode, 1u);
 		c->m_headnode = null;
 	}
@@ -503,7 +503,7 @@ internal partial class Module1
 		return c;
 	}
 
-	internal unsafe static ListIterator* DecrementListIterator(ListIterator* c)
+	internal unsafe static ListIterator* IncrementListIterator(ListIterator* c)
 	{
 		IncrementListIterator((ListIteratorBase*)c);
 		return c;
@@ -550,12 +550,12 @@ internal partial class Module1
 		return false;
 	}
 
-	internal unsafe static MapNodeHost._Node** GetListNodeLink(MapNodeHost._Node* _Pnode)
+	internal unsafe static ElementLinkNodeHost._Node** GetElementLinkNodeNext(ElementLinkNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_left;
 	}
 
-	internal unsafe static ElementLinkIterator* ConstructElementLinkIterator(ElementLinkIterator* c, MapNodeHost._Node* _Pnode, ElementLinkList* _Plist)
+	internal unsafe static ElementLinkIterator* ConstructElementLinkIterator(ElementLinkIterator* c, ElementLinkNodeHost._Node* _Pnode, ElementLinkList* _Plist)
 	{
 		ConstructElementLinkIteratorBase((ElementLinkIteratorBase*)c, _Pnode, _Plist);
 		return c;
@@ -607,18 +607,18 @@ internal partial class Module1
 		return false;
 	}
 
-	internal unsafe static CompactNodeHost._Node** GetStatLinkNodeLink(CompactNodeHost._Node* _Pnode)
+	internal unsafe static StatLinkNodeHost._Node** GetStatLinkNodeNext(StatLinkNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_left;
 	}
 
-	internal unsafe static StatLinkIterator* ConstructStatLinkIterator(StatLinkIterator* c, CompactNodeHost._Node* _Pnode, MapTree* _Plist)
+	internal unsafe static StatLinkIterator* ConstructStatLinkIterator(StatLinkIterator* c, StatLinkNodeHost._Node* _Pnode, StatLinkList* _Plist)
 	{
 		ConstructStatLinkIteratorBase((StatLinkIteratorBase*)c, _Pnode, _Plist);
 		return c;
 	}
 
-	internal unsafe static StatLinkIterator* IncrementStatLinkIteratorBase(StatLinkIterator* c)
+	internal unsafe static StatLinkIterator* IncrementStatLinkIterator(StatLinkIterator* c)
 	{
 		IncrementStatLinkIterator((StatLinkIteratorBase*)c);
 		return c;
@@ -640,7 +640,7 @@ internal partial class Module1
 		{
 			_invalid_parameter_noinfo();
 		}
-		if (c->m_ptnode == ((MapTree*)GetIteratorContainer((std._Iterator_base_aux*)c))->m_headnode)
+		if (c->m_ptnode == ((StatLinkList*)GetIteratorContainer((std._Iterator_base_aux*)c))->m_headnode)
 		{
 			_invalid_parameter_noinfo();
 		}
@@ -663,18 +663,18 @@ internal partial class Module1
 		return false;
 	}
 
-	internal unsafe static SetNodeHost._Node** GetCharacterStatNodeLink(SetNodeHost._Node* _Pnode)
+	internal unsafe static CharacterStatNodeHost._Node** GetCharacterStatNodeNext(CharacterStatNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_left;
 	}
 
-	internal unsafe static CharacterStatIterator* ConstructCharacterStatIterator(CharacterStatIterator* c, SetNodeHost._Node* _Pnode, CharacterStatList* _Plist)
+	internal unsafe static CharacterStatIterator* ConstructCharacterStatIterator(CharacterStatIterator* c, CharacterStatNodeHost._Node* _Pnode, CharacterStatList* _Plist)
 	{
 		ConstructCharacterStatIteratorBase((CharacterStatIteratorBase*)c, _Pnode, _Plist);
 		return c;
 	}
 
-	internal unsafe static CharacterStatIterator* IncrementCharacterStatIteratorBase(CharacterStatIterator* c)
+	internal unsafe static CharacterStatIterator* IncrementCharacterStatIterator(CharacterStatIterator* c)
 	{
 		IncrementCharacterStatIterator((CharacterStatIteratorBase*)c);
 		return c;
@@ -894,13 +894,13 @@ internal partial class Module1
 			// The next pointer is read before the node is freed, because freeing makes the node's
 			// links unreadable.
 			std.ListNodeHost._Node* v2 = *GetStringNodeNext(v1);
-			DeallocateNode(&c->m_alnode, v1);
+			DestroyStringListNode(&c->m_alnode, v1);
 			FreeListNode(&c->m_alnode, v1, 1u);
 			v1 = v2;
 		}
 	}
 
-	internal unsafe static void ReleaseListAllocation(ElementBase* _Al, std._Aux_cont* _Ptr, uint count)
+	internal unsafe static void FreeContainerAux(ContainerAuxAllocator* _Al, std._Aux_cont* _Ptr, uint count)
 	{
 		delete(_Ptr);
 	}
@@ -936,7 +936,7 @@ internal partial class Module1
 		DestroyStringNodePointer(_Ptr);
 	}
 
-	internal unsafe static std.StatAdditionNodeHost._Node** GetStatAdditionNodeHead(std.StatAdditionNodeHost._Node* _Pnode)
+	internal unsafe static std.StatAdditionNodeHost._Node** GetStatAdditionNodePrevious(std.StatAdditionNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_right;
 	}
@@ -952,14 +952,14 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void ClearStatAdditionNodes(StatAdditionList* c)
 	{
-		std.StatAdditionNodeHost._Node* v1 = *GetStatAdditionListHead(c->m_headnode);
-		*GetStatAdditionListHead(c->m_headnode) = c->m_headnode;
-		*GetStatAdditionNodeHead(c->m_headnode) = c->m_headnode;
+		std.StatAdditionNodeHost._Node* v1 = *GetStatAdditionNodeNext(c->m_headnode);
+		*GetStatAdditionNodeNext(c->m_headnode) = c->m_headnode;
+		*GetStatAdditionNodePrevious(c->m_headnode) = c->m_headnode;
 		c->m_innerObj.m_size = 0u;
 		while (v1 != c->m_headnode)
 		{
-			std.StatAdditionNodeHost._Node* v2 = *GetStatAdditionListHead(v1);
-			ReleaseListNode(&c->m_alnode, v1);
+			std.StatAdditionNodeHost._Node* v2 = *GetStatAdditionNodeNext(v1);
+			DestroyStatAdditionListNode(&c->m_alnode, v1);
 			FreeStatAdditionNode(&c->m_alnode, v1, 1u);
 			v1 = v2;
 		}
@@ -1027,12 +1027,12 @@ internal partial class Module1
 		return c;
 	}
 
-	internal unsafe static MapNodeHost._Node** GetElementLinkNodeHead(MapNodeHost._Node* _Pnode)
+	internal unsafe static ElementLinkNodeHost._Node** GetElementLinkNodePrevious(ElementLinkNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_right;
 	}
 
-	internal unsafe static CharElemLink** GetElementLinkNodeValue(MapNodeHost._Node* _Pnode)
+	internal unsafe static CharElemLink** GetElementLinkNodeValue(ElementLinkNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_value;
 	}
@@ -1040,7 +1040,7 @@ internal partial class Module1
 	/// <summary>
 	/// A null list is rejected before the iterator is registered with a container.
 	/// </summary>
-	internal unsafe static ElementLinkIteratorBase* ConstructElementLinkIteratorBase(ElementLinkIteratorBase* c, MapNodeHost._Node* _Pnode, ElementLinkList* _Plist)
+	internal unsafe static ElementLinkIteratorBase* ConstructElementLinkIteratorBase(ElementLinkIteratorBase* c, ElementLinkNodeHost._Node* _Pnode, ElementLinkList* _Plist)
 	{
 		ConstructElementLinkIteratorCore((std.ElementLinkIteratorCore*)c);
 		c->m_ptnode = _Pnode;
@@ -1065,21 +1065,21 @@ internal partial class Module1
 		{
 			_invalid_parameter_noinfo();
 		}
-		c->m_ptnode = *GetListNodeLink(c->m_ptnode);
+		c->m_ptnode = *GetElementLinkNodeNext(c->m_ptnode);
 		return c;
 	}
 
-	internal unsafe static MapNodeHost._Node* GetElementLinkIteratorNode(ElementLinkIteratorBase* c)
+	internal unsafe static ElementLinkNodeHost._Node* GetElementLinkIteratorNode(ElementLinkIteratorBase* c)
 	{
 		return c->m_ptnode;
 	}
 
-	internal unsafe static CompactNodeHost._Node** GetStatLinkNodeHead(CompactNodeHost._Node* _Pnode)
+	internal unsafe static StatLinkNodeHost._Node** GetStatLinkNodePrevious(StatLinkNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_right;
 	}
 
-	internal unsafe static CharStatLink** GetStatLinkNodeValue(CompactNodeHost._Node* _Pnode)
+	internal unsafe static CharStatLink** GetStatLinkNodeValue(StatLinkNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_value;
 	}
@@ -1087,7 +1087,7 @@ internal partial class Module1
 	/// <summary>
 	/// A null tree is rejected before the iterator is registered with a container.
 	/// </summary>
-	internal unsafe static StatLinkIteratorBase* ConstructStatLinkIteratorBase(StatLinkIteratorBase* c, CompactNodeHost._Node* _Pnode, MapTree* _Plist)
+	internal unsafe static StatLinkIteratorBase* ConstructStatLinkIteratorBase(StatLinkIteratorBase* c, StatLinkNodeHost._Node* _Pnode, StatLinkList* _Plist)
 	{
 		ConstructStatLinkIteratorCore((std.StatLinkIteratorCore*)c);
 		c->m_ptnode = _Pnode;
@@ -1108,25 +1108,25 @@ internal partial class Module1
 		{
 			_invalid_parameter_noinfo();
 		}
-		if (c->m_ptnode == ((MapTree*)GetIteratorContainer((std._Iterator_base_aux*)c))->m_headnode)
+		if (c->m_ptnode == ((StatLinkList*)GetIteratorContainer((std._Iterator_base_aux*)c))->m_headnode)
 		{
 			_invalid_parameter_noinfo();
 		}
-		c->m_ptnode = *GetStatLinkNodeLink(c->m_ptnode);
+		c->m_ptnode = *GetStatLinkNodeNext(c->m_ptnode);
 		return c;
 	}
 
-	internal unsafe static CompactNodeHost._Node* GetStatLinkIteratorNode(StatLinkIteratorBase* c)
+	internal unsafe static StatLinkNodeHost._Node* GetStatLinkIteratorNode(StatLinkIteratorBase* c)
 	{
 		return c->m_ptnode;
 	}
 
-	internal unsafe static SetNodeHost._Node** GetCharacterStatNodeHead(SetNodeHost._Node* _Pnode)
+	internal unsafe static CharacterStatNodeHost._Node** GetCharacterStatNodePrevious(CharacterStatNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_right;
 	}
 
-	internal unsafe static D20Stat** GetCharacterStatNodeValue(SetNodeHost._Node* _Pnode)
+	internal unsafe static D20Stat** GetCharacterStatNodeValue(CharacterStatNodeHost._Node* _Pnode)
 	{
 		return &_Pnode->m_value;
 	}
@@ -1134,7 +1134,7 @@ internal partial class Module1
 	/// <summary>
 	/// A null list is rejected before the iterator is registered with a container.
 	/// </summary>
-	internal unsafe static CharacterStatIteratorBase* ConstructCharacterStatIteratorBase(CharacterStatIteratorBase* c, SetNodeHost._Node* _Pnode, CharacterStatList* _Plist)
+	internal unsafe static CharacterStatIteratorBase* ConstructCharacterStatIteratorBase(CharacterStatIteratorBase* c, CharacterStatNodeHost._Node* _Pnode, CharacterStatList* _Plist)
 	{
 		ConstructCharacterStatIteratorCore((std.CharacterStatIteratorCore*)c);
 		c->m_ptnode = _Pnode;
@@ -1159,11 +1159,11 @@ internal partial class Module1
 		{
 			_invalid_parameter_noinfo();
 		}
-		c->m_ptnode = *GetCharacterStatNodeLink(c->m_ptnode);
+		c->m_ptnode = *GetCharacterStatNodeNext(c->m_ptnode);
 		return c;
 	}
 
-	internal unsafe static SetNodeHost._Node* GetCharacterStatIteratorNode(CharacterStatIteratorBase* c)
+	internal unsafe static CharacterStatNodeHost._Node* GetCharacterStatIteratorNode(CharacterStatIteratorBase* c)
 	{
 		return c->m_ptnode;
 	}

@@ -5,148 +5,148 @@ using D20XML;
 
 unsafe partial class Module1
 {
-	static void ClearNodeTree(std.MapTree* tree)
+	static void ClearStatLinkList(std.StatLinkList* tree)
 	{
 		// The nodes are freed before the head sentinel; both helpers read the head's links first.
-		FreeTreeNodes(tree);
-		std.CompactNodeHost._Node* head = *(std.CompactNodeHost._Node**)((byte*)tree + 20);
-		DestroyStatLinkNodes((std.TreeCursor*)((byte*)tree + 12), GetStatLinkNodeLink(head));
-		DestroyStatLinkNodes((std.TreeCursor*)((byte*)tree + 12), GetStatLinkNodeHead(head));
-		DeallocateStatLinkBuffer((std.CompactTreeBase*)((byte*)tree + 8), head, 1);
-		*(std.CompactNodeHost._Node**)((byte*)tree + 20) = null;
+		ClearStatLinkNodes(tree);
+		std.StatLinkNodeHost._Node* head = *(std.StatLinkNodeHost._Node**)((byte*)tree + 20);
+		DestroyStatLinkNodes((std.StatLinkNodePointerAllocator*)((byte*)tree + 12), GetStatLinkNodeNext(head));
+		DestroyStatLinkNodes((std.StatLinkNodePointerAllocator*)((byte*)tree + 12), GetStatLinkNodePrevious(head));
+		DeallocateStatLinkBuffer((std.StatLinkNodeAllocator*)((byte*)tree + 8), head, 1);
+		*(std.StatLinkNodeHost._Node**)((byte*)tree + 20) = null;
 	}
 
-	static std.TreeIterator* InitStatLinkValueAllocator(std.TreeIterator* iterator)
+	static std.StatLinkValueAllocator* InitStatLinkValueAllocator(std.StatLinkValueAllocator* iterator)
 	{
 		return iterator;
 	}
 
-	static std.TreeIterator* CopyStatLinkValueAllocator(std.TreeIterator* first, std.TreeIterator* second)
+	static std.StatLinkValueAllocator* CopyStatLinkValueAllocator(std.StatLinkValueAllocator* first, std.StatLinkValueAllocator* second)
 	{
 		return first;
 	}
 
-	static void ClearFirstTree(std.CharacterStatList* list)
+	static void ClearCharacterStatNodes(std.CharacterStatList* list)
 	{
-		std.SetNodeHost._Node* head = *(std.SetNodeHost._Node**)((byte*)list + 20);
-		std.SetNodeHost._Node* node = *GetCharacterStatNodeLink(head);
-		*GetCharacterStatNodeLink(head) = head;
-		*GetCharacterStatNodeHead(head) = head;
+		std.CharacterStatNodeHost._Node* head = *(std.CharacterStatNodeHost._Node**)((byte*)list + 20);
+		std.CharacterStatNodeHost._Node* node = *GetCharacterStatNodeNext(head);
+		*GetCharacterStatNodeNext(head) = head;
+		*GetCharacterStatNodePrevious(head) = head;
 		*(uint*)((byte*)list + 24) = 0;
 
 		// Each next pointer is read before the node is freed. The head's links and the count are
 		// reset first, so the list reads as empty during the walk.
 		while (node != head)
 		{
-			std.SetNodeHost._Node* next = *GetCharacterStatNodeLink(node);
-			FreeSetNode((std.SetBase*)((byte*)list + 8), node);
-			DeallocateD20StatBuffer((std.SetBase*)((byte*)list + 8), node, 1);
+			std.CharacterStatNodeHost._Node* next = *GetCharacterStatNodeNext(node);
+			DestroyCharacterStatListNode((std.CharacterStatNodeAllocator*)((byte*)list + 8), node);
+			DeallocateD20StatBuffer((std.CharacterStatNodeAllocator*)((byte*)list + 8), node, 1);
 			node = next;
 		}
 	}
 
-	static void ClearSecondTree(std.ElementLinkList* list)
+	static void ClearElementLinkNodes(std.ElementLinkList* list)
 	{
-		std.MapNodeHost._Node* head = *(std.MapNodeHost._Node**)((byte*)list + 20);
-		std.MapNodeHost._Node* node = *GetListNodeLink(head);
-		*GetListNodeLink(head) = head;
-		*GetElementLinkNodeHead(head) = head;
+		std.ElementLinkNodeHost._Node* head = *(std.ElementLinkNodeHost._Node**)((byte*)list + 20);
+		std.ElementLinkNodeHost._Node* node = *GetElementLinkNodeNext(head);
+		*GetElementLinkNodeNext(head) = head;
+		*GetElementLinkNodePrevious(head) = head;
 		*(uint*)((byte*)list + 24) = 0;
 
 		while (node != head)
 		{
-			std.MapNodeHost._Node* next = *GetListNodeLink(node);
-			FreeMapNode((std.MapBase*)((byte*)list + 8), node);
-			DeallocateLinkBuffer((std.MapBase*)((byte*)list + 8), node, 1);
+			std.ElementLinkNodeHost._Node* next = *GetElementLinkNodeNext(node);
+			DestroyElementLinkListNode((std.ElementLinkNodeAllocator*)((byte*)list + 8), node);
+			DeallocateLinkBuffer((std.ElementLinkNodeAllocator*)((byte*)list + 8), node, 1);
 			node = next;
 		}
 	}
 
-	static void FreeTreeNodes(std.MapTree* tree)
+	static void ClearStatLinkNodes(std.StatLinkList* tree)
 	{
-		std.CompactNodeHost._Node* head = *(std.CompactNodeHost._Node**)((byte*)tree + 20);
-		std.CompactNodeHost._Node* node = *GetStatLinkNodeLink(head);
-		*GetStatLinkNodeLink(head) = head;
-		*GetStatLinkNodeHead(head) = head;
+		std.StatLinkNodeHost._Node* head = *(std.StatLinkNodeHost._Node**)((byte*)tree + 20);
+		std.StatLinkNodeHost._Node* node = *GetStatLinkNodeNext(head);
+		*GetStatLinkNodeNext(head) = head;
+		*GetStatLinkNodePrevious(head) = head;
 		*(uint*)((byte*)tree + 24) = 0;
 
 		while (node != head)
 		{
-			std.CompactNodeHost._Node* next = *GetStatLinkNodeLink(node);
-			FreeCompactNode((std.CompactTreeBase*)((byte*)tree + 8), node);
-			DeallocateStatLinkBuffer((std.CompactTreeBase*)((byte*)tree + 8), node, 1);
+			std.StatLinkNodeHost._Node* next = *GetStatLinkNodeNext(node);
+			DestroyStatLinkListNode((std.StatLinkNodeAllocator*)((byte*)tree + 8), node);
+			DeallocateStatLinkBuffer((std.StatLinkNodeAllocator*)((byte*)tree + 8), node, 1);
 			node = next;
 		}
 	}
 
-	static void FreeSetNode(std.SetBase* set, std.SetNodeHost._Node* node)
+	static void DestroyCharacterStatListNode(std.CharacterStatNodeAllocator* set, std.CharacterStatNodeHost._Node* node)
 	{
-		ReleaseSetNode(node);
+		CharacterStatNodeNoOp(node);
 	}
 
-	static void FreeMapNode(std.MapBase* map, std.MapNodeHost._Node* node)
+	static void DestroyElementLinkListNode(std.ElementLinkNodeAllocator* map, std.ElementLinkNodeHost._Node* node)
 	{
-		ReleaseMapNode(node);
+		ElementLinkNodeNoOp(node);
 	}
 
-	static void FreeCompactNode(std.CompactTreeBase* tree, std.CompactNodeHost._Node* node)
+	static void DestroyStatLinkListNode(std.StatLinkNodeAllocator* tree, std.StatLinkNodeHost._Node* node)
 	{
-		ReleaseCompactNode(node);
+		StatLinkNodeNoOp(node);
 	}
 
-	static std.IteratorBase* RebindCharacterStatNodePointerAllocator(std.IteratorBase* self, std.NodeOffset* other)
-	{
-		return self;
-	}
-
-	static std.TreeHandle* RebindElementLinkNodePointerAllocator(std.TreeHandle* self, std.KeyOffset* other)
+	static std.CharacterStatNodePointerAllocator* RebindCharacterStatNodePointerAllocator(std.CharacterStatNodePointerAllocator* self, std.CharacterStatValueAllocator* other)
 	{
 		return self;
 	}
 
-	static std.TreeCursor* RebindStatLinkNodePointerAllocator(std.TreeCursor* self, std.TreeIterator* other)
+	static std.ElementLinkNodePointerAllocator* RebindElementLinkNodePointerAllocator(std.ElementLinkNodePointerAllocator* self, std.ElementLinkValueAllocator* other)
 	{
 		return self;
 	}
 
-	static std.SetBase* RebindCharacterStatNodeAllocator(std.SetBase* self, std.NodeOffset* other)
+	static std.StatLinkNodePointerAllocator* RebindStatLinkNodePointerAllocator(std.StatLinkNodePointerAllocator* self, std.StatLinkValueAllocator* other)
 	{
 		return self;
 	}
 
-	static void ReleaseSetNode(std.SetNodeHost._Node* node)
-	{
-	}
-
-	static std.MapBase* RebindElementLinkNodeAllocator(std.MapBase* self, std.KeyOffset* other)
+	static std.CharacterStatNodeAllocator* RebindCharacterStatNodeAllocator(std.CharacterStatNodeAllocator* self, std.CharacterStatValueAllocator* other)
 	{
 		return self;
 	}
 
-	static void ReleaseMapNode(std.MapNodeHost._Node* node)
+	static void CharacterStatNodeNoOp(std.CharacterStatNodeHost._Node* node)
 	{
 	}
 
-	static std.CompactTreeBase* RebindStatLinkNodeAllocator(std.CompactTreeBase* self, std.TreeIterator* other)
-	{
-		return self;
-	}
-
-	static void ReleaseCompactNode(std.CompactNodeHost._Node* node)
-	{
-	}
-
-	static std.ElementBase* RebindCharacterStatAuxAllocator(std.ElementBase* self, std.NodeOffset* other)
+	static std.ElementLinkNodeAllocator* RebindElementLinkNodeAllocator(std.ElementLinkNodeAllocator* self, std.ElementLinkValueAllocator* other)
 	{
 		return self;
 	}
 
-	static std.ElementBase* RebindElementLinkAuxAllocator(std.ElementBase* self, std.KeyOffset* other)
+	static void ElementLinkNodeNoOp(std.ElementLinkNodeHost._Node* node)
+	{
+	}
+
+	static std.StatLinkNodeAllocator* RebindStatLinkNodeAllocator(std.StatLinkNodeAllocator* self, std.StatLinkValueAllocator* other)
 	{
 		return self;
 	}
 
-	static std.ElementBase* RebindStatLinkAuxAllocator(std.ElementBase* self, std.TreeIterator* other)
+	static void StatLinkNodeNoOp(std.StatLinkNodeHost._Node* node)
+	{
+	}
+
+	static std.ContainerAuxAllocator* RebindCharacterStatAuxAllocator(std.ContainerAuxAllocator* self, std.CharacterStatValueAllocator* other)
+	{
+		return self;
+	}
+
+	static std.ContainerAuxAllocator* RebindElementLinkAuxAllocator(std.ContainerAuxAllocator* self, std.ElementLinkValueAllocator* other)
+	{
+		return self;
+	}
+
+	static std.ContainerAuxAllocator* RebindStatLinkAuxAllocator(std.ContainerAuxAllocator* self, std.StatLinkValueAllocator* other)
 	{
 		return self;
 	}
@@ -841,7 +841,7 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	static bool IsLessThanString(keywordSetCompare* x_this, StringTableStr * lhs, StringTableStr * rhs)
+	static bool IsStringAddressLess(keywordSetCompare* x_this, StringTableStr * lhs, StringTableStr * rhs)
 	{
 		return GetStringChars(lhs) < GetStringChars(rhs);
 	}
@@ -1650,8 +1650,8 @@ unsafe partial class Module1
 	internal static std.StdList* NewBonusList(D20Workspace ws, System.Collections.Generic.List<NameIntPair> parts)
 	{
 		std.StdList* list = (std.StdList*)@new(28);
-		*(std._Aux_cont**)list = InitAuxContainer(AllocateContainerAux((std.ElementBase*)((byte*)list + 4), 1), (std._Container_base_aux*)list);
-		std.BonusListNodeHost._Node* head = AllocateTreeNodes((std.BonusListNodeAllocator*)((byte*)list + 8), 1);
+		*(std._Aux_cont**)list = InitAuxContainer(AllocateContainerAux((std.ContainerAuxAllocator*)((byte*)list + 4), 1), (std._Container_base_aux*)list);
+		std.BonusListNodeHost._Node* head = AllocateBonusListNodes((std.BonusListNodeAllocator*)((byte*)list + 8), 1);
 		*GetNodeLeftPointer(head) = head;
 		*GetNodeRightPointer(head) = head;
 		*(std.BonusListNodeHost._Node**)((byte*)list + 20) = head;
@@ -1659,7 +1659,7 @@ unsafe partial class Module1
 		foreach (NameIntPair part in parts)
 		{
 			std.BonusListNodeHost._Node* last = *GetNodeRightPointer(head);
-			std.BonusListNodeHost._Node* node = AllocateTreeNodes((std.BonusListNodeAllocator*)((byte*)list + 8), 1);
+			std.BonusListNodeHost._Node* node = AllocateBonusListNodes((std.BonusListNodeAllocator*)((byte*)list + 8), 1);
 			std.StatMax* entry = ResetStatMax((std.StatMax*)@new((uint)sizeof(std.StatMax)));
 			AssignStringRef((StringTableStr*)entry, part.Name, ws.table);
 			*(int*)((byte*)entry + 4) = part.Value;

@@ -297,7 +297,7 @@ internal partial class Module1
 
     internal static unsafe void ConstructElement(ListAllocator* alloc, StatMax** _Ptr, StatMax** _Val)
     {
-        AllocateCopy(_Ptr, _Val);
+        ConstructStatMaxPointer(_Ptr, _Val);
     }
 
     internal static unsafe uint MaxAllocationCount(ListAllocator* alloc)
@@ -312,7 +312,7 @@ internal partial class Module1
         return count;
     }
 
-    internal static unsafe void AllocateCopy(StatMax** _Ptr, StatMax** _Val)
+    internal static unsafe void ConstructStatMaxPointer(StatMax** _Ptr, StatMax** _Val)
     {
         // Placement-constructs the pointer copy into caller storage; null storage skips the copy.
         StatMax** temp = (StatMax**)@new(4, _Ptr);

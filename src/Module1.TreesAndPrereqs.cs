@@ -23,7 +23,7 @@ internal partial class Module1 {
     /// Always empties the table. The memory itself is freed only when bit 0 of d is set, and the
     /// pointer is returned either way, so a caller that passes an even d still owns the block.
     /// </summary>
-    internal static unsafe void* ReleaseHashTable(std.StdList* c, uint d) {
+    internal static unsafe void* ReleaseBonusList(std.StdList* c, uint d) {
         DestroyBonusList(c);
         if ((d & 1) != 0)
         {
@@ -36,8 +36,8 @@ internal partial class Module1 {
     /// The list's destructor: the nodes and the head go first, then the container's record.
     /// </summary>
     internal static unsafe void DestroyBonusList(std.StdList* c) {
-        ClearHashTable(c);
-        DisposeMapHead((std.BonusListValue*)c);
+        ClearBonusList(c);
+        DestroyBonusListValue((std.BonusListValue*)c);
     }
 
     /// <summary>
@@ -156,10 +156,10 @@ internal partial class Module1 {
     }
 
     /// <summary>
-    /// Like ReleaseHashTable, bit 0 of d decides whether the block is deleted.
+    /// Like ReleaseBonusList, bit 0 of d decides whether the block is deleted.
     /// </summary>
-    internal static unsafe void* ReleaseVector(std.KeywordSet* c, uint d) {
-        ClearVectorNodes(c);
+    internal static unsafe void* ReleaseKeywordSet(std.KeywordSet* c, uint d) {
+        DestroyKeywordSet(c);
         if ((d & 1) != 0)
         {
             delete((void*)c);
@@ -167,32 +167,32 @@ internal partial class Module1 {
         return (void*)c;
     }
 
-    internal static unsafe void ClearVectorNodes(std.KeywordSet* c) {
-        DestroyKeywordTree((std.NodeList*)c);
+    internal static unsafe void DestroyKeywordSet(std.KeywordSet* c) {
+        DestroyKeywordTree((std.KeywordTree*)c);
     }
 
     /// <summary>
     /// The tree's destructor: the nodes, then the head's three link slots and the head itself,
     /// then the container's record.
     /// </summary>
-    internal static unsafe void DestroyKeywordTree(std.NodeList* c) {
-        ClearListNodes(c);
+    internal static unsafe void DestroyKeywordTree(std.KeywordTree* c) {
+        ClearKeywordTreeNodes(c);
         DestroyNodePointer((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeLeftLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)));
         DestroyNodePointer((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeParentLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)));
         DestroyNodePointer((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeRightLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)));
-        DeallocateNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), *(std.KeywordTreeNodeHost._Node**)((nint)c + 24), 1u);
+        DeallocateKeywordTreeNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), *(std.KeywordTreeNodeHost._Node**)((nint)c + 24), 1u);
         *(int*)((nint)c + 24) = 0;
-        DisposeSetHead((std.KeywordTreeValue*)c);
+        DestroyKeywordTreeValue((std.KeywordTreeValue*)c);
     }
 
-    internal static unsafe std.NodeList.iterator* GetBeginIterator(std.NodeList* c, std.NodeList.iterator* d) {
+    internal static unsafe std.KeywordTree.iterator* GetBeginIterator(std.KeywordTree* c, std.KeywordTree.iterator* d) {
         // Offset 24 holds the head (sentinel) node. Begin is taken from the head's left link as
         // laid out in this tree.
         InitIteratorAt(d, *GetHeadLeftLink(c), c);
         return d;
     }
 
-    internal static unsafe bool IteratorsEqual(std.NodeList.const_iterator* c, std.NodeList.const_iterator* _Right) {
+    internal static unsafe bool IteratorsEqual(std.KeywordTree.const_iterator* c, std.KeywordTree.const_iterator* _Right) {
         if (!IteratorHasTarget((std._Iterator_base_aux*)c) || !IteratorsEqual((std._Iterator_base_aux*)c, (std._Iterator_base_aux*)_Right)) {
             global::Module1._invalid_parameter_noinfo();
         }
@@ -201,7 +201,7 @@ internal partial class Module1 {
         return *(int*)((nint)c + 4) == *(int*)((nint)_Right + 4);
     }
 
-    internal static unsafe uint GetHashTableSize(std.StdList* c) {
+    internal static unsafe uint GetBonusListCount(std.StdList* c) {
         // The element count is kept at offset 24 of the table.
         uint d = (uint)(*(int*)((nint)c + 24));
         return d;
@@ -220,7 +220,7 @@ internal partial class Module1 {
             delete((void*)*NodeValueSlot(&node));
             MoveNextNode(&node);
         }
-        ReleaseHashTable(c, 1u);
+        ReleaseBonusList(c, 1u);
     }
 
     /// <summary>
@@ -245,31 +245,31 @@ internal partial class Module1 {
         return *(int*)((nint)GetListEntry(c, index) + 4);
     }
 
-    internal static unsafe void DisposeSetHead(std.KeywordTreeValue* c) {
-        DisposeSetBase((std.KeywordTreeNodeStorage*)c);
+    internal static unsafe void DestroyKeywordTreeValue(std.KeywordTreeValue* c) {
+        DestroyKeywordTreeNodeStorage((std.KeywordTreeNodeStorage*)c);
     }
 
-    internal static unsafe void DisposeMapHead(std.BonusListValue* c) {
-        DisposeMapBase((std.BonusListNodeStorage*)c);
+    internal static unsafe void DestroyBonusListValue(std.BonusListValue* c) {
+        DestroyBonusListNodeStorage((std.BonusListNodeStorage*)c);
     }
 
-    internal static unsafe void DisposeSetBase(std.KeywordTreeNodeStorage* c) {
-        DisposeSetRoot((std.KeywordTreeNodeHost*)c);
+    internal static unsafe void DestroyKeywordTreeNodeStorage(std.KeywordTreeNodeStorage* c) {
+        DestroyKeywordTreeNodeHost((std.KeywordTreeNodeHost*)c);
     }
 
-    internal static unsafe void DisposeMapBase(std.BonusListNodeStorage* c) {
-        DisposeMapRoot((std.BonusListNodeHost*)c);
+    internal static unsafe void DestroyBonusListNodeStorage(std.BonusListNodeStorage* c) {
+        DestroyBonusListNodeHost((std.BonusListNodeHost*)c);
     }
 
-    internal static unsafe void DisposeSetRoot(std.KeywordTreeNodeHost* c) {
-        DisposeSetStorage((std.KeywordTreeTraits*)c);
+    internal static unsafe void DestroyKeywordTreeNodeHost(std.KeywordTreeNodeHost* c) {
+        DestroyKeywordTreeTraits((std.KeywordTreeTraits*)c);
     }
 
-    internal static unsafe void DisposeMapRoot(std.BonusListNodeHost* c) {
+    internal static unsafe void DestroyBonusListNodeHost(std.BonusListNodeHost* c) {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*)c);
     }
 
-    internal static unsafe void DisposeSetStorage(std.KeywordTreeTraits* c) {
+    internal static unsafe void DestroyKeywordTreeTraits(std.KeywordTreeTraits* c) {
         DestroyListAllocatorHolder((std.ListAllocatorHolder*)c);
     }
 
@@ -296,17 +296,17 @@ internal partial class Module1 {
         return c;
     }
 
-    internal static unsafe std.NodeList.iterator* GetLowerBoundIterator(std.NodeList* c, std.NodeList.iterator* d) {
+    internal static unsafe std.KeywordTree.iterator* GetLowerBoundIterator(std.KeywordTree* c, std.KeywordTree.iterator* d) {
         InitIteratorAt(d, *GetHeadLeftLink(c), c);
         return d;
     }
 
-    internal static unsafe std.NodeList.iterator* FindIteratorByKey(std.NodeList* c, std.NodeList.iterator* d, StringTableStr* _Keyval) {
+    internal static unsafe std.KeywordTree.iterator* FindIteratorByKey(std.KeywordTree* c, std.KeywordTree.iterator* d, StringTableStr* _Keyval) {
         InitIteratorAt(d, FindLowerBoundNode(c, _Keyval), c);
         return d;
     }
 
-    internal static unsafe std.KeywordTreeNodeHost._Node** GetRootLink(std.NodeList* c) {
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetRootLink(std.KeywordTree* c) {
         // The head node's parent link holds the root, so an empty tree's root is the head itself.
         std.KeywordTreeNodeHost._Node** d = GetNodeParentLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24));
         return d;
@@ -317,27 +317,27 @@ internal partial class Module1 {
         return c;
     }
 
-    internal static unsafe std.NodeList.iterator* InitIteratorAt(std.NodeList.iterator* c, std.KeywordTreeNodeHost._Node* _Pnode, std.NodeList* _Plist) {
-        InitConstIterator((std.NodeList.const_iterator*)c, _Pnode, _Plist);
+    internal static unsafe std.KeywordTree.iterator* InitIteratorAt(std.KeywordTree.iterator* c, std.KeywordTreeNodeHost._Node* _Pnode, std.KeywordTree* _Plist) {
+        InitConstIterator((std.KeywordTree.const_iterator*)c, _Pnode, _Plist);
         return c;
     }
 
-    internal static unsafe std.NodeList.iterator* IncrementIterator(std.NodeList.iterator* c) {
-        IncrementConstIterator((std.NodeList.const_iterator*)c);
-        std.NodeList.iterator* d = c;
+    internal static unsafe std.KeywordTree.iterator* DecrementIterator(std.KeywordTree.iterator* c) {
+        DecrementConstIterator((std.KeywordTree.const_iterator*)c);
+        std.KeywordTree.iterator* d = c;
         return d;
     }
 
-    internal static unsafe std.KeywordTreeNodeHost._Node* GetIteratorNode(std.NodeList.const_iterator* c) {
+    internal static unsafe std.KeywordTreeNodeHost._Node* GetIteratorNode(std.KeywordTree.const_iterator* c) {
         std.KeywordTreeNodeHost._Node* d = *(std.KeywordTreeNodeHost._Node**)((nint)c + 4);
         return d;
     }
 
-    internal static unsafe void ClearHashTable(std.StdList* c) {
-        ClearTreeNodes(c);
+    internal static unsafe void ClearBonusList(std.StdList* c) {
+        ClearBonusListNodes(c);
         DestroyNodePointerSlot((std.BonusListNodePointerAllocator*)((nint)c + 12), GetNodeLeftPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)));
         DestroyNodePointerSlot((std.BonusListNodePointerAllocator*)((nint)c + 12), GetNodeRightPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)));
-        DeallocateTreeNode((std.BonusListNodeAllocator*)((nint)c + 8), *(std.BonusListNodeHost._Node**)((nint)c + 20), 1u);
+        DeallocateBonusListNode((std.BonusListNodeAllocator*)((nint)c + 8), *(std.BonusListNodeHost._Node**)((nint)c + 20), 1u);
         *(int*)((nint)c + 20) = 0;
     }
 
@@ -370,7 +370,7 @@ internal partial class Module1 {
         return c;
     }
 
-    internal static unsafe uint GetSizeFromAllocator(std.NodeList* c) {
+    internal static unsafe uint GetKeywordTreeMaxSize(std.KeywordTree* c) {
         uint d = GetStringValueMaxSize((std.StringValueAllocator*)((nint)c + 20));
         return d;
     }
@@ -378,8 +378,8 @@ internal partial class Module1 {
     /// <summary>
     /// A new head node: null links, black (1), and not yet marked as the sentinel.
     /// </summary>
-    internal static unsafe std.KeywordTreeNodeHost._Node* AllocateKeywordTreeHead(std.NodeList* c) {
-        std.KeywordTreeNodeHost._Node* node = AllocateListNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), 1u);
+    internal static unsafe std.KeywordTreeNodeHost._Node* AllocateKeywordTreeHead(std.KeywordTree* c) {
+        std.KeywordTreeNodeHost._Node* node = AllocateKeywordTreeNodes((std.KeywordTreeNodeAllocator*)((nint)c + 12), 1u);
         std.KeywordTreeNodeHost._Node* link = null;
         ConstructNodeSlot((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeLeftLink(node), &link);
         ConstructNodeSlot((std.KeywordTreeNodePointerAllocator*)((nint)c + 16), GetNodeParentLink(node), &link);
@@ -389,7 +389,7 @@ internal partial class Module1 {
         return node;
     }
 
-    internal static unsafe void InitializeListHead(std.NodeList* c) {
+    internal static unsafe void InitializeKeywordTreeHead(std.KeywordTree* c) {
         *(std.KeywordTreeNodeHost._Node**)((nint)c + 24) = AllocateKeywordTreeHead(c);
         *GetNodeIsNilFlag(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24)) = 1;
         *GetRootLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
@@ -402,12 +402,12 @@ internal partial class Module1 {
     /// Lower bound: this is the first node whose key is not less than _Keyval. If every key is
     /// less, the head is returned, so callers compare against the head to detect "not found".
     /// </summary>
-    internal static unsafe std.KeywordTreeNodeHost._Node* FindLowerBoundNode(std.NodeList* c, StringTableStr* _Keyval) {
+    internal static unsafe std.KeywordTreeNodeHost._Node* FindLowerBoundNode(std.KeywordTree* c, StringTableStr* _Keyval) {
         std.KeywordTreeNodeHost._Node* node = *GetRootLink(c);
         std.KeywordTreeNodeHost._Node* found = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
         while (*GetNodeIsNilFlag(node) == 0)
         {
-            if (IsLessThanString((keywordSetCompare*)((nint)c + 8), GetNodeKeyValue(node), _Keyval))
+            if (IsStringAddressLess((keywordSetCompare*)((nint)c + 8), GetNodeKeyValue(node), _Keyval))
             {
                 node = *GetNodeRightLink(node);
             }
@@ -420,7 +420,7 @@ internal partial class Module1 {
         return found;
     }
 
-    internal static unsafe std.KeywordTreeNodeHost._Node** GetHeadLeftLink(std.NodeList* c) {
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetHeadLeftLink(std.KeywordTree* c) {
         std.KeywordTreeNodeHost._Node** d = GetNodeLeftLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24));
         return d;
     }
@@ -429,7 +429,7 @@ internal partial class Module1 {
     /// The pivot's left subtree must be re-parented before the pivot takes _Wherenode's place.
     /// Reordering these writes loses a subtree.
     /// </summary>
-    internal static unsafe void RotateLeft(std.NodeList* c, std.KeywordTreeNodeHost._Node* _Wherenode)
+    internal static unsafe void RotateLeft(std.KeywordTree* c, std.KeywordTreeNodeHost._Node* _Wherenode)
     {
         std.KeywordTreeNodeHost._Node* pivot = *GetNodeRightLink(_Wherenode);
         *GetNodeRightLink(_Wherenode) = *GetNodeLeftLink(pivot);
@@ -455,7 +455,7 @@ internal partial class Module1 {
         *GetNodeParentLink(_Wherenode) = pivot;
     }
 
-    internal static unsafe std.KeywordTreeNodeHost._Node** GetHeadRightLink(std.NodeList* c) {
+    internal static unsafe std.KeywordTreeNodeHost._Node** GetHeadRightLink(std.KeywordTree* c) {
         std.KeywordTreeNodeHost._Node** d = GetNodeRightLink(*(std.KeywordTreeNodeHost._Node**)((nint)c + 24));
         return d;
     }
@@ -463,7 +463,7 @@ internal partial class Module1 {
     /// <summary>
     /// Mirror of RotateLeft with left and right swapped. The same order of writes is required.
     /// </summary>
-    internal static unsafe void RotateRight(std.NodeList* c, std.KeywordTreeNodeHost._Node* _Wherenode) {
+    internal static unsafe void RotateRight(std.KeywordTree* c, std.KeywordTreeNodeHost._Node* _Wherenode) {
         std.KeywordTreeNodeHost._Node* pivot = *GetNodeLeftLink(_Wherenode);
         *GetNodeLeftLink(_Wherenode) = *GetNodeRightLink(pivot);
         if (*GetNodeIsNilFlag(*GetNodeRightLink(pivot)) == 0)
@@ -490,7 +490,7 @@ internal partial class Module1 {
         *GetNodeParentLink(_Wherenode) = pivot;
     }
 
-    internal static unsafe void DeallocateNode(std.KeywordTreeNodeAllocator* c, std.KeywordTreeNodeHost._Node* _Ptr, uint __unnamed001)
+    internal static unsafe void DeallocateKeywordTreeNode(std.KeywordTreeNodeAllocator* c, std.KeywordTreeNodeHost._Node* _Ptr, uint __unnamed001)
     {
       delete((void*) _Ptr);
     }
@@ -500,7 +500,7 @@ internal partial class Module1 {
       NodeSlotNoOp(_Ptr);
     }
 
-    internal static unsafe std.NodeList.const_iterator* InitConstIterator(std.NodeList.const_iterator* c, std.KeywordTreeNodeHost._Node* _Pnode, std.NodeList* _Plist)
+    internal static unsafe std.KeywordTree.const_iterator* InitConstIterator(std.KeywordTree.const_iterator* c, std.KeywordTreeNodeHost._Node* _Pnode, std.KeywordTree* _Plist)
     {
         InitIteratorBase((std._Iterator_base_aux*)c);
         *(std.KeywordTreeNodeHost._Node**)((nint)c + 4) = _Pnode;
@@ -512,9 +512,9 @@ internal partial class Module1 {
         return c;
     }
 
-    internal static unsafe std.NodeList.const_iterator* IncrementConstIterator(std.NodeList.const_iterator* c) {
-        MoveIteratorForward(c);
-        std.NodeList.const_iterator* d = c;
+    internal static unsafe std.KeywordTree.const_iterator* DecrementConstIterator(std.KeywordTree.const_iterator* c) {
+        MoveIteratorBack(c);
+        std.KeywordTree.const_iterator* d = c;
         return d;
     }
 
@@ -532,7 +532,7 @@ internal partial class Module1 {
     /// Nodes form a chain through their left pointers from the sentinel at offset 20 back to
     /// itself. The sentinel and count are reset first, then the old chain is freed.
     /// </summary>
-    internal static unsafe void ClearTreeNodes(std.StdList* c) {
+    internal static unsafe void ClearBonusListNodes(std.StdList* c) {
         std.BonusListNodeHost._Node* node = *GetNodeLeftPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20));
         *GetNodeLeftPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)) = *(std.BonusListNodeHost._Node**)((nint)c + 20);
         *GetNodeRightPointer(*(std.BonusListNodeHost._Node**)((nint)c + 20)) = *(std.BonusListNodeHost._Node**)((nint)c + 20);
@@ -542,18 +542,18 @@ internal partial class Module1 {
             // The next link is read before the node is freed, because it cannot be read
             // afterwards.
             std.BonusListNodeHost._Node* next = *GetNodeLeftPointer(node);
-            DestroyTreeNodeStorage((std.BonusListNodeAllocator*)((nint)c + 8), node);
-            DeallocateTreeNode((std.BonusListNodeAllocator*)((nint)c + 8), node, 1u);
+            DestroyBonusListNode((std.BonusListNodeAllocator*)((nint)c + 8), node);
+            DeallocateBonusListNode((std.BonusListNodeAllocator*)((nint)c + 8), node, 1u);
             node = next;
         }
     }
 
-    internal static unsafe void DeallocateTreeNode(std.BonusListNodeAllocator* c, std.BonusListNodeHost._Node* _Ptr, uint __unnamed001)
+    internal static unsafe void DeallocateBonusListNode(std.BonusListNodeAllocator* c, std.BonusListNodeHost._Node* _Ptr, uint __unnamed001)
     {
       delete((void*)_Ptr);
     }
 
-    internal static unsafe std.BonusListNodeHost._Node* AllocateTreeNodes(std.BonusListNodeAllocator* c, uint _Count) {
+    internal static unsafe std.BonusListNodeHost._Node* AllocateBonusListNodes(std.BonusListNodeAllocator* c, uint _Count) {
         std.BonusListNodeHost._Node* d = AllocateBonusListNodeMemory(_Count, 0);
         return d;
     }
@@ -564,18 +564,18 @@ internal partial class Module1 {
 
     internal static unsafe void ConstructNodePointer(std.BonusListNodePointerAllocator* c, std.BonusListNodeHost._Node** _Ptr, std.BonusListNodeHost._Node** _Val)
     {
-      AllocateNodePointer(_Ptr, _Val);
+      ConstructBonusListNodePointer(_Ptr, _Val);
     }
 
     internal static unsafe void DestroyNodePointerSlot(std.BonusListNodePointerAllocator* c, std.BonusListNodeHost._Node** _Ptr)
     {
-      FreeNodePointer(_Ptr);
+      DestroyBonusListNodePointer(_Ptr);
     }
 
-    internal static unsafe void ClearListNodes(std.NodeList* c)
+    internal static unsafe void ClearKeywordTreeNodes(std.KeywordTree* c)
     {
         // After the subtree is freed, the head is restored to the empty-tree shape set up by
-        // InitializeListHead.
+        // InitializeKeywordTreeHead.
         ClearSubtree(c, *GetRootLink(c));
         *GetRootLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
         *(int*)((nint)c + 28) = 0;
@@ -583,7 +583,7 @@ internal partial class Module1 {
         *GetHeadRightLink(c) = *(std.KeywordTreeNodeHost._Node**)((nint)c + 24);
     }
 
-    internal static unsafe std.KeywordTreeNodeHost._Node* AllocateListNode(std.KeywordTreeNodeAllocator* c, uint _Count) {
+    internal static unsafe std.KeywordTreeNodeHost._Node* AllocateKeywordTreeNodes(std.KeywordTreeNodeAllocator* c, uint _Count) {
         std.KeywordTreeNodeHost._Node* d = AllocateKeywordTreeNodeMemory(_Count, 0);
         return d;
     }
@@ -592,7 +592,7 @@ internal partial class Module1 {
         return (std.KeywordTreeNodeHost._Node*)@new((uint)(_Count * sizeof(std.KeywordTreeNodeHost._Node)));
     }
 
-    internal static unsafe bool IteratorsNotEqual(std.NodeList.const_iterator* c, std.NodeList.const_iterator* _Right) {
+    internal static unsafe bool IteratorsNotEqual(std.KeywordTree.const_iterator* c, std.KeywordTree.const_iterator* _Right) {
         if (IteratorsEqual(c, _Right))
         {
             return false;
@@ -604,7 +604,7 @@ internal partial class Module1 {
     /// From the head, the iterator moves to the head's right link. If that link is also the head,
     /// the tree is empty and an invalid-parameter report is raised.
     /// </summary>
-    internal static unsafe void MoveIteratorForward(std.NodeList.const_iterator* c) {
+    internal static unsafe void MoveIteratorBack(std.KeywordTree.const_iterator* c) {
         if (!IteratorHasTarget((std._Iterator_base_aux*)c))
         {
             global::Module1._invalid_parameter_noinfo();
@@ -620,7 +620,7 @@ internal partial class Module1 {
         }
         else if (*GetNodeIsNilFlag(*GetNodeLeftLink(*current)) == 0)
         {
-            *current = GetMinimumNode(*GetNodeLeftLink(*current));
+            *current = GetMaximumNode(*GetNodeLeftLink(*current));
         }
         else
         {
@@ -634,7 +634,7 @@ internal partial class Module1 {
                 }
                 *current = parent;
             }
-            // Reaching the head means there is no next node.
+            // Reaching the head means there is no previous node.
             if (*GetNodeIsNilFlag(*current) != 0)
             {
                 global::Module1._invalid_parameter_noinfo();
@@ -646,8 +646,8 @@ internal partial class Module1 {
         }
     }
 
-    internal static unsafe void DestroyTreeNodeStorage(std.BonusListNodeAllocator* c, std.BonusListNodeHost._Node* _Ptr) {
-        TreeNodeNoOp(_Ptr);
+    internal static unsafe void DestroyBonusListNode(std.BonusListNodeAllocator* c, std.BonusListNodeHost._Node* _Ptr) {
+        BonusListNodeNoOp(_Ptr);
     }
 
     /// <summary>
@@ -669,19 +669,19 @@ internal partial class Module1 {
     /// Recursion goes down the right side only and a loop walks the left, so stack depth is bounded
     /// by the right-spine depth rather than by the node count.
     /// </summary>
-    internal static unsafe void ClearSubtree(std.NodeList* c, std.KeywordTreeNodeHost._Node* _Rootnode) {
+    internal static unsafe void ClearSubtree(std.KeywordTree* c, std.KeywordTreeNodeHost._Node* _Rootnode) {
         std.KeywordTreeNodeHost._Node* node = _Rootnode;
         while (*GetNodeIsNilFlag(node) == 0)
         {
             ClearSubtree(c, *GetNodeRightLink(node));
             node = *GetNodeLeftLink(node);
-            DestroyListNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), _Rootnode);
-            DeallocateNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), _Rootnode, 1u);
+            DestroyKeywordTreeNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), _Rootnode);
+            DeallocateKeywordTreeNode((std.KeywordTreeNodeAllocator*)((nint)c + 12), _Rootnode, 1u);
             _Rootnode = node;
         }
     }
 
-    internal static unsafe std.KeywordTreeNodeHost._Node* GetMinimumNode(std.KeywordTreeNodeHost._Node* _Pnode) {
+    internal static unsafe std.KeywordTreeNodeHost._Node* GetMaximumNode(std.KeywordTreeNodeHost._Node* _Pnode) {
         while (*GetNodeIsNilFlag(*GetNodeRightLink(_Pnode)) == 0)
         {
             _Pnode = *GetNodeRightLink(_Pnode);
@@ -689,7 +689,7 @@ internal partial class Module1 {
         return _Pnode;
     }
 
-    internal static unsafe std.KeywordTreeNodeHost._Node* GetMaximumNode(std.KeywordTreeNodeHost._Node* _Pnode) {
+    internal static unsafe std.KeywordTreeNodeHost._Node* GetMinimumNode(std.KeywordTreeNodeHost._Node* _Pnode) {
         while (*GetNodeIsNilFlag(*GetNodeLeftLink(_Pnode)) == 0)
         {
             _Pnode = *GetNodeLeftLink(_Pnode);
@@ -697,8 +697,8 @@ internal partial class Module1 {
         return _Pnode;
     }
 
-    internal static unsafe void DestroyListNode(std.KeywordTreeNodeAllocator* c, std.KeywordTreeNodeHost._Node* _Ptr) {
-        ListNodeNoOp(_Ptr);
+    internal static unsafe void DestroyKeywordTreeNode(std.KeywordTreeNodeAllocator* c, std.KeywordTreeNodeHost._Node* _Ptr) {
+        KeywordTreeNodeNoOp(_Ptr);
     }
 
     internal static unsafe void ConstructNodeSlot(std.KeywordTreeNodePointerAllocator* c, std.KeywordTreeNodeHost._Node** _Ptr, std.KeywordTreeNodeHost._Node** _Val)
@@ -706,16 +706,16 @@ internal partial class Module1 {
       CopyNodePointer(_Ptr, _Val);
     }
 
-    internal static unsafe std.NodeList.const_iterator* AdvanceConstIterator(std.NodeList.const_iterator* c)
+    internal static unsafe std.KeywordTree.const_iterator* AdvanceConstIterator(std.KeywordTree.const_iterator* c)
     {
-        DecrementConstIterator(c);
+        MoveIteratorForward(c);
         return c;
     }
 
     /// <summary>
-    /// Stepping back from the head is reported as an invalid parameter instead of wrapping.
+    /// Stepping forward from the head is reported as an invalid parameter instead of wrapping.
     /// </summary>
-    internal static unsafe void DecrementConstIterator(std.NodeList.const_iterator* c) {
+    internal static unsafe void MoveIteratorForward(std.KeywordTree.const_iterator* c) {
         if (!IteratorHasTarget((std._Iterator_base_aux*)c))
         {
             global::Module1._invalid_parameter_noinfo();
@@ -727,7 +727,7 @@ internal partial class Module1 {
         }
         else if (*GetNodeIsNilFlag(*GetNodeRightLink(*current)) == 0)
         {
-            *current = GetMaximumNode(*GetNodeRightLink(*current));
+            *current = GetMinimumNode(*GetNodeRightLink(*current));
         }
         else
         {
@@ -747,12 +747,12 @@ internal partial class Module1 {
 
     internal static unsafe void NodeSlotNoOp(std.KeywordTreeNodeHost._Node** _Ptr) { }
 
-    internal static unsafe std.BonusListNodePointerAllocator* ReturnMapAllocator(std.BonusListNodePointerAllocator* c, std.BonusListValueAllocator* d)
+    internal static unsafe std.BonusListNodePointerAllocator* RebindBonusListNodePointerAllocator(std.BonusListNodePointerAllocator* c, std.BonusListValueAllocator* d)
     {
       return c;
     }
 
-    internal static unsafe void AllocateNodePointer(std.BonusListNodeHost._Node** _Ptr, std.BonusListNodeHost._Node** _Val)
+    internal static unsafe void ConstructBonusListNodePointer(std.BonusListNodeHost._Node** _Ptr, std.BonusListNodeHost._Node** _Val)
     {
       // Placement new: the pointer is built in the caller's slot, and no new memory is taken.
       std.BonusListNodeHost._Node** slot = (std.BonusListNodeHost._Node**)@new(4u, (void*)_Ptr);
@@ -762,7 +762,7 @@ internal partial class Module1 {
       }
     }
 
-    internal static unsafe void FreeNodePointer(std.BonusListNodeHost._Node** _Ptr)
+    internal static unsafe void DestroyBonusListNodePointer(std.BonusListNodeHost._Node** _Ptr)
     {
     }
 
@@ -774,24 +774,24 @@ internal partial class Module1 {
         }
     }
 
-    internal static unsafe std.KeywordTreeNodePointerAllocator* ReturnNodeAllocator(std.KeywordTreeNodePointerAllocator* c, std.StringValueAllocator* arena) {
+    internal static unsafe std.KeywordTreeNodePointerAllocator* RebindKeywordTreeNodePointerAllocator(std.KeywordTreeNodePointerAllocator* c, std.StringValueAllocator* arena) {
         return c;
     }
 
-    internal static unsafe std.BonusListNodeAllocator* ReturnTreeAllocator(std.BonusListNodeAllocator* c, std.BonusListValueAllocator* arena) {
+    internal static unsafe std.BonusListNodeAllocator* RebindBonusListNodeAllocator(std.BonusListNodeAllocator* c, std.BonusListValueAllocator* arena) {
         return c;
     }
 
-    internal static unsafe void TreeNodeNoOp(std.BonusListNodeHost._Node* _Ptr)
+    internal static unsafe void BonusListNodeNoOp(std.BonusListNodeHost._Node* _Ptr)
     {
     }
 
-    internal static unsafe std.KeywordTreeNodeAllocator* ReturnListAllocator(std.KeywordTreeNodeAllocator* c, std.StringValueAllocator* d)
+    internal static unsafe std.KeywordTreeNodeAllocator* RebindKeywordTreeNodeAllocator(std.KeywordTreeNodeAllocator* c, std.StringValueAllocator* d)
     {
       return c;
     }
 
-    internal static unsafe void ListNodeNoOp(std.KeywordTreeNodeHost._Node* _Ptr)
+    internal static unsafe void KeywordTreeNodeNoOp(std.KeywordTreeNodeHost._Node* _Ptr)
     {
     }
 
@@ -804,7 +804,7 @@ internal partial class Module1 {
       }
     }
 
-    internal static unsafe std.ElementBase* RebindBonusListAuxAllocator(std.ElementBase* c, std.BonusListValueAllocator* d) {
+    internal static unsafe std.ContainerAuxAllocator* RebindBonusListAuxAllocator(std.ContainerAuxAllocator* c, std.BonusListValueAllocator* d) {
         return c;
     }
 

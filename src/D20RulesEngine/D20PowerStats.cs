@@ -30,20 +30,20 @@ namespace D20RulesEngine
         public std.KeywordSet* keywords;
 
         // Accessor functions
-        public uint DmgBonusCount() { return (uint)(dmg_type_max == null ? 0 : Module1.GetHashTableSize(dmg_type_max)); }
+        public uint DmgBonusCount() { return (uint)(dmg_type_max == null ? 0 : Module1.GetBonusListCount(dmg_type_max)); }
         /// <summary>
         /// A null list reports zero entries, and the name and value accessors then give an empty
         /// string and zero.
         /// </summary>
-        public uint AttBonusCount() { return (uint)(att_type_max == null ? 0 : Module1.GetHashTableSize(att_type_max)); }
+        public uint AttBonusCount() { return (uint)(att_type_max == null ? 0 : Module1.GetBonusListCount(att_type_max)); }
         public string DmgBonusName(uint index) { return dmg_type_max == null ? "" : Module1.GetEntryName(dmg_type_max, index); }
         public string AttBonusName(uint index) { return att_type_max == null ? "" : Module1.GetEntryName(att_type_max, index); }
         public int DmgBonus(uint index) { return (int)(dmg_type_max == null ? 0 : Module1.GetEntryValue(dmg_type_max, index)); }
         public int AttBonus(uint index) { return (int)(att_type_max == null ? 0 : Module1.GetEntryValue(att_type_max, index)); }
 
         /// <summary>
-        /// Each native list is freed only when present; the keyword vector goes through
-        /// ReleaseVector rather than FreeList.
+        /// Each native list is freed only when present; the keyword set goes through
+        /// ReleaseKeywordSet rather than FreeList.
         /// </summary>
         void FreeHelper()
         {
@@ -53,7 +53,7 @@ namespace D20RulesEngine
             if (dmg_type_max != null)
                 Module1.FreeList(dmg_type_max);
             if (keywords != null)
-                Module1.ReleaseVector(keywords, 1);
+                Module1.ReleaseKeywordSet(keywords, 1);
         }
 
         protected virtual void Dispose(bool disposing)

@@ -37,13 +37,13 @@ namespace std
     [StructLayout(LayoutKind.Explicit, Size = 28)]
     public unsafe struct CharacterStatList
     {
-        [FieldOffset(8)] public SetBase mNodeAllocator;
-        [FieldOffset(12)] public IteratorBase mPointerAllocator;
-        [FieldOffset(16)] public NodeOffset mValueAllocator;
-        [FieldOffset(20)] public SetNodeHost._Node* m_headnode;
+        [FieldOffset(8)] public CharacterStatNodeAllocator mNodeAllocator;
+        [FieldOffset(12)] public CharacterStatNodePointerAllocator mPointerAllocator;
+        [FieldOffset(16)] public CharacterStatValueAllocator mValueAllocator;
+        [FieldOffset(20)] public CharacterStatNodeHost._Node* m_headnode;
     }
-    public struct CompactTreeBase { }
-    public struct ElementBase { }
+    public struct StatLinkNodeAllocator { }
+    public struct ContainerAuxAllocator { }
     public struct ElementLinkIteratorCore { }
     public struct ElementLinkIteratorRoot { }
     /// <summary>
@@ -52,13 +52,13 @@ namespace std
     [StructLayout(LayoutKind.Explicit, Size = 28)]
     public unsafe struct ElementLinkList
     {
-        [FieldOffset(8)] public MapBase mNodeAllocator;
-        [FieldOffset(12)] public TreeHandle mPointerAllocator;
-        [FieldOffset(16)] public KeyOffset mValueAllocator;
-        [FieldOffset(20)] public MapNodeHost._Node* m_headnode;
+        [FieldOffset(8)] public ElementLinkNodeAllocator mNodeAllocator;
+        [FieldOffset(12)] public ElementLinkNodePointerAllocator mPointerAllocator;
+        [FieldOffset(16)] public ElementLinkValueAllocator mValueAllocator;
+        [FieldOffset(20)] public ElementLinkNodeHost._Node* m_headnode;
     }
-    public struct IteratorBase { }
-    public struct KeyOffset { }
+    public struct CharacterStatNodePointerAllocator { }
+    public struct ElementLinkValueAllocator { }
     /// <summary>
     /// The part every list container shares: its head sentinel at offset 20. The head is untyped
     /// here because each list has its own node type.
@@ -83,7 +83,7 @@ namespace std
     public unsafe struct ListAllocatorHolder
     {
         [FieldOffset(0)] public _Aux_cont* m_ownedaux;
-        [FieldOffset(4)] public ElementBase m_alaux;
+        [FieldOffset(4)] public ContainerAuxAllocator m_alaux;
     }
     public struct StatAdditionAllocatorHolder { }
     public struct ListIteratorCore { }
@@ -92,18 +92,18 @@ namespace std
     public struct ListNodePointerAllocator { }
     public struct ListNodeStorage { }
     public struct ListValue { }
-    public struct MapBase { }
+    public struct ElementLinkNodeAllocator { }
     /// <summary>
     /// The list of character stat links: head sentinel at offset 20, count at offset 24.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 28)]
-    public unsafe struct MapTree
+    public unsafe struct StatLinkList
     {
-        [FieldOffset(16)] public TreeIterator mValueAllocator;
-        [FieldOffset(20)] public CompactNodeHost._Node* m_headnode;
+        [FieldOffset(16)] public StatLinkValueAllocator mValueAllocator;
+        [FieldOffset(20)] public StatLinkNodeHost._Node* m_headnode;
     }
-    public struct NodeOffset { }
-    public struct SetBase { }
+    public struct CharacterStatValueAllocator { }
+    public struct CharacterStatNodeAllocator { }
     public struct StatAdditionBase { }
     public struct StatAdditionIteratorCore { }
     public struct StatAdditionIteratorRoot { }
@@ -113,9 +113,9 @@ namespace std
     public struct StatAdditionValue { }
     public struct StatLinkIteratorCore { }
     public struct StatLinkIteratorRoot { }
-    public struct TreeCursor { }
-    public struct TreeHandle { }
-    public struct TreeIterator { }
+    public struct StatLinkNodePointerAllocator { }
+    public struct ElementLinkNodePointerAllocator { }
+    public struct StatLinkValueAllocator { }
     public struct CharacterStatIterator { }
     /// <summary>
     /// Iterators hold their container link at offset 0 and the current node at offset 4.
@@ -123,13 +123,13 @@ namespace std
     [StructLayout(LayoutKind.Explicit, Size = 8)]
     public unsafe struct CharacterStatIteratorBase
     {
-        [FieldOffset(4)] public SetNodeHost._Node* m_ptnode;
+        [FieldOffset(4)] public CharacterStatNodeHost._Node* m_ptnode;
     }
     public struct ElementLinkIterator { }
     [StructLayout(LayoutKind.Explicit, Size = 8)]
     public unsafe struct ElementLinkIteratorBase
     {
-        [FieldOffset(4)] public MapNodeHost._Node* m_ptnode;
+        [FieldOffset(4)] public ElementLinkNodeHost._Node* m_ptnode;
     }
     public struct ListIterator { }
     [StructLayout(LayoutKind.Explicit, Size = 8)]
@@ -147,7 +147,7 @@ namespace std
     [StructLayout(LayoutKind.Explicit, Size = 8)]
     public unsafe struct StatLinkIteratorBase
     {
-        [FieldOffset(4)] public CompactNodeHost._Node* m_ptnode;
+        [FieldOffset(4)] public StatLinkNodeHost._Node* m_ptnode;
     }
     public struct ListAllocator { }
     public struct ListIteratorAuxBase { }
@@ -171,7 +171,7 @@ namespace std
     /// List nodes: the next node (m_left) at offset 0, the previous node (m_right) at offset 4 and
     /// the value at offset 8. The head sentinel links to itself when the list is empty.
     /// </summary>
-    public struct CompactNodeHost
+    public struct StatLinkNodeHost
     {
         [StructLayout(LayoutKind.Explicit, Size = 12)]
         public unsafe struct _Node
@@ -181,7 +181,7 @@ namespace std
             [FieldOffset(8)] public D20RulesEngine.CharStatLink* m_value;
         }
     }
-    public struct SetNodeHost
+    public struct CharacterStatNodeHost
     {
         [StructLayout(LayoutKind.Explicit, Size = 12)]
         public unsafe struct _Node
@@ -191,7 +191,7 @@ namespace std
             [FieldOffset(8)] public D20RulesEngine.D20Stat* m_value;
         }
     }
-    public struct MapNodeHost
+    public struct ElementLinkNodeHost
     {
         [StructLayout(LayoutKind.Explicit, Size = 12)]
         public unsafe struct _Node
@@ -222,7 +222,7 @@ namespace std
         }
     }
     public struct ListNodeBase { public struct _Node { } }
-    public struct NodeList { public struct iterator { } public struct const_iterator { } }
+    public struct KeywordTree { public struct iterator { } public struct const_iterator { } }
     public struct StdList
     {
         public struct ListIterator { }
