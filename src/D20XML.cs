@@ -5,7 +5,7 @@ namespace D20XML
     /// <summary>
     /// File name at 0 and line at 4 (InitXmlParser); the loaded text buffer at 524, read between
     /// the offsets at 528 and 532 (FreeXmlParseBuffer, FileHash): 528 is the read position that
-    /// ReadChar advances and DecrementDepth steps back, 532 the length in characters.
+    /// ReadChar advances and UnreadChar steps back, 532 the length in characters.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 536)]
     public struct XMLParse { }

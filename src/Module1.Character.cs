@@ -412,14 +412,14 @@ internal unsafe partial class Module1
         for (i = 0; (i < (uint)((int*)(((sbyte*)(db)) + 16))[0]); i = (i + 1))
         {
             // A rebuild finds again at which levels the character holds each element.
-            ((RulesElement**)((int*)(((sbyte*)(db)) + 8))[0])[i]->mLevelRequirements = 0;
+            ((RulesElement**)((int*)(((sbyte*)(db)) + 8))[0])[i]->mLevelMask = 0;
         }
     }
 
     /// <summary>
     /// Resets each type database in the list, plus the separate one at +12 when present.
     /// </summary>
-    internal static void FreeRulesDatabase(RulesDB* db)
+    internal static void ResetAllTypeDatabases(RulesDB* db)
     {
         RulesTypeDB* typeDb;
         for (typeDb = (RulesTypeDB*)((int*)(((sbyte*)(db)) + 8))[0]; typeDb != null; typeDb = (RulesTypeDB*)((int*)(typeDb))[0])
@@ -1198,10 +1198,10 @@ internal unsafe partial class Module1
     {
         // A lost element stops counting from the nuker's level on: it is not active, and its level
         // bits from that level are cleared. It stays listed for the levels before.
-        chelem->mHasInputValue = false;
-        if ((chelem->mRules != null) && (nuker != null) && (nuker->mParent != null))
+        chelem->mActive = false;
+        if ((chelem->mRules != null) && (nuker != null) && (nuker->mOwnerLevel != null))
         {
-            for (int level = nuker->mParent->mLevelNum; (level < 32); level = (level + 1))
+            for (int level = nuker->mOwnerLevel->mLevelNum; (level < 32); level = (level + 1))
             {
                 ClearRulesElementLevelFlag(chelem->mRules, (uint)level);
             }
@@ -1260,7 +1260,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static bool MatchesCategory(CategoryMatch* match)
     {
-        return ((match->mValidCat.mCatLen == 0) && (match->mValidCat.mMoreValue == 0)) || (match->mRealMatch != 0);
+        return ((match->mValidCat.mCatLen == 0) && (match->mValidCat.mLevelNumber == 0)) || (match->mRealMatch != 0);
     }
 
     /// <summary>
@@ -1270,7 +1270,7 @@ internal unsafe partial class Module1
     {
         ResetCategoryMatch(match);
         InitializeCategory(&match->mValidCat, table, db, text);
-        match->mRealMatch = (sbyte)(((match->mValidCat.mCatLen != 0) || (match->mValidCat.mMoreValue != 0)) ? 1 : 0);
+        match->mRealMatch = (sbyte)(((match->mValidCat.mCatLen != 0) || (match->mValidCat.mLevelNumber != 0)) ? 1 : 0);
     }
 
     // Character, ability scores, levels and history
@@ -1291,7 +1291,7 @@ internal unsafe partial class Module1
             count = count + 1;
         }
         ((int*)(((sbyte*)(character)) + 40))[0] = count;
-        character->mKnowledgeLevel = CreatePrivateElement(ws, character);
+        character->mGrabbagElement = CreatePrivateElement(ws, character);
         character->mCharLevels = CreateCharLevel(ws, character, 1, ws.FindRulesElement("1", ws.StockTypeLevel()));
         return character;
     }
@@ -1309,17 +1309,17 @@ internal unsafe partial class Module1
             DestroyCharLevel(level, 1u);
             level = next;
         }
-        FreeRulesElement(rules_element(character->mKnowledgeLevel));
-        DestroyCharElement(character->mKnowledgeLevel, 1u);
-        while (character->loot.setForUse != null)
+        FreeRulesElement(rules_element(character->mGrabbagElement));
+        DestroyCharElement(character->mGrabbagElement, 1u);
+        while (character->loot.head != null)
         {
-            DeleteLootElement(character, character->loot.setForUse);
+            DeleteLootElement(character, character->loot.head);
         }
         // The workspace's character owns the text strings in the table; a preserved one holds its
         // own.
         if (character == ws.character)
         {
-            PreserveCharName(ws);
+            PreserveCharStrings(ws);
         }
         CharString** strings = (CharString**)((int*)(((sbyte*)(character)) + 16))[0];
         for (int i = 0; (i < ((int*)(((sbyte*)(character)) + 24))[0]); i = (i + 1))
@@ -1359,7 +1359,7 @@ internal unsafe partial class Module1
         CharLevel* level = (CharLevel*)calloc(1, 28);
         level->mLevelNum = number;
         level->mChargenOrigClass = CreatePrivateElement(ws, character);
-        level->mNewElements = InitCharElement((CharElement*)calloc(1, 72), character, levelElem, level);
+        level->mLevelElement = InitCharElement((CharElement*)calloc(1, 72), character, levelElem, level);
         return level;
     }
 
@@ -1409,7 +1409,7 @@ internal unsafe partial class Module1
         // +24 does not.
         FreeRulesElement(rules_element(c->mChargenOrigClass));
         DestroyCharElement(c->mChargenOrigClass, 1u);
-        DestroyCharElement(c->mNewElements, 1u);
+        DestroyCharElement(c->mLevelElement, 1u);
     }
 
     internal static int AbilityModifier(int value)
@@ -1528,10 +1528,10 @@ internal unsafe partial class Module1
         chelem->mRules = elem;
     }
 
-    internal static CharElement* FindElement(CharElement* elem)
+    internal static CharElement* ElementWithRules(CharElement* elem)
     {
         // The element itself when it stands for a rules element, as a loot entry's enchantment
-        // must to be written.
+        // must be written.
         return (elem != null) && (elem->mRules != null) ? elem : null;
     }
 
@@ -1559,7 +1559,7 @@ internal unsafe partial class Module1
         return count;
     }
 
-    internal static void PreserveCharName(D20Workspace ws)
+    internal static void PreserveCharStrings(D20Workspace ws)
     {
         // The character's text strings live in the workspace's string table; they go with the
         // preserved character, as an array at +16 with its count at +24.
@@ -1579,7 +1579,7 @@ internal unsafe partial class Module1
         ((int*)(((sbyte*)(ws.character)) + 24))[0] = count;
     }
 
-    internal static void RestoreCharName(D20Workspace ws)
+    internal static void RestoreCharStrings(D20Workspace ws)
     {
         // Hangs the preserved text strings back on their entries.
         CharString** strings = (CharString**)((int*)(((sbyte*)(ws.character)) + 16))[0];
@@ -1616,7 +1616,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The slot of a made choice that shows and gives up this element (ChooseToLose), or null.
     /// </summary>
-    internal static CharElement* IsLostElement(D20Workspace ws, CharElement* chelem)
+    internal static CharElement* FindLosingChoiceSlot(D20Workspace ws, CharElement* chelem)
     {
         for (D20Choice* choice = ws.character->mChoices; choice != null; choice = choice->next)
         {
@@ -1634,7 +1634,7 @@ internal unsafe partial class Module1
         {
             return;
         }
-        chelem->mHasInputValue = false;
+        chelem->mActive = false;
         for (CharElement* child = chelem->mFirstChild; child != null; child = child->mNextElem)
         {
             ClearActiveFlags(child);
@@ -1649,9 +1649,9 @@ internal unsafe partial class Module1
     internal static bool ElementMatchesCategory(D20Workspace ws, RulesElement* elem, CategoryMatch* match)
     {
         Category* category = &match->mValidCat;
-        if ((category->mMoreValue != 0) && (((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0]))
+        if ((category->mLevelNumber != 0) && (((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0]))
         {
-            return _wtoi(GetText(((StringTableStr*)(((sbyte*)(elem)) + 52)))) == category->mMoreValue;
+            return _wtoi(GetText(((StringTableStr*)(((sbyte*)(elem)) + 52)))) == category->mLevelNumber;
         }
         int i = 0;
         while (i < category->mCatLen)
@@ -1681,9 +1681,9 @@ internal unsafe partial class Module1
         {
             return true;
         }
-        chelem->mParent = level;
+        chelem->mOwnerLevel = level;
         PrepareElement(ws, chelem);
-        if (!chelem->mHasInputValue || (strict && (((byte*)(chelem))[48] == 0)))
+        if (!chelem->mActive || (strict && (((byte*)(chelem))[48] == 0)))
         {
             return true;
         }
@@ -1697,17 +1697,17 @@ internal unsafe partial class Module1
         // prerequisites at its level.
         bool legal = true;
         RulesElement* elem = rules_element(chelem);
-        CharElement* nuker = IsLostElement(ws, chelem);
-        chelem->mHasInputValue = (elem != null) && (nuker == null);
+        CharElement* nuker = FindLosingChoiceSlot(ws, chelem);
+        chelem->mActive = (elem != null) && (nuker == null);
         if (nuker != null)
         {
             NukeElementTree(ws.character, chelem, nuker);
         }
-        if (!chelem->mHasInputValue)
+        if (!chelem->mActive)
         {
             return;
         }
-        CheckElementLegal(ws, chelem->mParent, elem, &legal);
+        CheckElementLegal(ws, chelem->mOwnerLevel, elem, &legal);
         ((bool*)(((sbyte*)(chelem)) + 48))[0] = legal;
         // The rules elements of a level's edits and of the grab bag have no type and are not listed.
         if (((int*)(((sbyte*)(elem)) + 76))[0] == 0)
@@ -1733,11 +1733,11 @@ internal unsafe partial class Module1
         // it made before. A Level element's rules belong to its own level: chosen elsewhere, it
         // only marks the level that AddLevelSpecials adds.
         RulesElement* elem = rules_element(chelem);
-        if ((elem == null) || !chelem->mHasInputValue)
+        if ((elem == null) || !chelem->mActive)
         {
             return true;
         }
-        if ((((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0]) && ((chelem->mParent == null) || (chelem->mParent->mNewElements != chelem)))
+        if ((((int*)(((sbyte*)(elem)) + 76))[0] == ((int*)(((sbyte*)(ws.db)) + 40))[0]) && ((chelem->mOwnerLevel == null) || (chelem->mOwnerLevel->mLevelElement != chelem)))
         {
             return true;
         }
@@ -1746,7 +1746,7 @@ internal unsafe partial class Module1
         {
             if (!apply && (((int*)(((sbyte*)(rule)) + 4))[0] != 4))
             {
-                if (!CheckRuleChildren(ws, chelem, rule, &cursor))
+                if (!AddRuleChildren(ws, chelem, rule, &cursor))
                 {
                     return false;
                 }
@@ -1802,7 +1802,7 @@ internal unsafe partial class Module1
         while (*link != null)
         {
             CharElement* walk = *link;
-            if (walk->mParent == level)
+            if (walk->mOwnerLevel == level)
             {
                 *link = walk->mCharElemNext;
                 walk->mCharElemNext = due;
@@ -1835,10 +1835,10 @@ internal unsafe partial class Module1
             // cutoff among them; elements put off to them stay unplaced.
             for (CharElement* walk = character->mLevelAffectList; walk != null; walk = walk->mCharElemNext)
             {
-                walk->mParent = null;
+                walk->mOwnerLevel = null;
             }
             character->mLevelAffectList = null;
-            character->mCharLastLevel = null;
+            character->mHistoryCutoff = null;
             while (level->mNextLevel != null)
             {
                 CharLevel* gone = level->mNextLevel;
@@ -1857,18 +1857,18 @@ internal unsafe partial class Module1
         ((int*)(((sbyte*)(character)) + 2216))[0] = 0;
     }
 
-    internal static void CharacterClearOptions(D20Character* character)
+    internal static void CharacterClearElements(D20Character* character)
     {
         // The element lists and the modify rules' values are rebuilt from the levels, so they
         // start empty and no element is active until the rebuild reaches it again.
         character->mCharElemList = null;
         character->mLevelAffectList = null;
         FreeElementModifiers(character);
-        ClearActiveFlags(character->mKnowledgeLevel);
+        ClearActiveFlags(character->mGrabbagElement);
         for (CharLevel* level = character->mCharLevels; level != null; level = level->mNextLevel)
         {
             ClearActiveFlags(level->mChargenOrigClass);
-            ClearActiveFlags(level->mNewElements);
+            ClearActiveFlags(level->mLevelElement);
         }
     }
 
@@ -1933,7 +1933,7 @@ internal unsafe partial class Module1
     internal static bool ChoiceVisible(D20Choice* choice, D20Workspace ws)
     {
         // A choice shows while the element whose rule opened it is active.
-        return (choice->mOwner != null) && choice->mOwner->mHasInputValue;
+        return (choice->mOwner != null) && choice->mOwner->mActive;
     }
 
     internal static void UpdateChoiceElement(D20Choice* choice, D20Workspace ws, int index)
@@ -2002,7 +2002,7 @@ internal unsafe partial class Module1
 
     internal static CharLevel* GetChoiceLevel(D20Choice* choice)
     {
-        return choice->mCharElem == null ? null : choice->mCharElem->mParent;
+        return choice->mCharElem == null ? null : choice->mCharElem->mOwnerLevel;
     }
 
     internal static void ResetChoice(D20Choice* choice)
@@ -2030,15 +2030,15 @@ internal unsafe partial class Module1
         }
         int count = ((int*)(((sbyte*)(typeDb)) + 16))[0];
         ReleaseChoiceResources(choice);
-        choice->mSelectRules = calloc((uint)count + 1, 1);
-        choice->mSelectType = calloc((uint)count + 1, 1);
-        choice->mSelectMisc = calloc((uint)count + 1, 4);
-        choice->mSearchAll = count;
+        choice->mOptionOffered = calloc((uint)count + 1, 1);
+        choice->mOptionLegal = calloc((uint)count + 1, 1);
+        choice->mOptionReasons = calloc((uint)count + 1, 4);
+        choice->mOptionCount = count;
         RulesElement* chosen = GetChoiceElement(choice);
         for (int i = 0; (i < count); i = (i + 1))
         {
             RulesElement* elem = ((RulesElement**)((int*)(((sbyte*)(typeDb)) + 8))[0])[i];
-            StringTableStr* reason = (StringTableStr*)choice->mSelectMisc + i;
+            StringTableStr* reason = (StringTableStr*)choice->mOptionReasons + i;
             bool offered = IsFeatureAvailable(ws, elem) && ElementMatchesCategory(ws, elem, &choice->mMatch);
             bool legal = offered && CheckPrereqListWithReason(ws, GetChoiceLevel(choice), elem, (Prereq*)((int*)(((sbyte*)(elem)) + 80))[0], reason);
             if (!offered)
@@ -2050,8 +2050,8 @@ internal unsafe partial class Module1
                 legal = false;
                 AssignStringRef(reason, "Already chosen", ws.table);
             }
-            ((bool*)(choice->mSelectRules))[i] = offered;
-            ((bool*)(choice->mSelectType))[i] = legal;
+            ((bool*)(choice->mOptionOffered))[i] = offered;
+            ((bool*)(choice->mOptionLegal))[i] = legal;
         }
     }
 
@@ -2064,7 +2064,7 @@ internal unsafe partial class Module1
             return choice->mOptional;
         }
         RefreshChoice(choice, ws);
-        for (int i = 0; (i < choice->mSearchAll); i = (i + 1))
+        for (int i = 0; (i < choice->mOptionCount); i = (i + 1))
         {
             if (IsChoiceLegal(choice, (uint)i))
             {
@@ -2078,7 +2078,7 @@ internal unsafe partial class Module1
     {
         // Takes the first legal option.
         RefreshChoice(choice, ws);
-        for (int i = 0; (i < choice->mSearchAll); i = (i + 1))
+        for (int i = 0; (i < choice->mOptionCount); i = (i + 1))
         {
             if (IsChoiceLegal(choice, (uint)i))
             {
@@ -2111,15 +2111,15 @@ internal unsafe partial class Module1
 
     internal static bool IsChoiceLegal(D20Choice* choice, uint index)
     {
-        return (choice->mSelectType != null) && (index < (uint)choice->mSearchAll) && ((bool*)(choice->mSelectType))[index];
+        return (choice->mOptionLegal != null) && (index < (uint)choice->mOptionCount) && ((bool*)(choice->mOptionLegal))[index];
     }
 
     internal static char* GetIllegalExplanation(D20Choice* choice, D20Workspace ws, uint index)
     {
         char* text = null;
-        if ((choice->mSelectMisc != null) && (index < (uint)choice->mSearchAll))
+        if ((choice->mOptionReasons != null) && (index < (uint)choice->mOptionCount))
         {
-            text = GetText((StringTableStr*)choice->mSelectMisc + index);
+            text = GetText((StringTableStr*)choice->mOptionReasons + index);
         }
         return (text != null) ? text : InternString(ws.table, "");
     }
@@ -2143,7 +2143,7 @@ internal unsafe partial class Module1
     internal static bool IsChoiceUserEdit(D20Choice* choice, D20Workspace ws)
     {
         // A user edit's choice is opened by a level's own element or the grab bag.
-        if (choice->mOwner == ws.character->mKnowledgeLevel)
+        if (choice->mOwner == ws.character->mGrabbagElement)
         {
             return true;
         }
@@ -2244,7 +2244,7 @@ internal unsafe partial class Module1
             levelMin = 32;
             for (CharLevel* level = ws.character->mCharLevels; level != null; level = level->mNextLevel)
             {
-                if ((rules_element(level->mNewElements) == elem) || (rules_element(level->mChargenOrigClass) == elem))
+                if ((rules_element(level->mLevelElement) == elem) || (rules_element(level->mChargenOrigClass) == elem))
                 {
                     levelMin = level->mLevelNum;
                 }
@@ -2312,7 +2312,7 @@ internal unsafe partial class Module1
         {
             last = AddElementStatAdditions(ws, stat, level->mChargenOrigClass, rules_element(level->mChargenOrigClass), null, last);
         }
-        for (CharLoot* loot = ws.character->loot.setForUse; loot != null; loot = loot->next)
+        for (CharLoot* loot = ws.character->loot.head; loot != null; loot = loot->next)
         {
             if (loot->isEquipped && (rules_element(loot->base_elem) != null))
             {
@@ -2409,7 +2409,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// What an abilmod addition takes from the ability score it links: the score's modifier.
     /// </summary>
-    internal static int NegateStat(int value)
+    internal static int ScoreModifier(int value)
     {
         return AbilityModifier(value);
     }
@@ -2478,7 +2478,7 @@ internal unsafe partial class Module1
     internal static bool IsWearing(D20Workspace ws, char* text)
     {
         RulesElement* named = FindRulesElement(ws, text, null);
-        for (CharLoot* loot = ws.character->loot.setForUse; loot != null; loot = loot->next)
+        for (CharLoot* loot = ws.character->loot.head; loot != null; loot = loot->next)
         {
             for (int i = 12; loot->isEquipped && (i <= 16); i = i + 4)
             {
@@ -2497,13 +2497,13 @@ internal unsafe partial class Module1
     /// and equipped loot, so each is found by name; the numbers (defenses, hit points, healing
     /// surges, initiative, speed, ...) are computed when read, at the level asked for.
     /// </summary>
-    internal static void CalcCombatStats(D20Workspace ws)
+    internal static void MakeCharacterStats(D20Workspace ws)
     {
         for (CharElement* chelem = ws.character->mCharElemList; chelem != null; chelem = chelem->mCharElemNext)
         {
             MakeElementStats(rules_element(chelem));
         }
-        for (CharLoot* loot = ws.character->loot.setForUse; loot != null; loot = loot->next)
+        for (CharLoot* loot = ws.character->loot.head; loot != null; loot = loot->next)
         {
             if (loot->isEquipped)
             {

@@ -379,7 +379,7 @@ internal partial class Module1
     internal static unsafe void ResetCategory(D20RulesEngine.Category* c)
     { 
         c->mCatLen = (0);
-        c->mMoreValue = 0;
+        c->mLevelNumber = 0;
         c->mValueOp = (sbyte) (0);
         c->mValueComparison = (sbyte) (0);
     }
@@ -394,7 +394,7 @@ internal partial class Module1
             c->mCat[c->mCatLen] = src->mCat[c->mCatLen];
             c->mValue[c->mCatLen] = src->mValue[c->mCatLen];
         }
-        c->mMoreValue = src->mMoreValue;
+        c->mLevelNumber = src->mLevelNumber;
         c->mValueOp = src->mValueOp;
         c->mValueComparison = src->mValueComparison;
     }
@@ -452,7 +452,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void SetRulesElementLevelFlag(D20RulesEngine.RulesElement* elem, uint level)
     { 
-        elem->mLevelRequirements |= (1 << (int) level);
+        elem->mLevelMask |= (1 << (int) level);
     }
     /// <summary>
     /// Clears only the bit for this level and leaves the others set. It has the same 0..31 range
@@ -460,7 +460,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ClearRulesElementLevelFlag(D20RulesEngine.RulesElement* elem, uint level)
     { 
-        elem->mLevelRequirements &= (~((1 << (int) level)));
+        elem->mLevelMask &= (~((1 << (int) level)));
     }
     /// <summary>
     /// True when the bit for level is set in the mask. Example: with a mask of 0b1010, level 1 and
@@ -470,7 +470,7 @@ internal partial class Module1
     internal static unsafe bool IsRulesElementLevelFlagSet(D20RulesEngine.RulesElement* elem, uint level)
     { 
         bool result;
-        result = ((elem->mLevelRequirements & (1 << (int) level)) != (0));
+        result = ((elem->mLevelMask & (1 << (int) level)) != (0));
         return (result);
     }
     /// <summary>
@@ -520,11 +520,11 @@ internal partial class Module1
         c->mNextElem = null;
         c->mCharElemNext = null;
         c->mCheckSum = (0);
-        c->mHasInputValue = false;
+        c->mActive = false;
         c->mStatValue = (0);
         c->mStatType = (sbyte) (0);
         c->mCharacter = ch;
-        c->mParent = parent;
+        c->mOwnerLevel = parent;
         c->mNextSelElem = null;
         c->mLevelAffect = null;
         c->mHasData = (sbyte) (1);
@@ -551,18 +551,18 @@ internal partial class Module1
     internal static unsafe void ClearLostElements(D20RulesEngine.D20Character* character, D20RulesEngine.CharElement* lose)
     { 
         D20RulesEngine.CharLevel* level;
-        // Stops at the history cutoff in mCharLastLevel, the first level left out, as the rebuild's
-        // level walks do. A null mCharLastLevel walks the whole chain.
-        for (level = character->mCharLevels; level != (character->mCharLastLevel); level = level->mNextLevel)
+        // Stops at the history cutoff in mHistoryCutoff, the first level left out, as the rebuild's
+        // level walks do. A null mHistoryCutoff walks the whole chain.
+        for (level = character->mCharLevels; level != (character->mHistoryCutoff); level = level->mNextLevel)
         {
             // The knowledge list belongs to the character, not to a level, so it is cleared only
             // once, on the first level.
             if (level == character->mCharLevels)
             {
-                RemoveFromElementTree((character->mKnowledgeLevel), lose);
+                RemoveFromElementTree((character->mGrabbagElement), lose);
             }
             RemoveFromElementTree((level->mChargenOrigClass), lose);
-            RemoveFromElementTree((level->mNewElements), lose);
+            RemoveFromElementTree((level->mLevelElement), lose);
         }
     }
     internal static unsafe void DisposeCharString(D20RulesEngine.CharString* str)
@@ -632,13 +632,13 @@ internal partial class Module1
                 continue;
             }
             // When a type is given, the element must have that type and match on name or
-            // classname. A null type accepts any type.
-            if ((((type) == null) || ((re->type) == (type))) && (StringRefsEqual((&re->general.name), name) || StringRefsEqual((&re->classname), name)))
+            // internal id. A null type accepts any type.
+            if ((((type) == null) || ((re->type) == (type))) && (StringRefsEqual((&re->general.name), name) || StringRefsEqual((&re->internalId), name)))
             {
                 return (true);
             }
-            // res8 is tested only when no type filter is given.
-            if ((((type) == null) && StringRefsEqual((&re->res8), name)))
+            // alias is tested only when no type filter is given.
+            if ((((type) == null) && StringRefsEqual((&re->alias), name)))
             {
                 return (true);
             }
@@ -708,10 +708,10 @@ internal partial class Module1
     }
     internal static unsafe void ResetRulesDB(D20RulesEngine.RulesDB* db)
     { 
-        FreeRulesDatabase(db);
+        ResetAllTypeDatabases(db);
     }
     /// <summary>
-    /// Brings every owned element's bit for this level in line with mHasInputValue, setting it when
+    /// Brings every owned element's bit for this level in line with mActive, setting it when
     /// true and clearing it when false. The level number must lie in 0..31 for the bit to be the
     /// right one.
     /// </summary>
@@ -723,7 +723,7 @@ internal partial class Module1
             D20RulesEngine.RulesElement* theone = rules_element(elem);
             if ((theone) != null)
             {
-                if (elem->mHasInputValue)
+                if (elem->mActive)
                 {
                     SetRulesElementLevelFlag(theone, (uint) level->mLevelNum);
                 }
@@ -740,17 +740,17 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ReleaseChoiceResources(D20RulesEngine.D20Choice* c)
     { 
-        if ((c->mSelectRules) != null)
+        if ((c->mOptionOffered) != null)
         {
-            free((c->mSelectRules));
+            free((c->mOptionOffered));
         }
-        if ((c->mSelectType) != null)
+        if ((c->mOptionLegal) != null)
         {
-            free((c->mSelectType));
+            free((c->mOptionLegal));
         }
-        if ((c->mSelectMisc) != null)
+        if ((c->mOptionReasons) != null)
         {
-            free((c->mSelectMisc));
+            free((c->mOptionReasons));
         }
     }
     /// <summary>
@@ -781,10 +781,10 @@ internal partial class Module1
         c->mOptional = _optional;
         c->mDefault = (sbyte) (_rule->mDefaultIt);
         AssignStringRef((&c->mDescString), (&_rule->mTypeString));
-        c->mSearchAll = 0;
-        c->mSelectRules = null;
-        c->mSelectType = null;
-        c->mSelectMisc = null;
+        c->mOptionCount = 0;
+        c->mOptionOffered = null;
+        c->mOptionLegal = null;
+        c->mOptionReasons = null;
         // The minimum starts at -1 while the maximum and the counts start at zero.
         c->mMinValue = (-1);
         c->mMaxValue = (0);
@@ -844,11 +844,11 @@ internal partial class Module1
         int i;
         // The mask is copied before it is zeroed. Reversing these two steps would save 0 and lose
         // the requirements.
-        info->mLevelInformation = re->mLevelRequirements;
-        re->mLevelRequirements = (0);
+        info->mLevelMask = re->mLevelMask;
+        re->mLevelMask = (0);
         for (i = 0, walk = ch_elem->mFirstChild; walk != null; walk = walk->mNextElem)
         {
-            // mPrereqProcess holds six slots. Children after the sixth are neither saved nor
+            // mChildLevelMasks holds six slots. Children after the sixth are neither saved nor
             // cleared.
             if (i == (6))
             {
@@ -859,12 +859,12 @@ internal partial class Module1
             // Restore skips the same children so the slots stay lined up.
             if ((child_re) != null)
             {
-                info->mPrereqProcess[(i++)] = child_re->mLevelRequirements;
+                info->mChildLevelMasks[(i++)] = child_re->mLevelMask;
                 // A child whose type equals catalog entry 6 keeps its mask. Its value is still
                 // saved, so restore writes back the same value.
                 if ((child_re->type) != ((D20RulesEngine.D20Type*) ws.db->mRulesCatalog[6]))
                 {
-                    child_re->mLevelRequirements = (0);
+                    child_re->mLevelMask = (0);
                 }
             }
         }
@@ -882,7 +882,7 @@ internal partial class Module1
         }
         D20RulesEngine.CharElement* walk;
         int i;
-        re->mLevelRequirements = info->mLevelInformation;
+        re->mLevelMask = info->mLevelMask;
         for (walk = ch_elem->mFirstChild, i = 0; walk != null; walk = walk->mNextElem)
         {
             if (i == (6))
@@ -892,7 +892,7 @@ internal partial class Module1
             D20RulesEngine.RulesElement* child_re = rules_element(walk);
             if ((child_re) != null)
             {
-                child_re->mLevelRequirements = info->mPrereqProcess[(i++)];
+                child_re->mLevelMask = info->mChildLevelMasks[(i++)];
             }
         }
     }

@@ -59,7 +59,7 @@ internal partial class Module1
 		}
 		// The class id is a bit index into the element's requirement mask. For example, class id 3
 		// tests mask bit 0x8. In C# only the low five bits of the shift count are used.
-		return (elem->mLevelRequirements & (1 << level->mLevelNum)) != 0;
+		return (elem->mLevelMask & (1 << level->mLevelNum)) != 0;
 	}
 
 	/// <summary>
@@ -228,11 +228,11 @@ internal partial class Module1
 		{
 			return false;
 		}
-		// A zero second loot type means there is none. A nonzero type that FindElement cannot
-		// resolve is skipped silently, not reported as a failure.
+		// A zero second loot type means there is none. An enchantment without a rules element
+		// is skipped silently, not reported as a failure.
 		if (loot->enchant_elem != null)
 		{
-			CharElement* lootEntity = FindElement(loot->enchant_elem);
+			CharElement* lootEntity = ElementWithRules(loot->enchant_elem);
 			if (lootEntity != null && !WriteElement(ws, loot->enchant_elem, 0, io, indent, flags))
 			{
 				return false;

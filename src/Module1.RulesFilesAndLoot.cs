@@ -152,7 +152,7 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool HasCharElements(D20Workspace ws)
+	internal static bool HasCompanionElement(D20Workspace ws)
 	{
 		return (ws.IterateCharElements(null, ws.db->type_Companion)!=null);
 	}
@@ -610,7 +610,7 @@ unsafe partial class Module1
 	{
 		int count = 0;
 
-		for (var ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		for (var ins = ws.character->loot.head; ins != null; ins = ins->next)
 		{
 			// Quantity 0 entries are placeholders and must not count toward a pair.
 			if (ins->quantity < 1)
@@ -646,7 +646,7 @@ unsafe partial class Module1
 		i->enchant_elem = null;
 		i->stanceEnchant_elem = null;
 		i->quantity = 0;
-		i->claimable_id = 0;
+		i->equip_count = 0;
 		i->isEquipped = false;
 		i->isStored = false;
 		i->flags = 0;
@@ -675,10 +675,10 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	static bool IsStringSetActive(D20Workspace ws, StringTableStr* set)
+	static bool CharacterHoldsElement(D20Workspace ws, StringTableStr* name)
 	{
-		RulesElement* type = FindRulesElement(ws, StringTableSetGet(set), null);
-		return IsStringSetActive(ws, type);
+		RulesElement* elem = FindRulesElement(ws, StringTableSetGet(name), null);
+		return CharacterHoldsElement(ws, elem);
 	}
 
 	static StringTableStr* AppendElementText(StringTableStr* ret, D20Workspace ws , RulesElement* elem)
@@ -700,7 +700,7 @@ unsafe partial class Module1
 		CharLevel* last_level = ws.LatestLevel();
 		// Both the true and false variants of the slot check must pass for the element to be
 		// valid.
-		if (!ExceptionEquipmentSlot(ws, chelem, last_level, true) || !ExceptionEquipmentSlot(ws, chelem, last_level, false))
+		if (!IsElementSlotFree(ws, chelem, last_level, true) || !IsElementSlotFree(ws, chelem, last_level, false))
 		{
 			return false;
 		}
@@ -712,7 +712,7 @@ unsafe partial class Module1
 	{
 		RulesElement* adding = rules_element(chelem);
 		// Only entries ahead of current are compared, so the item under test never matches itself.
-		for (var ins = ws.character->loot.setForUse; ins != current; ins = ins->next)
+		for (var ins = ws.character->loot.head; ins != current; ins = ins->next)
 		{
 			if (!IsLootClaimed(ws, ins))
 			{
@@ -747,18 +747,18 @@ unsafe partial class Module1
 		{
 			mask |= 4;
 		}
-		return IsSetAvailableForHierarchy(ws, loot, enchant, mask);
+		return EnchantmentFitsBase(ws, loot, enchant, mask);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	static bool CanApplyEnchantment(D20Workspace ws, RulesElement* loot, RulesElement* enchant)
 	{
 		
-		return IsSetAvailableForHierarchy(ws, loot, enchant, 2);
+		return EnchantmentFitsBase(ws, loot, enchant, 2);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool IsWeaponType(D20Workspace ws, RulesElement* rule)
+	internal static bool IsLootType(D20Workspace ws, RulesElement* rule)
 	{
 		D20Type * type = rule->type;
 		if (type == ws.db->type_Summon || type == ws.db->type_Companion || type == ws.db->type_MagicItem
@@ -954,7 +954,7 @@ unsafe partial class Module1
 			}
 			return true;
 		}
-		return pre->pre_complex == elem;
+		return pre->element == elem;
 	}
 
 	static StringTableStr* ResolveClassName(StringTableStr* ret, D20Workspace ws, StringTableStr* class_id, RulesElement* char_class)
@@ -976,7 +976,7 @@ unsafe partial class Module1
 
 		// With no subclass child, a given char_class name wins. With a subclass, char_class is
 		// used only when its prerequisites match; failing that, the subclass name is returned.
-		RulesElement* spTarget = FindChildOfType(fe, ws.db->type_Subclass);
+		RulesElement* spTarget = FindRequiredElementOfType(fe, ws.db->type_Subclass);
 		if (spTarget == null)
 		{
 			if (char_class != null)
@@ -1041,7 +1041,7 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	static bool IsBaseElementEquipped(D20Workspace ws, CharLoot* stopPoint, RulesElement * base_elem)
 	{
-		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		for (CharLoot* ins = ws.character->loot.head; ins != null; ins = ins->next)
 		{
 			// Only entries before stopPoint are considered, so the result is false when the match
 			// is at stopPoint itself or later.
@@ -1049,8 +1049,8 @@ unsafe partial class Module1
 			{
 				return false;
 			}
-			// Unclaimed entries (claimable_id below 1) cannot count as equipped.
-			if (ins->claimable_id < 1)
+			// Unclaimed entries (equip_count below 1) cannot count as equipped.
+			if (ins->equip_count < 1)
 			{
 				continue;
 			}
@@ -1065,9 +1065,9 @@ unsafe partial class Module1
 
 	static void ApplyLootEnchantments(D20Workspace ws)
 	{
-		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		for (CharLoot* ins = ws.character->loot.head; ins != null; ins = ins->next)
 		{
-			if (ins->claimable_id < 1)
+			if (ins->equip_count < 1)
 			{
 				continue;
 			}
@@ -1115,11 +1115,11 @@ unsafe partial class Module1
 	{
 		uint i = 0;
 
-		for (; i < ws.character->levelsS; i++)
+		for (; i < ws.character->scoreCount; i++)
 		{
 			// Only as many characters as the stored entry has are compared, so a score that merely
 			// starts with an entry also matches.
-			if (_wcsnicmp((char*)ws.character->feats[i], score, wcslen((char*)ws.character->feats[i])) == 0)
+			if (_wcsnicmp((char*)ws.character->scoreNames[i], score, wcslen((char*)ws.character->scoreNames[i])) == 0)
 			{
 				return true;
 			}
@@ -1227,10 +1227,9 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool IsStringSetActive(D20Workspace ws, RulesElement* set)
+	internal static bool CharacterHoldsElement(D20Workspace ws, RulesElement* elem)
 	{
-		// A string set is active when the character holds its element.
-		return set != null && ws.character != null && HasCharLevelFlag(ws.character, set, null);
+		return elem != null && ws.character != null && HasCharLevelFlag(ws.character, elem, null);
 	}
 
 	internal static StringTableStr* AppendElementText(StringTableStr* ret, D20Workspace ws, char* name)
@@ -1250,13 +1249,13 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool ExceptionEquipmentSlot(D20Workspace ws, CharElement* chelem, CharLevel* level, [MarshalAs(UnmanagedType.U1)] bool arms_slot)
+	internal static bool IsElementSlotFree(D20Workspace ws, CharElement* chelem, CharLevel* level, [MarshalAs(UnmanagedType.U1)] bool arms_slot)
 	{
 		// An element of an equipped entry must not share its slot with an entry equipped before it.
-		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		for (CharLoot* ins = ws.character->loot.head; ins != null; ins = ins->next)
 		{
 			if (ins->base_elem == chelem || ins->enchant_elem == chelem)
-				return !IsLootClaimed(ws, ins, arms_slot) || CanClaimLoot(ws, ins, ins->claimable_id, ins);
+				return !IsLootClaimed(ws, ins, arms_slot) || CanClaimLoot(ws, ins, ins->equip_count, ins);
 		}
 		return true;
 	}
@@ -1265,7 +1264,7 @@ unsafe partial class Module1
 	internal static bool IsLootClaimed(D20Workspace ws, CharLoot* loot)
 	{
 		// An entry claims its slot when something of it is equipped.
-		return loot != null && loot->claimable_id > 0 && GetLootItemSlot(ws, loot) != "";
+		return loot != null && loot->equip_count > 0 && GetLootItemSlot(ws, loot) != "";
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1276,7 +1275,7 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool IsSetAvailableForHierarchy(D20Workspace ws, RulesElement* loot, RulesElement* enchant, uint mask)
+	internal static bool EnchantmentFitsBase(D20Workspace ws, RulesElement* loot, RulesElement* enchant, uint mask)
 	{
 		// The enchantment's "Magic Item Type" names the base's type ("Weapon", "Armor") or "Implement";
 		// every slot variant of the mask takes the same bases.
@@ -1352,7 +1351,7 @@ unsafe partial class Module1
 
 	internal static void DeleteLootElement(D20Character* character, CharLoot* loot)
 	{
-		CharLoot** link = &character->loot.setForUse;
+		CharLoot** link = &character->loot.head;
 		while (*link != null && *link != loot)
 			link = &(*link)->next;
 		if (*link != null)
@@ -1381,11 +1380,11 @@ unsafe partial class Module1
 	internal static void ForcedClaimLoot(D20Workspace ws)
 	{
 		// In list order, an equipped entry that clashes with one equipped before it is unequipped.
-		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		for (CharLoot* ins = ws.character->loot.head; ins != null; ins = ins->next)
 		{
-			if (ins->claimable_id > 0 && !CanClaimLoot(ws, ins, ins->claimable_id, ins))
-				ins->claimable_id = 0;
-			ins->isEquipped = ins->claimable_id > 0;
+			if (ins->equip_count > 0 && !CanClaimLoot(ws, ins, ins->equip_count, ins))
+				ins->equip_count = 0;
+			ins->isEquipped = ins->equip_count > 0;
 		}
 	}
 
@@ -1451,9 +1450,9 @@ unsafe partial class Module1
 	internal static void CharClearAllLoot(D20Workspace ws, [MarshalAs(UnmanagedType.U1)] bool pay)
 	{
 		// When paying, each entry's price is given back to the carried money.
-		while (ws.character->loot.setForUse != null)
+		while (ws.character->loot.head != null)
 		{
-			CharLoot* loot = ws.character->loot.setForUse;
+			CharLoot* loot = ws.character->loot.head;
 			D20Currency cost = new D20Currency();
 			D20Currency money = new D20Currency();
 			if (pay && ws.LootCost(ResolveLoot(loot), ResolveLootEnchant(loot), cost) && money.FromString(ws.GetPerLevelString(RULE.CARRIED_MONEY, 0)))
@@ -1498,7 +1497,7 @@ unsafe partial class Module1
 		// any other weapon first for the rest.
 		bool ranged = power != null && (ws.RulesElementField(power, RULE.ATTACK_TYPE) ?? "").Contains("Ranged");
 		CharLoot* first = null;
-		for (CharLoot* ins = ws.character->loot.setForUse; ins != null; ins = ins->next)
+		for (CharLoot* ins = ws.character->loot.head; ins != null; ins = ins->next)
 		{
 			if (!IsLootClaimed(ws, ins) || !CanUsePowerWithWeapons(ws, ins, null, power))
 				continue;
@@ -1561,7 +1560,7 @@ unsafe partial class Module1
 		if (enchant != null)
 			loot->enchant_elem = InitCharElement((CharElement*)calloc(1, 72), ws.character, enchant, null);
 		loot->weight = -1;
-		CharLoot** link = &ws.character->loot.setForUse;
+		CharLoot** link = &ws.character->loot.head;
 		while (*link != null)
 			link = &(*link)->next;
 		*link = loot;
@@ -1579,7 +1578,7 @@ unsafe partial class Module1
 			return true;
 		if (slot == "" || equip > 1)
 			return false;
-		for (CharLoot* ins = ws.character->loot.setForUse; ins != stop; ins = ins->next)
+		for (CharLoot* ins = ws.character->loot.head; ins != stop; ins = ins->next)
 		{
 			if (ins != loot && IsLootClaimed(ws, ins) && SlotsClash(slot, GetLootItemSlot(ws, ins)))
 				return false;
@@ -1720,8 +1719,8 @@ unsafe partial class Module1
 		RulesElement* elem = rules_element(element);
 		if (elem == null)
 			return true;
-		if (element->mParent != null)
-			level = element->mParent->mLevelNum;
+		if (element->mOwnerLevel != null)
+			level = element->mOwnerLevel->mLevelNum;
 		D20Choice* choice = element->mFirstSelection;
 		CharElement* lost = choice == null ? null : *(CharElement**)((byte*)choice + 56);
 		bool fields = (flags & 1) != 0 || ws.RulesElementCustom(elem), children = (flags & 4) == 0 && element->mFirstChild != null;

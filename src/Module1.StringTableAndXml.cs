@@ -95,7 +95,7 @@ internal partial class Module1
     /// succeed.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool CheckRuleChildren(D20Workspace ws, CharElement* me, InternalRule* rule, CharElement*** child)
+    internal static unsafe bool AddRuleChildren(D20Workspace ws, CharElement* me, InternalRule* rule, CharElement*** child)
     {
         switch (*(int*)((byte*)rule + 4))
         {
@@ -156,11 +156,11 @@ internal partial class Module1
         if (*(int*)((byte*)add + 52) != 0)
         {
             val = ComputeStatValue(ws, level, (D20Stat*)*(int*)((byte*)add + 52), type_max, non_zero, zero);
-            // The abilmod flag turns the linked score into its modifier (NegateStat) before
+            // The abilmod flag turns the linked score into its modifier (ScoreModifier) before
             // halving and the floor of 1; the result is then multiplied by the amount.
             if (*(byte*)((byte*)add + 24) != 0)
             {
-                val = NegateStat(val);
+                val = ScoreModifier(val);
                 if (*(byte*)((byte*)add + 26) != 0)
                     val = val / 2;
                 // The minimum of 1 applies only when the abilmod flag is set.
@@ -707,9 +707,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The depth never drops below zero.
+    /// The read position never drops below zero.
     /// </summary>
-    internal static unsafe void DecrementDepth(XMLParse* parse)
+    internal static unsafe void UnreadChar(XMLParse* parse)
     {
         if (*(uint*)((byte*)parse + 528) > 0)
             --*(int*)((byte*)parse + 528);
@@ -842,7 +842,7 @@ internal partial class Module1
             if (c != '?' && c != '!')
             {
                 // ParseTag reads the tag from its first character.
-                DecrementDepth(parse);
+                UnreadChar(parse);
                 return true;
             }
             while (c != '\0' && c != '>')
@@ -911,7 +911,7 @@ internal partial class Module1
         while (c != '\0' && c != '<')
             c = ReadChar(parse);
         if (c == '<')
-            DecrementDepth(parse);
+            UnreadChar(parse);
         int end = *(int*)((byte*)parse + 528);
         while (end > start && iswspace((*(char**)((byte*)parse + 524))[end - 1]) != 0)
             --end;

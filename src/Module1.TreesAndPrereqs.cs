@@ -1014,7 +1014,7 @@ internal partial class Module1 {
         return ContainsPrereqElement(*(Prereq**)((nint)elem + 80), prereq);
     }
 
-    internal static unsafe RulesElement* FindChildOfType(RulesElement* parent, D20Type* type) {
+    internal static unsafe RulesElement* FindRequiredElementOfType(RulesElement* parent, D20Type* type) {
         RulesElement *c = FindPrereqElementOfType(*(Prereq**)((nint)parent + 80), type);
         return c;
     }

@@ -27,17 +27,17 @@ internal partial class Module1
 	internal static bool ExitPending;
 
 	// Set when the process-wide exit functions still have to run (_cexit in RunNativeExit).
-	internal static bool ExitStarted;
+	internal static bool CexitPending;
 
 	internal static bool IsExiting;
 
 	// Nonzero once the unload events are hooked.
-	internal static int workerCount;
+	internal static int ExitHooked;
 
 	// Set to 1 by the first OnProcessExit, so the exit work runs only once.
-	internal static int pendingCount;
+	internal static int ExitHandled;
 
-	internal static bool isRunning;
+	internal static bool ModuleLoaded;
 
 	internal static Core.Progress.State targetState;
 
@@ -131,7 +131,7 @@ internal partial class Module1
 		return 0;
 	}
 
-	internal static bool IsNativeInitializing()
+	internal static bool NeedsNativeInitialization()
 	{
 		return (Module1.IsDefaultDomainPhase() && !Module1.ShutdownPending) || (Module1.IsAppDomainPhase() && !Module1.ExitPending && Module1.__native_startup_state == __enative_startup_state.__uninitialized);
 	}
@@ -146,24 +146,24 @@ internal partial class Module1
 		return !AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
-	internal static bool IsStartupComplete()
+	internal static bool IsModuleExiting()
 	{
 		return Module1.IsExiting;
 	}
 
 	internal static void ResetExitHooked()
 	{
-		Module1.workerCount = 0;
+		Module1.ExitHooked = 0;
 	}
 
 	internal static void ResetExitGuard()
 	{
-		Module1.pendingCount = 0;
+		Module1.ExitHandled = 0;
 	}
 
-	internal static void ClearPendingFlag()
+	internal static void ClearModuleLoaded()
 	{
-		Module1.isRunning = false;
+		Module1.ModuleLoaded = false;
 	}
 
 	internal static void ResetLoadProgress()
@@ -227,11 +227,11 @@ internal partial class Module1
 	{
 		Module1._exit_callback();
 		Module1.ShutdownPending = false;
-		if (Module1.ExitStarted)
+		if (Module1.CexitPending)
 		{
 			Module1._cexit();
 			Module1.__native_startup_state = __enative_startup_state.__uninitialized;
-			Module1.ExitStarted = false;
+			Module1.CexitPending = false;
 		}
 		Module1.ExitPending = false;
 		return 0;
@@ -293,7 +293,7 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal static void OnProcessExit(object source, EventArgs arguments)
 	{
-		if (Module1.workerCount != 0 && Interlocked.Exchange(ref Module1.pendingCount, 1) == 0)
+		if (Module1.ExitHooked != 0 && Interlocked.Exchange(ref Module1.ExitHandled, 1) == 0)
 		{
 			bool flag = Interlocked.Decrement(ref Module1.ActiveRefCount) == 0;
 			Module1.RunAppExitCallback();
@@ -395,7 +395,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void InitializeNativeModule(LanguageSupport* c)
 	{
-		if (Module1.IsNativeInitializing())
+		if (Module1.NeedsNativeInitialization())
 		{
 			Module1.__native_startup_state = __enative_startup_state.__initializing;
 			if (Module1.AtexitHead == null && Module1._initatexit_m() == 0)
@@ -408,12 +408,12 @@ internal partial class Module1
 			}
 			Module1.ShutdownPending = true;
 			Module1.ExitPending = true;
-			Module1.ExitStarted = true;
+			Module1.CexitPending = true;
 			Module1.__native_startup_state = __enative_startup_state.__initialized;
 		}
 		Module1.RegisterUnloadEvents(c);
-		Module1.workerCount = 1;
-		Module1.isRunning = true;
+		Module1.ExitHooked = 1;
+		Module1.ModuleLoaded = true;
 	}
 
 	internal static void ThrowModuleLoadFailure(string message, Exception innerException)
@@ -667,23 +667,23 @@ internal partial class Module1
 
 	// A GCHandle (as its IntPtr) to the state object, which also serves as the state lock; null
 	// when there is none.
-	internal unsafe static void* fiberContext;
+	internal unsafe static void* StateObjectHandle;
 
 	// References to the state object taken by AcquireStateLock.
-	internal static int initCount;
+	internal static int StateObjectRefCount;
 
 	[DebuggerStepThrough]
 	internal unsafe static void StoreStateObject(object value)
 	{
-		Module1.fiberContext = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+		Module1.StateObjectHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
 	[DebuggerStepThrough]
 	internal unsafe static object GetStateLockObject()
 	{
-		if (Module1.fiberContext != null)
+		if (Module1.StateObjectHandle != null)
 		{
-			return GCHandle.FromIntPtr(new IntPtr(Module1.fiberContext)).Target;
+			return GCHandle.FromIntPtr(new IntPtr(Module1.StateObjectHandle)).Target;
 		}
 		return null;
 	}
@@ -691,19 +691,19 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static void DestroyStateObject()
 	{
-		if (Module1.fiberContext != null)
+		if (Module1.StateObjectHandle != null)
 		{
-			GCHandle.FromIntPtr(new IntPtr(Module1.fiberContext)).Free();
-			Module1.fiberContext = null;
+			GCHandle.FromIntPtr(new IntPtr(Module1.StateObjectHandle)).Free();
+			Module1.StateObjectHandle = null;
 		}
 	}
 
 	[DebuggerStepThrough]
 	internal unsafe static ValueType GetStateObject()
 	{
-		if (Module1.fiberContext != null)
+		if (Module1.StateObjectHandle != null)
 		{
-			return (ValueType)GCHandle.FromIntPtr(new IntPtr(Module1.fiberContext));
+			return (ValueType)GCHandle.FromIntPtr(new IntPtr(Module1.StateObjectHandle));
 		}
 		return null;
 	}
@@ -711,7 +711,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static void SetStateObject(object value)
 	{
-		Module1.fiberContext = null;
+		Module1.StateObjectHandle = null;
 		Module1.StoreStateObject(value);
 	}
 
@@ -731,11 +731,11 @@ internal partial class Module1
 		if (!Module1.HasStateObject())
 		{
 			object value = new object();
-			Module1.fiberContext = null;
+			Module1.StateObjectHandle = null;
 			Module1.StoreStateObject(value);
-			Module1.initCount = 0;
+			Module1.StateObjectRefCount = 0;
 		}
-		Module1.initCount += 1;
+		Module1.StateObjectRefCount += 1;
 	}
 
 	[DebuggerStepThrough]
@@ -743,8 +743,8 @@ internal partial class Module1
 	{
 		// The lock object is destroyed when the count returns to 0, so acquire and release calls
 		// must pair up.
-		Module1.initCount -= 1;
-		if (Module1.initCount == 0)
+		Module1.StateObjectRefCount -= 1;
+		if (Module1.StateObjectRefCount == 0)
 		{
 			Module1.DestroyStateObject();
 		}
@@ -796,8 +796,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static void ReleaseStateRef()
 	{
-		Module1.initCount -= 1;
-		if (Module1.initCount == 0)
+		Module1.StateObjectRefCount -= 1;
+		if (Module1.StateObjectRefCount == 0)
 		{
 			Module1.DestroyStateObject();
 		}

@@ -40,23 +40,23 @@ namespace D20RulesEngine
 				ok = ok && Module1.WriteEmptyTag(this, 2, RULE.ABILITY, RULE.NAME, ws.score_name(i), RULE.SCORE, ws.score_base(i).ToString());
 			ok = ok && Module1.WriteLine(this, 1, "</" + RULE.ABILITYSCORES + ">");
 			for (CharLevel* level = character->mCharLevels; level != null; level = level->mNextLevel)
-				ok = ok && Module1.WriteElement(ws, level->mNewElements, level->mLevelNum, this, 1, 0) &&
+				ok = ok && Module1.WriteElement(ws, level->mLevelElement, level->mLevelNum, this, 1, 0) &&
 					Module1.WriteRules(ws, Module1.rules_element(level->mChargenOrigClass), this, 1, RULE.USEREDIT, level->mLevelNum);
-			ok = ok && Module1.WriteRules(ws, Module1.rules_element(character->mKnowledgeLevel), this, 1, RULE.RULES, 0);
-			for (CharElement* child = character->mKnowledgeLevel->mFirstChild; child != null; child = child->mNextElem)
+			ok = ok && Module1.WriteRules(ws, Module1.rules_element(character->mGrabbagElement), this, 1, RULE.RULES, 0);
+			for (CharElement* child = character->mGrabbagElement->mFirstChild; child != null; child = child->mNextElem)
 				ok = ok && Module1.WriteElement(ws, child, 0, this, 1, 0);
 			for (CharLoot* loot = ws.IterateCharLoot(null); loot != null; loot = ws.IterateCharLoot(loot))
 				ok = ok && Module1.WriteString(this, "  ") && Module1.WriteTagOpen(this, RULE.LOOT) && Module1.WriteAttribute(this, RULE.COUNT, ws.CharLootCount(loot).ToString()) &&
 					Module1.WriteAttribute(this, RULE.EQUIP_COUNT, ws.CharLootEquip(loot).ToString()) && Module1.WriteLine(this, 0, ">") &&
 					Module1.WriteLoot(ws, loot, 2, this, false) && Module1.WriteLine(this, 1, "</" + RULE.LOOT + ">");
 			// The text strings are taken off the string table as Preserve takes them, and put back.
-			Module1.PreserveCharName(ws);
+			Module1.PreserveCharStrings(ws);
 			for (int i = 0; i < *(int*)((byte*)character + 24); i++)
 			{
 				CharString* text = (*(CharString***)((byte*)character + 16))[i];
 				ok = ok && Module1.WriteEmptyTag(this, 1, RULE.STRING, RULE.NAME, Module1.StrToString(&text->mString), RULE.VALUE, new string(text->mStrBp));
 			}
-			Module1.RestoreCharName(ws);
+			Module1.RestoreCharStrings(ws);
 			ok = ok && (ws.CampaignSetting == null || ws.CampaignSetting.ToXML(this, character, ws.table, 1)) && Module1.WriteLine(this, 0, "</" + RULE.D20CHARACTER + ">");
 			if (!ok || filename == null)
 				return ok;

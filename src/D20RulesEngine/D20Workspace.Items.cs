@@ -93,7 +93,7 @@ namespace D20RulesEngine
                 type != StockTypeMagicItem() && type != StockTypeRitual() && type != StockTypeRitualScroll())
                 return false;
             return enchant_elem == null ||
-                (*(D20Type**)((byte*)enchant_elem + 76) == StockTypeMagicItem() && Module1.IsSetAvailableForHierarchy(this, base_elem, enchant_elem, 2));
+                (*(D20Type**)((byte*)enchant_elem + 76) == StockTypeMagicItem() && Module1.EnchantmentFitsBase(this, base_elem, enchant_elem, 2));
         }
 
         /// <summary>
@@ -323,7 +323,7 @@ namespace D20RulesEngine
                             edits.Add(i);
                     }
                     else if (section == RULE.RULES)
-                        Module1.AddRuleFromTag(table, db, Module1.rules_element(character->mKnowledgeLevel), (D20XML.Tag*)tag, name);
+                        Module1.AddRuleFromTag(table, db, Module1.rules_element(character->mGrabbagElement), (D20XML.Tag*)tag, name);
                     else if (section == RULE.CAMPAIGN && name == RULE.RULES_ELEMENT)
                     {
                         RulesElement* elem = TagElement(tags, i);

@@ -84,7 +84,7 @@ namespace D20RulesEngine
             *((byte*)character + 5) = 1;
 
             *(int*)((byte*)character + 8) = 0;
-            Module1.CharacterClearOptions(character);
+            Module1.CharacterClearElements(character);
 
             // Counts the levels before the history cutoff into the field at offset 8. rv is still
             // true here, so the loop runs for every active level. Example: three levels with the
@@ -223,7 +223,7 @@ namespace D20RulesEngine
 
             // Combat stats and ability scores are computed only after every element is in place.
             // Options are then refreshed against the latest active level.
-            Module1.CalcCombatStats(this);
+            Module1.MakeCharacterStats(this);
             level = LatestLevel();
             Module1.InitAbilityScores(character, this);
             Module1.InitCategoryOpt((CategoryOpt*)((byte*)character + 628),
@@ -1125,7 +1125,7 @@ namespace D20RulesEngine
 
         public bool IsLoot(RulesElement* elem)
         {
-            return Module1.IsWeaponType(this, elem);
+            return Module1.IsLootType(this, elem);
         }
 
         //
@@ -1398,7 +1398,7 @@ namespace D20RulesEngine
 
         public bool HasBeast()
         {
-            return Module1.HasCharElements(this);
+            return Module1.HasCompanionElement(this);
         }
 
         public uint BeastAttackBonus()
@@ -1676,7 +1676,7 @@ namespace D20RulesEngine
             CharSave retval = null;
             History(-1);
             CampaignSetting.Unlink(this);
-            Module1.PreserveCharName(this);
+            Module1.PreserveCharStrings(this);
             retval = new CharSave(character, CampaignSetting);
             character = null;
             CampaignSetting = null;
@@ -1692,7 +1692,7 @@ namespace D20RulesEngine
             History(-1);
             Module1.CharacterDelete(this, character);
             character = cs.character;
-            Module1.RestoreCharName(this);
+            Module1.RestoreCharStrings(this);
             if (CampaignSetting != null)
             {
                 IDisposable m = CampaignSetting;

@@ -13,7 +13,7 @@ namespace D20RulesEngine
         [FieldOffset(0)] public fixed int mCat[64];
         [FieldOffset(256)] public fixed int mValue[64];
         [FieldOffset(512)] public int mCatLen;
-        [FieldOffset(516)] public int mMoreValue;
+        [FieldOffset(516)] public int mLevelNumber;
         [FieldOffset(520)] public sbyte mValueOp;
         [FieldOffset(521)] public sbyte mValueComparison;
     }
@@ -46,13 +46,13 @@ namespace D20RulesEngine
         [FieldOffset(0)] public CharElement* mNextElem;
         [FieldOffset(4)] public CharElement* mCharElemNext;
         [FieldOffset(8)] public int mCheckSum;
-        [FieldOffset(12)] public bool mHasInputValue;
+        [FieldOffset(12)] public bool mActive;
         [FieldOffset(16)] public int mStatValue;
         [FieldOffset(20)] public sbyte mStatType;
         [FieldOffset(24)] public D20Character* mCharacter;
         [FieldOffset(28)] public CharElement* mNextSelElem;
         [FieldOffset(32)] public CharLevel* mLevelAffect;
-        [FieldOffset(36)] public CharLevel* mParent;
+        [FieldOffset(36)] public CharLevel* mOwnerLevel;
         [FieldOffset(49)] public sbyte mHasData;
         [FieldOffset(52)] public CharElement* mFirstChild;
         [FieldOffset(60)] public D20Choice* mFirstSelection;
@@ -67,7 +67,7 @@ namespace D20RulesEngine
         [FieldOffset(4)] public CharLevel* mNextLevel;
         [FieldOffset(12)] public int mLevelNum;
         [FieldOffset(20)] public CharElement* mChargenOrigClass;
-        [FieldOffset(24)] public CharElement* mNewElements;
+        [FieldOffset(24)] public CharElement* mLevelElement;
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ namespace D20RulesEngine
         [FieldOffset(12)] public CharElement* base_elem;
         [FieldOffset(16)] public CharElement* enchant_elem;
         [FieldOffset(20)] public int quantity;
-        [FieldOffset(24)] public int claimable_id;
+        [FieldOffset(24)] public int equip_count;
         [FieldOffset(28)] public CharElement* stanceEnchant_elem;
         [FieldOffset(32)] public CharElement* mCoins;
         [FieldOffset(36)] public CharElement* mValue;
@@ -115,19 +115,19 @@ namespace D20RulesEngine
         [StructLayout(LayoutKind.Explicit, Size = 4)]
         public struct Loot
         {
-            [FieldOffset(0)] public CharLoot* setForUse;
+            [FieldOffset(0)] public CharLoot* head;
         }
 
         [FieldOffset(0)] public sbyte mCacheCleared;
         [FieldOffset(12)] public CharLevel* mCharLevels;
-        [FieldOffset(20)] public CharLevel* mCharLastLevel;
+        [FieldOffset(20)] public CharLevel* mHistoryCutoff;
         [FieldOffset(28)] public CharElement* mCharElemList;
         [FieldOffset(32)] public CharElement* mLevelAffectList;
-        [FieldOffset(40)] public int levelsS;
-        [FieldOffset(300)] public fixed int feats[64];
+        [FieldOffset(40)] public int scoreCount;
+        [FieldOffset(300)] public fixed int scoreNames[64];
         [FieldOffset(556)] public D20Choice* mChoices;
         [FieldOffset(568)] public Loot loot;
-        [FieldOffset(580)] public CharElement* mKnowledgeLevel;
+        [FieldOffset(580)] public CharElement* mGrabbagElement;
     }
 
     /// <summary>One choice the character has to make, in the character's choice list.</summary>
@@ -145,10 +145,10 @@ namespace D20RulesEngine
         [FieldOffset(25)] public sbyte mNumAllowed;
         [FieldOffset(26)] public sbyte mNumSelected;
         [FieldOffset(27)] public sbyte mNumRemaining;
-        [FieldOffset(36)] public void* mSelectRules;
-        [FieldOffset(40)] public void* mSelectType;
-        [FieldOffset(44)] public void* mSelectMisc;
-        [FieldOffset(52)] public int mSearchAll;
+        [FieldOffset(36)] public void* mOptionOffered;
+        [FieldOffset(40)] public void* mOptionLegal;
+        [FieldOffset(44)] public void* mOptionReasons;
+        [FieldOffset(52)] public int mOptionCount;
         [FieldOffset(60)] public CategoryMatch mMatch;
         [FieldOffset(592)] public StringTableStr mResolveString;
         [FieldOffset(596)] public CharElement* mCharElem;
@@ -217,8 +217,8 @@ namespace D20RulesEngine
     [StructLayout(LayoutKind.Explicit, Size = 28)]
     public unsafe struct PreserveInfo
     {
-        [FieldOffset(0)] public int mLevelInformation;
-        [FieldOffset(4)] public fixed int mPrereqProcess[6];
+        [FieldOffset(0)] public int mLevelMask;
+        [FieldOffset(4)] public fixed int mChildLevelMasks[6];
     }
 
     /// <summary>A prerequisite tree node: two branches with an and/or flag, or one element.</summary>
@@ -227,7 +227,7 @@ namespace D20RulesEngine
     {
         [FieldOffset(4)] public Prereq* left;
         [FieldOffset(8)] public Prereq* right;
-        [FieldOffset(16)] public RulesElement* pre_complex;
+        [FieldOffset(16)] public RulesElement* element;
     }
     public struct PrereqBlock { }
 
@@ -260,10 +260,10 @@ namespace D20RulesEngine
         }
 
         [FieldOffset(52)] public General general;
-        [FieldOffset(56)] public StringTableStr classname;
-        [FieldOffset(64)] public StringTableStr res8;
+        [FieldOffset(56)] public StringTableStr internalId;
+        [FieldOffset(64)] public StringTableStr alias;
         [FieldOffset(76)] public D20Type* type;
-        [FieldOffset(48)] public int mLevelRequirements;
+        [FieldOffset(48)] public int mLevelMask;
         [FieldOffset(640)] public byte restrict;
     }
     public struct RulesElementArray { }
