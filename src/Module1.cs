@@ -14,10 +14,10 @@ using System.Threading;
 
 internal partial class Module1
 {
-	// 4294967295 marks a reason as unset.
-	internal static uint __native_dllmain_reason = 4294967295u;
+	// uint.MaxValue marks a reason as unset.
+	internal static uint __native_dllmain_reason = uint.MaxValue;
 
-	internal static uint __native_vcclrit_reason = 4294967295u;
+	internal static uint __native_vcclrit_reason = uint.MaxValue;
 
 	internal static __enative_startup_state __native_startup_state;
 
@@ -70,16 +70,7 @@ internal partial class Module1
 
 	internal static bool IsDllMainReasonSet()
 	{
-		uint num;
-		if (Module1.__native_dllmain_reason == 4294967295u)
-		{
-			num = 0u;
-		}
-		else
-		{
-			num = 1u;
-		}
-		return num > 0u;
+		return Module1.__native_dllmain_reason != uint.MaxValue;
 	}
 
 	internal static bool IsProcessAttach()
@@ -94,35 +85,17 @@ internal partial class Module1
 
 	internal static bool IsVcclritReasonSet()
 	{
-		uint num;
-		if (Module1.__native_vcclrit_reason == 4294967295u)
-		{
-			num = 0u;
-		}
-		else
-		{
-			num = 1u;
-		}
-		return num > 0u;
+		return Module1.__native_vcclrit_reason != uint.MaxValue;
 	}
 
 	/// <summary>
-	/// 4294967295 marks a reason as unset. The result is true when the DllMain reason is unset,
+	/// uint.MaxValue marks a reason as unset. The result is true when the DllMain reason is unset,
 	/// when the vcclrit reason is set, or when the DllMain reason is neither attach (1) nor detach
 	/// (0).
 	/// </summary>
 	internal static bool IsNativeIdle()
 	{
-		uint num;
-		if (Module1.__native_dllmain_reason == 4294967295u)
-		{
-			num = 0u;
-		}
-		else
-		{
-			num = 1u;
-		}
-		return num == 0u || Module1.__native_vcclrit_reason != 4294967295u || (Module1.__native_dllmain_reason != 1u && Module1.__native_dllmain_reason != 0u);
+		return Module1.__native_dllmain_reason == uint.MaxValue || Module1.__native_vcclrit_reason != uint.MaxValue || (Module1.__native_dllmain_reason != 1u && Module1.__native_dllmain_reason != 0u);
 	}
 
 	internal static unsafe int ReleaseCookie(void* cookie)
@@ -475,8 +448,7 @@ internal partial class Module1
 	internal unsafe static sbyte* GetLogicErrorWhat(logic_error* c)
 	{
 		// The exception message sits 12 bytes into the object.
-		sbyte* result = Module1.GetExceptionMessage((ErrorMessageString*)((byte*)c + 12));
-		return result;
+		return Module1.GetExceptionMessage((ErrorMessageString*)((byte*)c + 12));
 	}
 
 	internal unsafe static sbyte* GetRuntimeErrorWhat(runtime_error* c)
@@ -603,9 +575,9 @@ internal partial class Module1
 		Module1.ReleaseFacetNode(c);
 		if ((d & 1u) != 0u)
 		{
-			Module1.delete((void*)c);
+			Module1.delete(c);
 		}
-		return (void*)c;
+		return c;
 	}
 
 	/// <summary>
@@ -648,7 +620,7 @@ internal partial class Module1
 		{
 			if (!flag)
 			{
-				Module1.delete((void*)ptr);
+				Module1.delete(ptr);
 			}
 		}
 		Module1.FacetList = result;
@@ -879,8 +851,7 @@ internal partial class Module1
 
 	internal unsafe static char* wcschr(char* _Str, [MarshalAs(UnmanagedType.U2)] char _Ch)
 	{
-		char* result = Module1.FindWideChar(_Str, _Ch);
-		return result;
+		return Module1.FindWideChar(_Str, _Ch);
 	}
 
 	/// <summary>
@@ -1091,16 +1062,7 @@ internal partial class Module1
 
 	internal unsafe static bool AppendString(GrowingString* c, [MarshalAs(UnmanagedType.U2)] char* str)
 	{
-		bool result;
-		if (str == null)
-		{
-			result = false;
-		}
-		else
-		{
-			result = Module1.AppendChars(c, str, (uint)Module1.wcslen(str));
-		}
-		return result;
+		return str != null && Module1.AppendChars(c, str, Module1.wcslen(str));
 	}
 
 	/// <summary>
@@ -1118,7 +1080,7 @@ internal partial class Module1
 		else
 		{
 			char* ptr2 = Module1.GetEntryText(table, ptr);
-			Module1.free((void*)ptr);
+			Module1.free(ptr);
 			result = ptr2;
 		}
 		return result;
@@ -1207,9 +1169,9 @@ internal partial class Module1
 		Module1.DisposeGrowingString(c);
 		if ((d & 1u) != 0u)
 		{
-			Module1.delete((void*)c);
+			Module1.delete(c);
 		}
-		return (void*)c;
+		return c;
 	}
 
 	/// <summary>
@@ -1218,16 +1180,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static bool IsEmptyCategoryMatch(CategoryMatch* c)
 	{
-		int num;
-		if (*((byte*)c + 524) == 0 && *((byte*)c + 525) == 0 && *((byte*)c + 527) == 0 && *((byte*)c + 526) == 0 && *((byte*)c + 528) == 0 && *(int*)((byte*)c + 512) == 0)
-		{
-			num = 1;
-		}
-		else
-		{
-			num = 0;
-		}
-		return num != 0;
+		return *((byte*)c + 524) == 0 && *((byte*)c + 525) == 0 && *((byte*)c + 527) == 0 && *((byte*)c + 526) == 0 && *((byte*)c + 528) == 0 && *(int*)((byte*)c + 512) == 0;
 	}
 
 	internal unsafe static StringTableStr* GetSharedStatName(SharedStatAdd* c, StringTableStr* d)
@@ -1248,7 +1201,6 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int ComputeAbilityScoreTotal(AbilityBlock* abilities)
 	{
-		int result;
 		int num = 0;
 		int total = 0;
 		// The first int of the block is the score count; the scores follow as ints from offset 4.
@@ -1265,15 +1217,7 @@ internal partial class Module1
 			}
 			total = total + num3;
 		}
-		if (num > 1)
-		{
-			result = -1;
-		}
-		else
-		{
-			result = total - 10;
-		}
-		return result;
+		return num > 1 ? -1 : total - 10;
 	}
 
 	/// <summary>
@@ -1282,25 +1226,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static bool IsStandardAbilitySpread(AbilityBlock* abilities)
 	{
-		bool result;
-		if (Module1.HasZeroAbility(abilities))
-		{
-			result = true;
-		}
-		else
-		{
-			int num;
-			if (Module1.ComputeAbilityScoreTotal(abilities) == 22)
-			{
-				num = 1;
-			}
-			else
-			{
-				num = 0;
-			}
-			result = (num != 0);
-		}
-		return result;
+		return Module1.HasZeroAbility(abilities) || Module1.ComputeAbilityScoreTotal(abilities) == 22;
 	}
 
 	internal unsafe static bool HasZeroAbility(AbilityBlock* block)
@@ -1323,16 +1249,7 @@ internal partial class Module1
 	/// </summary>
 	internal static int GetAbilityModifier(int score)
 	{
-		int result;
-		if (score == 0)
-		{
-			result = 0;
-		}
-		else
-		{
-			result = score / 2 - 5;
-		}
-		return result;
+		return score == 0 ? 0 : score / 2 - 5;
 	}
 
 	[SpecialName]
@@ -1504,20 +1421,7 @@ internal partial class Module1
 
 	internal unsafe static bool AreElementsUsable(D20Workspace ws, RulesElement* @base, RulesElement* ench)
 	{
-		bool result;
-		if (@base != null && !Module1.IsElementUsable(ws, @base))
-		{
-			result = false;
-		}
-		else if (ench != null && !Module1.IsElementUsable(ws, ench))
-		{
-			result = false;
-		}
-		else
-		{
-			result = true;
-		}
-		return result;
+		return (@base == null || Module1.IsElementUsable(ws, @base)) && (ench == null || Module1.IsElementUsable(ws, ench));
 	}
 
 	internal unsafe static void ApplyChoice(D20Workspace ws, D20Choice* ch, int index)
@@ -1637,9 +1541,9 @@ internal partial class Module1
 		Module1.FreeXmlParseBuffer(c);
 		if ((d & 1u) != 0u)
 		{
-			Module1.delete((void*)c);
+			Module1.delete(c);
 		}
-		return (void*)c;
+		return c;
 	}
 
 	internal unsafe static void* PlacementNew(uint __unnamed000, void* _Where)
@@ -1808,8 +1712,7 @@ internal partial class Module1
 
 	internal unsafe static _Container_base_aux* GetAuxContainer(_Aux_cont* c)
 	{
-		_Container_base_aux* value = *(_Container_base_aux**)c;
-		return value;
+		return *(_Container_base_aux**)c;
 	}
 
 	internal unsafe static _Container_base_aux* ContainerBaseIdentity(_Container_base_aux* c)
@@ -1834,30 +1737,12 @@ internal partial class Module1
 
 	internal unsafe static bool IteratorsEqual(_Iterator_base_aux* c, _Iterator_base_aux* _Other)
 	{
-		int num;
-		if (*(int*)c == *(int*)_Other)
-		{
-			num = 1;
-		}
-		else
-		{
-			num = 0;
-		}
-		return num != 0;
+		return *(int*)c == *(int*)_Other;
 	}
 
 	internal unsafe static bool IteratorHasTarget(_Iterator_base_aux* c)
 	{
-		int num;
-		if (*(int*)c != 0)
-		{
-			num = 1;
-		}
-		else
-		{
-			num = 0;
-		}
-		return num != 0;
+		return *(int*)c != 0;
 	}
 
 	/// <summary>
@@ -1865,16 +1750,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static bool StringRefsEqual(StringTableStr* c, StringTableStr* source)
 	{
-		int num;
-		if (*(int*)c == *(int*)source)
-		{
-			num = 1;
-		}
-		else
-		{
-			num = 0;
-		}
-		return num != 0;
+		return *(int*)c == *(int*)source;
 	}
 
 	/// <summary>
