@@ -144,64 +144,27 @@ internal partial class Module1
         return (c);
     }
     /// <summary>
-    /// The branch always picks 1073741823, which is 2^30 - 1, because the constant test is always
-    /// true. The fallback of 1 never runs.
+    /// The allocators' fixed cap: 1073741823, which is 2^30 - 1.
     /// </summary>
     internal static unsafe uint GetStatAdditionValueMaxSize(std.StatAdditionValueAllocator* c)
-    { 
-        uint result;
-        if ((1073741823u) > ((0u)))
-        {
-            result = (1073741823u);
-        }
-        else
-        {
-            result = (1u);
-        }
-        return (result);
+    {
+        return 1073741823u;
     }
     internal static unsafe std.ListNodeHost._Node* GetStringIteratorNode(std.ListContainer.ListIteratorBase* c)
     { 
         return (c->mNode);
     }
     internal static unsafe uint GetElementLinkValueMaxSize(std.ElementLinkValueAllocator* c)
-    { 
-        uint result;
-        if ((1073741823u) > ((0u)))
-        {
-            result = (1073741823u);
-        }
-        else
-        {
-            result = (1u);
-        }
-        return (result);
+    {
+        return 1073741823u;
     }
     internal static unsafe uint GetStatLinkValueMaxSize(std.StatLinkValueAllocator* c)
-    { 
-        uint result;
-        if ((1073741823u) > ((0u)))
-        {
-            result = (1073741823u);
-        }
-        else
-        {
-            result = (1u);
-        }
-        return (result);
+    {
+        return 1073741823u;
     }
     internal static unsafe uint GetCharacterStatValueMaxSize(std.CharacterStatValueAllocator* c)
-    { 
-        uint result;
-        if ((1073741823u) > ((0u)))
-        {
-            result = (1073741823u);
-        }
-        else
-        {
-            result = (1u);
-        }
-        return (result);
+    {
+        return 1073741823u;
     }
     internal static unsafe uint GetStringListMaxSize(std.ListContainer* c)
     { 
@@ -243,17 +206,8 @@ internal partial class Module1
         }
     }
     internal static unsafe uint GetStringValueMaxSize(std.StringValueAllocator* c)
-    { 
-        uint result;
-        if ((1073741823u) > ((0u)))
-        {
-            result = (1073741823u);
-        }
-        else
-        {
-            result = (1u);
-        }
-        return (result);
+    {
+        return 1073741823u;
     }
     internal static unsafe std.ListNodePointerAllocator* RebindListNodePointerAllocator(std.ListNodePointerAllocator* c, std.StringValueAllocator* d)
     { 

@@ -302,14 +302,8 @@ internal partial class Module1
 
     internal static unsafe uint MaxAllocationCount(ListAllocator* alloc)
     {
-        uint count;
-        // Fixed cap of 1073741823 elements; the branch below never changes it.
-        uint result = 1073741823;
-        if (result <= 1u)
-            count = 1;
-        else
-            count = result;
-        return count;
+        // Fixed cap of 1073741823 elements.
+        return 1073741823u;
     }
 
     internal static unsafe void ConstructStatMaxPointer(StatMax** _Ptr, StatMax** _Val)

@@ -6,18 +6,18 @@ namespace D20RulesEngine
     {
         public GrowingString* output;
 		[return: MarshalAs(UnmanagedType.U1)]
-        public virtual bool Output(char* str) { bool tmp0 = Module1.AppendString(this.output, str); return tmp0; }
+        public virtual bool Output(char* str) { return Module1.AppendString(output, str); }
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool Output([MarshalAs(UnmanagedType.U2)] char single_char)
-		{ bool tmp0 = Module1.AppendChar(this.output, single_char); return tmp0; }
+		{ return Module1.AppendChar(output, single_char); }
 		/// <summary>
 		/// Write calls the virtual Output, so a subclass that overrides Output also receives Write
 		/// text.
 		/// </summary>
 		[return: MarshalAs(UnmanagedType.U1)]
-		public bool Write(char* text) { bool tmp0 = Output(text); return tmp0; }
+		public bool Write(char* text) { return Output(text); }
 		[return: MarshalAs(UnmanagedType.U1)]
-		public bool WriteChar([MarshalAs(UnmanagedType.U2)] char single_char) { bool tmp0 = Output(single_char); return tmp0; }
+		public bool WriteChar([MarshalAs(UnmanagedType.U2)] char single_char) { return Output(single_char); }
 		/// <summary>
 		/// Writes the workspace's character as XML through Write and WriteChar, so a subclass's
 		/// Output receives it, then the text collected in output to the file (none when filename is

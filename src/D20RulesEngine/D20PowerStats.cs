@@ -30,16 +30,16 @@ namespace D20RulesEngine
         public std.KeywordSet* keywords;
 
         // Accessor functions
-        public uint DmgBonusCount() { return (uint)(dmg_type_max == null ? 0 : Module1.GetBonusListCount(dmg_type_max)); }
+        public uint DmgBonusCount() { return dmg_type_max == null ? 0 : Module1.GetBonusListCount(dmg_type_max); }
         /// <summary>
         /// A null list reports zero entries, and the name and value accessors then give an empty
         /// string and zero.
         /// </summary>
-        public uint AttBonusCount() { return (uint)(att_type_max == null ? 0 : Module1.GetBonusListCount(att_type_max)); }
+        public uint AttBonusCount() { return att_type_max == null ? 0 : Module1.GetBonusListCount(att_type_max); }
         public string DmgBonusName(uint index) { return dmg_type_max == null ? "" : Module1.GetEntryName(dmg_type_max, index); }
         public string AttBonusName(uint index) { return att_type_max == null ? "" : Module1.GetEntryName(att_type_max, index); }
-        public int DmgBonus(uint index) { return (int)(dmg_type_max == null ? 0 : Module1.GetEntryValue(dmg_type_max, index)); }
-        public int AttBonus(uint index) { return (int)(att_type_max == null ? 0 : Module1.GetEntryValue(att_type_max, index)); }
+        public int DmgBonus(uint index) { return dmg_type_max == null ? 0 : Module1.GetEntryValue(dmg_type_max, index); }
+        public int AttBonus(uint index) { return att_type_max == null ? 0 : Module1.GetEntryValue(att_type_max, index); }
 
         /// <summary>
         /// Each native list is freed only when present; the keyword set goes through
@@ -58,16 +58,8 @@ namespace D20RulesEngine
 
         protected virtual void Dispose(bool disposing)
         {
-            // Both branches free the native lists, so they are released whether or not the call
-            // comes from Dispose().
-            if (disposing)
-            {
-                FreeHelper();
-            }
-            else
-            {
-                FreeHelper();
-            }
+            // The native lists are freed whether or not the call comes from Dispose().
+            FreeHelper();
         }
 
         public void Dispose()

@@ -15,13 +15,7 @@ namespace D20RulesEngine
         /// </summary>
         public D20TextRWIO(TextWriter _writer)
         {
-            bool success = false;
-            try
-            {
-                writer = _writer;
-                success = true;
-            }
-            finally {if (!success) base.Dispose(true); }
+            writer = _writer;
         }
 
         /// <summary>
@@ -63,8 +57,7 @@ namespace D20RulesEngine
         /// </summary>
         public override unsafe bool Save(D20Workspace ws, char* filename)
         {
-            bool toRet = false;
-            return toRet;
+            return false;
         }
     }
 }
