@@ -594,14 +594,14 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	static bool SetCarriedMoney(D20Workspace ws, char* money)
 	{
-		bool adj = ws.SetPerLevelString("Carried Money", 0, new string(money));
+		bool adj = ws.SetPerLevelString(RULE.CARRIED_MONEY, 0, new string(money));
 		return adj;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	static bool SetStoredMoney(D20Workspace ws, char* money)
 	{
-		bool adjustment = ws.SetPerLevelString("Stored Money", 0,new string(money));
+		bool adjustment = ws.SetPerLevelString(RULE.STORED_MONEY, 0,new string(money));
 		return adjustment;
 	}
 
@@ -1615,7 +1615,7 @@ unsafe partial class Module1
 	{
 		for (InternalRule* rule = item == null ? null : *(InternalRule**)((byte*)item + 96); rule != null; rule = *(InternalRule**)rule)
 		{
-			if (*(int*)((byte*)rule + 4) == 3 && GetStringPointer((StringTableStr*)((byte*)rule + 12)) != null &&
+			if (*(int*)((byte*)rule + 4) == D20Workspace.RT_GRANT && GetStringPointer((StringTableStr*)((byte*)rule + 12)) != null &&
 				(StringRefsEqual((StringTableStr*)((byte*)rule + 12), (StringTableStr*)((byte*)power + 52)) || StringRefsEqual((StringTableStr*)((byte*)rule + 12), (StringTableStr*)((byte*)power + 56))))
 				return true;
 		}

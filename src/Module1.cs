@@ -1308,7 +1308,7 @@ internal partial class Module1
 				return;
 			}
 			D20Currency d20Currency2 = new D20Currency();
-			if (!d20Currency2.FromString(ws.GetPerLevelString("Carried Money", 0)))
+			if (!d20Currency2.FromString(ws.GetPerLevelString(RULE.CARRIED_MONEY, 0)))
 			{
 				return;
 			}
@@ -1323,7 +1323,7 @@ internal partial class Module1
 				return;
 			}
 			// Money is written back before the loot is added, and Update runs only after both.
-			ws.SetPerLevelString("Carried Money", 0, d20Currency2.ToString());
+			ws.SetPerLevelString(RULE.CARRIED_MONEY, 0, d20Currency2.ToString());
 		}
 		ws.AddEquippedLoot(base_elem, enchant_elem, num);
 		ws.Update();
@@ -1364,7 +1364,7 @@ internal partial class Module1
 			else
 			{
 				D20Currency d20Currency2 = new D20Currency();
-				if (!d20Currency2.FromString(ws.GetPerLevelString("Carried Money", 0)))
+				if (!d20Currency2.FromString(ws.GetPerLevelString(RULE.CARRIED_MONEY, 0)))
 				{
 					result = false;
 				}

@@ -905,9 +905,9 @@ namespace D20RulesEngine
 
         public string InternalRulePowerswap(InternalRule* rule)
         {
-            // Only replace rules (type 6, RT_REPLACE) carry a power swap; anything else gives
+            // Only replace rules (RT_REPLACE) carry a power swap; anything else gives
             // null.
-            return *(int*)((byte*)rule + 4) != 6 ||
+            return *(int*)((byte*)rule + 4) != RT_REPLACE ||
                    Module1.StrChars((StringTableStr*)((byte*)rule + 1168)) == null ? null : new string(Module1.StrChars((StringTableStr*)((byte*)rule + 1168)));
         }
 
@@ -1577,7 +1577,7 @@ namespace D20RulesEngine
         }
 
         /// <summary>
-        /// Records a grant (type 3, RT_GRANT) for the element's ID and type at the head of the
+        /// Records a grant (RT_GRANT) for the element's ID and type at the head of the
         /// grab-bag element's rule list. Elements with no ID, or already granted, are ignored.
         /// </summary>
         public void AddGrabbagElement(RulesElement* elem)
@@ -1593,7 +1593,7 @@ namespace D20RulesEngine
             if (rule == null)
                 return;
 
-            *(int*)((byte*)rule + 4) = 3;
+            *(int*)((byte*)rule + 4) = RT_GRANT;
             Module1.StrCopy((StringTableStr*)((byte*)rule + 12), (StringTableStr*)((byte*)elem + 56));
             *(D20Type**)((byte*)rule + 16) = *(D20Type**)((byte*)elem + 76);
             *(InternalRule**)rule =
@@ -1603,15 +1603,15 @@ namespace D20RulesEngine
 
         public bool HasGrabbagElement(RulesElement* elem)
         {
-            InternalRule* oe = *(InternalRule**)((byte*)Module1.rules_element(*(CharElement**)((byte*)character + 580)) + 96);
-            while (oe != null)
+            InternalRule* rule = *(InternalRule**)((byte*)Module1.rules_element(*(CharElement**)((byte*)character + 580)) + 96);
+            while (rule != null)
             {
                 // A match needs a grant rule with the same ID and the same type.
-                if (*(int*)((byte*)oe + 4) == 3 &&
-                        Module1.StrEquals((StringTableStr*)((byte*)elem + 56), (StringTableStr*)((byte*)oe + 12)) &&
-                        *(D20Type**)((byte*)elem + 76) == *(D20Type**)((byte*)oe + 16))
+                if (*(int*)((byte*)rule + 4) == RT_GRANT &&
+                        Module1.StrEquals((StringTableStr*)((byte*)elem + 56), (StringTableStr*)((byte*)rule + 12)) &&
+                        *(D20Type**)((byte*)elem + 76) == *(D20Type**)((byte*)rule + 16))
                     return true;
-                oe = *(InternalRule**)oe;
+                rule = *(InternalRule**)rule;
             }
 
             return false;
