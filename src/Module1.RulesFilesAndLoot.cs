@@ -959,16 +959,16 @@ unsafe partial class Module1
 
 	static StringTableStr* ResolveClassName(StringTableStr* ret, D20Workspace ws, StringTableStr* class_id, RulesElement* char_class)
 	{
-		RulesElement* fe = ws.FindRulesElement(StringTableSetToString(class_id), null);
+		RulesElement* classElem = ws.FindRulesElement(StringTableSetToString(class_id), null);
 
-		if (fe == null)
+		if (classElem == null)
 		{
 			StringTableSetCopy(ret, class_id);
 			return ret;
 		}
 
 		// A missing element or a non-class element falls back to the raw id.
-		if (fe->type != ws.db->type_Class)
+		if (classElem->type != ws.db->type_Class)
 		{
 			StringTableSetCopy(ret, class_id);
 			return ret;
@@ -976,8 +976,8 @@ unsafe partial class Module1
 
 		// With no subclass child, a given char_class name wins. With a subclass, char_class is
 		// used only when its prerequisites match; failing that, the subclass name is returned.
-		RulesElement* spTarget = FindRequiredElementOfType(fe, ws.db->type_Subclass);
-		if (spTarget == null)
+		RulesElement* subclass = FindRequiredElementOfType(classElem, ws.db->type_Subclass);
+		if (subclass == null)
 		{
 			if (char_class != null)
 			{
@@ -989,19 +989,19 @@ unsafe partial class Module1
 		{
 			if (char_class != null)
 			{
-				if (PrereqMatches(ws, fe, char_class))
+				if (PrereqMatches(ws, classElem, char_class))
 				{
 					StringTableSetCopy(ret, &char_class->general.name);
 					return ret;
 				}
 			}
 		}
-		if (spTarget == null)
+		if (subclass == null)
 		{
 			StringTableSetCopy(ret, class_id);
 			return ret;
 		}
-		StringTableSetCopy(ret, &spTarget->general.name);
+		StringTableSetCopy(ret, &subclass->general.name);
 		return ret;
 	}
 
@@ -1054,8 +1054,8 @@ unsafe partial class Module1
 			{
 				continue;
 			}
-			RulesElement* bv = UseBaseWeapon(ws, ins, null);
-			if (bv == base_elem)
+			RulesElement* baseElem = UseBaseWeapon(ws, ins, null);
+			if (baseElem == base_elem)
 			{
 				return true;
 			}
@@ -1152,10 +1152,10 @@ unsafe partial class Module1
 		string add_str = null;
 		// The bonus goes in front of the last '+' (or, failing that, the last '-'), so it sits
 		// before the existing modifier. Example: damage "1d8+3" with "2" gives "1d8+2+3".
-		int db_p = stats.damage.LastIndexOf("+");
-		if(db_p == -1)
+		int signIndex = stats.damage.LastIndexOf("+");
+		if(signIndex == -1)
 		{
-			db_p = stats.damage.LastIndexOf("-");
+			signIndex = stats.damage.LastIndexOf("-");
 		}
 		add_str = "";
 		// Char codes 43 and 45 are '+' and '-'; a sign is added only when the bonus text lacks
@@ -1165,13 +1165,13 @@ unsafe partial class Module1
 			add_str = add_str + "+";
 		}
 		add_str = add_str + new string((char *)StringTableSetGet(dmg_str));
-		if (db_p == -1)
+		if (signIndex == -1)
 		{
 			stats.damage = stats.damage + add_str;
 		}
 		else
 		{
-			stats.damage = stats.damage.Substring(0, db_p) + add_str + stats.damage.Substring(db_p);
+			stats.damage = stats.damage.Substring(0, signIndex) + add_str + stats.damage.Substring(signIndex);
 		}
 	}
 
@@ -1676,11 +1676,11 @@ unsafe partial class Module1
 	/// The stored value of the workspace's text string number flags (0-based, in the order the
 	/// string table holds them), or null when there are fewer.
 	/// </summary>
-	internal static char* FindWorkspaceString(D20Workspace ws, int flags)
+	internal static char* FindWorkspaceString(D20Workspace ws, int index)
 	{
 		char* str = null;
 		for (uint i = 0; i < 65536 && str == null; i++)
-			str = FindCharString(((StringTableEntryStruct**)ws.table)[i], &flags);
+			str = FindCharString(((StringTableEntryStruct**)ws.table)[i], &index);
 		return str;
 	}
 

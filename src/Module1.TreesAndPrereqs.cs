@@ -877,22 +877,22 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe Prereq *ParsePrereqPair(D20Workspace ws, RulesElement *elem, char *text) {
         char *c = wcschr(text, ' ');
-        Prereq *p_0;
+        Prereq *pair;
         if (c == null)
         {
-            p_0 = null;
+            pair = null;
         }
         else
         {
             uint firstLength = (uint)(c - text);
             if (IsPrereqPairFirstValid(ws, text, firstLength) && IsPrereqPairSecondValid(ws, c + 1, wcslen(c + 1)))
             {
-                p_0 = CreatePrereqBinary(ws.db, ParsePrereqTextWithLength(ws, elem, text, firstLength, 0), ParsePrereqTextWithLength(ws, elem, c + 1, wcslen(c + 1), 0), true);
+                pair = CreatePrereqBinary(ws.db, ParsePrereqTextWithLength(ws, elem, text, firstLength, 0), ParsePrereqTextWithLength(ws, elem, c + 1, wcslen(c + 1), 0), true);
             } else {
-                p_0 = null;
+                pair = null;
             }
         }
-        return p_0;
+        return pair;
     }
 
     internal static unsafe Prereq* FindElementsByName(D20Workspace ws, char* str) {

@@ -1388,9 +1388,9 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static char* GetWorkspaceString(D20Workspace ws, int flags)
+	internal unsafe static char* GetWorkspaceString(D20Workspace ws, int index)
 	{
-		char* ptr = Module1.FindWorkspaceString(ws, flags);
+		char* ptr = Module1.FindWorkspaceString(ws, index);
 		if (ptr != null)
 		{
 			ptr = Module1.ResolveWorkspaceString(ws, ptr);

@@ -59,7 +59,7 @@ namespace D20RulesEngine
 
         public bool IsLess(D20Currency other)
         {
-            return Copper() < other.Copper();
+            return TotalInCopper() < other.TotalInCopper();
         }
 
         // Ten copper make a silver and ten silver a gold; a negative smaller unit borrows from the larger.
@@ -69,7 +69,7 @@ namespace D20RulesEngine
             Module1.CarryOverUnits(ref silver, ref gold, 10);
         }
 
-        double Copper()
+        double TotalInCopper()
         {
             return gold * 100 + silver * 10 + copper;
         }
