@@ -887,7 +887,7 @@ internal partial class Module1
         DestroyListAllocatorHolder((std.ListAllocatorHolder*) c);
     }
     /// <summary>
-    /// Empties the tree first, then destroys the head's two link slots, then frees the head node
+    /// Empties the list first, then destroys the head's two link slots, then frees the head node
     /// itself. The head must be released last because the link accessors read from it. mHead is
     /// null afterward.
     /// </summary>
@@ -909,7 +909,7 @@ internal partial class Module1
         return (c);
     }
     /// <summary>
-    /// Uses the same teardown order as ClearCharacterStatList, applied to the element link tree.
+    /// Uses the same teardown order as ClearCharacterStatList, applied to the element link list.
     /// </summary>
     internal static unsafe void ClearElementLinkList(std.ElementLinkList* c)
     {

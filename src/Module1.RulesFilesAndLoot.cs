@@ -5,15 +5,15 @@ using D20XML;
 
 unsafe partial class Module1
 {
-	static void ClearStatLinkList(std.StatLinkList* tree)
+	static void ClearStatLinkList(std.StatLinkList* list)
 	{
 		// The nodes are freed before the head sentinel; both helpers read the head's links first.
-		ClearStatLinkNodes(tree);
-		std.StatLinkNodeHost._Node* head = *(std.StatLinkNodeHost._Node**)((byte*)tree + 20);
-		DestroyStatLinkNodes((std.StatLinkNodePointerAllocator*)((byte*)tree + 12), GetStatLinkNodeNext(head));
-		DestroyStatLinkNodes((std.StatLinkNodePointerAllocator*)((byte*)tree + 12), GetStatLinkNodePrevious(head));
-		DeallocateStatLinkBuffer((std.StatLinkNodeAllocator*)((byte*)tree + 8), head, 1);
-		*(std.StatLinkNodeHost._Node**)((byte*)tree + 20) = null;
+		ClearStatLinkNodes(list);
+		std.StatLinkNodeHost._Node* head = *(std.StatLinkNodeHost._Node**)((byte*)list + 20);
+		DestroyStatLinkNodes((std.StatLinkNodePointerAllocator*)((byte*)list + 12), GetStatLinkNodeNext(head));
+		DestroyStatLinkNodes((std.StatLinkNodePointerAllocator*)((byte*)list + 12), GetStatLinkNodePrevious(head));
+		DeallocateStatLinkBuffer((std.StatLinkNodeAllocator*)((byte*)list + 8), head, 1);
+		*(std.StatLinkNodeHost._Node**)((byte*)list + 20) = null;
 	}
 
 	static std.StatLinkValueAllocator* InitStatLinkValueAllocator(std.StatLinkValueAllocator* iterator)
@@ -62,19 +62,19 @@ unsafe partial class Module1
 		}
 	}
 
-	static void ClearStatLinkNodes(std.StatLinkList* tree)
+	static void ClearStatLinkNodes(std.StatLinkList* list)
 	{
-		std.StatLinkNodeHost._Node* head = *(std.StatLinkNodeHost._Node**)((byte*)tree + 20);
+		std.StatLinkNodeHost._Node* head = *(std.StatLinkNodeHost._Node**)((byte*)list + 20);
 		std.StatLinkNodeHost._Node* node = *GetStatLinkNodeNext(head);
 		*GetStatLinkNodeNext(head) = head;
 		*GetStatLinkNodePrevious(head) = head;
-		*(uint*)((byte*)tree + 24) = 0;
+		*(uint*)((byte*)list + 24) = 0;
 
 		while (node != head)
 		{
 			std.StatLinkNodeHost._Node* next = *GetStatLinkNodeNext(node);
-			DestroyStatLinkListNode((std.StatLinkNodeAllocator*)((byte*)tree + 8), node);
-			DeallocateStatLinkBuffer((std.StatLinkNodeAllocator*)((byte*)tree + 8), node, 1);
+			DestroyStatLinkListNode((std.StatLinkNodeAllocator*)((byte*)list + 8), node);
+			DeallocateStatLinkBuffer((std.StatLinkNodeAllocator*)((byte*)list + 8), node, 1);
 			node = next;
 		}
 	}
@@ -89,7 +89,7 @@ unsafe partial class Module1
 		ElementLinkNodeNoOp(node);
 	}
 
-	static void DestroyStatLinkListNode(std.StatLinkNodeAllocator* tree, std.StatLinkNodeHost._Node* node)
+	static void DestroyStatLinkListNode(std.StatLinkNodeAllocator* allocator, std.StatLinkNodeHost._Node* node)
 	{
 		StatLinkNodeNoOp(node);
 	}

@@ -20,7 +20,7 @@ internal partial class Module1 {
     }
 
     /// <summary>
-    /// Always empties the table. The memory itself is freed only when bit 0 of d is set, and the
+    /// Always empties the list. The memory itself is freed only when bit 0 of d is set, and the
     /// pointer is returned either way, so a caller that passes an even d still owns the block.
     /// </summary>
     internal static unsafe void* ReleaseBonusList(std.StdList* c, uint d) {

@@ -139,22 +139,22 @@ internal partial class Module1
 		Module1.ModuleLoaded = false;
 	}
 
-	internal static void ResetLoadProgress()
+	internal static void ResetTargetState()
 	{
 		Module1.targetState = Core.Progress.State.NotStarted;
 	}
 
-	internal static void ResetUnloadProgress()
+	internal static void ResetPreviousState()
 	{
 		Module1.previousState = Core.Progress.State.NotStarted;
 	}
 
-	internal static void ResetScanProgress()
+	internal static void ResetSavedState()
 	{
 		Module1.savedState = Core.Progress.State.NotStarted;
 	}
 
-	internal static void ResetDownloadProgress()
+	internal static void ResetCurrentState()
 	{
 		Module1.currentState = Core.Progress.State.NotStarted;
 	}
