@@ -202,7 +202,7 @@ internal partial class Module1 {
     }
 
     internal static unsafe uint GetBonusListCount(std.StdList* c) {
-        // The element count is kept at offset 24 of the table.
+        // The element count is kept at offset 24 of the list.
         uint d = (uint)(*(int*)((nint)c + 24));
         return d;
     }
@@ -919,7 +919,8 @@ internal partial class Module1 {
 
     /// <summary>
     /// A null list always passes. A node with a left child is binary and is short-circuited on the
-    /// flag at 12: AND stops at the first false and OR stops at the first true. Leaves go to CheckPrereqLeaf.
+    /// flag at 12: AND stops at the first false and OR stops at the first true.
+    /// Leaves go to CheckPrereqLeaf.
     /// </summary>
     internal static unsafe bool CheckPrereqList(D20Workspace ws, CharLevel* level, RulesElement* elem, Prereq* list) {
         if (list == null)
